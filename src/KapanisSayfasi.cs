@@ -199,7 +199,7 @@ public static class KapanisSayfasi
             var delil = Pp.DelilOlaylari(app, pId, aId);
             var (renkAdi, rozetRenk) = delil.Karar switch { "guclu" => ("Güçlü", "yesil"), "orta" => ("Orta", "sari"), _ => ("Zayıf", "kirmizi") };
             degerler.Add(("Komisyon kalkanı", Ui.Dikey(3, Ui.Rozet(renkAdi, rozetRenk), Ui.Yazi(delil.Ozet, true, 11.5, false, true))));
-            kanitDugmesi = Ui.Buton("Delil dosyasını aç", "hayalet", "kalkan", () => Gezgin.Sayfa("delil", new { portfoy = pId, alici = aId }));
+            kanitDugmesi = Ui.Buton("Delil dosyasını aç", "hayalet", "kalkan", () => Gezgin.Sayfa("delil", new { portfoy = pId, musteri = aId }));
         }
         degerler.Add(("MASAK", Pp.Dolu(hesap["masak_kimlik_tespiti"]) ? Ui.Rozet("Kimlik tespiti yapıldı", "yesil") : Ui.Rozet("Tamamlanmadan önce kimlik tespiti zorunlu", "sari")));
 

@@ -108,7 +108,7 @@ public static class KiraDonemSayfasi
             {
                 var kiraci = tk["kiraci_id"]; var kalanTutar = tk.Ondalik("kalan");
                 islem.Children.Add(Buton("Tahsilat gir", "ikincil", "cuzdan", () =>
-                    { if (Gezgin.YeniKayit("tahsilat", new { kategori = "kira", kayit_id = tid2, musteri_id = kiraci, tutar = kalanTutar }) is not null) DonemGit(b, donem); }));
+                    { if (Gezgin.YeniKayit("tahsilat", new { tur = "kira", kira_tahakkuk_id = tid2, musteri_id = kiraci, tutar = kalanTutar }) is not null) DonemGit(b, donem); }));
             }
             var tutar = IkiSatir(Tr.ParaBicim(tk["kalan"]), tk.Ondalik("odenen") > 0 ? "ödenen " + Tr.ParaBicim(tk["odenen"]) : null, true);
             tutar.HorizontalAlignment = HorizontalAlignment.Right;

@@ -252,9 +252,10 @@ public sealed class PortfoyPusulaSektoru : ArayuzSektoru
         d.Rapor("kaynak-donusum", PpRaporlar.Kaynak);
         d.Rapor("m2-endeksi", PpRaporlar.M2Endeksi);
         d.Rapor("yetki-takip", PpRaporlar.Yetki);
+        d.Rapor("kira-tahsilat", PpRaporlar.KiraTahsilat);
 
         // Belgeler.
-        d.BelgeKosulu("gosterme-belgesi", (k, app) => k.Metin("ad_soyad").Trim().Length > 0 && k.Metin("telefon").Trim().Length > 0 && k.Tam("mulk_sayisi") > 0);
+        d.BelgeKosulu("gosterme-belgesi", (k, app) => k.Metin("ad_soyad").Trim().Length > 0 && k.Metin("telefon").Trim().Length > 0 && app.Kalemler("yer_gosterme", k.Id).Count > 0);
         d.BelgeKosulu("kapora-belgesi", (k, app) => k.Ondalik("kapora_tutari") > 0);
         d.BelgeYaz("yetki-sozlesmesi", PpBelgeler.YetkiSozlesmesi);
         d.BelgeYaz("gosterme-belgesi", PpBelgeler.GostermeBelgesi);
@@ -318,20 +319,20 @@ public sealed class PortfoyPusulaSektoru : ArayuzSektoru
         var karma = karmaId != 0 ? app.Bul("musteri", karmaId) : app.Listele("musteri", new Kosul { ["telefon !="] = null }, "id ASC", 1).FirstOrDefault();
         if (karma is not null)
         {
-            yield return new EkranSenaryosu("sayfa-hizli-kayit-kisi", "s:hizli-kayit", new { telefon = karma.Metin("telefon") });
+            yield return new EkranSenaryosu("sayfa-hizli-kayit-kisi", "s:hizli-kayit", new { tel = karma.Metin("telefon") });
         }
 
         // A fixed number, so the quick-entry page opens in new-person mode rather than on an
         // existing customer.
-        yield return new EkranSenaryosu("sayfa-hizli-kayit-yeni", "s:hizli-kayit", new { telefon = "05449998877" });
+        yield return new EkranSenaryosu("sayfa-hizli-kayit-yeni", "s:hizli-kayit", new { tel = "05449998877" });
 
         var teklif = app.Listele("teklif", new Kosul { ["durum"] = "kabul" }, "id DESC", 1).FirstOrDefault();
         if (teklif is not null)
         {
-            yield return new EkranSenaryosu("sayfa-kapanis-teklif", "s:kapanis", new { mod = "teklif", teklif = teklif.Id });
+            yield return new EkranSenaryosu("sayfa-kapanis-teklif", "s:kapanis", new { v = "teklif", id = teklif.Id });
         }
 
-        yield return new EkranSenaryosu("sayfa-portal-aktarim-sahibinden", "s:portal-aktarim", new { portal = "sahibinden" });
-        yield return new EkranSenaryosu("rapor-m2-endeksi-kiralik", "r:m2-endeksi", new { birim = "kiralik" });
+        yield return new EkranSenaryosu("sayfa-portal-aktarim-sahibinden", "s:portal-aktarim", new { kanal = "sahibinden" });
+        yield return new EkranSenaryosu("rapor-m2-endeksi-kiralik", "r:m2-endeksi", new { islem = "kiralik" });
     }
 }

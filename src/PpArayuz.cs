@@ -128,11 +128,11 @@ public static class PpArayuz
         var kutular = new UIElement?[]
         {
             Ui.Istatistik("Aktif portföy", d.Tam("aktif_portfoy").ToString(Inv), "bina", "mavi",
-                tiklandi: () => Gezgin.Liste("portfoy", new { danisman_id = id, mod = "aktif" })),
+                tiklandi: () => Gezgin.Liste("portfoy", new { sorumlu_danisman_id = id, mod = "aktif" })),
             Ui.Istatistik("Kişi", d.Tam("musteri_sayisi").ToString(Inv), "kullanicilar", "mor",
-                tiklandi: () => Gezgin.Liste("musteri", new { danisman_id = id })),
+                tiklandi: () => Gezgin.Liste("musteri", new { sorumlu_danisman_id = id })),
             Ui.Istatistik("Aktif talep", app.Say("talep", new Kosul { ["sorumlu_danisman_id"] = id, ["durum"] = "aktif" }).ToString(Inv), "hedef", "turuncu",
-                tiklandi: () => Gezgin.Liste("talep", new { danisman_id = id, mod = "aktif" })),
+                tiklandi: () => Gezgin.Liste("talep", new { sorumlu_danisman_id = id, mod = "aktif" })),
             Ui.Istatistik("Bu ay gösterim", v.DegerTam(
                 "SELECT COUNT(*) FROM `yer_gosterme_kalem` k JOIN `yer_gosterme` y ON y.`id` = k.`yer_gosterme_id` "
                 + "WHERE y.`danisman_id` = ? AND y.`tarih` >= ?", id, Tr.AyBasi() + " 00:00:00").ToString(Inv), "goz", "turkuaz"),
@@ -191,7 +191,7 @@ public static class PpArayuz
         {
             var sorumlu = m["sorumlu_danisman_id"];
             var not = Ui.Buton("Sorumlu danışmana \"geri ara\" notu bırak", "ikincil", "mesaj",
-                () => Gezgin.YeniKayit("aktivite", new { musteri_id = id, kullanici_id = sorumlu, tur = "arama", baslik = "Geri ara: " + m.Metin("ad_soyad") }));
+                () => Gezgin.YeniKayit("aktivite", new { musteri_id = id, danisman_id = sorumlu, tur = "arama", baslik = "Geri ara: " + m.Metin("ad_soyad") }));
             return Ui.Bolum("Veri koruma", Ui.Dikey(10,
                 Ui.Uyari("Bu kişi " + Pp.DanismanAdi(app, sorumlu) + " danışmanının sorumluluğunda. Telefon maskeli gösterilir; e-posta, kimlik, adres ve IBAN gizlidir. Kişiyle ilgili bir gelişme varsa sorumlu danışmana not bırakın.", "uyari"),
                 Dugmeler(not)));
@@ -255,7 +255,7 @@ public static class PpArayuz
             Ui.Istatistik("Portföyde", p["portfoyde_gun"] is null ? "—" : p.Tam("portfoyde_gun") + " gün", "saat", "gri"),
             Ui.Istatistik("Gösterim", p.Tam("gosterim_sayisi").ToString(Inv), "goz", "turkuaz"),
             Ui.Istatistik("Uygun talep", uygun is null ? "—" : Cevir.Tam(uygun).ToString(Inv), "hedef", "mor",
-                tiklandi: Pp.Dolu(uygun) ? (Action)(() => Gezgin.Sayfa("eslestirme", new { varlik = "portfoy", kayit_id = id })) : null),
+                tiklandi: Pp.Dolu(uygun) ? (Action)(() => Gezgin.Sayfa("eslestirme", new { v = "portfoy", id })) : null),
             Ui.Istatistik("Yetki", yetkiAdi, "sertifika", p.Metin("yetki_durumu") == "yetkisiz" ? "kirmizi" : "yesil",
                 Pp.Dolu(p["yetki_bitis"]) ? "Bitiş " + Tr.TarihBicim(p["yetki_bitis"]) + (p.Tam("eids_dogrulandi") != 0 ? " · EİDS ✓" : " · EİDS yok") : null)));
         var islemler = new List<UIElement?>
@@ -275,7 +275,7 @@ public static class PpArayuz
             // "satis".
             string tur = p.Metin("islem_turu") is "kiralik" or "devren_kiralik" ? "kiralama" : "satis";
             islemler.Add(Ui.Buton("Yetki sözleşmesi ekle", "ana", "sertifika",
-                () => Gezgin.YeniKayit("yetki_sozlesmesi", new { portfoy_id = id, veren_id = malSahibi, tur })));
+                () => Gezgin.YeniKayit("yetki_sozlesmesi", new { portfoy_id = id, mal_sahibi_id = malSahibi, sozlesme_turu = tur })));
         }
         // The parcel lookup is offered only when the listing is open to this user and both block
         // and parcel are filled in.
@@ -307,7 +307,7 @@ public static class PpArayuz
                 temas.Gosterme is not null ? PpArayuz.IkiSatir(Tr.TarihBicim(temas.Gosterme), temas.Belge) : PpArayuz.Tire(),
                 temas.Gonderim is not null ? Tr.TarihBicim(temas.Gonderim) : PpArayuz.Tire(),
                 temas.Teklif is not null ? Tr.ParaBicim(temas.Teklif) : PpArayuz.Tire(),
-                Ui.Buton("Delil", "hayalet", "kalkan", () => Gezgin.Sayfa("delil", new { portfoy_id = id, musteri_id = musteri }), "Komisyon delil dosyası"),
+                Ui.Buton("Delil", "hayalet", "kalkan", () => Gezgin.Sayfa("delil", new { portfoy = id, musteri }), "Komisyon delil dosyası"),
             });
         icerik3.Children.Add(Ui.Bolum("Komisyon kalkanı — portföyü görenler / gönderilenler (" + kalkan.Count + ")", Ui.Tablo(new TabloSutunu[]
             {
@@ -346,7 +346,7 @@ public static class PpArayuz
         long talepId = t.Id;
         var satirlar = new List<object?[]>();
         Button? eslestirme = app.Kimlik.RolIzinli("danisman", "asistan")
-            ? Ui.Buton("Eşleştirme merkezi", "ikincil", "hedef", () => Gezgin.Sayfa("eslestirme", new { varlik = "talep", kayit_id = talepId }))
+            ? Ui.Buton("Eşleştirme merkezi", "ikincil", "hedef", () => Gezgin.Sayfa("eslestirme", new { v = "talep", id = talepId }))
             : null;
         // Only the first 8 matching listings are shown.
         foreach (var (pr, sonuc) in Pp.TalepIcinPortfoyler(app, t).Take(8))
@@ -421,7 +421,7 @@ public static class PpArayuz
             i.Tam("masak_kimlik_tespiti") != 0 ? ("MASAK kimlik tespiti yapıldı", "yesil") : ("MASAK kimlik tespiti bekliyor", "sari"),
             Pp.Dolu(i["fatura_no"]) ? ("Fatura " + i.Metin("fatura_no"), "mavi") : ("Fatura no girilmedi", "gri"));
         long id = i.Id;
-        Action evrak1 = () => Gezgin.Sayfa("delil", new { varlik = "islem", kayit_id = id });
+        Action evrak1 = () => Gezgin.Sayfa("delil", new { v = "islem", id });
         return Ui.Bolum("Kapanış kontrolü", Ui.Dikey(12, kutular6, rozetler, Dugmeler(Ui.Buton("Komisyon delil dosyası", "ikincil", "kalkan", evrak1))));
     }
 

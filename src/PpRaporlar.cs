@@ -7,7 +7,7 @@ using CY.Veri;
 
 namespace PortfoyPusula;
 
-/// <summary>Analiz raporları: danışman performansı, talep havuzu, kaynak dönüşümü, m² fiyat endeksi ve yetki sözleşmesi takibi.</summary>
+/// <summary>Analiz raporları: danışman performansı, talep havuzu, kaynak dönüşümü, m² fiyat endeksi, yetki sözleşmesi takibi ve kira tahsilatı.</summary>
 public static partial class PpRaporlar
 {
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
@@ -241,5 +241,42 @@ public static partial class PpRaporlar
         return Ui.Dikey(12,
             Ui.Kart(ust),
             Ui.Ipucu("Kişi ve talep: kayıt tarihine göre. Kapanış: alıcı ya da satıcı tarafı bu kaynaktan gelen tamamlanmış işlemler. Dönüşüm = kapanış / kişi."));
+    }
+    // ═══════════ Kira tahsilat özeti ═══════════
+    public static object KiraTahsilat(Uygulama app, SayfaBaglami b)
+    {
+        var (bas, bit) = TarihAraligi(b);
+        var basliklar = new[] { "Sözleşme", "Kiracı", "Kiraya veren", "Dönem", "Tahakkuk", "Ödenen", "Kalan", "Yönetim bedeli", "Aktarılacak" };
+        var satirlar = new List<object[]>();
+        var duz = new List<IReadOnlyList<object>>();
+        decimal tToplam = 0, tOdenen = 0, tKalan = 0, tYonetim = 0, tAktar = 0;
+        foreach (var s in app.Listele("kira_sozlesmesi", new Kosul(), "sozlesme_no ASC"))
+        {
+            var tahakkuklar = app.Listele("kira_tahakkuk", new Kosul { ["kira_sozlesmesi_id"] = s.Id, ["donem >="] = bas[..7], ["donem <="] = bit[..7] }, "donem ASC");
+            if (tahakkuklar.Count == 0) continue;
+            decimal toplam = tahakkuklar.Sum(t => t.Ondalik("toplam")), odenen = tahakkuklar.Sum(t => t.Ondalik("odenen")), kalan = tahakkuklar.Sum(t => t.Ondalik("kalan"));
+            decimal yonetim = tahakkuklar.Sum(t => t.Ondalik("yonetim_bedeli")), aktar = tahakkuklar.Sum(t => t.Ondalik("aktarilacak"));
+            tToplam += toplam; tOdenen += odenen; tKalan += kalan; tYonetim += yonetim; tAktar += aktar;
+            var sid = s.Id;
+            var kiraci = app.GorunumAdi("musteri", s.Tam("kiraci_id"));
+            var veren = app.GorunumAdi("musteri", s.Tam("kiraya_veren_id"));
+            var donem = Pp.DonemAdi(tahakkuklar[0]["donem"]) + (tahakkuklar.Count > 1 ? " – " + Pp.DonemAdi(tahakkuklar[^1]["donem"]) : string.Empty);
+            satirlar.Add(new object[] { Ui.Baglanti(s.Metin("sozlesme_no"), () => Gezgin.Ac("kira_sozlesmesi", sid)), kiraci, veren, donem,
+                Tr.ParaBicim(toplam), Tr.ParaBicim(odenen), kalan > 0.009m ? PpArayuz.Kalin(Tr.ParaBicim(kalan)) : Tr.ParaBicim(kalan), Tr.ParaBicim(yonetim), Tr.ParaBicim(aktar) });
+            duz.Add(new object[] { s.Metin("sozlesme_no"), kiraci, veren, donem, toplam, odenen, kalan, yonetim, aktar });
+        }
+        object[]? toplamSatiri = satirlar.Count > 0
+            ? new object[] { PpArayuz.Kalin("Toplam"), string.Empty, string.Empty, string.Empty, Tr.ParaBicim(tToplam), Tr.ParaBicim(tOdenen), PpArayuz.Kalin(Tr.ParaBicim(tKalan)), Tr.ParaBicim(tYonetim), PpArayuz.Kalin(Tr.ParaBicim(tAktar)) }
+            : null;
+        var sutunlar = new[]
+        {
+            new TabloSutunu("Sözleşme"), new TabloSutunu("Kiracı", false, "1.4*"), new TabloSutunu("Kiraya veren", false, "1.4*"), new TabloSutunu("Dönem"),
+            new TabloSutunu("Tahakkuk", true), new TabloSutunu("Ödenen", true), new TabloSutunu("Kalan", true), new TabloSutunu("Yönetim bedeli", true), new TabloSutunu("Aktarılacak", true),
+        };
+        var ust = Ui.Dikey(14, Filtre(b, bas, bit, () => DisaAktar.Tablo(app, "kira-tahsilat-" + Tr.Bugun(), "Kira tahsilat", basliklar, duz)));
+        ust.Children.Add(Ui.GenisTablo(Ui.Tablo(sutunlar, satirlar, toplamSatiri, emptyText: "Seçilen dönemde kira tahakkuku yok."), 1000));
+        return Ui.Dikey(12,
+            Ui.Kart(ust),
+            Ui.Ipucu("Dönemi seçilen aralığa düşen tahakkuklar. Aktarılacak: ödenen tutardan yönetim bedeli düşülerek mal sahibine geçecek tutar (en az 0)."));
     }
 }

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ALMERO.Belge;
-using ALMERO.Veri;
-using static ALMERO.Veri.Tr;
+using CY.Belge;
+using CY.Veri;
+using static CY.Veri.Tr;
 
 namespace PortfoyPusula
 {
@@ -65,7 +65,7 @@ namespace PortfoyPusula
 
         /// <summary>
         /// This expects a danisman row with exactly this ad_soyad to already exist. Tests 1 and 4
-        /// depend on "Deniz Arslan" and "Emre Demir".
+        /// depend on the demo consultants "Burak Yıldız" and "Levent Aydın".
         /// </summary>
         private static long Danisman(Uygulama app, string ad) =>
             app.Db.DegerTam("SELECT `id` FROM `danisman` WHERE `ad_soyad` = ?", ad);
@@ -110,7 +110,7 @@ namespace PortfoyPusula
 
                 // Ayrılan danışmanın kişisi devralana geçer.
                 var ayrilan = app.Kaydet("danisman", new Kayit { ["ad_soyad"] = "Test Ayrılan Danışman", ["unvan"] = "danisman", ["durum"] = "aktif" }, null, null, KaydetSecenek.SessizSecenek);
-                var devralan = Danisman(app, "Deniz Arslan");
+                var devralan = Danisman(app, "Burak Yıldız");
                 var kisi = Kisi(app, "Test Devir Kişisi", "05319990033", new Kayit { ["sorumlu_danisman_id"] = ayrilan });
 
                 // Passing an id updates the existing row. Setting "ayrildi" without
@@ -270,8 +270,8 @@ namespace PortfoyPusula
             d.Test("Kapanışta yasal tavan, MASAK kontrolü ve danışman primi uygulanır", (Uygulama app) =>
             {
                 var bugun = Tr.Bugun();
-                var satisiYapan = Danisman(app, "Deniz Arslan");
-                var getiren = Danisman(app, "Emre Demir");
+                var satisiYapan = Danisman(app, "Burak Yıldız");
+                var getiren = Danisman(app, "Levent Aydın");
                 var satici = Kisi(app, "Test Kapanış Satıcısı", "05319990077");
                 var alici = Kisi(app, "Test Kapanış Alıcısı", "05319990088");
 
