@@ -1,0 +1,876 @@
+using System.Globalization;
+using System.IO;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
+
+namespace CY.Belge;
+
+/// <summary>
+/// Lays the blocks of a <see cref="BelgeYazici"/> out on A4 pages with PDFsharp. Two passes: the blocks
+/// are turned into units of fixed height (a paragraph line, a table row, a box title...), the units are
+/// placed on pages (a table repeats its header on a new page, headings stay with what follows), then
+/// each page is drawn with its box frames and footer.
+/// </summary>
+internal static class PdfCizici
+{
+    private static readonly object Kilit = new();
+
+    public static byte[] Olustur(BelgeYazici belge)
+    {
+        lock (Kilit)
+        {
+            BelgeYazitipi.Kur();
+            using var c = new Cizim(belge);
+            return c.Calistir();
+        }
+    }
+
+    // ---- units and placement ------------------------------------------------------------------
+
+    private sealed class Kap
+    {
+        public double X, G;
+    }
+
+    private sealed class Birim
+    {
+        public double H;
+        public double Once;
+        public bool Birlikte;
+        public bool Esnek;
+        public Action<XGraphics, double>? Ciz;
+        public Kap[] Kaplar = Array.Empty<Kap>();
+        public Birim? Baslik;
+        public Kap? KapBasi;
+        public Kap? KapSonu;
+    }
+
+    private sealed record Yer(Birim B, double Y);
+
+    // ---- text ---------------------------------------------------------------------------------
+
+    private sealed class Parca
+    {
+        public string Metin = "";
+        public bool Kalin;
+        public double G;
+    }
+
+    private sealed class Kelime
+    {
+        public readonly List<Parca> Parcalar = new();
+        public double G;
+        public double Bosluk;
+    }
+
+    private sealed class Satir
+    {
+        public readonly List<Kelime> Kelimeler = new();
+        public double G;
+        public bool Son;
+    }
+
+    private sealed class Metin
+    {
+        public List<Satir> Satirlar = new();
+        public double Boyut;
+        public double SatirH;
+        public double H => Satirlar.Count * SatirH;
+        public double EnGenis => Satirlar.Count == 0 ? 0 : Satirlar.Max(s => s.G);
+    }
+
+    private sealed class Cizim : IDisposable
+    {
+        // A4 in points and the margins.
+        private const double SayfaG = 595.28, SayfaH = 841.89;
+        private const double Sol = 48, Sag = 48, Ust = 40, Alt = 54;
+        private const double IcG = SayfaG - Sol - Sag;
+        private const double Taban = 9.3;
+
+        private static readonly XColor Koyu = XColor.FromArgb(31, 41, 51);
+        private static readonly XColor Gri = XColor.FromArgb(100, 108, 120);
+        private static readonly XColor Vurgu = XColor.FromArgb(28, 61, 100);
+        private static readonly XColor Cizgi = XColor.FromArgb(205, 211, 218);
+        private static readonly XColor Zemin = XColor.FromArgb(240, 243, 246);
+        private static readonly XColor Zebra = XColor.FromArgb(248, 249, 251);
+
+        private readonly BelgeYazici belge;
+        private readonly XGraphics olcer;
+        private readonly Dictionary<(double, bool), XFont> yazilar = new();
+        private readonly Dictionary<(string, double, bool), double> genislikler = new();
+        private readonly List<XImage> gorseller = new();
+
+        public Cizim(BelgeYazici belge)
+        {
+            this.belge = belge;
+            olcer = XGraphics.CreateMeasureContext(new XSize(SayfaG, SayfaH), XGraphicsUnit.Point, XPageDirection.Downwards);
+        }
+
+        public void Dispose()
+        {
+            foreach (var g in gorseller) g.Dispose();
+            olcer.Dispose();
+        }
+
+        private XFont Yazi(double boyut, bool kalin)
+        {
+            if (!yazilar.TryGetValue((boyut, kalin), out var f))
+            {
+                f = new XFont(BelgeYazitipi.Aile, boyut, kalin ? XFontStyleEx.Bold : XFontStyleEx.Regular,
+                    new XPdfFontOptions(PdfFontEncoding.Unicode));
+                yazilar[(boyut, kalin)] = f;
+            }
+            return f;
+        }
+
+        private double Olc(string s, double boyut, bool kalin)
+        {
+            if (s.Length == 0) return 0;
+            if (!genislikler.TryGetValue((s, boyut, kalin), out var g))
+            {
+                g = olcer.MeasureString(s, Yazi(boyut, kalin)).Width;
+                genislikler[(s, boyut, kalin)] = g;
+            }
+            return g;
+        }
+
+        private static double SatirYuksekligi(double boyut) => Math.Round(boyut * 1.32, 2);
+
+        /// <summary>Wraps markup text to a width. Every line break of the text starts a new line.</summary>
+        private Metin Sar(string isaretli, double boyut, bool kalin, double genislik, bool duz = false)
+        {
+            var m = new Metin { Boyut = boyut, SatirH = SatirYuksekligi(boyut) };
+            genislik = Math.Max(genislik, 10);
+            var parcalar = duz
+                ? (isaretli ?? "").Replace("\r\n", "\n").Split('\n')
+                    .SelectMany((s, i) => i == 0
+                        ? new[] { new MetinParcasi(s, kalin, false) }
+                        : new[] { new MetinParcasi("", kalin, true), new MetinParcasi(s, kalin, false) })
+                    .ToList()
+                : BelgeBicim.Parcala(isaretli, kalin);
+
+            var paragraf = new List<Kelime>();
+            Kelime? kelime = null;
+            double bekleyenBosluk = 0;
+
+            void KelimeBitir()
+            {
+                if (kelime != null && kelime.Parcalar.Count > 0)
+                {
+                    kelime.Bosluk = paragraf.Count == 0 ? 0 : bekleyenBosluk;
+                    paragraf.Add(kelime);
+                    bekleyenBosluk = 0;
+                }
+                kelime = null;
+            }
+
+            void ParagrafBitir()
+            {
+                KelimeBitir();
+                Diz(paragraf, genislik, boyut, m.Satirlar);
+                paragraf.Clear();
+                bekleyenBosluk = 0;
+            }
+
+            foreach (var p in parcalar)
+            {
+                if (p.SatirSonu)
+                {
+                    ParagrafBitir();
+                    continue;
+                }
+                int i = 0;
+                var metin = p.Metin;
+                while (i < metin.Length)
+                {
+                    if (metin[i] == ' ')
+                    {
+                        KelimeBitir();
+                        if (bekleyenBosluk == 0) bekleyenBosluk = Olc(" ", boyut, p.Kalin);
+                        i++;
+                        continue;
+                    }
+                    int j = metin.IndexOf(' ', i);
+                    if (j < 0) j = metin.Length;
+                    var s = metin.Substring(i, j - i);
+                    kelime ??= new Kelime();
+                    var g = Olc(s, boyut, p.Kalin);
+                    kelime.Parcalar.Add(new Parca { Metin = s, Kalin = p.Kalin, G = g });
+                    kelime.G += g;
+                    i = j;
+                }
+            }
+            ParagrafBitir();
+            return m;
+        }
+
+        /// <summary>Greedy line filling of one paragraph; a word wider than the line is cut by letters.</summary>
+        private void Diz(List<Kelime> kelimeler, double genislik, double boyut, List<Satir> satirlar)
+        {
+            var satir = new Satir();
+            foreach (var k0 in kelimeler)
+            {
+                foreach (var k in Bol(k0, genislik, boyut))
+                {
+                    double ek = (satir.Kelimeler.Count == 0 ? 0 : k.Bosluk) + k.G;
+                    if (satir.Kelimeler.Count > 0 && satir.G + ek > genislik + 0.01)
+                    {
+                        satirlar.Add(satir);
+                        satir = new Satir();
+                        ek = k.G;
+                    }
+                    satir.Kelimeler.Add(k);
+                    satir.G += ek;
+                }
+            }
+            satir.Son = true;
+            satirlar.Add(satir);
+        }
+
+        private IEnumerable<Kelime> Bol(Kelime k, double genislik, double boyut)
+        {
+            if (k.G <= genislik)
+            {
+                yield return k;
+                yield break;
+            }
+            var parca = new Kelime { Bosluk = k.Bosluk };
+            foreach (var p in k.Parcalar)
+            {
+                var sb = new System.Text.StringBuilder();
+                foreach (var ch in StringInfoElemanlari(p.Metin))
+                {
+                    double g = Olc(sb + ch, boyut, p.Kalin);
+                    if (parca.G + g > genislik && (sb.Length > 0 || parca.Parcalar.Count > 0))
+                    {
+                        if (sb.Length > 0)
+                        {
+                            var gg = Olc(sb.ToString(), boyut, p.Kalin);
+                            parca.Parcalar.Add(new Parca { Metin = sb.ToString(), Kalin = p.Kalin, G = gg });
+                            parca.G += gg;
+                        }
+                        yield return parca;
+                        parca = new Kelime { Bosluk = 0 };
+                        sb.Clear();
+                    }
+                    sb.Append(ch);
+                }
+                if (sb.Length > 0)
+                {
+                    var gg = Olc(sb.ToString(), boyut, p.Kalin);
+                    parca.Parcalar.Add(new Parca { Metin = sb.ToString(), Kalin = p.Kalin, G = gg });
+                    parca.G += gg;
+                }
+            }
+            if (parca.Parcalar.Count > 0) yield return parca;
+        }
+
+        private static IEnumerable<string> StringInfoElemanlari(string s)
+        {
+            var e = StringInfo.GetTextElementEnumerator(s);
+            while (e.MoveNext()) yield return (string)e.Current;
+        }
+
+        private void SatirCiz(XGraphics g, Satir satir, double boyut, double x, double y, double genislik, Hiza hiza, XColor renk)
+        {
+            var firca = new XSolidBrush(renk);
+            double bosluk = 0;
+            double basla = x;
+            switch (hiza)
+            {
+                case Hiza.Sag:
+                    basla = x + genislik - satir.G;
+                    break;
+                case Hiza.Orta:
+                    basla = x + (genislik - satir.G) / 2;
+                    break;
+                case Hiza.IkiYana:
+                    if (!satir.Son && satir.Kelimeler.Count > 1)
+                    {
+                        bosluk = (genislik - satir.G) / (satir.Kelimeler.Count - 1);
+                        if (bosluk < 0 || bosluk > boyut * 1.5) bosluk = 0;
+                    }
+                    break;
+            }
+            double cx = basla;
+            // Text drawn from its top: move it down so the glyphs sit in the middle of the line box.
+            double ty = y + (SatirYuksekligi(boyut) - boyut * 1.17) / 2;
+            if (bosluk == 0)
+            {
+                // Runs of one weight go out as one string with their spaces, so that copied or
+                // extracted text keeps its spaces.
+                var sb = new System.Text.StringBuilder();
+                bool kalin = false;
+                double sx = cx;
+                void Bosalt()
+                {
+                    if (sb.Length > 0) g.DrawString(sb.ToString(), Yazi(boyut, kalin), firca, sx, ty, XStringFormats.TopLeft);
+                    sb.Clear();
+                }
+                for (int i = 0; i < satir.Kelimeler.Count; i++)
+                {
+                    var k = satir.Kelimeler[i];
+                    if (i > 0)
+                    {
+                        if (sb.Length == 0) sx += k.Bosluk;
+                        else sb.Append(' ');
+                        cx += k.Bosluk;
+                    }
+                    foreach (var p in k.Parcalar)
+                    {
+                        if (sb.Length > 0 && p.Kalin != kalin)
+                        {
+                            Bosalt();
+                            sx = cx;
+                        }
+                        if (sb.Length == 0)
+                        {
+                            sx = cx;
+                            kalin = p.Kalin;
+                        }
+                        sb.Append(p.Metin);
+                        cx += p.G;
+                    }
+                }
+                Bosalt();
+                return;
+            }
+            for (int i = 0; i < satir.Kelimeler.Count; i++)
+            {
+                var k = satir.Kelimeler[i];
+                if (i > 0) cx += k.Bosluk + bosluk;
+                foreach (var p in k.Parcalar)
+                {
+                    g.DrawString(p.Metin, Yazi(boyut, p.Kalin), firca, cx, ty, XStringFormats.TopLeft);
+                    cx += p.G;
+                }
+            }
+        }
+
+        private void MetinCiz(XGraphics g, Metin m, double x, double y, double genislik, Hiza hiza, XColor renk)
+        {
+            foreach (var s in m.Satirlar)
+            {
+                SatirCiz(g, s, m.Boyut, x, y, genislik, hiza, renk);
+                y += m.SatirH;
+            }
+        }
+
+        // ---- blocks to units ----------------------------------------------------------------
+
+        private readonly List<Birim> birimler = new();
+
+        private Birim Ekle(double h, double once, Action<XGraphics, double>? ciz, Kap[] kaplar, bool birlikte = false)
+        {
+            var b = new Birim { H = h, Once = once, Ciz = ciz, Kaplar = kaplar, Birlikte = birlikte };
+            birimler.Add(b);
+            return b;
+        }
+
+        private void UstKisim()
+        {
+            var bos = Array.Empty<Kap>();
+            string tarih = belge.TarihSatiri();
+            if (belge.UstBilgi.Count > 0 || tarih.Length > 0)
+            {
+                var sag = tarih.Length > 0 ? Sar(tarih, 8.8, false, IcG * 0.35, true) : null;
+                double sagG = sag?.EnGenis ?? 0;
+                double solG = IcG - sagG - 16;
+                var satirlar = new List<(Metin M, XColor R)>();
+                for (int i = 0; i < belge.UstBilgi.Count; i++)
+                {
+                    satirlar.Add(i == 0
+                        ? (Sar(belge.UstBilgi[i], 13, true, solG, true), Vurgu)
+                        : (Sar(belge.UstBilgi[i], 8.3, false, solG, true), Gri));
+                }
+                double solH = satirlar.Sum(s => s.M.H) + (satirlar.Count > 1 ? 2 : 0);
+                double h = Math.Max(solH, sag?.H ?? 0) + 8;
+                Ekle(h + 1.2, 0, (g, y) =>
+                {
+                    double cy = y;
+                    for (int i = 0; i < satirlar.Count; i++)
+                    {
+                        MetinCiz(g, satirlar[i].M, Sol, cy, solG, Hiza.Sol, satirlar[i].R);
+                        cy += satirlar[i].M.H + (i == 0 ? 2 : 0);
+                    }
+                    if (sag != null) MetinCiz(g, sag, Sol + IcG - sagG, y + 2, sagG, Hiza.Sag, Gri);
+                    g.DrawLine(new XPen(Vurgu, 1.2), Sol, y + h, Sol + IcG, y + h);
+                }, bos, true);
+            }
+            if (belge.Baslik.Length > 0 || !string.IsNullOrEmpty(belge.AltBaslik))
+            {
+                var bas = Sar(belge.Baslik, 16, true, IcG, true);
+                var alt = string.IsNullOrEmpty(belge.AltBaslik) ? null : Sar(belge.AltBaslik, 10.3, false, IcG, true);
+                double h = bas.H + (alt != null ? alt.H + 2 : 0);
+                Ekle(h, 12, (g, y) =>
+                {
+                    MetinCiz(g, bas, Sol, y, IcG, Hiza.Sol, Koyu);
+                    if (alt != null) MetinCiz(g, alt, Sol, y + bas.H + 2, IcG, Hiza.Sol, Gri);
+                }, bos, true);
+            }
+        }
+
+        private void Bloklar(List<Blok> bloklar, double x, double g, Kap[] kaplar)
+        {
+            foreach (var blok in bloklar)
+            {
+                switch (blok)
+                {
+                    case BolumBlok b: Bolum(b, x, g, kaplar); break;
+                    case ParagrafBlok p: Paragraf(p.Metin, p.Punto ?? Taban, p.Kalin, p.Hiza, Koyu, 5, x, g, kaplar); break;
+                    case UzunMetinBlok u: UzunMetin(u, x, g, kaplar); break;
+                    case NotBlok n: Paragraf(n.Metin, 7.8, false, Hiza.Sol, Gri, 10, x, g, kaplar); break;
+                    case KutuBlok k: Kutu(k, x, g, kaplar); break;
+                    case KutularBlok ks: Kutular(ks, x, g, kaplar); break;
+                    case TanimBlok t: Tanim(t, x, g, kaplar); break;
+                    case ToplamBlok t: Toplam(t, x, g, kaplar); break;
+                    case TabloBlok t: Tablo(t, x, g, kaplar); break;
+                    case GorselBlok gb: Gorsel(gb, x, g, kaplar); break;
+                    case ImzaBlok i: Imzalar(i, x, g, kaplar); break;
+                }
+            }
+        }
+
+        private void Bolum(BolumBlok b, double x, double g, Kap[] kaplar)
+        {
+            var m = Sar(b.Baslik, 11.3, true, g);
+            Ekle(m.H + 4, 14, (gr, y) =>
+            {
+                MetinCiz(gr, m, x, y, g, Hiza.Sol, Vurgu);
+                gr.DrawLine(new XPen(Cizgi, 0.8), x, y + m.H + 2, x + g, y + m.H + 2);
+            }, kaplar, true);
+        }
+
+        private void Paragraf(string metin, double boyut, bool kalin, Hiza hiza, XColor renk, double once,
+            double x, double g, Kap[] kaplar)
+        {
+            var m = Sar(metin, boyut, kalin, g);
+            bool ilk = true;
+            Birim? son = null;
+            foreach (var s in m.Satirlar)
+            {
+                var satir = s;
+                son = Ekle(m.SatirH, ilk ? once : 0, (gr, y) => SatirCiz(gr, satir, boyut, x, y, g, hiza, renk), kaplar);
+                ilk = false;
+            }
+            // A bold paragraph works as a label ("Müşteri imzası:"): it stays with what follows.
+            if (kalin && son != null) son.Birlikte = true;
+        }
+
+        private void UzunMetin(UzunMetinBlok u, double x, double g, Kap[] kaplar)
+        {
+            if (u.Baslik.Length > 0)
+            {
+                var bas = Sar(u.Baslik, 10, true, g);
+                Ekle(bas.H + 1, 11, (gr, y) => MetinCiz(gr, bas, x, y, g, Hiza.Sol, Vurgu), kaplar, true);
+            }
+            var m = Sar(u.Metin, Taban, false, g);
+            bool ilk = true, yeniParagraf = false;
+            foreach (var s in m.Satirlar)
+            {
+                var satir = s;
+                Ekle(m.SatirH, ilk ? 3 : yeniParagraf ? 2.5 : 0,
+                    (gr, y) => SatirCiz(gr, satir, Taban, x, y, g, Hiza.IkiYana, Koyu), kaplar);
+                ilk = false;
+                yeniParagraf = s.Son;
+            }
+        }
+
+        private void Kutu(KutuBlok k, double x, double g, Kap[] kaplar)
+        {
+            const double pad = 7;
+            var kap = new Kap { X = x, G = g };
+            var ic = kaplar.Append(kap).ToArray();
+            var bas = k.Baslik.Length > 0 ? Sar(k.Baslik, 9.8, true, g - 2 * pad) : null;
+            double bantH = bas != null ? bas.H + 8 : 0;
+            var baslik = Ekle(bantH + pad - 4, 9, (gr, y) =>
+            {
+                if (bas == null) return;
+                gr.DrawRectangle(new XSolidBrush(Zemin), x, y, g, bantH);
+                gr.DrawLine(new XPen(Cizgi, 0.6), x, y + bantH, x + g, y + bantH);
+                MetinCiz(gr, bas, x + pad, y + 4, g - 2 * pad, Hiza.Sol, Vurgu);
+            }, ic, true);
+            baslik.KapBasi = kap;
+            Bloklar(k.Icerik, x + pad, g - 2 * pad, ic);
+            var son = Ekle(pad, 0, null, ic);
+            son.Esnek = true;
+            son.KapSonu = kap;
+        }
+
+        private void Kutular(KutularBlok ks, double x, double g, Kap[] kaplar)
+        {
+            const double ara = 10, pad = 7;
+            bool ilkSira = true;
+            foreach (var sira in ks.Kutular.Chunk(3))
+            {
+                int n = sira.Length;
+                double kg = (g - ara * (n - 1)) / n;
+                var olculer = sira.Select(k => (
+                    Bas: Sar(k.Baslik, 9.3, true, kg - 2 * pad),
+                    Satirlar: k.Satirlar.Select(s => Sar(s, 8.9, false, kg - 2 * pad)).ToList())).ToList();
+                double bantH = olculer.Max(o => o.Bas.H) + 7;
+                double icH = olculer.Max(o => o.Satirlar.Sum(s => s.H) + Math.Max(0, o.Satirlar.Count - 1) * 1.5);
+                double h = bantH + pad - 2 + icH + pad;
+                Ekle(h, ilkSira ? 9 : 8, (gr, y) =>
+                {
+                    for (int i = 0; i < n; i++)
+                    {
+                        double kx = x + i * (kg + ara);
+                        var o = olculer[i];
+                        gr.DrawRectangle(new XSolidBrush(Zemin), kx, y, kg, bantH);
+                        gr.DrawLine(new XPen(Cizgi, 0.6), kx, y + bantH, kx + kg, y + bantH);
+                        MetinCiz(gr, o.Bas, kx + pad, y + 3.5, kg - 2 * pad, Hiza.Sol, Vurgu);
+                        double cy = y + bantH + pad - 2;
+                        foreach (var s in o.Satirlar)
+                        {
+                            MetinCiz(gr, s, kx + pad, cy, kg - 2 * pad, Hiza.Sol, Koyu);
+                            cy += s.H + 1.5;
+                        }
+                        gr.DrawRectangle(new XPen(Cizgi, 0.8), kx, y, kg, h);
+                    }
+                }, kaplar);
+                ilkSira = false;
+            }
+        }
+
+        private void Tanim(TanimBlok t, double x, double g, Kap[] kaplar)
+        {
+            const double ara = 14, padY = 3.2, etiketBoyut = 8.6;
+            int n = t.Sutun;
+            double sg = (g - ara * (n - 1)) / n;
+            double enUzunEtiket = t.Satirlar.Max(s => Sar(s.Item1, etiketBoyut, false, 10000).EnGenis);
+            double eg = Math.Clamp(enUzunEtiket + 8, sg * 0.22, sg * 0.42);
+            double dg = sg - eg - 6;
+            bool ilk = true;
+            foreach (var sira in t.Satirlar.Chunk(n))
+            {
+                var hucreler = sira.Select(s => (E: Sar(s.Item1, etiketBoyut, false, eg - 4), D: Sar(s.Item2, Taban, false, dg))).ToList();
+                double h = hucreler.Max(c => Math.Max(c.E.H, c.D.H)) + 2 * padY;
+                bool ustCizgi = ilk;
+                Ekle(h, ilk ? 6 : 0, (gr, y) =>
+                {
+                    var kalem = new XPen(Cizgi, 0.5);
+                    if (ustCizgi) gr.DrawLine(kalem, x, y, x + g, y);
+                    for (int i = 0; i < hucreler.Count; i++)
+                    {
+                        double cx = x + i * (sg + ara);
+                        // Label text is a little smaller; put it on the baseline of the first value line.
+                        double ey = y + padY + (Taban - etiketBoyut);
+                        MetinCiz(gr, hucreler[i].E, cx, ey, eg - 4, Hiza.Sol, Gri);
+                        MetinCiz(gr, hucreler[i].D, cx + eg + 6, y + padY, dg, Hiza.Sol, Koyu);
+                    }
+                    gr.DrawLine(kalem, x, y + h, x + g, y + h);
+                }, kaplar);
+                ilk = false;
+            }
+        }
+
+        private void Toplam(ToplamBlok t, double x, double g, Kap[] kaplar)
+        {
+            const double padY = 3.2, padX = 5;
+            double tx = x + g * 0.42, tg = g * 0.58;
+            double dg = Math.Min(tg * 0.45, t.Satirlar.Max(s => Sar(s.Item2, Taban, true, 10000).EnGenis) + 2);
+            double eg = tg - dg - 2 * padX - 8;
+            for (int i = 0; i < t.Satirlar.Count; i++)
+            {
+                bool son = i == t.Satirlar.Count - 1 && t.Satirlar.Count > 1;
+                var e = Sar(t.Satirlar[i].Item1, Taban, son, eg);
+                var d = Sar(t.Satirlar[i].Item2, Taban, son, dg);
+                double h = Math.Max(e.H, d.H) + 2 * padY;
+                Ekle(h, i == 0 ? 7 : 0, (gr, y) =>
+                {
+                    if (son)
+                    {
+                        gr.DrawRectangle(new XSolidBrush(Zemin), tx, y, tg, h);
+                        gr.DrawLine(new XPen(Vurgu, 0.9), tx, y, tx + tg, y);
+                    }
+                    MetinCiz(gr, e, tx + padX, y + padY, eg, Hiza.Sol, son ? Koyu : Gri);
+                    MetinCiz(gr, d, tx + tg - padX - dg, y + padY, dg, Hiza.Sag, Koyu);
+                    if (!son) gr.DrawLine(new XPen(Cizgi, 0.5), tx, y + h, tx + tg, y + h);
+                }, kaplar);
+            }
+        }
+
+        private void Tablo(TabloBlok t, double x, double g, Kap[] kaplar)
+        {
+            const double padX = 4, padY = 3, boyut = 8.6, basBoyut = 8.4;
+            if (!string.IsNullOrEmpty(t.Baslik))
+            {
+                var cap = Sar(t.Baslik, 9.6, true, g);
+                Ekle(cap.H, 10, (gr, y) => MetinCiz(gr, cap, x, y, g, Hiza.Sol, Vurgu), kaplar, true);
+            }
+            int n = Math.Max(t.Basliklar.Count, t.Satirlar.Count == 0 ? 0 : t.Satirlar.Max(r => r.Count));
+            if (n == 0) return;
+            string Hucre(IReadOnlyList<string> r, int i) => i < r.Count ? r[i] : "";
+            var basliklar = Enumerable.Range(0, n).Select(i => i < t.Basliklar.Count ? t.Basliklar[i] : "").ToList();
+
+            // Column widths: given ratios, or from the natural (unwrapped) and minimal (longest word) widths.
+            var dogal = new double[n];
+            var asgari = new double[n];
+            for (int i = 0; i < n; i++)
+            {
+                var hepsi = new List<(string, double, bool)> { (basliklar[i], basBoyut, true) };
+                hepsi.AddRange(t.Satirlar.Select(r => (Hucre(r, i), boyut, false)));
+                foreach (var (m, b, k) in hepsi)
+                {
+                    var genis = Sar(m, b, k, 100000);
+                    dogal[i] = Math.Max(dogal[i], genis.EnGenis);
+                    foreach (var s in genis.Satirlar)
+                    {
+                        foreach (var w in s.Kelimeler) asgari[i] = Math.Max(asgari[i], w.G);
+                    }
+                }
+                dogal[i] += 2 * padX + 0.5;
+                asgari[i] = Math.Min(asgari[i] + 2 * padX + 0.5, g * 0.45);
+                dogal[i] = Math.Max(dogal[i], asgari[i]);
+            }
+            var gen = new double[n];
+            if (t.Oranlar != null && t.Oranlar.Count >= n && t.Oranlar.Take(n).All(o => o > 0))
+            {
+                double top = t.Oranlar.Take(n).Sum();
+                for (int i = 0; i < n; i++) gen[i] = g * t.Oranlar[i] / top;
+            }
+            else if (dogal.Sum() <= g)
+            {
+                double fazla = g - dogal.Sum(), top = dogal.Sum();
+                for (int i = 0; i < n; i++) gen[i] = dogal[i] + fazla * dogal[i] / top;
+            }
+            else if (asgari.Sum() <= g)
+            {
+                double kalan = g - asgari.Sum(), fark = dogal.Sum() - asgari.Sum();
+                for (int i = 0; i < n; i++) gen[i] = asgari[i] + (fark > 0 ? kalan * (dogal[i] - asgari[i]) / fark : kalan / n);
+            }
+            else
+            {
+                double top = asgari.Sum();
+                for (int i = 0; i < n; i++) gen[i] = g * asgari[i] / top;
+            }
+            var xs = new double[n];
+            for (int i = 1; i < n; i++) xs[i] = xs[i - 1] + gen[i - 1];
+            Hiza HizaOf(int i) => t.SagaYasli.Contains(i) ? Hiza.Sag : Hiza.Sol;
+
+            var basM = basliklar.Select((b, i) => Sar(b, basBoyut, true, gen[i] - 2 * padX)).ToList();
+            double basH = basM.Max(m => m.H) + 2 * padY + 1;
+            var baslikBirimi = Ekle(basH, string.IsNullOrEmpty(t.Baslik) ? 8 : 3, (gr, y) =>
+            {
+                gr.DrawRectangle(new XSolidBrush(Zemin), x, y, g, basH);
+                gr.DrawLine(new XPen(Cizgi, 0.8), x, y + basH, x + g, y + basH);
+                for (int i = 0; i < n; i++)
+                {
+                    MetinCiz(gr, basM[i], x + xs[i] + padX, y + padY + 0.5, gen[i] - 2 * padX, HizaOf(i), Vurgu);
+                }
+            }, kaplar, true);
+
+            if (t.Satirlar.Count == 0)
+            {
+                var bos = Sar(string.IsNullOrEmpty(t.BosMetin) ? "Kayıt yok." : t.BosMetin!, boyut, false, g - 2 * padX);
+                double h = bos.H + 2 * padY;
+                Ekle(h, 0, (gr, y) =>
+                {
+                    MetinCiz(gr, bos, x + padX, y + padY, g - 2 * padX, Hiza.Sol, Gri);
+                    gr.DrawLine(new XPen(Cizgi, 0.5), x, y + h, x + g, y + h);
+                }, kaplar);
+                return;
+            }
+            int sira = 0;
+            foreach (var r in t.Satirlar)
+            {
+                var hucreler = Enumerable.Range(0, n).Select(i => Sar(Hucre(r, i), boyut, false, gen[i] - 2 * padX)).ToList();
+                double h = hucreler.Max(m => m.H) + 2 * padY;
+                bool zebra = sira % 2 == 1;
+                var b = Ekle(h, 0, (gr, y) =>
+                {
+                    if (zebra) gr.DrawRectangle(new XSolidBrush(Zebra), x, y, g, h);
+                    for (int i = 0; i < n; i++)
+                    {
+                        MetinCiz(gr, hucreler[i], x + xs[i] + padX, y + padY, gen[i] - 2 * padX, HizaOf(i), Koyu);
+                    }
+                    gr.DrawLine(new XPen(Cizgi, 0.5), x, y + h, x + g, y + h);
+                }, kaplar);
+                b.Baslik = baslikBirimi;
+                sira++;
+            }
+        }
+
+        private void Gorsel(GorselBlok gb, double x, double g, Kap[] kaplar)
+        {
+            if (gb.Yol.Length == 0 || !File.Exists(gb.Yol)) return;
+            XImage resim;
+            try
+            {
+                resim = XImage.FromFile(gb.Yol);
+            }
+            catch (Exception)
+            {
+                // An unreadable image leaves the document without it.
+                return;
+            }
+            gorseller.Add(resim);
+            double w = Math.Min(gb.Genislik > 0 ? gb.Genislik : resim.PointWidth, g);
+            double oran = resim.PixelWidth > 0 ? (double)resim.PixelHeight / resim.PixelWidth : 1;
+            double h = gb.Yukseklik is > 0 ? gb.Yukseklik.Value : w * oran;
+            double enFazla = (SayfaH - Ust - Alt) * 0.8;
+            if (h > enFazla)
+            {
+                w *= enFazla / h;
+                h = enFazla;
+            }
+            double rx = gb.Hiza switch
+            {
+                Hiza.Sag => x + g - w,
+                Hiza.Orta => x + (g - w) / 2,
+                _ => x
+            };
+            Ekle(h, 6, (gr, y) => gr.DrawImage(resim, rx, y, w, h), kaplar);
+        }
+
+        private void Imzalar(ImzaBlok ib, double x, double g, Kap[] kaplar)
+        {
+            const double ara = 28, bosluk = 34;
+            bool ilk = true;
+            foreach (var sira in ib.Imzalar.Chunk(3))
+            {
+                int n = Math.Max(sira.Length, 2);
+                double sg = (g - ara * (n - 1)) / n;
+                var olculer = sira.Select(i => (
+                    Rol: Sar(i.Rol, 8.4, true, sg, true),
+                    Ad: Sar(i.Ad.Length > 0 ? i.Ad : " ", Taban, false, sg, true),
+                    Alt: string.IsNullOrEmpty(i.AltYazi) ? null : Sar(i.AltYazi!, 7.8, false, sg, true))).ToList();
+                double rolH = olculer.Max(o => o.Rol.H);
+                double adH = olculer.Max(o => o.Ad.H);
+                double altH = olculer.Max(o => o.Alt?.H ?? 0);
+                double h = rolH + bosluk + 3 + adH + altH;
+                Ekle(h, ilk ? 22 : 14, (gr, y) =>
+                {
+                    for (int i = 0; i < olculer.Count; i++)
+                    {
+                        double cx = x + i * (sg + ara);
+                        var o = olculer[i];
+                        MetinCiz(gr, o.Rol, cx, y, sg, Hiza.Sol, Gri);
+                        double cy = y + rolH + bosluk;
+                        gr.DrawLine(new XPen(Gri, 0.6), cx, cy, cx + sg, cy);
+                        MetinCiz(gr, o.Ad, cx, cy + 3, sg, Hiza.Sol, Koyu);
+                        if (o.Alt != null) MetinCiz(gr, o.Alt, cx, cy + 3 + adH, sg, Hiza.Sol, Gri);
+                    }
+                }, kaplar);
+                ilk = false;
+            }
+        }
+
+        // ---- pages ----------------------------------------------------------------------------
+
+        public byte[] Calistir()
+        {
+            UstKisim();
+            Bloklar(belge.Bloklar, Sol, IcG, Array.Empty<Kap>());
+
+            const double ustSinir = Ust, altSinir = SayfaH - Alt;
+            var sayfalar = new List<List<Yer>> { new() };
+            double y = ustSinir;
+
+            bool SayfaBasi() => sayfalar[^1].Count == 0;
+            void YeniSayfa()
+            {
+                sayfalar.Add(new List<Yer>());
+                y = ustSinir;
+            }
+
+            for (int i = 0; i < birimler.Count; i++)
+            {
+                var b = birimler[i];
+                double once = SayfaBasi() ? 0 : b.Once;
+                double gerek = once + b.H;
+                if (b.Birlikte)
+                {
+                    // Keep a heading (or a chain of them) with the first unit that follows.
+                    for (int j = i + 1; j < birimler.Count && j <= i + 6; j++)
+                    {
+                        gerek += birimler[j].Once + birimler[j].H;
+                        if (!birimler[j].Birlikte) break;
+                    }
+                    if (gerek > altSinir - ustSinir) gerek = once + b.H;
+                }
+                bool sigmaz = y + gerek > altSinir + 0.01 && !(b.Esnek && y + once + b.H <= SayfaH - Alt / 2);
+                if (sigmaz && !SayfaBasi())
+                {
+                    YeniSayfa();
+                    once = 0;
+                    if (b.Baslik != null)
+                    {
+                        sayfalar[^1].Add(new Yer(b.Baslik, y));
+                        y += b.Baslik.H;
+                    }
+                }
+                y += once;
+                sayfalar[^1].Add(new Yer(b, y));
+                y += b.H;
+            }
+            if (sayfalar.Count > 1 && sayfalar[^1].Count == 0) sayfalar.RemoveAt(sayfalar.Count - 1);
+
+            var doc = new PdfDocument();
+            doc.Info.Title = belge.Baslik;
+            doc.Info.Creator = "CY.Belge";
+            if (belge.UstBilgi.Count > 0) doc.Info.Author = belge.UstBilgi[0];
+            for (int s = 0; s < sayfalar.Count; s++)
+            {
+                var sayfa = doc.AddPage();
+                sayfa.Width = XUnit.FromPoint(SayfaG);
+                sayfa.Height = XUnit.FromPoint(SayfaH);
+                using var gr = XGraphics.FromPdfPage(sayfa);
+                foreach (var yer in sayfalar[s])
+                {
+                    yer.B.Ciz?.Invoke(gr, yer.Y);
+                }
+                Cerceveler(gr, sayfalar[s]);
+                Altlik(gr, s + 1, sayfalar.Count);
+            }
+            using var ms = new MemoryStream();
+            doc.Save(ms, false);
+            return ms.ToArray();
+        }
+
+        /// <summary>Frames of the boxes that have units on this page; a box cut by a page break gets
+        /// a frame on each page.</summary>
+        private void Cerceveler(XGraphics gr, List<Yer> yerler)
+        {
+            var kaplar = new List<Kap>();
+            foreach (var yer in yerler)
+            {
+                foreach (var k in yer.B.Kaplar)
+                {
+                    if (!kaplar.Contains(k)) kaplar.Add(k);
+                }
+            }
+            var kalem = new XPen(Cizgi, 0.8);
+            foreach (var k in kaplar)
+            {
+                var icindekiler = yerler.Where(yer => yer.B.Kaplar.Contains(k)).ToList();
+                double ust = icindekiler.Min(yer => yer.Y);
+                double alt = icindekiler.Max(yer => yer.Y + yer.B.H);
+                if (!icindekiler.Any(yer => yer.B.KapBasi == k)) ust -= 4;
+                if (!icindekiler.Any(yer => yer.B.KapSonu == k)) alt += 4;
+                gr.DrawRectangle(kalem, k.X, ust, k.G, alt - ust);
+            }
+        }
+
+        private void Altlik(XGraphics gr, int no, int toplam)
+        {
+            double y = SayfaH - Alt + 18;
+            gr.DrawLine(new XPen(Cizgi, 0.5), Sol, y, Sol + IcG, y);
+            var firca = new XSolidBrush(Gri);
+            var yazi = Yazi(7.3, false);
+            string sag = "Sayfa " + no.ToString(CultureInfo.InvariantCulture) + " / " + toplam.ToString(CultureInfo.InvariantCulture);
+            double sagG = Olc(sag, 7.3, false);
+            string sol = (belge.UstBilgi.Count > 0 ? belge.UstBilgi[0] + " · " : "") + belge.Baslik;
+            double enFazla = IcG - sagG - 20;
+            if (Olc(sol, 7.3, false) > enFazla)
+            {
+                var kisa = sol;
+                while (kisa.Length > 1 && Olc(kisa + "…", 7.3, false) > enFazla) kisa = kisa[..^1];
+                sol = kisa.TrimEnd() + "…";
+            }
+            gr.DrawString(sol, yazi, firca, Sol, y + 4, XStringFormats.TopLeft);
+            gr.DrawString(sag, yazi, firca, Sol + IcG - sagG, y + 4, XStringFormats.TopLeft);
+        }
+    }
+}

@@ -1,0 +1,84 @@
+using CY.Arayuz;
+
+namespace CY.Veri;
+
+public sealed record TestSonucu(string Ad, bool Basarili, string? Mesaj);
+
+/// <summary>Demo loader and headless behaviour-test runner.</summary>
+public static class Calistirici
+{
+    /// <summary>A database with the demo loaded, signed in as the demo manager. dosya null → a fresh temp file;
+    /// an existing dosya is replaced.</summary>
+    public static Uygulama DemoUygulama(ArayuzSektoru sektor, string? dosya = null)
+    {
+        dosya ??= GeciciDosya();
+        DosyalariSil(dosya);
+        var app = new Uygulama(sektor, dosya);
+        try
+        {
+            app.DemoYukle();
+            return app;
+        }
+        catch
+        {
+            app.Dispose();
+            throw;
+        }
+    }
+
+    /// <summary>Runs every d.Test on its own fresh database with the demo loaded.</summary>
+    public static List<TestSonucu> TestleriCalistir(ArayuzSektoru sektor, Action<TestSonucu>? her = null)
+    {
+        var sonuclar = new List<TestSonucu>();
+        // the registrations are read from a throw-away registry; each test then gets its own app
+        var kayit = new Davranis();
+        sektor.Davranislar(kayit);
+        for (int i = 0; i < kayit.Testler.Count; i++)
+        {
+            var ad = kayit.Testler[i].Ad;
+            var klasor = Path.Combine(Path.GetTempPath(), "cy_test_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(klasor);
+            TestSonucu sonuc;
+            try
+            {
+                using var app = DemoUygulama(sektor, Path.Combine(klasor, "test.db"));
+                // the app registered its own delegates; run the one at the same position
+                app.Davranis.Testler[i].Govde(app);
+                sonuc = new TestSonucu(ad, true, null);
+            }
+            catch (Exception e)
+            {
+                var h = e is System.Reflection.TargetInvocationException { InnerException: { } ic } ? ic : e;
+                sonuc = new TestSonucu(ad, false, h is Hata ? h.Message : $"{h.GetType().Name}: {h.Message}");
+            }
+            finally
+            {
+                Saat.Sabitle(null);
+                KlasorSil(klasor);
+            }
+            sonuclar.Add(sonuc);
+            her?.Invoke(sonuc);
+        }
+        return sonuclar;
+    }
+
+    private static string GeciciDosya() =>
+        Path.Combine(Path.GetTempPath(), "cy_demo_" + Guid.NewGuid().ToString("N"), "demo.db");
+
+    private static void DosyalariSil(string dosya)
+    {
+        foreach (var ek in new[] { "", "-wal", "-shm", "-journal" })
+            if (File.Exists(dosya + ek)) File.Delete(dosya + ek);
+    }
+
+    private static void KlasorSil(string klasor)
+    {
+        try
+        {
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            if (Directory.Exists(klasor)) Directory.Delete(klasor, true);
+        }
+        catch (IOException) { }
+        catch (UnauthorizedAccessException) { }
+    }
+}

@@ -1,0 +1,440 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using CY.Veri;
+
+namespace PortfoyPusula;
+
+/// <summary>Yetki sözleşmesi, yer gösterme, temas ve komisyon delili; kapanış, hizmet bedeli ve paylar.</summary>
+public static partial class Pp
+{
+    /* ==================== yetki sözleşmesi ==================== */
+
+    /// <summary>
+    /// An authority contract of the listing whose status is one of <paramref name="durumlar"/>
+    /// (imzali when none given) and, when a date is given, whose term covers it. The one ending
+    /// last wins.
+    /// </summary>
+    public static Kayit? GecerliYetki(Uygulama app, long portfoyId, string? tarih = null, params string[] durumlar)
+    {
+        var kodlar = durumlar is { Length: > 0 } ? durumlar : ["imzali"];
+        var yer = string.Join(",", kodlar.Select(_ => "?"));
+        var p = new List<object?> { portfoyId };
+        p.AddRange(kodlar);
+        var sql = "SELECT * FROM `yetki_sozlesmesi` WHERE `portfoy_id` = ? AND `durum` IN (" + yer + ")";
+        var gun = Gun(tarih);
+        if (gun.Length > 0)
+        {
+            sql += " AND (`baslangic` IS NULL OR `baslangic` = '' OR `baslangic` <= ?) AND (`bitis` IS NULL OR `bitis` = '' OR `bitis` >= ?)";
+            p.Add(gun);
+            p.Add(gun);
+        }
+        sql += " ORDER BY COALESCE(`bitis`, '9999-12-31') DESC, `id` DESC LIMIT 1";
+        return app.Db.Satir(sql, p.ToArray());
+    }
+
+    /// <summary>
+    /// Recomputes the listing's authority and EİDS fields from its contracts (SQL, since the
+    /// portfolio hook restores these system fields): a valid signed tek_yetkili contract gives
+    /// tek_yetki, a genel one genel, none yetkisiz. The published ads' eids_dogrulama follows.
+    /// </summary>
+    public static void PortfoyYetkiYenile(Uygulama app, long portfoyId)
+    {
+        if (portfoyId <= 0) return;
+        if (app.Db.DegerTam("SELECT COUNT(*) FROM `portfoy` WHERE `id` = ?", portfoyId) == 0) return;
+        var bugun = Tr.Bugun();
+        // Valid = signed and covering today; a sole-agency contract wins over a general one, then
+        // the one ending last.
+        var yetki = app.Db.Satir(
+            "SELECT * FROM `yetki_sozlesmesi` WHERE `portfoy_id` = ? AND `durum` = 'imzali' " +
+            "AND (`baslangic` IS NULL OR `baslangic` = '' OR `baslangic` <= ?) AND (`bitis` IS NULL OR `bitis` = '' OR `bitis` >= ?) " +
+            "ORDER BY CASE WHEN `yetki_tipi` = 'tek_yetkili' THEN 0 ELSE 1 END, COALESCE(`bitis`, '9999-12-31') DESC, `id` DESC LIMIT 1",
+            portfoyId, bugun, bugun);
+
+        string yetkiDurumu = "yetkisiz";
+        object? yetkiBitis = null, eidsBitis = null;
+        long eids = 0;
+        if (yetki is not null)
+        {
+            yetkiDurumu = yetki.Metin("yetki_tipi") == "tek_yetkili" ? "tek_yetki" : "genel";
+            yetkiBitis = yetki.MetinVeyaNull("bitis");
+            eidsBitis = yetki.MetinVeyaNull("eids_yetki_bitis");
+            var eidsSonu = yetki.Metin("eids_yetki_bitis");
+            if (Dolu(yetki["eids_yetkisi_verildi"]) && (eidsSonu.Length == 0 || string.CompareOrdinal(eidsSonu, bugun) >= 0))
+                eids = 1;
+        }
+        app.Db.Sorgu("UPDATE `portfoy` SET `yetki_durumu` = ?, `yetki_bitis` = ?, `eids_dogrulandi` = ?, `eids_yetki_bitis` = ? WHERE `id` = ?",
+            yetkiDurumu, yetkiBitis, eids, eidsBitis, portfoyId);
+
+        foreach (var ilan in app.Db.Satirlar("SELECT `id`, `portal`, `eids_dogrulama` FROM `ilan_yayini` WHERE `portfoy_id` = ? AND `durum` = 'yayinda'", portfoyId))
+        {
+            var kod = !EidsPortallari.Contains(ilan.Metin("portal")) ? "gerekmiyor" : eids == 1 ? "dogrulandi" : "bekliyor";
+            if (kod != ilan.Metin("eids_dogrulama"))
+                app.Db.Sorgu("UPDATE `ilan_yayini` SET `eids_dogrulama` = ? WHERE `id` = ?", kod, ilan.Id);
+        }
+        OnbellekSifirla();
+    }
+
+    /* ==================== yer gösterme ve temas ==================== */
+
+    /// <summary>The customer's earliest showing certificate with a line for the listing, other than <paramref name="haricId"/>.</summary>
+    public static Kayit? IlkGosterme(Uygulama app, long musteriId, long portfoyId, long? haricId = null) =>
+        app.Db.Satir(
+            "SELECT y.* FROM `yer_gosterme` y WHERE y.`musteri_id` = ? AND y.`id` <> ? " +
+            "AND EXISTS (SELECT 1 FROM `yer_gosterme_kalem` k WHERE k.`yer_gosterme_id` = y.`id` AND k.`portfoy_id` = ?) " +
+            "ORDER BY y.`tarih`, y.`id` LIMIT 1",
+            musteriId, haricId ?? 0L, portfoyId);
+
+    /// <summary>Recounts the listing's showings (lines of showing certificates); SQL write of a system field.</summary>
+    public static void PortfoyGosterimYenile(Uygulama app, long portfoyId)
+    {
+        if (portfoyId <= 0) return;
+        app.Db.Sorgu("UPDATE `portfoy` SET `gosterim_sayisi` = (SELECT COUNT(*) FROM `yer_gosterme_kalem` WHERE `portfoy_id` = ?) WHERE `id` = ?",
+            portfoyId, portfoyId);
+    }
+
+    /// <summary>
+    /// After a showing certificate is saved: recounts the showings of the listings now on it and
+    /// of those it had before the edit, and updates the contact time of its customer and request.
+    /// </summary>
+    public static void GostermeSonrasi(Uygulama app, Kayit yerGosterme, Kayit? eski)
+    {
+        var pids = new HashSet<long>(app.Db.KolonTam("SELECT `portfoy_id` FROM `yer_gosterme_kalem` WHERE `yer_gosterme_id` = ?", yerGosterme.Id));
+        if (eski is not null && GeciciAl("yg_eski#" + eski.Id) is IEnumerable<long> onceki)
+            pids.UnionWith(onceki);
+        foreach (var pid in pids.Where(x => x > 0))
+            PortfoyGosterimYenile(app, pid);
+
+        var tarih = Metin(yerGosterme["tarih"]);
+        if (tarih.Length > 0)
+        {
+            var simdi = SuAn();
+            var zaman = string.CompareOrdinal(tarih, simdi) < 0 ? tarih : simdi;
+            TemasGuncelle(app, Dolu(yerGosterme["musteri_id"]) ? yerGosterme.Tam("musteri_id") : null,
+                Dolu(yerGosterme["talep_id"]) ? yerGosterme.Tam("talep_id") : null, zaman);
+        }
+    }
+
+    /// <summary>
+    /// Sets son_temas of the customer and of the request (never moving it backwards); the
+    /// request's follow-up date moves to the contact day + soguma_gunu (default 14).
+    /// </summary>
+    public static void TemasGuncelle(Uygulama app, long? musteriId, long? talepId, string zaman)
+    {
+        if (string.IsNullOrWhiteSpace(zaman)) return;
+        if (musteriId is > 0)
+            app.Db.Sorgu("UPDATE `musteri` SET `son_temas` = ? WHERE `id` = ? AND (`son_temas` IS NULL OR `son_temas` < ?)",
+                zaman, musteriId.Value, zaman);
+        if (talepId is > 0)
+        {
+            var gun = Gun(zaman);
+            var takip = gun.Length > 0 ? GunEkle(gun, (int)app.SektorAyarTam("soguma_gunu", 14L)) : null;
+            app.Db.Sorgu("UPDATE `talep` SET `son_temas` = ?, `takip_tarihi` = COALESCE(?, `takip_tarihi`) WHERE `id` = ? AND (`son_temas` IS NULL OR `son_temas` < ?)",
+                zaman, takip, talepId.Value, zaman);
+        }
+        OnbellekSifirla();
+    }
+
+    /// <summary>
+    /// People with documented contact with the listing (shown, sent or made an offer), keyed by
+    /// customer id, ordered by their first contact: earliest showing (with its certificate
+    /// number), earliest send and highest offer.
+    /// </summary>
+    public static Dictionary<long, TemasBilgisi> PortfoyTemaslari(Uygulama app, long portfoyId)
+    {
+        var temas = new Dictionary<long, TemasBilgisi>();
+        var ilk = new Dictionary<long, string>();
+        TemasBilgisi Al(long mid)
+        {
+            if (!temas.TryGetValue(mid, out var t)) temas[mid] = t = new TemasBilgisi();
+            return t;
+        }
+        void Ilk(long mid, string tarih)
+        {
+            if (!ilk.TryGetValue(mid, out var v) || string.CompareOrdinal(tarih, v) < 0) ilk[mid] = tarih;
+        }
+
+        foreach (var g in app.Db.Satirlar(
+            "SELECT y.`musteri_id`, y.`tarih`, y.`belge_no` FROM `yer_gosterme` y JOIN `yer_gosterme_kalem` k ON k.`yer_gosterme_id` = y.`id` " +
+            "WHERE k.`portfoy_id` = ? AND y.`musteri_id` IS NOT NULL ORDER BY y.`tarih`, y.`id`", portfoyId))
+        {
+            var mid = g.Tam("musteri_id");
+            if (mid <= 0) continue;
+            var t = Al(mid);
+            if (t.Gosterme is null)
+            {
+                t.Gosterme = g.Metin("tarih");
+                t.Belge = g.MetinVeyaNull("belge_no");
+            }
+            Ilk(mid, g.Metin("tarih"));
+        }
+        foreach (var e in app.Db.Satirlar(
+            "SELECT COALESCE(e.`musteri_id`, t.`musteri_id`) AS `musteri_id`, MIN(e.`gonderim_tarihi`) AS `gonderim` FROM `eslesme` e " +
+            "LEFT JOIN `talep` t ON t.`id` = e.`talep_id` WHERE e.`portfoy_id` = ? AND e.`gonderim_tarihi` IS NOT NULL AND e.`gonderim_tarihi` <> '' " +
+            "GROUP BY COALESCE(e.`musteri_id`, t.`musteri_id`)", portfoyId))
+        {
+            var mid = e.Tam("musteri_id");
+            if (mid <= 0) continue;
+            Al(mid).Gonderim = e.Metin("gonderim");
+            Ilk(mid, e.Metin("gonderim"));
+        }
+        foreach (var o in app.Db.Satirlar(
+            "SELECT `alici_id`, MAX(`teklif_tutari`) AS `en_yuksek`, MIN(`teklif_tarihi`) AS `ilk_tarih` FROM `teklif` WHERE `portfoy_id` = ? AND `alici_id` IS NOT NULL GROUP BY `alici_id`", portfoyId))
+        {
+            var mid = o.Tam("alici_id");
+            if (mid <= 0) continue;
+            Al(mid).Teklif = o.Ondalik("en_yuksek");
+            Ilk(mid, o.Metin("ilk_tarih"));
+        }
+        return temas.OrderBy(x => ilk.TryGetValue(x.Key, out var v) ? v : string.Empty, StringComparer.Ordinal)
+            .ToDictionary(x => x.Key, x => x.Value);
+    }
+
+    private static readonly Dictionary<string, string> YetkiDurumAdlari = new()
+    {
+        ["taslak"] = "taslak", ["imzali"] = "imzalı", ["suresi_doldu"] = "süresi doldu",
+        ["feshedildi"] = "feshedildi", ["sonuclandi"] = "sonuçlandı",
+    };
+
+    /// <summary>
+    /// The commission-evidence timeline of a listing and a customer from documented records only:
+    /// authority contracts, sends, showings, completed activities, offers and closings, in time
+    /// order, with a verdict. Date-only sources get fixed times: contracts 00:00, offers 12:00,
+    /// closings 18:00.
+    /// </summary>
+    public static DelilSonucu DelilOlaylari(Uygulama app, long portfoyId, long musteriId)
+    {
+        var olaylar = new List<DelilOlayi>();
+        var sozlesmeler = app.Db.Satirlar(
+            "SELECT * FROM `yetki_sozlesmesi` WHERE `portfoy_id` = ? AND COALESCE(`durum`, '') <> 'taslak' ORDER BY `baslangic`, `id`", portfoyId).ToList();
+        foreach (var y in sozlesmeler)
+        {
+            var tip = y.Metin("yetki_tipi") == "tek_yetkili" ? "Tek yetkili" : "Genel";
+            var ayrinti = tip + " yetki · " + Tr.TarihBicim(y["baslangic"]) + " – " + Tr.TarihBicim(y["bitis"])
+                + " · " + (YetkiDurumAdlari.TryGetValue(y.Metin("durum"), out var da) ? da : y.Metin("durum"))
+                + (Dolu(y["imzali_belge"]) ? " · ıslak imzalı tarama var" : " · ıslak imzalı tarama yüklenmemiş")
+                + (Dolu(y["eids_yetkisi_verildi"]) ? " · EİDS yetkisi verildi" : string.Empty);
+            olaylar.Add(new DelilOlayi(Gun(y["baslangic"]) + " 00:00:00", "yetki", "Yazılı yetki sözleşmesi " + y.Metin("sozlesme_no"), ayrinti, y.Metin("sozlesme_no")));
+        }
+
+        var temaslar = new List<string>();
+        foreach (var e in app.Db.Satirlar(
+            "SELECT e.*, t.`talep_no` FROM `eslesme` e LEFT JOIN `talep` t ON t.`id` = e.`talep_id` " +
+            "WHERE e.`portfoy_id` = ? AND COALESCE(e.`musteri_id`, t.`musteri_id`) = ? AND e.`gonderim_tarihi` IS NOT NULL AND e.`gonderim_tarihi` <> ''",
+            portfoyId, musteriId))
+        {
+            var kanal = KanalAdlari.TryGetValue(e.Metin("gonderim_kanali"), out var ka) ? ka : (Dolu(e["gonderim_kanali"]) ? e.Metin("gonderim_kanali") : "kanal belirtilmemiş");
+            olaylar.Add(new DelilOlayi(e.Metin("gonderim_tarihi"), "gonderim", "Portföy kişiye gönderildi (" + kanal + ")",
+                "Talep " + e.Metin("talep_no") + (Dolu(e["skor"]) ? " · eşleşme puanı " + e.Tam("skor") : string.Empty), e.Metin("talep_no")));
+            temaslar.Add(e.Metin("gonderim_tarihi"));
+        }
+
+        var onayliGosterme = false;
+        foreach (var g in app.Db.Satirlar(
+            "SELECT y.*, k.`gosterim_saati`, k.`sonuc`, k.`musteri_yorumu` FROM `yer_gosterme` y JOIN `yer_gosterme_kalem` k ON k.`yer_gosterme_id` = y.`id` " +
+            "WHERE y.`musteri_id` = ? AND k.`portfoy_id` = ? ORDER BY y.`tarih`, y.`id`", musteriId, portfoyId))
+        {
+            var onay = Dolu(g["musteri_beyani_onay"]);
+            var imza = Dolu(g["imza"]);
+            if (onay || imza) onayliGosterme = true;
+            var tarih = g.Metin("tarih");
+            if (tarih.Length == 10) tarih += " " + (Dolu(g["gosterim_saati"]) ? g.Metin("gosterim_saati") + ":00" : "12:00:00");
+            var ayrinti = (imza ? "İmzalı" : onay ? "Müşteri beyanı onaylı" : "Onay ve imza yok")
+                + (Dolu(g["sonuc"]) ? " · sonuç: " + g.Metin("sonuc").Replace('_', ' ') : string.Empty)
+                + (Dolu(g["musteri_yorumu"]) ? " · \"" + g.Metin("musteri_yorumu") + "\"" : string.Empty);
+            olaylar.Add(new DelilOlayi(tarih, "gosterme", "Taşınmaz gösterme belgesi " + g.Metin("belge_no"), ayrinti, g.Metin("belge_no")));
+            temaslar.Add(tarih);
+        }
+
+        foreach (var a in app.Db.Satirlar(
+            "SELECT * FROM `aktivite` WHERE `musteri_id` = ? AND `portfoy_id` = ? AND `durum` = 'tamamlandi' ORDER BY `baslangic`, `id`", musteriId, portfoyId))
+        {
+            olaylar.Add(new DelilOlayi(a.Metin("baslangic"), "aktivite", a.Metin("baslik"),
+                Dolu(a["sonuc_notu"]) ? a.Metin("sonuc_notu") : a.Metin("tur").Replace('_', ' '), string.Empty));
+        }
+
+        var ilkTeklifIslem = (string?)null;
+        foreach (var t in app.Db.Satirlar(
+            "SELECT * FROM `teklif` WHERE `portfoy_id` = ? AND `alici_id` = ? ORDER BY `teklif_tarihi`, `id`", portfoyId, musteriId))
+        {
+            var tarih = Gun(t["teklif_tarihi"]) is { Length: > 0 } tg ? tg + " 12:00:00" : t.Metin("olusturma");
+            olaylar.Add(new DelilOlayi(tarih, "teklif", "Teklif " + t.Metin("teklif_no") + ": " + Para(t.Ondalik("teklif_tutari")),
+                "Durum: " + t.Metin("durum").Replace('_', ' ') + (Dolu(t["odeme_sekli"]) ? " · ödeme: " + t.Metin("odeme_sekli") : string.Empty), t.Metin("teklif_no")));
+            if (ilkTeklifIslem is null || string.CompareOrdinal(tarih, ilkTeklifIslem) < 0) ilkTeklifIslem = tarih;
+        }
+        foreach (var i in app.Db.Satirlar(
+            "SELECT * FROM `islem` WHERE `portfoy_id` = ? AND `alici_id` = ? ORDER BY `islem_tarihi`, `id`", portfoyId, musteriId))
+        {
+            var tarih = Gun(i["islem_tarihi"]) is { Length: > 0 } ig ? ig + " 18:00:00" : i.Metin("olusturma");
+            olaylar.Add(new DelilOlayi(tarih, "islem", "Kapanış " + i.Metin("islem_no") + " (" + i.Metin("durum").Replace('_', ' ') + ")",
+                "İşlem bedeli " + Para(i.Ondalik("islem_bedeli")) + " · hizmet bedeli " + Para(i.Ondalik("toplam_hizmet_bedeli")) + " + KDV",
+                i.Metin("islem_no")));
+            if (ilkTeklifIslem is null || string.CompareOrdinal(tarih, ilkTeklifIslem) < 0) ilkTeklifIslem = tarih;
+        }
+
+        olaylar = olaylar.Select((o, n) => (o, n)).OrderBy(x => x.o.Tarih, StringComparer.Ordinal).ThenBy(x => x.n).Select(x => x.o).ToList();
+        var ilkTemas = olaylar.Where(o => o.Tur != "yetki").Select(o => o.Tarih).FirstOrDefault();
+        var ilkBelgeli = temaslar.OrderBy(x => x, StringComparer.Ordinal).FirstOrDefault();
+
+        string karar, ozet;
+        if (ilkBelgeli is null)
+        {
+            karar = "zayif";
+            ozet = "Portföyün bu kişiye gönderildiği ya da gösterildiği belgelenmemiş; hizmet bedeli talebinde delil zayıf kalır.";
+        }
+        else
+        {
+            var gun = Gun(ilkTemas ?? ilkBelgeli);
+            var kapsayan = sozlesmeler.Any(y =>
+                (Metin(y["baslangic"]).Length == 0 || string.CompareOrdinal(Gun(y["baslangic"]), gun) <= 0)
+                && (Metin(y["bitis"]).Length == 0 || string.CompareOrdinal(Gun(y["bitis"]), gun) >= 0));
+            var once = ilkTeklifIslem is null || string.CompareOrdinal(ilkBelgeli, ilkTeklifIslem) <= 0;
+            var eksikler = new List<string>();
+            if (!kapsayan) eksikler.Add("ilk temas tarihini kapsayan yazılı yetki sözleşmesi yok");
+            if (!onayliGosterme) eksikler.Add("müşteri onaylı ya da imzalı taşınmaz gösterme belgesi yok");
+            if (!once) eksikler.Add("belgeli temas ilk teklif/kapanıştan sonra kaydedilmiş");
+            if (eksikler.Count == 0)
+            {
+                karar = "guclu";
+                ozet = "Yazılı yetki sözleşmesi ilk temas tarihini kapsıyor, müşteri onaylı/imzalı gösterme belgesi var ve temas tekliften önce belgelenmiş.";
+            }
+            else
+            {
+                karar = "orta";
+                ozet = "Belgeli temas var (ilk: " + Tr.TarihBicim(ilkBelgeli) + ") ancak " + string.Join("; ", eksikler) + ".";
+            }
+        }
+        return new DelilSonucu(olaylar, karar, ozet, ilkTemas!);
+    }
+
+    /* ==================== kapanış, hizmet bedeli, paylar ==================== */
+
+    /// <summary>Default buyer/seller fee rates: sale 2 % / 2 % of the price, rental 50 % / 50 % of a month's rent (sector settings).</summary>
+    public static (decimal Alici, decimal Satici) VarsayilanOranlar(Uygulama app, string islemTuru) =>
+        islemTuru == "kiralama"
+            ? (app.SektorAyarOndalik("kira_alici_orani", 50m), app.SektorAyarOndalik("kira_satici_orani", 50m))
+            : (app.SektorAyarOndalik("satis_alici_orani", 2m), app.SektorAyarOndalik("satis_satici_orani", 2m));
+
+    /// <summary>Legal fee ceiling (VAT excluded): satis_tavani % of the price, or kira_tavani_ay months of rent.</summary>
+    public static decimal Tavan(Uygulama app, Kayit islem)
+    {
+        var bedel = islem.Ondalik("islem_bedeli");
+        return islem.Metin("islem_turu") == "kiralama"
+            ? Yuvarla(bedel * app.SektorAyarOndalik("kira_tavani_ay", 1m), 2)
+            : Yuvarla(bedel * app.SektorAyarOndalik("satis_tavani", 4m) / 100m, 2);
+    }
+
+    /// <summary>Null when the total fee is within the legal ceiling (0.01 tolerance), otherwise the refusal message.</summary>
+    public static string? TavanHatasi(Uygulama app, Kayit islem)
+    {
+        var tavan = Tavan(app, islem);
+        var toplam = islem.Var("toplam_hizmet_bedeli") && islem["toplam_hizmet_bedeli"] is not null
+            ? islem.Ondalik("toplam_hizmet_bedeli")
+            : Yuvarla(islem.Ondalik("islem_bedeli") * (islem.Ondalik("alici_hizmet_orani") + islem.Ondalik("satici_hizmet_orani")) / 100m, 2);
+        if (toplam <= tavan + 0.01m) return null;
+        var kural = islem.Metin("islem_turu") == "kiralama"
+            ? Tr.SayiKisa(app.SektorAyarOndalik("kira_tavani_ay", 1m)) + " aylık kira"
+            : "işlem bedelinin %" + Tr.SayiKisa(app.SektorAyarOndalik("satis_tavani", 4m));
+        return "Toplam hizmet bedeli (" + Para(toplam) + ") yasal tavanı aşıyor: yasal tavan " + kural + " = "
+            + Para(tavan) + " (KDV hariç, alıcı ve satıcıdan alınan toplam).";
+    }
+
+    /// <summary>
+    /// Commission share template: the listing's bringer (getiren_payi, default 20), the seller
+    /// (satan_payi, default 30) — a consultant card's own default rate wins — an optional team
+    /// leader with the given rate, and the office row with the rest.
+    /// </summary>
+    public static List<Kayit> PaylasimSablonu(Uygulama app, long? getirenId, long? satanId, long? liderId, decimal liderOran)
+    {
+        var satirlar = new List<Kayit>();
+        decimal KartOrani(long id, string alan, string ayar, decimal varsayilan)
+        {
+            var kart = app.Db.Satir("SELECT `" + alan + "` FROM `danisman` WHERE `id` = ?", id);
+            return kart is not null && Dolu(kart[alan]) ? kart.Ondalik(alan) : app.SektorAyarOndalik(ayar, varsayilan);
+        }
+        if (getirenId is > 0)
+            satirlar.Add(new Kayit
+            {
+                ["danisman_id"] = getirenId.Value, ["rol"] = "portfoy_getiren",
+                ["oran_yuzde"] = KartOrani(getirenId.Value, "varsayilan_getiren_orani", "getiren_payi", 20m), ["odeme_durumu"] = "bekliyor",
+            });
+        if (satanId is > 0)
+            satirlar.Add(new Kayit
+            {
+                ["danisman_id"] = satanId.Value, ["rol"] = "satisi_yapan",
+                ["oran_yuzde"] = KartOrani(satanId.Value, "varsayilan_satis_orani", "satan_payi", 30m), ["odeme_durumu"] = "bekliyor",
+            });
+        if (liderId is > 0)
+            satirlar.Add(new Kayit
+            {
+                ["danisman_id"] = liderId.Value, ["rol"] = "ekip_lideri", ["oran_yuzde"] = Yuvarla(liderOran, 2), ["odeme_durumu"] = "bekliyor",
+            });
+        // The office takes the rest; it never goes below zero (an excess is refused when the deal is saved).
+        var toplam = satirlar.Sum(k => k.Ondalik("oran_yuzde"));
+        satirlar.Add(new Kayit
+        {
+            ["danisman_id"] = null, ["rol"] = "ofis", ["oran_yuzde"] = Yuvarla(Math.Max(0m, 100m - toplam), 2), ["odeme_durumu"] = "bekliyor", ["aciklama"] = "Ofis payı",
+        });
+        return satirlar;
+    }
+
+    /// <summary>
+    /// After a closing is saved: share amounts from ofis_net_hizmet, collection fields, and the
+    /// listing/request states — kaporali or tapu_bekliyor → listing opsiyonlu; tamamlandi →
+    /// listing satildi/kiralandi, the buyer's active request of that kind sonuclandi, each share's
+    /// odeme_vadesi = today + prim_vadesi; iptal → listing back to aktif when no other live deal.
+    /// </summary>
+    public static void IslemSonrasi(Uygulama app, Kayit islem, Kayit? eski)
+    {
+        var id = islem.Id;
+        if (id <= 0) return;
+        var kayit = app.Db.Satir("SELECT * FROM `islem` WHERE `id` = ?", id) ?? islem;
+        var net = kayit.Var("ofis_net_hizmet") && kayit["ofis_net_hizmet"] is not null
+            ? kayit.Ondalik("ofis_net_hizmet")
+            : kayit.Ondalik("toplam_hizmet_bedeli") - kayit.Ondalik("ortak_ofis_tutari");
+        foreach (var pay in app.Db.Satirlar("SELECT `id`, `oran_yuzde` FROM `komisyon_paylasim` WHERE `islem_id` = ?", id))
+            app.Db.Sorgu("UPDATE `komisyon_paylasim` SET `tutar` = ? WHERE `id` = ?", Sayi(Yuvarla(net * pay.Ondalik("oran_yuzde") / 100m, 2)), pay.Id);
+        IslemTahsilatYenile(app, id);
+
+        var durum = kayit.Metin("durum");
+        var eskiDurum = eski?.Metin("durum");
+        var pid = kayit.Tam("portfoy_id");
+        var portfoyDurumu = pid > 0 ? app.Db.DegerMetin("SELECT `durum` FROM `portfoy` WHERE `id` = ?", pid) : null;
+        void PortfoyDurumu(string yeni) =>
+            Sistemde(() => app.Kaydet("portfoy", new Kayit { ["durum"] = yeni }, pid, null, SessizKayit));
+
+        if (durum is "kaporali" or "tapu_bekliyor")
+        {
+            if (portfoyDurumu is "aktif" or "taslak") PortfoyDurumu("opsiyonlu");
+        }
+        else if (durum == "tamamlandi" && eskiDurum != "tamamlandi")
+        {
+            var kiralama = kayit.Metin("islem_turu") == "kiralama";
+            if (portfoyDurumu is not null && portfoyDurumu is not ("satildi" or "kiralandi"))
+                PortfoyDurumu(kiralama ? "kiralandi" : "satildi");
+            if (Dolu(kayit["alici_id"]))
+                foreach (var tid in app.Db.KolonTam("SELECT `id` FROM `talep` WHERE `musteri_id` = ? AND `durum` = 'aktif' AND `aranan_islem` = ?",
+                             kayit.Tam("alici_id"), kiralama ? "kiralik" : "satilik"))
+                    Sistemde(() => app.Kaydet("talep", new Kayit { ["durum"] = "sonuclandi" }, tid, null, SessizKayit));
+            var vade = GunEkle(Tr.Bugun(), (int)app.SektorAyarTam("prim_vadesi", 15L));
+            app.Db.Sorgu("UPDATE `komisyon_paylasim` SET `odeme_vadesi` = ? WHERE `islem_id` = ?", vade, id);
+        }
+        else if (durum == "iptal" && eskiDurum != "iptal")
+        {
+            var baskaCanli = app.Db.DegerTam("SELECT COUNT(*) FROM `islem` WHERE `portfoy_id` = ? AND `id` <> ? AND COALESCE(`durum`, '') <> 'iptal'", pid, id) > 0;
+            if (!baskaCanli && portfoyDurumu is "opsiyonlu" or "satildi" or "kiralandi") PortfoyDurumu("aktif");
+        }
+        OnbellekSifirla();
+    }
+
+    /// <summary>Collected fee (hizmet_bedeli payments) and the remaining receivable (fee + VAT − collected), written with SQL.</summary>
+    public static void IslemTahsilatYenile(Uygulama app, long islemId)
+    {
+        var islem = app.Db.Satir("SELECT `id`, `toplam_hizmet_bedeli`, `kdv_tutari` FROM `islem` WHERE `id` = ?", islemId);
+        if (islem is null) return;
+        var tahsil = Yuvarla(app.Db.DegerOndalik(
+            "SELECT COALESCE(SUM(`tutar`), 0) FROM `tahsilat` WHERE `islem_id` = ? AND `tur` = 'hizmet_bedeli'", islemId), 2);
+        var kalan = Yuvarla(islem.Ondalik("toplam_hizmet_bedeli") + islem.Ondalik("kdv_tutari") - tahsil, 2);
+        app.Db.Sorgu("UPDATE `islem` SET `tahsil_edilen` = ?, `kalan_alacak` = ? WHERE `id` = ?", Sayi(tahsil), Sayi(kalan), islemId);
+    }
+}
