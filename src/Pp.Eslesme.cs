@@ -246,7 +246,7 @@ public static partial class Pp
         else if (minButce > 0 && fiyat > 0 && fiyat < minButce)
         {
             skor += 10;
-            eksik.Add("Bütçe (en az bütçenin altında)");
+            eksik.Add("Fiyat en az bütçenin altında");
         }
         else skor += 20;
 
@@ -385,8 +385,8 @@ public static partial class Pp
 
     /// <summary>
     /// Creates match notifications for the listings that fit an active request at the threshold;
-    /// pairs that already have a row are skipped. Request-triggered rows carry neden yeni_portfoy
-    /// (a new listing for this customer). Returns how many were created.
+    /// pairs that already have a row are skipped. Request-triggered rows carry neden yeni_talep.
+    /// Returns how many were created.
     /// </summary>
     public static int EslestirTalep(Uygulama app, long talepId)
     {
@@ -400,7 +400,7 @@ public static partial class Pp
                 if (EslesmeBul(app, talepId, portfoy.Id) is not null) continue;
                 app.Kaydet("eslesme", new Kayit
                 {
-                    ["talep_id"] = talepId, ["portfoy_id"] = portfoy.Id, ["durum"] = "yeni", ["neden"] = "yeni_portfoy",
+                    ["talep_id"] = talepId, ["portfoy_id"] = portfoy.Id, ["durum"] = "yeni", ["neden"] = "yeni_talep",
                 }, null, null, SessizDenetimsiz);
                 adet++;
             }
@@ -435,7 +435,8 @@ public static partial class Pp
                 if (es is null)
                     app.Kaydet("eslesme", new Kayit
                     {
-                        ["talep_id"] = talepId, ["portfoy_id"] = pid, ["durum"] = "gonderildi", ["gonderim_kanali"] = kanal,
+                        // A pair the user sent without a notification is a hand-made match.
+                        ["talep_id"] = talepId, ["portfoy_id"] = pid, ["durum"] = "gonderildi", ["gonderim_kanali"] = kanal, ["neden"] = "manuel",
                     }, null, null, SessizDenetimsiz);
                 else
                     app.Kaydet("eslesme", new Kayit

@@ -214,7 +214,7 @@ public static partial class Pp
                 + " · " + (YetkiDurumAdlari.TryGetValue(y.Metin("durum"), out var da) ? da : y.Metin("durum"))
                 + (Dolu(y["imzali_belge"]) ? " · ıslak imzalı tarama var" : " · ıslak imzalı tarama yüklenmemiş")
                 + (Dolu(y["eids_yetkisi_verildi"]) ? " · EİDS yetkisi verildi" : string.Empty);
-            olaylar.Add(new DelilOlayi(Gun(y["baslangic"]) + " 00:00:00", "yetki", "Yazılı yetki sözleşmesi " + y.Metin("sozlesme_no"), ayrinti, y.Metin("sozlesme_no")));
+            olaylar.Add(new DelilOlayi(Gun(y["baslangic"]) is { Length: > 0 } yb ? yb + " 00:00:00" : y.Metin("olusturma"), "yetki", "Yazılı yetki sözleşmesi " + y.Metin("sozlesme_no"), ayrinti, y.Metin("sozlesme_no")));
         }
 
         var temaslar = new List<string>();
@@ -240,7 +240,7 @@ public static partial class Pp
             var tarih = g.Metin("tarih");
             if (tarih.Length == 10) tarih += " " + (Dolu(g["gosterim_saati"]) ? g.Metin("gosterim_saati") + ":00" : "12:00:00");
             var ayrinti = (imza ? "İmzalı" : onay ? "Müşteri beyanı onaylı" : "Onay ve imza yok")
-                + (Dolu(g["sonuc"]) ? " · sonuç: " + g.Metin("sonuc").Replace('_', ' ') : string.Empty)
+                + (Dolu(g["sonuc"]) ? " · sonuç: " + Etiket(app, "yer_gosterme_kalem", "sonuc", g["sonuc"]) : string.Empty)
                 + (Dolu(g["musteri_yorumu"]) ? " · \"" + g.Metin("musteri_yorumu") + "\"" : string.Empty);
             olaylar.Add(new DelilOlayi(tarih, "gosterme", "Taşınmaz gösterme belgesi " + g.Metin("belge_no"), ayrinti, g.Metin("belge_no")));
             temaslar.Add(tarih);
@@ -250,7 +250,7 @@ public static partial class Pp
             "SELECT * FROM `aktivite` WHERE `musteri_id` = ? AND `portfoy_id` = ? AND `durum` = 'tamamlandi' ORDER BY `baslangic`, `id`", musteriId, portfoyId))
         {
             olaylar.Add(new DelilOlayi(a.Metin("baslangic"), "aktivite", a.Metin("baslik"),
-                Dolu(a["sonuc_notu"]) ? a.Metin("sonuc_notu") : a.Metin("tur").Replace('_', ' '), string.Empty));
+                Etiket(app, "aktivite", "tur", a["tur"]) + (Dolu(a["sonuc_notu"]) ? " · " + a.Metin("sonuc_notu") : string.Empty), string.Empty));
         }
 
         var ilkTeklifIslem = (string?)null;
@@ -259,14 +259,14 @@ public static partial class Pp
         {
             var tarih = Gun(t["teklif_tarihi"]) is { Length: > 0 } tg ? tg + " 12:00:00" : t.Metin("olusturma");
             olaylar.Add(new DelilOlayi(tarih, "teklif", "Teklif " + t.Metin("teklif_no") + ": " + Para(t.Ondalik("teklif_tutari")),
-                "Durum: " + t.Metin("durum").Replace('_', ' ') + (Dolu(t["odeme_sekli"]) ? " · ödeme: " + t.Metin("odeme_sekli") : string.Empty), t.Metin("teklif_no")));
+                "Durum: " + Etiket(app, "teklif", "durum", t["durum"]) + (Dolu(t["odeme_sekli"]) ? " · ödeme: " + Etiket(app, "teklif", "odeme_sekli", t["odeme_sekli"]) : string.Empty), t.Metin("teklif_no")));
             if (ilkTeklifIslem is null || string.CompareOrdinal(tarih, ilkTeklifIslem) < 0) ilkTeklifIslem = tarih;
         }
         foreach (var i in app.Db.Satirlar(
             "SELECT * FROM `islem` WHERE `portfoy_id` = ? AND `alici_id` = ? ORDER BY `islem_tarihi`, `id`", portfoyId, musteriId))
         {
             var tarih = Gun(i["islem_tarihi"]) is { Length: > 0 } ig ? ig + " 18:00:00" : i.Metin("olusturma");
-            olaylar.Add(new DelilOlayi(tarih, "islem", "Kapanış " + i.Metin("islem_no") + " (" + i.Metin("durum").Replace('_', ' ') + ")",
+            olaylar.Add(new DelilOlayi(tarih, "islem", "Kapanış " + i.Metin("islem_no") + " (" + Etiket(app, "islem", "durum", i["durum"]) + ")",
                 "İşlem bedeli " + Para(i.Ondalik("islem_bedeli")) + " · hizmet bedeli " + Para(i.Ondalik("toplam_hizmet_bedeli")) + " + KDV",
                 i.Metin("islem_no")));
             if (ilkTeklifIslem is null || string.CompareOrdinal(tarih, ilkTeklifIslem) < 0) ilkTeklifIslem = tarih;
@@ -305,6 +305,13 @@ public static partial class Pp
             }
         }
         return new DelilSonucu(olaylar, karar, ozet, ilkTemas!);
+    }
+
+    /// <summary>Display label of a choice value (the code itself when the schema has none).</summary>
+    private static string Etiket(Uygulama app, string varlik, string alan, object? deger)
+    {
+        var etiket = app.Goster(varlik, alan, deger);
+        return string.IsNullOrWhiteSpace(etiket) ? Metin(deger).Replace('_', ' ') : etiket.Trim();
     }
 
     /* ==================== kapanış, hizmet bedeli, paylar ==================== */

@@ -49,9 +49,10 @@ public static partial class Pp
         ["web_sitesi"] = "Web sitesi",
         ["yuruyen"] = "Yürüyen müşteri",
         ["sahibinden"] = "sahibinden.com",
+        ["instagram"] = "Instagram",
         ["hepsiemlak"] = "Hepsiemlak",
         ["emlakjet"] = "Emlakjet",
-        ["instagram"] = "Instagram",
+        ["diger"] = "Diğer",
     };
 
     public static readonly Dictionary<string, string> Portallar = new()
@@ -260,7 +261,8 @@ public static partial class Pp
                 "SELECT * FROM `musteri` WHERE `telefon_anahtar` = ? OR `telefon2_anahtar` = ? ORDER BY `id` LIMIT ?",
                 anahtar, anahtar, (long)limit).ToList();
         }
-        var parca = rakam.TrimStart('0');
+        // A key starts with the area code (never 0 or 9), so a typed leading 0 or +90 is dropped.
+        var parca = rakam.StartsWith("90", StringComparison.Ordinal) ? rakam[2..] : rakam.TrimStart('0');
         if (parca.Length < 3) return [];
         var desen = "%" + parca + "%";
         return app.Db.Satirlar(

@@ -72,32 +72,16 @@ internal sealed class AnaPencere : Window
         DockPanel.SetDock(ustCerceve, Dock.Top);
         icerikPaneli.Children.Add(ustCerceve);
 
-        _geri = new Button
-        {
-            Content = Kabuk.Ikon("geri", 14),
-            Width = 34,
-            Height = 30,
-            Margin = new Thickness(14, 0, 8, 0),
-            ToolTip = "Geri (Alt+←)",
-            IsEnabled = false,
-            Background = Brushes.Transparent,
-            BorderBrush = Kabuk.Cizgi,
-        };
-        _geri.Click += (_, _) => Gezgin.Geri();
+        _geri = Ui.Buton("", "ikincil", "geri", Gezgin.Geri, "Geri (Alt+←)");
+        _geri.Margin = new Thickness(14, 0, 10, 0);
+        _geri.VerticalAlignment = VerticalAlignment.Center;
+        _geri.IsEnabled = false;
         DockPanel.SetDock(_geri, Dock.Left);
         ustCubuk.Children.Add(_geri);
 
-        var yenile = new Button
-        {
-            Content = "Yenile",
-            Height = 30,
-            Padding = new Thickness(12, 0, 12, 0),
-            Margin = new Thickness(8, 0, 16, 0),
-            ToolTip = "Ekranı yeniden yükle (F5)",
-            Background = Brushes.Transparent,
-            BorderBrush = Kabuk.Cizgi,
-        };
-        yenile.Click += (_, _) => Gezgin.Yenile();
+        var yenile = Ui.Buton("Yenile", "hayalet", "yenile", Gezgin.Yenile, "Ekranı yeniden yükle (F5)");
+        yenile.Margin = new Thickness(8, 0, 16, 0);
+        yenile.VerticalAlignment = VerticalAlignment.Center;
         DockPanel.SetDock(yenile, Dock.Right);
         ustCubuk.Children.Add(yenile);
 
@@ -174,10 +158,18 @@ internal sealed class AnaPencere : Window
     public double Kaydirma => _kaydirici.VerticalOffset;
 
     /// <summary>Shows a screen built by Gezgin.</summary>
-    public void Yerlestir(FrameworkElement gorunum, string baslik, string navAnahtari, double kaydirma)
+    public void Yerlestir(FrameworkElement gorunum, string baslik, string? onceki, string navAnahtari, double kaydirma)
     {
         _kaydirici.Content = gorunum;
-        _baslik.Text = baslik;
+        // Breadcrumb: previous screen › current screen.
+        _baslik.Inlines.Clear();
+        if (!string.IsNullOrWhiteSpace(onceki) && onceki != baslik)
+        {
+            _baslik.Inlines.Add(new System.Windows.Documents.Run(onceki) { Foreground = Kabuk.Soluk, FontWeight = FontWeights.Normal });
+            _baslik.Inlines.Add(new System.Windows.Documents.Run("  ›  ") { Foreground = Kabuk.Soluk, FontWeight = FontWeights.Normal });
+        }
+        _baslik.Inlines.Add(new System.Windows.Documents.Run(baslik));
+        _baslik.ToolTip = string.IsNullOrWhiteSpace(onceki) ? baslik : onceki + " › " + baslik;
         _geri.IsEnabled = Gezgin.GeriVar;
         NavSec(navAnahtari);
         if (kaydirma > 0)
@@ -372,21 +364,13 @@ internal sealed class AnaPencere : Window
         yazi.Children.Add(adYazi);
         yazi.Children.Add(Kabuk.Yazi(rol, 11.5, false, Kabuk.Soluk, false));
 
-        var cikis = new Button
-        {
-            Content = "Çıkış",
-            Padding = new Thickness(10, 3, 10, 3),
-            VerticalAlignment = VerticalAlignment.Center,
-            Background = Brushes.Transparent,
-            BorderBrush = Kabuk.Cizgi,
-            ToolTip = "Oturumu kapat",
-        };
-        cikis.Click += (_, _) =>
+        var cikis = Ui.Buton("", "hayalet", "cikis", () =>
         {
             _app.Cikis();
             CikisYapildi = true;
             Close();
-        };
+        }, "Oturumu kapat");
+        cikis.VerticalAlignment = VerticalAlignment.Center;
 
         var satir = new DockPanel { Margin = new Thickness(16, 10, 14, 14) };
         DockPanel.SetDock(bas, Dock.Left);

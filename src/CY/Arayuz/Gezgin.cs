@@ -169,7 +169,8 @@ public static class Gezgin
         {
             gorunum = HataGorunumu(ex);
         }
-        pencere.Yerlestir(gorunum, Baslik(h), h.NavAnahtari, kaydirma);
+        var onceki = Gecmis.Count > 0 ? Baslik(Gecmis[^1]) : null;
+        pencere.Yerlestir(gorunum, Baslik(h), onceki, h.NavAnahtari, kaydirma);
     }
 
     /// <summary>Called on KayitIslemleri.Degisti: the shell's own screens redraw (lists/details refresh themselves).</summary>
@@ -199,7 +200,10 @@ public static class Gezgin
             {
                 if (!VarlikVar(app, h.Ad)) return Cerceve(Ui.Bos("“" + h.Ad + "” adında bir kayıt türü yok.", "uyari"), "Liste");
                 if (!app.Kimlik.Izin(h.Ad, "oku")) return Cerceve(Ui.Uyari("Bu listeyi görme yetkiniz yok.", "hata"), app.Varlik(h.Ad).CogulEtiket);
-                return Cerceve(ListeEkrani.Olustur(app, h.Ad, new Dictionary<string, string>(h.Parametreler)), null);
+                var v = app.Varlik(h.Ad);
+                var liste = ListeEkrani.Olustur(app, h.Ad, new Dictionary<string, string>(h.Parametreler));
+                var mod = h.Parametreler.TryGetValue("mod", out var m) ? v.Modlar.FirstOrDefault(x => x.Ad == m)?.Etiket : null;
+                return Cerceve(new SayfaIcerigi(liste, string.IsNullOrWhiteSpace(v.CogulEtiket) ? v.Etiket : v.CogulEtiket) { AltBaslik = mod }, null);
             }
             case "detay":
             {

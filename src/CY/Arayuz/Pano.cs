@@ -19,18 +19,17 @@ public static class Pano
         var kutular = new List<UIElement>();
         var kartlar = new List<UIElement>();
 
-        // Free slots 0..5 take one count tile each, from the main entities the user may read.
-        var anaVarliklar = app.Sema.Varliklar
-            .Where(v => !v.Kalem && app.Kimlik.Izin(v.Ad, "oku"))
-            .ToList();
-        int sonraki = 0;
-        for (int sira = 0; sira < KutuSiniri; sira++)
+        // Free slots 0..5 take one count tile each. Main entities: the first of each navigation
+        // group, then those with list modes, then the rest; shown in schema order.
+        var bosYerler = Enumerable.Range(0, KutuSiniri).Count(i => !parcalar.ContainsKey(i));
+        var okunur = app.Sema.Varliklar.Where(v => !v.Kalem && app.Kimlik.Izin(v.Ad, "oku")).ToList();
+        var secilen = okunur.GroupBy(v => v.Grup).Select(g => g.First()).ToList();
+        foreach (var v in okunur.Where(v => v.Modlar.Count > 0)) if (!secilen.Contains(v)) secilen.Add(v);
+        foreach (var v in okunur) if (!secilen.Contains(v)) secilen.Add(v);
+        var anaVarliklar = secilen.Take(bosYerler).OrderBy(v => okunur.IndexOf(v)).ToList();
+        for (int i = 0; i < anaVarliklar.Count; i++)
         {
-            if (parcalar.ContainsKey(sira)) continue;
-            if (sonraki >= anaVarliklar.Count) break;
-            var v = anaVarliklar[sonraki];
-            kutular.Add(SayiKutusu(app, v, Renkler[sonraki % Renkler.Length]));
-            sonraki++;
+            kutular.Add(SayiKutusu(app, anaVarliklar[i], Renkler[i % Renkler.Length]));
         }
 
         foreach (var (sira, parca) in parcalar)

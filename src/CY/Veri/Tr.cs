@@ -151,7 +151,7 @@ namespace CY.Veri
         // ---------------------------------------------------------------- sayı
 
         /// <summary>
-        /// Para: "1.250.000,00 ₺" (iki ondalık, Türkçe ayraçlar). birim verilirse o birim yazılır
+        /// Para: "1.250.000 ₺", kuruşlu tutarda "1.250,50 ₺" (Türkçe ayraçlar). birim verilirse o birim yazılır
         /// ("" birimsiz). Boş değer → "".
         /// </summary>
         public static string ParaBicim(object? tutar, string birim = "₺")
