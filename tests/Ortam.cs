@@ -26,6 +26,36 @@ internal static class Ortam
 
     public static long Id(this Uygulama app, string sql, params object?[] p) => app.Db.DegerTam(sql, p);
 
+    /// <summary>A new contact, saved as the current user.</summary>
+    public static long Kisi(this Uygulama app, string ad, string tel, Kayit? ek = null)
+    {
+        var k = new Kayit { ["ad_soyad"] = ad, ["telefon"] = tel, ["durum"] = "aktif" };
+        foreach (var (a, d) in ek ?? new Kayit()) k[a] = d;
+        return app.Kaydet("musteri", k);
+    }
+
+    /// <summary>An active sale listing in Nilüfer/Beşevler with a 3+1 flat; ek overrides the defaults.</summary>
+    public static long Portfoy(this Uygulama app, long malSahibi, Kayit? ek = null)
+    {
+        var k = new Kayit
+        {
+            ["islem_turu"] = "satilik", ["emlak_tipi"] = "daire", ["durum"] = "aktif", ["fiyat"] = 3900000,
+            ["il"] = "Bursa", ["ilce"] = "Nilüfer", ["mahalle"] = "Beşevler", ["oda_sayisi"] = "o31",
+            ["net_m2"] = 125, ["brut_m2"] = 145, ["bina_yasi"] = 6, ["bulundugu_kat"] = 3, ["mal_sahibi_id"] = malSahibi,
+            ["adres"] = "Akasya Sok. No:7 D:3",
+        };
+        foreach (var (a, d) in ek ?? new Kayit()) k[a] = d;
+        return app.Kaydet("portfoy", k);
+    }
+
+    /// <summary>A signed sole-agency contract covering today, with EİDS authority.</summary>
+    public static long Yetki(this Uygulama app, long portfoy) => app.Kaydet("yetki_sozlesmesi", new Kayit
+    {
+        ["portfoy_id"] = portfoy, ["sozlesme_turu"] = "satis", ["yetki_tipi"] = "tek_yetkili", ["durum"] = "imzali",
+        ["baslangic"] = Tr.TarihEkle(Tr.Bugun(), -30), ["bitis"] = Tr.TarihEkle(Tr.Bugun(), 60),
+        ["eids_yetkisi_verildi"] = 1, ["eids_yetki_bitis"] = Tr.TarihEkle(Tr.Bugun(), 60),
+    });
+
     /// <summary>The text of a document as PdfPig reads it back from the PDF, words joined by spaces.</summary>
     public static string PdfMetni(BelgeYazici belge)
     {

@@ -60,6 +60,8 @@ public static partial class DisaAktar
         DateTime t => t.TimeOfDay == TimeSpan.Zero ? t.ToString("dd.MM.yyyy", TrKultur) : t.ToString("dd.MM.yyyy HH:mm", TrKultur),
         IFormattable f => f.ToString(null, TrKultur),
         System.Windows.Controls.TextBlock tb => tb.Text,
+        System.Windows.Controls.ContentControl cc => CsvMetni(cc.Content),
+        System.Windows.UIElement => "",
         _ => h.ToString() ?? "",
     };
 
@@ -103,6 +105,8 @@ public static partial class DisaAktar
         decimal or double or float or int or long or short or byte => h,
         DateTime => h,
         System.Windows.Controls.TextBlock tb => tb.Text,
+        System.Windows.Controls.ContentControl cc => XlsxDegeri(cc.Content),
+        System.Windows.UIElement => null,
         IFormattable f => f.ToString(null, TrKultur),
         _ => h.ToString(),
     };
