@@ -31,8 +31,6 @@ public static class Ayarlar
         govde.Children.Add(FirmaBolumu(app, b, yonetici));
         if (app.Sema.Ayarlar.Count > 0) govde.Children.Add(SektorBolumu(app, b, yonetici));
         if (yonetici) govde.Children.Add(KullaniciBolumu(app, b));
-        govde.Children.Add(HesapBolumu(app));
-        govde.Children.Add(VeriBolumu(app));
         return new SayfaIcerigi(govde, "Ayarlar")
         {
             AltBaslik = app.Sektor.Marka.Ad + " " + app.Sektor.Marka.Surum + " · " + (app.Ayar("firma_adi") ?? ""),
@@ -283,77 +281,9 @@ public static class Ayarlar
         if (tamam) Bildirim.Basari("Şifre değiştirildi", ad);
     }
 
-    // --- Own account -------------------------------------------------------------
-
-    private static UIElement HesapBolumu(Uygulama app)
-    {
-        var id = app.Kimlik.KullaniciId;
-        var bilgi = Ui.TanimListesi(
-            ("Ad", app.Kimlik.Ad ?? ""),
-            ("E-posta", app.Kimlik.Eposta ?? ""),
-            ("Rol", RolAdi(app, app.Kimlik.Rol)));
-        var degistir = Ui.Buton("Şifremi değiştir", "ikincil", "kalkan", () =>
-        {
-            if (id is not long kid) return;
-            var eski = Kabuk.Sifre();
-            var yeni = Kabuk.Sifre();
-            var tekrar = Kabuk.Sifre();
-            var icerik = Ui.Dikey(4,
-                Kabuk.Etiketli("Şu anki şifre", eski),
-                Kabuk.Etiketli("Yeni şifre", yeni, "En az 6 karakter."),
-                Kabuk.Etiketli("Yeni şifre (tekrar)", tekrar));
-            bool tamam = Kabuk.Diyalog("Şifremi değiştir", icerik, "Değiştir", () =>
-            {
-                if (yeni.Password.Length < 6) throw new Hata("Yeni şifre en az 6 karakter olmalı.");
-                if (yeni.Password != tekrar.Password) throw new Hata("Yeni şifreler aynı değil.");
-                // Signing in again with the current password checks it (same user, same session).
-                if (app.Kimlik.Eposta is not { } ep || !app.Giris(ep, eski.Password)) throw new Hata("Şu anki şifre yanlış.");
-                return KayitIslemleri.Dene(app, () => app.KullaniciGuncelle(kid, null, yeni.Password));
-            }, "Vazgeç", 420);
-            if (tamam) Bildirim.Basari("Şifre değiştirildi", "Bir sonraki girişte yeni şifrenizi kullanın.");
-        });
-        return Ui.Kart(Ui.Dikey(12, bilgi, degistir), "Hesabım");
-    }
-
-    // --- Data file -----------------------------------------------------------------
-
-    private static UIElement VeriBolumu(Uygulama app)
-    {
-        var klasor = app.VeriKlasoru;
-        var satirlar = Ui.TanimListesi(
-            ("Veri dosyası", app.DbDosyasi),
-            ("Sürüm", app.Sektor.Marka.Ad + " " + app.Sektor.Marka.Surum));
-        var dugmeler = Ui.Yatay(8, Ui.Buton("Klasörü aç", "hayalet", "liste", () => Ileti.Baglanti(klasor)));
-        if (app.Kimlik.Rol == "yonetici")
-        {
-            dugmeler.Children.Add(Ui.Buton("Yedek al", "ikincil", "kaydet", () => YedekAl(app)));
-        }
-        return Ui.Kart(Ui.Dikey(12, satirlar, dugmeler), "Veri");
-    }
-
-    private static void YedekAl(Uygulama app)
-    {
-        var ad = Path.GetFileNameWithoutExtension(app.DbDosyasi) + "-yedek-" + DateTime.Now.ToString("yyyyMMdd-HHmm", Inv) + ".db";
-        var yol = Ileti.DosyaKaydet("Veritabanı yedeği (*.db)|*.db", ad);
-        if (yol is null) return;
-        if (KayitIslemleri.Dene(app, () =>
-        {
-            if (string.Equals(Path.GetFullPath(yol), Path.GetFullPath(app.DbDosyasi), StringComparison.OrdinalIgnoreCase))
-                throw new Hata("Yedek, açık veri dosyasının üzerine yazılamaz.");
-            if (File.Exists(yol)) File.Delete(yol);
-            // A consistent copy of the open database.
-            app.Db.Sorgu("VACUUM INTO ?", yol);
-        }))
-        {
-            Bildirim.Basari("Yedek alındı", Path.GetFileName(yol));
-        }
-    }
-
-    private static bool EpostaGecerli(string e)
+    internal static bool EpostaGecerli(string e)
     {
         var at = e.IndexOf('@');
         return at > 0 && at < e.Length - 1 && e.IndexOf('@', at + 1) < 0 && e.IndexOf('.', at) > at + 1 && !e.Contains(' ');
     }
-
-    internal static bool EpostaDogru(string e) => EpostaGecerli(e);
 }

@@ -37,7 +37,7 @@ public static class Gezgin
 
     /// <summary>Opens a sector page (d.Sayfa) or a built-in one ("__ajanda", "__ayarlar").</summary>
     public static void Sayfa(string ad, object? parametreler = null) =>
-        Git(new Hedef("sayfa", ad) { Parametreler = SayfaParametreleri(parametreler) });
+        Git(new Hedef("sayfa", ad) { Parametreler = SayfaBaglami.Nesneden(parametreler) });
 
     /// <summary>Opens a report (d.Rapor).</summary>
     public static void Rapor(string ad, object? parametreler = null) =>
@@ -241,7 +241,7 @@ public static class Gezgin
         var ad = i < 0 ? "" : hedef[(i + 1)..];
         return tur switch
         {
-            "s" => new Hedef("sayfa", ad) { Parametreler = SayfaParametreleri(parametreler) },
+            "s" => new Hedef("sayfa", ad) { Parametreler = SayfaBaglami.Nesneden(parametreler) },
             "r" => new Hedef("rapor", ad) { Parametreler = SayfaBaglami.Nesneden(parametreler) },
             "v" => new Hedef("liste", ad) { Parametreler = SayfaBaglami.Nesneden(parametreler) },
             "pano" => new Hedef("pano", ""),
@@ -256,15 +256,6 @@ public static class Gezgin
             h.Parametreler = new Dictionary<string, string>(b.Parametreler);
             yeniden();
         });
-
-    /// <summary>Page parameters; the generic names "varlik" / "kayit_id" are also given as "v" / "id".</summary>
-    private static Dictionary<string, string> SayfaParametreleri(object? parametreler)
-    {
-        var p = SayfaBaglami.Nesneden(parametreler);
-        if (!p.ContainsKey("v") && p.TryGetValue("varlik", out var v)) p["v"] = v;
-        if (!p.ContainsKey("id") && p.TryGetValue("kayit_id", out var id)) p["id"] = id;
-        return p;
-    }
 
     /// <summary>Anonymous object / dictionary → field prefill (values keep their types).</summary>
     private static Dictionary<string, object?> OnDegerler(object? nesne)

@@ -118,7 +118,7 @@ internal sealed class IlkKurulum : Window
         string? hata =
             firma.Length == 0 ? _app.Sektor.FirmaEtiketi + " adını yazın." :
             ad.Length == 0 ? "Adınızı ve soyadınızı yazın." :
-            !Ayarlar.EpostaDogru(eposta) ? "Geçerli bir e-posta adresi yazın." :
+            !Ayarlar.EpostaGecerli(eposta) ? "Geçerli bir e-posta adresi yazın." :
             _sifre.Password.Length < 6 ? "Şifre en az 6 karakter olmalı." :
             _sifre.Password != _tekrar.Password ? "Şifreler aynı değil." : null;
         if (hata is not null)
