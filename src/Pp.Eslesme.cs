@@ -25,12 +25,13 @@ public static partial class Pp
     }
 
     /// <summary>Label of a room code ("o31" → "3+1"); "" for empty, the code itself when unknown.</summary>
-    public static string OdaEtiket(object? oda)
+    public static string OdaEtiket(object? oda) => Etiket(Oda, Metin(oda));
+
+    /// <summary>Deal kind, rooms and property type: "Satılık 3+1 daire".</summary>
+    private static string Nitelik(Kayit portfoy) => string.Join(" ", new[]
     {
-        var kod = Metin(oda);
-        if (kod.Length == 0) return string.Empty;
-        return Oda.TryGetValue(kod, out var etiket) ? etiket : kod;
-    }
+        Etiket(IslemTuruAdlari, portfoy.Metin("islem_turu")), OdaEtiket(portfoy["oda_sayisi"]), Tr.TrKucuk(Etiket(EmlakTipleri, portfoy.Metin("emlak_tipi"))),
+    }.Where(x => x.Length > 0));
 
     /// <summary>Floor label: negative → bodrum, 0 → zemin, n → n + katEki.</summary>
     public static string KatMetni(Kayit portfoy, string bodrum, string zemin, string katEki)
@@ -42,15 +43,7 @@ public static partial class Pp
     /// <summary>Title for a listing saved without one, e.g. "Nilüfer Beşevler satılık 3+1 daire" (no address).</summary>
     public static string OtomatikBaslik(Kayit portfoy)
     {
-        var parcalar = new List<string>
-        {
-            Metin(portfoy["ilce"]),
-            Metin(portfoy["mahalle"]),
-            IslemTuruAdlari.TryGetValue(portfoy.Metin("islem_turu"), out var it) ? KucukHarf(it) : string.Empty,
-            OdaEtiket(portfoy["oda_sayisi"]),
-            EmlakTipleri.TryGetValue(portfoy.Metin("emlak_tipi"), out var et) ? KucukHarf(et) : Metin(portfoy["emlak_tipi"]),
-        };
-        var baslik = string.Join(" ", parcalar.Where(x => x.Length > 0));
+        var baslik = string.Join(" ", new[] { Metin(portfoy["ilce"]), Metin(portfoy["mahalle"]), Tr.TrKucuk(Nitelik(portfoy)) }.Where(x => x.Length > 0));
         return baslik.Length > 0 ? baslik : "Portföy";
     }
 
@@ -68,8 +61,7 @@ public static partial class Pp
         var konum = string.Join(" / ", new[] { Metin(portfoy["il"]), KonumOzet(portfoy) }.Where(x => x.Length > 0));
         var nitelik = new List<string>();
         if (konum.Length > 0) nitelik.Add(konum);
-        var tip = EmlakTipleri.TryGetValue(portfoy.Metin("emlak_tipi"), out var et) ? KucukHarf(et) : string.Empty;
-        var tanim = string.Join(" ", new[] { OdaEtiket(portfoy["oda_sayisi"]), tip }.Where(x => x.Length > 0));
+        var tanim = string.Join(" ", new[] { OdaEtiket(portfoy["oda_sayisi"]), Tr.TrKucuk(Etiket(EmlakTipleri, portfoy.Metin("emlak_tipi"))) }.Where(x => x.Length > 0));
         if (tanim.Length > 0) nitelik.Add(tanim);
         if (portfoy.Ondalik("brut_m2") > 0) nitelik.Add(Tr.SayiKisa(portfoy.Ondalik("brut_m2")) + " m² brüt");
         if (portfoy.Ondalik("net_m2") > 0) nitelik.Add(Tr.SayiKisa(portfoy.Ondalik("net_m2")) + " m² net");
@@ -84,19 +76,15 @@ public static partial class Pp
         if (Dolu(portfoy["krediye_uygun"])) ozellik.Add("krediye uygun");
         if (Dolu(portfoy["banyo_sayisi"])) ozellik.Add(portfoy.Tam("banyo_sayisi") + " banyo");
         if (ozellik.Count > 0) sb.Append('\n').Append("Özellikler: ").Append(string.Join(", ", ozellik));
-        if (portfoy.Ondalik("aidat") > 0) sb.Append('\n').Append("Aidat: ").Append(Para(portfoy.Ondalik("aidat")));
+        if (portfoy.Ondalik("aidat") > 0) sb.Append('\n').Append("Aidat: ").Append(Tr.ParaBicim(portfoy.Ondalik("aidat")));
 
         var aciklama = Metin(portfoy["aciklama"]);
         if (aciklama.Length > 0) sb.Append("\n\n").Append(aciklama);
         if (portfoy.Ondalik("fiyat") > 0)
             sb.Append("\n\n").Append(portfoy.Metin("islem_turu") is "kiralik" or "devren_kiralik" ? "Aylık kira: " : "Fiyat: ")
-              .Append(Para(portfoy.Ondalik("fiyat")));
+              .Append(Tr.ParaBicim(portfoy.Ondalik("fiyat")));
 
-        var firma = (app.Ayar("firma_adi") ?? string.Empty).Trim();
-        var yetkiNo = YetkiBelgeNo(app);
-        var alt = new List<string>();
-        if (firma.Length > 0) alt.Add(firma);
-        if (yetkiNo.Length > 0) alt.Add("Yetki belge no: " + yetkiNo);
+        var alt = FirmaImzasi(app);
         if (alt.Count > 0) sb.Append("\n\n").Append(string.Join(" · ", alt));
         return sb.ToString().Trim();
     }
@@ -106,22 +94,21 @@ public static partial class Pp
     {
         var p = new List<string>();
         if (IslemTuruAdlari.TryGetValue(talep.Metin("aranan_islem"), out var it)) p.Add(it);
-        var tipler = ListeAyir(talep["emlak_tipleri"]).Select(x => EmlakTipleri.TryGetValue(x, out var e) ? KucukHarf(e) : x).ToList();
+        var tipler = ListeAyir(talep["emlak_tipleri"]).Select(x => Tr.TrKucuk(Etiket(EmlakTipleri, x))).ToList();
         if (tipler.Count > 0) p.Add(string.Join(", ", tipler));
-        var ilceler = ListeAyir(talep["ilceler"]);
-        var mahalleler = ListeAyir(talep["mahalleler"]);
-        var bolge = string.Join(", ", ilceler) + (mahalleler.Count > 0 ? (ilceler.Count > 0 ? " (" : "") + string.Join(", ", mahalleler) + (ilceler.Count > 0 ? ")" : "") : "");
+        var ilceler = string.Join(", ", ListeAyir(talep["ilceler"]));
+        var mahalleler = string.Join(", ", ListeAyir(talep["mahalleler"]));
+        var bolge = ilceler.Length > 0 && mahalleler.Length > 0 ? ilceler + " (" + mahalleler + ")" : ilceler + mahalleler;
         if (bolge.Length > 0) p.Add(bolge);
-        var odalar = ListeAyir(talep["oda_sayilari"]).Select(OdaEtiket).Where(x => x.Length > 0).ToList();
+        var odalar = ListeAyir(talep["oda_sayilari"]).Select(OdaEtiket).ToList();
         if (odalar.Count > 0) p.Add(string.Join(", ", odalar));
-        decimal min = talep.Ondalik("min_butce"), max = talep.Ondalik("max_butce");
-        if (min > 0 && max > 0) p.Add(Para(min) + " – " + Para(max));
-        else if (max > 0) p.Add("en çok " + Para(max));
-        else if (min > 0) p.Add("en az " + Para(min));
-        decimal minM2 = talep.Ondalik("min_m2"), maxM2 = talep.Ondalik("max_m2");
-        if (minM2 > 0 && maxM2 > 0) p.Add(Tr.SayiKisa(minM2) + "–" + Tr.SayiKisa(maxM2) + " m²");
-        else if (minM2 > 0) p.Add("en az " + Tr.SayiKisa(minM2) + " m²");
-        else if (maxM2 > 0) p.Add("en çok " + Tr.SayiKisa(maxM2) + " m²");
+        string? Aralik(string alan, Func<decimal, string> yaz)
+        {
+            decimal min = talep.Ondalik("min_" + alan), max = talep.Ondalik("max_" + alan);
+            return min > 0 && max > 0 ? yaz(min) + " – " + yaz(max) : max > 0 ? "en çok " + yaz(max) : min > 0 ? "en az " + yaz(min) : null;
+        }
+        if (Aralik("butce", x => Tr.ParaBicim(x)) is { } butce) p.Add(butce);
+        if (Aralik("m2", x => Tr.SayiKisa(x) + " m²") is { } m2) p.Add(m2);
         if (Dolu(talep["max_bina_yasi"])) p.Add("bina en çok " + talep.Tam("max_bina_yasi") + " yaşında");
         switch (Tercih(talep["site_icinde"])) { case true: p.Add("site içinde"); break; case false: p.Add("site dışı"); break; }
         switch (Tercih(talep["esyali"])) { case true: p.Add("eşyalı"); break; case false: p.Add("eşyasız"); break; }
@@ -133,7 +120,7 @@ public static partial class Pp
     }
 
     /// <summary>The office's real-estate trade licence number (setting yetki_belge_no); "" when unset.</summary>
-    public static string YetkiBelgeNo(Uygulama app) => (app.SektorAyarMetin("yetki_belge_no") ?? string.Empty).Trim();
+    public static string YetkiBelgeNo(Uygulama app) => app.SektorAyarMetin("yetki_belge_no").Trim();
 
     /// <summary>
     /// Another open listing with the same location key: province, district, neighbourhood, deal
@@ -155,28 +142,15 @@ public static partial class Pp
     /* ==================== eşleştirme ==================== */
 
     /// <summary>Match score threshold: sector setting eslesme_esigi, default 60.</summary>
-    public static int Esik(Uygulama app)
-    {
-        var ob = Onbellegi(app);
-        if (ob.Esik is { } e) return e;
-        var deger = (int)Math.Clamp(app.SektorAyarTam("eslesme_esigi", 60), 0, 100);
-        ob.Esik = deger;
-        return deger;
-    }
+    public static int Esik(Uygulama app) => Onbellegi(app).Esik ??= (int)app.SektorAyarTam("eslesme_esigi", 60);
 
     /// <summary>Active requests (durum aktif) — the candidates of matching.</summary>
-    public static List<Kayit> AktifTalepler(Uygulama app)
-    {
-        var ob = Onbellegi(app);
-        return ob.AktifTalepler ??= app.Db.Satirlar("SELECT * FROM `talep` WHERE `durum` = 'aktif' ORDER BY `id`").ToList();
-    }
+    public static List<Kayit> AktifTalepler(Uygulama app) =>
+        Onbellegi(app).AktifTalepler ??= app.Db.Satirlar("SELECT * FROM `talep` WHERE `durum` = 'aktif' ORDER BY `id`");
 
     /// <summary>Listings on the market (durum aktif or opsiyonlu) — the candidates of matching.</summary>
-    public static List<Kayit> AktifPortfoyler(Uygulama app)
-    {
-        var ob = Onbellegi(app);
-        return ob.AktifPortfoyler ??= app.Db.Satirlar("SELECT * FROM `portfoy` WHERE `durum` IN ('aktif', 'opsiyonlu') ORDER BY `id`").ToList();
-    }
+    public static List<Kayit> AktifPortfoyler(Uygulama app) =>
+        Onbellegi(app).AktifPortfoyler ??= app.Db.Satirlar("SELECT * FROM `portfoy` WHERE `durum` IN ('aktif', 'opsiyonlu') ORDER BY `id`");
 
     /// <summary>
     /// Scores a listing against a request. Prerequisites: deal kind, property type, province and a
@@ -195,13 +169,13 @@ public static partial class Pp
         if (aranan.Length > 0 && IslemAilesi(portfoy.Metin("islem_turu")) != IslemAilesi(aranan))
         {
             uygun = false;
-            eksik.Add("İşlem türü (" + (IslemTuruAdlari.TryGetValue(portfoy.Metin("islem_turu"), out var pit) ? pit : portfoy.Metin("islem_turu")) + ")");
+            eksik.Add("İşlem türü (" + Etiket(IslemTuruAdlari, portfoy.Metin("islem_turu")) + ")");
         }
         var tipler = ListeAyir(talep["emlak_tipleri"]);
         if (tipler.Count > 0 && !tipler.Contains(portfoy.Metin("emlak_tipi")))
         {
             uygun = false;
-            eksik.Add("Emlak tipi (" + (EmlakTipleri.TryGetValue(portfoy.Metin("emlak_tipi"), out var et) ? et : portfoy.Metin("emlak_tipi")) + ")");
+            eksik.Add("Emlak tipi (" + Etiket(EmlakTipleri, portfoy.Metin("emlak_tipi")) + ")");
         }
         if (Dolu(talep["il"]) && Dolu(portfoy["il"]) && Normal(talep["il"]) != Normal(portfoy["il"]))
         {
@@ -210,11 +184,8 @@ public static partial class Pp
         }
         var fiyat = portfoy.Ondalik("fiyat");
         decimal maxButce = talep.Ondalik("max_butce"), minButce = talep.Ondalik("min_butce");
-        if (maxButce > 0 && fiyat > maxButce * 1.10m)
-        {
-            uygun = false;
-            eksik.Add("Bütçe (%" + Tr.SayiKisa(Yuvarla((fiyat / maxButce - 1m) * 100m, 0)) + " üstünde)");
-        }
+        var butceAsimi = maxButce > 0 && fiyat > maxButce;
+        if (butceAsimi && fiyat > maxButce * 1.10m) uygun = false;
 
         // --- ilçe / mahalle (30) ---
         var ilceler = ListeAyir(talep["ilceler"]).Select(Normal).ToList();
@@ -235,13 +206,10 @@ public static partial class Pp
         }
 
         // --- bütçe (20) ---
-        if (maxButce > 0 && fiyat > maxButce)
+        if (butceAsimi)
         {
-            if (fiyat <= maxButce * 1.10m)
-            {
-                skor += 10;
-                eksik.Add("Bütçe (%" + Tr.SayiKisa(Yuvarla((fiyat / maxButce - 1m) * 100m, 0)) + " üstünde)");
-            }
+            if (fiyat <= maxButce * 1.10m) skor += 10;
+            eksik.Add("Bütçe (%" + Tr.SayiKisa((fiyat / maxButce - 1m) * 100m, 0) + " üstünde)");
         }
         else if (minButce > 0 && fiyat > 0 && fiyat < minButce)
         {
@@ -289,26 +257,20 @@ public static partial class Pp
         return new EslesmeSonucu(uygun, Math.Clamp(skor, 0, 100), eksik);
     }
 
-    /// <summary>evet/hayir/farketmez → true/false/null (1/0 accepted too).</summary>
-    private static bool? Tercih(object? deger) => Normal(deger) switch
+    /// <summary>evet/hayir/farketmez → true/false/null.</summary>
+    private static bool? Tercih(object? deger) => Metin(deger) switch
     {
-        "evet" or "1" or "true" => true,
-        "hayir" or "hayır" or "0" or "false" => false,
+        "evet" => true,
+        "hayir" => false,
         _ => null,
     };
 
     /// <summary>Deal family: devren_ kinds count as the plain kind.</summary>
-    private static string IslemAilesi(string kod) => kod switch
-    {
-        "kiralik" or "devren_kiralik" or "kiralama" => "kiralik",
-        "satilik" or "devren_satilik" or "satis" => "satilik",
-        _ => kod,
-    };
+    private static string IslemAilesi(string kod) => kod.Replace("devren_", string.Empty);
 
     /// <summary>Eligible listings for a request with score at least the floor (threshold by default), best first.</summary>
     public static List<(Kayit Portfoy, EslesmeSonucu Sonuc)> TalepIcinPortfoyler(Uygulama app, Kayit talep, int? altSinir = null)
     {
-        talep = TamSatir(app, "talep", talep, "aranan_islem");
         var sinir = altSinir ?? Esik(app);
         var musteri = talep.Tam("musteri_id");
         var sonuc = new List<(Kayit Portfoy, EslesmeSonucu Sonuc)>();
@@ -325,7 +287,6 @@ public static partial class Pp
     /// <summary>Eligible active requests for a listing with score at least the floor (threshold by default), best first.</summary>
     public static List<(Kayit Talep, EslesmeSonucu Sonuc)> PortfoyIcinTalepler(Uygulama app, Kayit portfoy, int? altSinir = null)
     {
-        portfoy = TamSatir(app, "portfoy", portfoy, "islem_turu");
         var sinir = altSinir ?? Esik(app);
         var sahip = portfoy.Tam("mal_sahibi_id");
         var sonuc = new List<(Kayit Talep, EslesmeSonucu Sonuc)>();
@@ -336,13 +297,6 @@ public static partial class Pp
             if (s.Uygun && s.Skor >= sinir) sonuc.Add((t, s));
         }
         return sonuc.OrderByDescending(x => x.Sonuc.Skor).ThenByDescending(x => x.Talep.Id).ToList();
-    }
-
-    /// <summary>Re-reads a stored row when the given one lacks its columns (e.g. a partial record).</summary>
-    private static Kayit TamSatir(Uygulama app, string tablo, Kayit kayit, string ornekAlan)
-    {
-        if (kayit.Var(ornekAlan) || kayit.Id <= 0) return kayit;
-        return app.Db.Satir("SELECT * FROM `" + tablo + "` WHERE `id` = ?", kayit.Id) ?? kayit;
     }
 
     /// <summary>The match row of a (request, listing) pair, or null.</summary>
@@ -370,12 +324,12 @@ public static partial class Pp
                     app.Kaydet("eslesme", new Kayit
                     {
                         ["talep_id"] = talep.Id, ["portfoy_id"] = portfoyId, ["durum"] = "yeni", ["neden"] = neden,
-                    }, null, null, SessizDenetimsiz);
+                    }, null, null, KaydetSecenek.DenetimsizSecenek);
                     adet++;
                 }
                 else if (neden == "fiyat_dususu" && es.Metin("durum") is "gonderildi" or "ilgilenmedi" or "yeni")
                 {
-                    app.Kaydet("eslesme", new Kayit { ["durum"] = "yeni", ["neden"] = neden }, es.Id, null, SessizDenetimsiz);
+                    app.Kaydet("eslesme", new Kayit { ["durum"] = "yeni", ["neden"] = neden }, es.Id, null, KaydetSecenek.DenetimsizSecenek);
                     adet++;
                 }
             }
@@ -401,19 +355,12 @@ public static partial class Pp
                 app.Kaydet("eslesme", new Kayit
                 {
                     ["talep_id"] = talepId, ["portfoy_id"] = portfoy.Id, ["durum"] = "yeni", ["neden"] = "yeni_talep",
-                }, null, null, SessizDenetimsiz);
+                }, null, null, KaydetSecenek.DenetimsizSecenek);
                 adet++;
             }
         });
         return adet;
     }
-
-    private static readonly Dictionary<string, string> KanalAdlari = new()
-    {
-        ["whatsapp"] = "WhatsApp",
-        ["telefon"] = "Telefon",
-        ["secki"] = "Portföy seçkisi",
-    };
 
     /// <summary>
     /// Records that listings were sent to the request's customer on a channel: each pair's match
@@ -432,40 +379,40 @@ public static partial class Pp
                 var portfoy = app.Db.Satir("SELECT `id`, `portfoy_no` FROM `portfoy` WHERE `id` = ?", pid);
                 if (portfoy is null) continue;
                 var es = EslesmeBul(app, talepId, pid);
+                var kayit = new Kayit
+                {
+                    ["durum"] = es?.Metin("durum") == "teklif_verildi" ? "teklif_verildi" : "gonderildi",
+                    ["gonderim_kanali"] = kanal,
+                    // A match already sent keeps its first send time (commission evidence).
+                    ["gonderim_tarihi"] = Dolu(es?["gonderim_tarihi"]) ? es!["gonderim_tarihi"] : Tr.Simdi(),
+                };
+                // A pair the user sent without a notification is a hand-made match.
                 if (es is null)
-                    app.Kaydet("eslesme", new Kayit
-                    {
-                        // A pair the user sent without a notification is a hand-made match.
-                        ["talep_id"] = talepId, ["portfoy_id"] = pid, ["durum"] = "gonderildi", ["gonderim_kanali"] = kanal, ["neden"] = "manuel",
-                    }, null, null, SessizDenetimsiz);
-                else
-                    app.Kaydet("eslesme", new Kayit
-                    {
-                        ["durum"] = es.Metin("durum") == "teklif_verildi" ? "teklif_verildi" : "gonderildi",
-                        ["gonderim_kanali"] = kanal,
-                        // A match already sent keeps its first send time (commission evidence).
-                        ["gonderim_tarihi"] = Dolu(es["gonderim_tarihi"]) ? es["gonderim_tarihi"] : SuAn(),
-                    }, es.Id, null, SessizDenetimsiz);
+                {
+                    kayit["talep_id"] = talepId;
+                    kayit["portfoy_id"] = pid;
+                    kayit["neden"] = "manuel";
+                }
+                app.Kaydet("eslesme", kayit, es?.Id, null, KaydetSecenek.DenetimsizSecenek);
                 numaralar.Add(Dolu(portfoy["portfoy_no"]) ? portfoy.Metin("portfoy_no") : "#" + pid.ToString(Kultur));
             }
         });
         if (numaralar.Count == 0) return 0;
 
-        var kanalAdi = KanalAdlari.TryGetValue(kanal, out var ka) ? ka : kanal;
-        var simdi = SuAn();
-        var musteriId = Dolu(talep["musteri_id"]) ? talep.Tam("musteri_id") : (long?)null;
-        var danisman = BenimDanisman(app) ?? (Dolu(talep["sorumlu_danisman_id"]) ? talep.Tam("sorumlu_danisman_id") : null);
+        var kanalAdi = app.Goster("eslesme", "gonderim_kanali", kanal);
+        var simdi = Tr.Simdi();
+        var musteriId = talep.TamVeyaNull("musteri_id");
         Sistemde(() => app.Kaydet("aktivite", new Kayit
         {
-            ["baslik"] = Kisalt("Portföy gönderimi (" + kanalAdi + "): " + string.Join(", ", numaralar), 150),
+            ["baslik"] = Tr.Kisalt("Portföy gönderimi (" + kanalAdi + "): " + string.Join(", ", numaralar), 150),
             ["tur"] = kanal switch { "whatsapp" => "whatsapp", "telefon" => "arama", _ => "diger" },
             ["baslangic"] = simdi,
             ["durum"] = "tamamlandi",
             ["musteri_id"] = musteriId,
             ["talep_id"] = talepId,
-            ["danisman_id"] = danisman,
-            ["sonuc_notu"] = numaralar.Count + " portföy " + kanalAdi + " ile gönderildi (talep " + talep.Metin("talep_no") + "): " + string.Join(", ", numaralar) + ".",
-        }, null, null, SessizKayit));
+            ["danisman_id"] = BenimDanisman(app) ?? talep.TamVeyaNull("sorumlu_danisman_id"),
+            ["sonuc_notu"] = numaralar.Count + " portföy gönderildi (" + kanalAdi + ", talep " + talep.Metin("talep_no") + "): " + string.Join(", ", numaralar) + ".",
+        }, null, null, KaydetSecenek.SessizSecenek));
         TemasGuncelle(app, musteriId, talepId, simdi);
         OnbellekSifirla();
         return numaralar.Count;
@@ -478,7 +425,6 @@ public static partial class Pp
     public static void PortfoyKapandi(Uygulama app, Kayit portfoy)
     {
         var pid = portfoy.Id;
-        if (pid <= 0) return;
         app.Db.Sorgu("UPDATE `eslesme` SET `durum` = 'kapandi' WHERE `portfoy_id` = ? AND COALESCE(`durum`, '') <> 'kapandi'", pid);
         app.Db.Sorgu("UPDATE `teklif` SET `durum` = 'red' WHERE `portfoy_id` = ? AND `durum` IN ('verildi', 'mal_sahibine_iletildi', 'karsi_teklif')", pid);
         app.Db.Sorgu("UPDATE `yetki_sozlesmesi` SET `durum` = 'sonuclandi' WHERE `portfoy_id` = ? AND `durum` = 'imzali'", pid);

@@ -10,6 +10,9 @@ public static partial class Pp
 {
     /* ==================== yetki sözleşmesi ==================== */
 
+    /// <summary>SQL condition: the row's baslangic–bitis term (either end may be empty) covers [?, ?].</summary>
+    private const string Kapsar = "COALESCE(`baslangic`, '') <= ? AND (COALESCE(`bitis`, '') = '' OR `bitis` >= ?)";
+
     /// <summary>
     /// An authority contract of the listing whose status is one of <paramref name="durumlar"/>
     /// (imzali when none given) and, when a date is given, whose term covers it. The one ending
@@ -25,7 +28,7 @@ public static partial class Pp
         var gun = Gun(tarih);
         if (gun.Length > 0)
         {
-            sql += " AND (`baslangic` IS NULL OR `baslangic` = '' OR `baslangic` <= ?) AND (`bitis` IS NULL OR `bitis` = '' OR `bitis` >= ?)";
+            sql += " AND " + Kapsar;
             p.Add(gun);
             p.Add(gun);
         }
@@ -40,14 +43,11 @@ public static partial class Pp
     /// </summary>
     public static void PortfoyYetkiYenile(Uygulama app, long portfoyId)
     {
-        if (portfoyId <= 0) return;
-        if (app.Db.DegerTam("SELECT COUNT(*) FROM `portfoy` WHERE `id` = ?", portfoyId) == 0) return;
         var bugun = Tr.Bugun();
         // Valid = signed and covering today; a sole-agency contract wins over a general one, then
         // the one ending last.
         var yetki = app.Db.Satir(
-            "SELECT * FROM `yetki_sozlesmesi` WHERE `portfoy_id` = ? AND `durum` = 'imzali' " +
-            "AND (`baslangic` IS NULL OR `baslangic` = '' OR `baslangic` <= ?) AND (`bitis` IS NULL OR `bitis` = '' OR `bitis` >= ?) " +
+            "SELECT * FROM `yetki_sozlesmesi` WHERE `portfoy_id` = ? AND `durum` = 'imzali' AND " + Kapsar + " " +
             "ORDER BY CASE WHEN `yetki_tipi` = 'tek_yetkili' THEN 0 ELSE 1 END, COALESCE(`bitis`, '9999-12-31') DESC, `id` DESC LIMIT 1",
             portfoyId, bugun, bugun);
 
@@ -88,7 +88,6 @@ public static partial class Pp
     /// <summary>Recounts the listing's showings (lines of showing certificates); SQL write of a system field.</summary>
     public static void PortfoyGosterimYenile(Uygulama app, long portfoyId)
     {
-        if (portfoyId <= 0) return;
         app.Db.Sorgu("UPDATE `portfoy` SET `gosterim_sayisi` = (SELECT COUNT(*) FROM `yer_gosterme_kalem` WHERE `portfoy_id` = ?) WHERE `id` = ?",
             portfoyId, portfoyId);
     }
@@ -102,17 +101,14 @@ public static partial class Pp
         var pids = new HashSet<long>(app.Db.KolonTam("SELECT `portfoy_id` FROM `yer_gosterme_kalem` WHERE `yer_gosterme_id` = ?", yerGosterme.Id));
         if (eski is not null && GeciciAl("yg_eski#" + eski.Id) is IEnumerable<long> onceki)
             pids.UnionWith(onceki);
-        foreach (var pid in pids.Where(x => x > 0))
+        foreach (var pid in pids)
             PortfoyGosterimYenile(app, pid);
 
+        // Contact time never goes into the future.
         var tarih = Metin(yerGosterme["tarih"]);
-        if (tarih.Length > 0)
-        {
-            var simdi = SuAn();
-            var zaman = string.CompareOrdinal(tarih, simdi) < 0 ? tarih : simdi;
-            TemasGuncelle(app, Dolu(yerGosterme["musteri_id"]) ? yerGosterme.Tam("musteri_id") : null,
-                Dolu(yerGosterme["talep_id"]) ? yerGosterme.Tam("talep_id") : null, zaman);
-        }
+        var simdi = Tr.Simdi();
+        TemasGuncelle(app, yerGosterme.TamVeyaNull("musteri_id"), yerGosterme.TamVeyaNull("talep_id"),
+            string.CompareOrdinal(tarih, simdi) < 0 ? tarih : simdi);
     }
 
     /// <summary>
@@ -128,7 +124,7 @@ public static partial class Pp
         if (talepId is > 0)
         {
             var gun = Gun(zaman);
-            var takip = gun.Length > 0 ? GunEkle(gun, (int)app.SektorAyarTam("soguma_gunu", 14L)) : null;
+            var takip = gun.Length > 0 ? Tr.TarihEkle(gun, (int)app.SektorAyarTam("soguma_gunu", 14L)) : null;
             app.Db.Sorgu("UPDATE `talep` SET `son_temas` = ?, `takip_tarihi` = COALESCE(?, `takip_tarihi`) WHERE `id` = ? AND (`son_temas` IS NULL OR `son_temas` < ?)",
                 zaman, takip, talepId.Value, zaman);
         }
@@ -190,12 +186,6 @@ public static partial class Pp
             .ToDictionary(x => x.Key, x => x.Value);
     }
 
-    private static readonly Dictionary<string, string> YetkiDurumAdlari = new()
-    {
-        ["taslak"] = "taslak", ["imzali"] = "imzalı", ["suresi_doldu"] = "süresi doldu",
-        ["feshedildi"] = "feshedildi", ["sonuclandi"] = "sonuçlandı",
-    };
-
     /// <summary>
     /// The commission-evidence timeline of a listing and a customer from documented records only:
     /// authority contracts, sends, showings, completed activities, offers and closings, in time
@@ -211,22 +201,20 @@ public static partial class Pp
         {
             var tip = y.Metin("yetki_tipi") == "tek_yetkili" ? "Tek yetkili" : "Genel";
             var ayrinti = tip + " yetki · " + Tr.TarihBicim(y["baslangic"]) + " – " + Tr.TarihBicim(y["bitis"])
-                + " · " + (YetkiDurumAdlari.TryGetValue(y.Metin("durum"), out var da) ? da : y.Metin("durum"))
+                + " · " + Tr.TrKucuk(app.Goster("yetki_sozlesmesi", "durum", y["durum"]))
                 + (Dolu(y["imzali_belge"]) ? " · ıslak imzalı tarama var" : " · ıslak imzalı tarama yüklenmemiş")
                 + (Dolu(y["eids_yetkisi_verildi"]) ? " · EİDS yetkisi verildi" : string.Empty);
             olaylar.Add(new DelilOlayi(Gun(y["baslangic"]) is { Length: > 0 } yb ? yb + " 00:00:00" : y.Metin("olusturma"), "yetki", "Yazılı yetki sözleşmesi " + y.Metin("sozlesme_no"), ayrinti, y.Metin("sozlesme_no")));
         }
 
-        var temaslar = new List<string>();
         foreach (var e in app.Db.Satirlar(
             "SELECT e.*, t.`talep_no` FROM `eslesme` e LEFT JOIN `talep` t ON t.`id` = e.`talep_id` " +
             "WHERE e.`portfoy_id` = ? AND COALESCE(e.`musteri_id`, t.`musteri_id`) = ? AND e.`gonderim_tarihi` IS NOT NULL AND e.`gonderim_tarihi` <> ''",
             portfoyId, musteriId))
         {
-            var kanal = KanalAdlari.TryGetValue(e.Metin("gonderim_kanali"), out var ka) ? ka : (Dolu(e["gonderim_kanali"]) ? e.Metin("gonderim_kanali") : "kanal belirtilmemiş");
+            var kanal = Dolu(e["gonderim_kanali"]) ? app.Goster("eslesme", "gonderim_kanali", e["gonderim_kanali"]) : "kanal belirtilmemiş";
             olaylar.Add(new DelilOlayi(e.Metin("gonderim_tarihi"), "gonderim", "Portföy kişiye gönderildi (" + kanal + ")",
                 "Talep " + e.Metin("talep_no") + (Dolu(e["skor"]) ? " · eşleşme puanı " + e.Tam("skor") : string.Empty), e.Metin("talep_no")));
-            temaslar.Add(e.Metin("gonderim_tarihi"));
         }
 
         var onayliGosterme = false;
@@ -240,41 +228,39 @@ public static partial class Pp
             var tarih = g.Metin("tarih");
             if (tarih.Length == 10) tarih += " " + (Dolu(g["gosterim_saati"]) ? g.Metin("gosterim_saati") + ":00" : "12:00:00");
             var ayrinti = (imza ? "İmzalı" : onay ? "Müşteri beyanı onaylı" : "Onay ve imza yok")
-                + (Dolu(g["sonuc"]) ? " · sonuç: " + Etiket(app, "yer_gosterme_kalem", "sonuc", g["sonuc"]) : string.Empty)
+                + (Dolu(g["sonuc"]) ? " · sonuç: " + app.Goster("yer_gosterme_kalem", "sonuc", g["sonuc"]) : string.Empty)
                 + (Dolu(g["musteri_yorumu"]) ? " · \"" + g.Metin("musteri_yorumu") + "\"" : string.Empty);
             olaylar.Add(new DelilOlayi(tarih, "gosterme", "Taşınmaz gösterme belgesi " + g.Metin("belge_no"), ayrinti, g.Metin("belge_no")));
-            temaslar.Add(tarih);
         }
 
         foreach (var a in app.Db.Satirlar(
             "SELECT * FROM `aktivite` WHERE `musteri_id` = ? AND `portfoy_id` = ? AND `durum` = 'tamamlandi' ORDER BY `baslangic`, `id`", musteriId, portfoyId))
         {
             olaylar.Add(new DelilOlayi(a.Metin("baslangic"), "aktivite", a.Metin("baslik"),
-                Etiket(app, "aktivite", "tur", a["tur"]) + (Dolu(a["sonuc_notu"]) ? " · " + a.Metin("sonuc_notu") : string.Empty), string.Empty));
+                app.Goster("aktivite", "tur", a["tur"]) + (Dolu(a["sonuc_notu"]) ? " · " + a.Metin("sonuc_notu") : string.Empty), string.Empty));
         }
 
-        var ilkTeklifIslem = (string?)null;
         foreach (var t in app.Db.Satirlar(
             "SELECT * FROM `teklif` WHERE `portfoy_id` = ? AND `alici_id` = ? ORDER BY `teklif_tarihi`, `id`", portfoyId, musteriId))
         {
             var tarih = Gun(t["teklif_tarihi"]) is { Length: > 0 } tg ? tg + " 12:00:00" : t.Metin("olusturma");
-            olaylar.Add(new DelilOlayi(tarih, "teklif", "Teklif " + t.Metin("teklif_no") + ": " + Para(t.Ondalik("teklif_tutari")),
-                "Durum: " + Etiket(app, "teklif", "durum", t["durum"]) + (Dolu(t["odeme_sekli"]) ? " · ödeme: " + Etiket(app, "teklif", "odeme_sekli", t["odeme_sekli"]) : string.Empty), t.Metin("teklif_no")));
-            if (ilkTeklifIslem is null || string.CompareOrdinal(tarih, ilkTeklifIslem) < 0) ilkTeklifIslem = tarih;
+            olaylar.Add(new DelilOlayi(tarih, "teklif", "Teklif " + t.Metin("teklif_no") + ": " + Tr.ParaBicim(t.Ondalik("teklif_tutari")),
+                "Durum: " + app.Goster("teklif", "durum", t["durum"]) + (Dolu(t["odeme_sekli"]) ? " · ödeme: " + app.Goster("teklif", "odeme_sekli", t["odeme_sekli"]) : string.Empty), t.Metin("teklif_no")));
         }
         foreach (var i in app.Db.Satirlar(
             "SELECT * FROM `islem` WHERE `portfoy_id` = ? AND `alici_id` = ? ORDER BY `islem_tarihi`, `id`", portfoyId, musteriId))
         {
             var tarih = Gun(i["islem_tarihi"]) is { Length: > 0 } ig ? ig + " 18:00:00" : i.Metin("olusturma");
-            olaylar.Add(new DelilOlayi(tarih, "islem", "Kapanış " + i.Metin("islem_no") + " (" + Etiket(app, "islem", "durum", i["durum"]) + ")",
-                "İşlem bedeli " + Para(i.Ondalik("islem_bedeli")) + " · hizmet bedeli " + Para(i.Ondalik("toplam_hizmet_bedeli")) + " + KDV",
+            olaylar.Add(new DelilOlayi(tarih, "islem", "Kapanış " + i.Metin("islem_no") + " (" + app.Goster("islem", "durum", i["durum"]) + ")",
+                "İşlem bedeli " + Tr.ParaBicim(i.Ondalik("islem_bedeli")) + " · hizmet bedeli " + Tr.ParaBicim(i.Ondalik("toplam_hizmet_bedeli")) + " + KDV",
                 i.Metin("islem_no")));
-            if (ilkTeklifIslem is null || string.CompareOrdinal(tarih, ilkTeklifIslem) < 0) ilkTeklifIslem = tarih;
         }
 
-        olaylar = olaylar.Select((o, n) => (o, n)).OrderBy(x => x.o.Tarih, StringComparer.Ordinal).ThenBy(x => x.n).Select(x => x.o).ToList();
-        var ilkTemas = olaylar.Where(o => o.Tur != "yetki").Select(o => o.Tarih).FirstOrDefault();
-        var ilkBelgeli = temaslar.OrderBy(x => x, StringComparer.Ordinal).FirstOrDefault();
+        // OrderBy is stable: events at the same time keep the order above.
+        olaylar = olaylar.OrderBy(o => o.Tarih, StringComparer.Ordinal).ToList();
+        var ilkTemas = olaylar.FirstOrDefault(o => o.Tur != "yetki")?.Tarih;
+        var ilkBelgeli = olaylar.FirstOrDefault(o => o.Tur is "gonderim" or "gosterme")?.Tarih;
+        var ilkTeklifIslem = olaylar.FirstOrDefault(o => o.Tur is "teklif" or "islem")?.Tarih;
 
         string karar, ozet;
         if (ilkBelgeli is null)
@@ -284,10 +270,9 @@ public static partial class Pp
         }
         else
         {
-            var gun = Gun(ilkTemas ?? ilkBelgeli);
-            var kapsayan = sozlesmeler.Any(y =>
-                (Metin(y["baslangic"]).Length == 0 || string.CompareOrdinal(Gun(y["baslangic"]), gun) <= 0)
-                && (Metin(y["bitis"]).Length == 0 || string.CompareOrdinal(Gun(y["bitis"]), gun) >= 0));
+            var gun = Gun(ilkTemas);
+            var kapsayan = sozlesmeler.Any(y => string.CompareOrdinal(Gun(y["baslangic"]), gun) <= 0
+                && Gun(y["bitis"]) is var bitis && (bitis.Length == 0 || string.CompareOrdinal(bitis, gun) >= 0));
             var once = ilkTeklifIslem is null || string.CompareOrdinal(ilkBelgeli, ilkTeklifIslem) <= 0;
             var eksikler = new List<string>();
             if (!kapsayan) eksikler.Add("ilk temas tarihini kapsayan yazılı yetki sözleşmesi yok");
@@ -307,13 +292,6 @@ public static partial class Pp
         return new DelilSonucu(olaylar, karar, ozet, ilkTemas!);
     }
 
-    /// <summary>Display label of a choice value (the code itself when the schema has none).</summary>
-    private static string Etiket(Uygulama app, string varlik, string alan, object? deger)
-    {
-        var etiket = app.Goster(varlik, alan, deger);
-        return string.IsNullOrWhiteSpace(etiket) ? Metin(deger).Replace('_', ' ') : etiket.Trim();
-    }
-
     /* ==================== kapanış, hizmet bedeli, paylar ==================== */
 
     /// <summary>Default buyer/seller fee rates: sale 2 % / 2 % of the price, rental 50 % / 50 % of a month's rent (sector settings).</summary>
@@ -327,23 +305,23 @@ public static partial class Pp
     {
         var bedel = islem.Ondalik("islem_bedeli");
         return islem.Metin("islem_turu") == "kiralama"
-            ? Yuvarla(bedel * app.SektorAyarOndalik("kira_tavani_ay", 1m), 2)
-            : Yuvarla(bedel * app.SektorAyarOndalik("satis_tavani", 4m) / 100m, 2);
+            ? Yuvarla(bedel * app.SektorAyarOndalik("kira_tavani_ay", 1m))
+            : Yuvarla(bedel * app.SektorAyarOndalik("satis_tavani", 4m) / 100m);
     }
 
     /// <summary>Null when the total fee is within the legal ceiling (0.01 tolerance), otherwise the refusal message.</summary>
     public static string? TavanHatasi(Uygulama app, Kayit islem)
     {
         var tavan = Tavan(app, islem);
-        var toplam = islem.Var("toplam_hizmet_bedeli") && islem["toplam_hizmet_bedeli"] is not null
+        var toplam = islem["toplam_hizmet_bedeli"] is not null
             ? islem.Ondalik("toplam_hizmet_bedeli")
-            : Yuvarla(islem.Ondalik("islem_bedeli") * (islem.Ondalik("alici_hizmet_orani") + islem.Ondalik("satici_hizmet_orani")) / 100m, 2);
+            : Yuvarla(islem.Ondalik("islem_bedeli") * (islem.Ondalik("alici_hizmet_orani") + islem.Ondalik("satici_hizmet_orani")) / 100m);
         if (toplam <= tavan + 0.01m) return null;
         var kural = islem.Metin("islem_turu") == "kiralama"
             ? Tr.SayiKisa(app.SektorAyarOndalik("kira_tavani_ay", 1m)) + " aylık kira"
             : "işlem bedelinin %" + Tr.SayiKisa(app.SektorAyarOndalik("satis_tavani", 4m));
-        return "Toplam hizmet bedeli (" + Para(toplam) + ") yasal tavanı aşıyor: yasal tavan " + kural + " = "
-            + Para(tavan) + " (KDV hariç, alıcı ve satıcıdan alınan toplam).";
+        return "Toplam hizmet bedeli (" + Tr.ParaBicim(toplam) + ") yasal tavanı aşıyor: yasal tavan " + kural + " = "
+            + Tr.ParaBicim(tavan) + " (KDV hariç, alıcı ve satıcıdan alınan toplam).";
     }
 
     /// <summary>
@@ -354,34 +332,18 @@ public static partial class Pp
     public static List<Kayit> PaylasimSablonu(Uygulama app, long? getirenId, long? satanId, long? liderId, decimal liderOran)
     {
         var satirlar = new List<Kayit>();
-        decimal KartOrani(long id, string alan, string ayar, decimal varsayilan)
+        void Ekle(long? id, string rol, decimal oran) => satirlar.Add(new Kayit
         {
-            var kart = app.Db.Satir("SELECT `" + alan + "` FROM `danisman` WHERE `id` = ?", id);
-            return kart is not null && Dolu(kart[alan]) ? kart.Ondalik(alan) : app.SektorAyarOndalik(ayar, varsayilan);
-        }
-        if (getirenId is > 0)
-            satirlar.Add(new Kayit
-            {
-                ["danisman_id"] = getirenId.Value, ["rol"] = "portfoy_getiren",
-                ["oran_yuzde"] = KartOrani(getirenId.Value, "varsayilan_getiren_orani", "getiren_payi", 20m), ["odeme_durumu"] = "bekliyor",
-            });
-        if (satanId is > 0)
-            satirlar.Add(new Kayit
-            {
-                ["danisman_id"] = satanId.Value, ["rol"] = "satisi_yapan",
-                ["oran_yuzde"] = KartOrani(satanId.Value, "varsayilan_satis_orani", "satan_payi", 30m), ["odeme_durumu"] = "bekliyor",
-            });
-        if (liderId is > 0)
-            satirlar.Add(new Kayit
-            {
-                ["danisman_id"] = liderId.Value, ["rol"] = "ekip_lideri", ["oran_yuzde"] = Yuvarla(liderOran, 2), ["odeme_durumu"] = "bekliyor",
-            });
-        // The office takes the rest; it never goes below zero (an excess is refused when the deal is saved).
-        var toplam = satirlar.Sum(k => k.Ondalik("oran_yuzde"));
-        satirlar.Add(new Kayit
-        {
-            ["danisman_id"] = null, ["rol"] = "ofis", ["oran_yuzde"] = Yuvarla(Math.Max(0m, 100m - toplam), 2), ["odeme_durumu"] = "bekliyor", ["aciklama"] = "Ofis payı",
+            ["danisman_id"] = id, ["rol"] = rol, ["oran_yuzde"] = Yuvarla(oran), ["odeme_durumu"] = "bekliyor",
         });
+        decimal KartOrani(long id, string alan, string ayar, decimal varsayilan) =>
+            app.Db.DegerOndalik("SELECT `" + alan + "` FROM `danisman` WHERE `id` = ?", id) is var oran && oran != 0 ? oran : app.SektorAyarOndalik(ayar, varsayilan);
+        if (getirenId is > 0) Ekle(getirenId, "portfoy_getiren", KartOrani(getirenId.Value, "varsayilan_getiren_orani", "getiren_payi", 20m));
+        if (satanId is > 0) Ekle(satanId, "satisi_yapan", KartOrani(satanId.Value, "varsayilan_satis_orani", "satan_payi", 30m));
+        if (liderId is > 0) Ekle(liderId, "ekip_lideri", liderOran);
+        // The office takes the rest; it never goes below zero (an excess is refused when the deal is saved).
+        Ekle(null, "ofis", Math.Max(0m, 100m - satirlar.Sum(k => k.Ondalik("oran_yuzde"))));
+        satirlar[^1]["aciklama"] = "Ofis payı";
         return satirlar;
     }
 
@@ -394,13 +356,12 @@ public static partial class Pp
     public static void IslemSonrasi(Uygulama app, Kayit islem, Kayit? eski)
     {
         var id = islem.Id;
-        if (id <= 0) return;
         var kayit = app.Db.Satir("SELECT * FROM `islem` WHERE `id` = ?", id) ?? islem;
-        var net = kayit.Var("ofis_net_hizmet") && kayit["ofis_net_hizmet"] is not null
+        var net = kayit["ofis_net_hizmet"] is not null
             ? kayit.Ondalik("ofis_net_hizmet")
             : kayit.Ondalik("toplam_hizmet_bedeli") - kayit.Ondalik("ortak_ofis_tutari");
         foreach (var pay in app.Db.Satirlar("SELECT `id`, `oran_yuzde` FROM `komisyon_paylasim` WHERE `islem_id` = ?", id))
-            app.Db.Sorgu("UPDATE `komisyon_paylasim` SET `tutar` = ? WHERE `id` = ?", Sayi(Yuvarla(net * pay.Ondalik("oran_yuzde") / 100m, 2)), pay.Id);
+            app.Db.Sorgu("UPDATE `komisyon_paylasim` SET `tutar` = ? WHERE `id` = ?", Yuvarla(net * pay.Ondalik("oran_yuzde") / 100m), pay.Id);
         IslemTahsilatYenile(app, id);
 
         var durum = kayit.Metin("durum");
@@ -408,7 +369,7 @@ public static partial class Pp
         var pid = kayit.Tam("portfoy_id");
         var portfoyDurumu = pid > 0 ? app.Db.DegerMetin("SELECT `durum` FROM `portfoy` WHERE `id` = ?", pid) : null;
         void PortfoyDurumu(string yeni) =>
-            Sistemde(() => app.Kaydet("portfoy", new Kayit { ["durum"] = yeni }, pid, null, SessizKayit));
+            Sistemde(() => app.Kaydet("portfoy", new Kayit { ["durum"] = yeni }, pid, null, KaydetSecenek.SessizSecenek));
 
         if (durum is "kaporali" or "tapu_bekliyor")
         {
@@ -417,13 +378,13 @@ public static partial class Pp
         else if (durum == "tamamlandi" && eskiDurum != "tamamlandi")
         {
             var kiralama = kayit.Metin("islem_turu") == "kiralama";
-            if (portfoyDurumu is not null && portfoyDurumu is not ("satildi" or "kiralandi"))
+            if (portfoyDurumu is not (null or "satildi" or "kiralandi"))
                 PortfoyDurumu(kiralama ? "kiralandi" : "satildi");
             if (Dolu(kayit["alici_id"]))
                 foreach (var tid in app.Db.KolonTam("SELECT `id` FROM `talep` WHERE `musteri_id` = ? AND `durum` = 'aktif' AND `aranan_islem` = ?",
                              kayit.Tam("alici_id"), kiralama ? "kiralik" : "satilik"))
-                    Sistemde(() => app.Kaydet("talep", new Kayit { ["durum"] = "sonuclandi" }, tid, null, SessizKayit));
-            var vade = GunEkle(Tr.Bugun(), (int)app.SektorAyarTam("prim_vadesi", 15L));
+                    Sistemde(() => app.Kaydet("talep", new Kayit { ["durum"] = "sonuclandi" }, tid, null, KaydetSecenek.SessizSecenek));
+            var vade = Tr.TarihEkle(Tr.Bugun(), (int)app.SektorAyarTam("prim_vadesi", 15L));
             app.Db.Sorgu("UPDATE `komisyon_paylasim` SET `odeme_vadesi` = ? WHERE `islem_id` = ?", vade, id);
         }
         else if (durum == "iptal" && eskiDurum != "iptal")
@@ -440,8 +401,8 @@ public static partial class Pp
         var islem = app.Db.Satir("SELECT `id`, `toplam_hizmet_bedeli`, `kdv_tutari` FROM `islem` WHERE `id` = ?", islemId);
         if (islem is null) return;
         var tahsil = Yuvarla(app.Db.DegerOndalik(
-            "SELECT COALESCE(SUM(`tutar`), 0) FROM `tahsilat` WHERE `islem_id` = ? AND `tur` = 'hizmet_bedeli'", islemId), 2);
-        var kalan = Yuvarla(islem.Ondalik("toplam_hizmet_bedeli") + islem.Ondalik("kdv_tutari") - tahsil, 2);
-        app.Db.Sorgu("UPDATE `islem` SET `tahsil_edilen` = ?, `kalan_alacak` = ? WHERE `id` = ?", Sayi(tahsil), Sayi(kalan), islemId);
+            "SELECT COALESCE(SUM(`tutar`), 0) FROM `tahsilat` WHERE `islem_id` = ? AND `tur` = 'hizmet_bedeli'", islemId));
+        var kalan = Yuvarla(islem.Ondalik("toplam_hizmet_bedeli") + islem.Ondalik("kdv_tutari") - tahsil);
+        app.Db.Sorgu("UPDATE `islem` SET `tahsil_edilen` = ?, `kalan_alacak` = ? WHERE `id` = ?", tahsil, kalan, islemId);
     }
 }

@@ -12,38 +12,34 @@ public static partial class Pp
     /* ==================== dönem ve vade ==================== */
 
     /// <summary>True for a yyyy-MM period with a real month.</summary>
-    public static bool DonemGecerli(object? donem)
-    {
-        var d = Metin(donem);
-        if (d.Length != 7 || d[4] != '-') return false;
-        return DateTime.TryParseExact(d + "-01", "yyyy-MM-dd", Kultur, DateTimeStyles.None, out _);
-    }
+    public static bool DonemGecerli(object? donem) =>
+        Metin(donem) is { Length: 7 } d && DateTime.TryParseExact(d, "yyyy-MM", Kultur, DateTimeStyles.None, out _);
+
+    /// <summary>First day of a period; refused when it is not yyyy-MM.</summary>
+    private static DateTime DonemBasi(string donem) => DonemGecerli(donem)
+        ? DateTime.ParseExact(donem, "yyyy-MM", Kultur)
+        : throw new Hata("Dönem YYYY-AA biçiminde olmalı: " + donem);
 
     /// <summary>Readable period name, e.g. "Mart 2025"; the raw text when it is not a period.</summary>
     public static string DonemAdi(object? donem)
     {
         var d = Metin(donem);
-        if (d.Length >= 7 && DonemGecerli(d[..7]))
-            return AyAdlari[int.Parse(d.Substring(5, 2), Kultur) - 1] + " " + d[..4];
-        return d;
+        return d.Length >= 7 && DonemGecerli(d[..7]) ? Tr.AyAdi(int.Parse(d[5..7], Kultur)) + " " + d[..4] : d;
     }
 
     /// <summary>Due date of a period for a payment day, the day limited to the month's length.</summary>
     public static string Vade(string donem, long odemeGunu)
     {
-        if (!DonemGecerli(donem)) throw new Hata("Dönem YYYY-AA biçiminde olmalı: " + donem);
-        var ilk = DateTime.ParseExact(donem + "-01", "yyyy-MM-dd", Kultur);
-        var gun = (int)Math.Clamp(odemeGunu <= 0 ? 5 : odemeGunu, 1, DateTime.DaysInMonth(ilk.Year, ilk.Month));
-        return TarihYaz(new DateTime(ilk.Year, ilk.Month, gun));
+        var ilk = DonemBasi(donem);
+        return Gun(ilk.AddDays(Math.Clamp(odemeGunu, 1, DateTime.DaysInMonth(ilk.Year, ilk.Month)) - 1));
     }
 
     /// <summary>Lease end: start + N months − 1 day (a 12-month lease from 1 January ends on 31 December); null when an input is missing.</summary>
     public static string? KiraBitis(object? baslangic, object? sureAy)
     {
-        var bas = TarihCozumle(Metin(baslangic));
-        var ay = Dolu(sureAy) ? Cevir.Tam(sureAy) : 0;
-        if (bas is null || ay <= 0) return null;
-        return TarihYaz(bas.Value.AddMonths((int)Math.Min(ay, 1200)).AddDays(-1));
+        var bas = Tr.TarihAl(baslangic);
+        var ay = Cevir.Tam(sureAy);
+        return bas is null || ay <= 0 ? null : Gun(bas.Value.AddMonths((int)ay).AddDays(-1));
     }
 
     /// <summary>Next yearly increase: 12 months after the last increase, or after the start.</summary>
@@ -63,21 +59,17 @@ public static partial class Pp
     /// </summary>
     public static int KiraTahakkukOlustur(Uygulama app, string donem, IEnumerable<long>? sozlesmeIdleri = null)
     {
-        if (!DonemGecerli(donem)) throw new Hata("Dönem YYYY-AA biçiminde olmalı: " + donem);
-        var ilk = donem + "-01";
-        var ilkGun = DateTime.ParseExact(ilk, "yyyy-MM-dd", Kultur);
-        var son = TarihYaz(new DateTime(ilkGun.Year, ilkGun.Month, DateTime.DaysInMonth(ilkGun.Year, ilkGun.Month)));
+        var ilk = DonemBasi(donem);
         var secili = sozlesmeIdleri?.ToHashSet();
         var adet = 0;
-        foreach (var s in app.Db.Satirlar(
-            "SELECT `id` FROM `kira_sozlesmesi` WHERE `durum` IN ('aktif', 'tahliye_bildirildi') " +
-            "AND (`baslangic` IS NULL OR `baslangic` = '' OR `baslangic` <= ?) AND (`bitis` IS NULL OR `bitis` = '' OR `bitis` >= ?) ORDER BY `id`",
-            son, ilk))
+        foreach (var id in app.Db.KolonTam(
+            "SELECT `id` FROM `kira_sozlesmesi` WHERE `durum` IN ('aktif', 'tahliye_bildirildi') AND " + Kapsar + " ORDER BY `id`",
+            Gun(ilk.AddMonths(1).AddDays(-1)), Gun(ilk)))
         {
-            if (secili is not null && !secili.Contains(s.Id)) continue;
-            if (app.Db.DegerTam("SELECT COUNT(*) FROM `kira_tahakkuk` WHERE `kira_sozlesmesi_id` = ? AND `donem` = ?", s.Id, donem) > 0) continue;
+            if (secili is not null && !secili.Contains(id)) continue;
+            if (app.Db.DegerTam("SELECT COUNT(*) FROM `kira_tahakkuk` WHERE `kira_sozlesmesi_id` = ? AND `donem` = ?", id, donem) > 0) continue;
             // TahakkukOnce fills due date, tenant, amounts, management fee and status.
-            Sistemde(() => app.Kaydet("kira_tahakkuk", new Kayit { ["kira_sozlesmesi_id"] = s.Id, ["donem"] = donem }, null, null, SessizKayit));
+            Sistemde(() => app.Kaydet("kira_tahakkuk", new Kayit { ["kira_sozlesmesi_id"] = id, ["donem"] = donem }, null, null, KaydetSecenek.SessizSecenek));
             adet++;
         }
         return adet;
@@ -86,15 +78,16 @@ public static partial class Pp
     /// <summary>Status from the amounts: odendi (nothing left), gecikti (past due), kismi (partly paid), bekliyor.</summary>
     public static string TahakkukDurumu(Kayit tahakkuk)
     {
-        var toplam = tahakkuk.Var("toplam") && tahakkuk["toplam"] is not null
-            ? tahakkuk.Ondalik("toplam")
-            : tahakkuk.Ondalik("kira_tutari") + tahakkuk.Ondalik("aidat_tutari");
         var odenen = tahakkuk.Ondalik("odenen");
-        if (toplam - odenen <= 0.009m) return "odendi";
+        if (TahakkukToplami(tahakkuk) - odenen <= 0.009m) return "odendi";
         var vade = Gun(tahakkuk["vade_tarihi"]);
         if (vade.Length > 0 && string.CompareOrdinal(vade, Tr.Bugun()) < 0) return "gecikti";
         return odenen > 0.009m ? "kismi" : "bekliyor";
     }
+
+    private static decimal TahakkukToplami(Kayit tahakkuk) => tahakkuk["toplam"] is not null
+        ? tahakkuk.Ondalik("toplam")
+        : tahakkuk.Ondalik("kira_tutari") + tahakkuk.Ondalik("aidat_tutari");
 
     /// <summary>Recomputes an accrual from its kira and aidat payments: odenen, kalan and durum (SQL write).</summary>
     public static void TahakkukYenile(Uygulama app, long tahakkukId)
@@ -102,14 +95,10 @@ public static partial class Pp
         var tk = app.Db.Satir("SELECT * FROM `kira_tahakkuk` WHERE `id` = ?", tahakkukId);
         if (tk is null) return;
         var odenen = Yuvarla(app.Db.DegerOndalik(
-            "SELECT COALESCE(SUM(`tutar`), 0) FROM `tahsilat` WHERE `kira_tahakkuk_id` = ? AND `tur` IN ('kira', 'aidat')", tahakkukId), 2);
-        var toplam = tk["toplam"] is not null ? tk.Ondalik("toplam") : tk.Ondalik("kira_tutari") + tk.Ondalik("aidat_tutari");
-        tk["toplam"] = toplam;
+            "SELECT COALESCE(SUM(`tutar`), 0) FROM `tahsilat` WHERE `kira_tahakkuk_id` = ? AND `tur` IN ('kira', 'aidat')", tahakkukId));
         tk["odenen"] = odenen;
-        tk["kalan"] = Yuvarla(toplam - odenen, 2);
-        var durum = TahakkukDurumu(tk);
         app.Db.Sorgu("UPDATE `kira_tahakkuk` SET `odenen` = ?, `kalan` = ?, `durum` = ? WHERE `id` = ?",
-            Sayi(odenen), Sayi(Yuvarla(toplam - odenen, 2)), durum, tahakkukId);
+            odenen, Yuvarla(TahakkukToplami(tk) - odenen), TahakkukDurumu(tk), tahakkukId);
     }
 
     /* ==================== kira artışı (TBK 344) ==================== */
@@ -123,33 +112,19 @@ public static partial class Pp
     {
         var eski = sozlesme.Ondalik("aylik_kira");
         var tufe = app.SektorAyarOndalik("tufe_12_ay_ort", 0m);
-        var tufeDonem = app.SektorAyarMetin("tufe_donem") ?? string.Empty;
-        decimal oran, uygulanan;
+        var tufeDonem = app.SektorAyarMetin("tufe_donem");
+        var sabit = sozlesme.Metin("artis_yontemi") == "sabit_oran";
+        var oran = sabit ? sozlesme.Ondalik("sabit_artis_orani") : tufe;
+        var sinirli = tufe > 0 && oran > tufe;
+        var uygulanan = Math.Max(0m, sinirli ? tufe : oran);
         string? uyari = null;
-        if (sozlesme.Metin("artis_yontemi") == "sabit_oran")
-        {
-            oran = sozlesme.Ondalik("sabit_artis_orani");
-            if (tufe > 0 && oran > tufe)
-            {
-                uygulanan = tufe;
-                uyari = "Sözleşmedeki %" + Tr.SayiKisa(oran, 2) + " artış, TBK 344 gereği TÜFE 12 aylık ortalaması olan %"
-                    + Tr.SayiKisa(tufe, 2) + " ile sınırlandı.";
-            }
-            else
-            {
-                uygulanan = oran;
-                if (tufe <= 0 && oran > 0)
-                    uyari = "TÜFE 12 aylık ortalaması girilmemiş; TBK 344 tavanı denetlenemedi.";
-            }
-        }
-        else
-        {
-            oran = tufe;
-            uygulanan = tufe > 0 ? tufe : 0m;
-            if (tufe <= 0) uyari = "TÜFE 12 aylık ortalaması girilmemiş; artış hesaplanamadı.";
-        }
-        if (uygulanan < 0) uygulanan = 0;
-        var yeni = Yuvarla(eski * (1m + uygulanan / 100m), 2);
+        if (sinirli)
+            uyari = "Sözleşmedeki %" + Tr.SayiKisa(oran) + " artış, TBK 344 gereği TÜFE 12 aylık ortalaması olan %" + Tr.SayiKisa(tufe) + " ile sınırlandı.";
+        else if (tufe <= 0 && !sabit)
+            uyari = "TÜFE 12 aylık ortalaması girilmemiş; artış hesaplanamadı.";
+        else if (tufe <= 0 && oran > 0)
+            uyari = "TÜFE 12 aylık ortalaması girilmemiş; TBK 344 tavanı denetlenemedi.";
+        var yeni = Yuvarla(eski * (1m + uygulanan / 100m));
         var tarih = Gun(sozlesme["sonraki_artis"]) is { Length: > 0 } sa ? sa : SonrakiArtis(sozlesme);
         return new KiraArtisi(eski, oran, uygulanan, yeni, uyari, tarih, tufe, tufeDonem);
     }
@@ -169,7 +144,7 @@ public static partial class Pp
         {
             ["aylik_kira"] = artis.Yeni,
             ["son_artis_tarihi"] = artis.Tarih ?? Tr.Bugun(),
-        }, sozlesmeId, null, SessizKayit);
+        }, sozlesmeId, null, KaydetSecenek.SessizSecenek);
         return artis;
     }
 
@@ -183,8 +158,6 @@ public static partial class Pp
     public static DevirSonucu DanismanDevret(Uygulama app, Kayit ayrilan, long devralanId)
     {
         var kimden = ayrilan.Id;
-        if (kimden <= 0 || devralanId <= 0 || kimden == devralanId)
-            return new DevirSonucu([], false, "devredilecek kayıt yok");
         var sayilar = new List<(string Etiket, int Adet)>
         {
             ("kişi", app.Db.Sorgu("UPDATE `musteri` SET `sorumlu_danisman_id` = ? WHERE `sorumlu_danisman_id` = ?", devralanId, kimden)),

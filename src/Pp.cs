@@ -22,12 +22,6 @@ public static partial class Pp
 {
     private static readonly CultureInfo Kultur = CultureInfo.InvariantCulture;
 
-    /// <summary>Quiet save without change-log entry, for Pp's own system writes.</summary>
-    private static readonly KaydetSecenek SessizDenetimsiz = new() { Sessiz = true, Denetim = false };
-
-    /// <summary>Quiet save that still writes the change log.</summary>
-    private static readonly KaydetSecenek SessizKayit = new() { Sessiz = true };
-
     /* ==================== seçim verileri ==================== */
 
     public static readonly Dictionary<string, string> EmlakTipleri = new()
@@ -88,9 +82,6 @@ public static partial class Pp
         "Mudanya", "Mustafakemalpaşa", "Nilüfer", "Orhaneli", "Orhangazi", "Osmangazi", "Yenişehir", "Yıldırım",
     ];
 
-    private static readonly string[] AyAdlari =
-        ["Ocak", "Şubat", "Mart", "Nisan", "Mayıs", "Haziran", "Temmuz", "Ağustos", "Eylül", "Ekim", "Kasım", "Aralık"];
-
     private static readonly Dictionary<string, string> IslemTuruAdlari = new()
     {
         ["satilik"] = "Satılık",
@@ -102,120 +93,43 @@ public static partial class Pp
     /* ==================== değer ve metin yardımcıları ==================== */
 
     /// <summary>True when the value carries something: not null, not blank text, not zero, not false.</summary>
-    public static bool Dolu(object? deger) => deger switch
-    {
-        null or DBNull => false,
-        string s => !string.IsNullOrWhiteSpace(s),
-        bool b => b,
-        decimal m => m != 0m,
-        double d => d != 0d && !double.IsNaN(d),
-        float f => f != 0f && !float.IsNaN(f),
-        long l => l != 0,
-        int i => i != 0,
-        short h => h != 0,
-        byte y => y != 0,
-        sbyte sy => sy != 0,
-        uint ui => ui != 0,
-        ulong ul => ul != 0,
-        ushort us => us != 0,
-        _ => true,
-    };
+    public static bool Dolu(object? deger) => !Cevir.Bos(deger);
 
     /// <summary>True when a value is present, zero included (null and blank text are absent).</summary>
-    public static bool Var(object? deger) => deger switch
-    {
-        null or DBNull => false,
-        string s => !string.IsNullOrWhiteSpace(s),
-        _ => true,
-    };
+    public static bool Var(object? deger) => !Cevir.NullVeyaBos(deger);
 
     /// <summary>Text of a value (page parameter), trimmed; "" for null.</summary>
-    public static string Metin(object? deger) => deger switch
-    {
-        null or DBNull => string.Empty,
-        string s => s.Trim(),
-        IFormattable f => f.ToString(null, Kultur).Trim(),
-        _ => (deger.ToString() ?? string.Empty).Trim(),
-    };
+    public static string Metin(object? deger) => Cevir.Metin(deger).Trim();
 
     /// <summary>A positive whole number in a page parameter; 0 when missing or invalid.</summary>
-    public static long SayiParametre(object? deger)
-    {
-        switch (deger)
-        {
-            case long l: return l > 0 ? l : 0;
-            case int i: return i > 0 ? i : 0;
-        }
-        var m = Metin(deger);
-        return long.TryParse(m, NumberStyles.Integer, Kultur, out var sayi) && sayi > 0 ? sayi : 0;
-    }
+    public static long SayiParametre(object? deger) =>
+        long.TryParse(Metin(deger), NumberStyles.Integer, Kultur, out var sayi) && sayi > 0 ? sayi : 0;
 
     /// <summary>Commercial rounding (midpoint away from zero); 2 digits by default.</summary>
-    public static decimal Yuvarla(decimal deger, int basamak = 2) =>
-        Math.Round(deger, Math.Clamp(basamak, 0, 28), MidpointRounding.AwayFromZero);
+    public static decimal Yuvarla(decimal deger, int basamak = 2) => Math.Round(deger, basamak, MidpointRounding.AwayFromZero);
 
     /// <summary>Rounds a double (e.g. a month count); whole number by default.</summary>
-    public static decimal Yuvarla(double deger, int basamak = 0)
-    {
-        if (double.IsNaN(deger) || double.IsInfinity(deger) || Math.Abs(deger) > 7.9e27) return 0m;
-        return Yuvarla((decimal)deger, basamak);
-    }
+    public static decimal Yuvarla(double deger, int basamak = 0) => Yuvarla((decimal)deger, basamak);
 
     /// <summary>The yyyy-MM-dd part of a date or date-time value; "" when empty or unreadable.</summary>
-    public static string Gun(object? tarih)
-    {
-        switch (tarih)
-        {
-            case null or DBNull: return string.Empty;
-            case DateTime dt: return dt.ToString("yyyy-MM-dd", Kultur);
-            case DateTimeOffset dto: return dto.ToString("yyyy-MM-dd", Kultur);
-        }
-        var t = TarihCozumle(Metin(tarih));
-        return t is { } d ? TarihYaz(d) : string.Empty;
-    }
+    public static string Gun(object? tarih) => Tr.TarihAl(tarih)?.ToString("yyyy-MM-dd", Kultur) ?? string.Empty;
 
     /// <summary>Date plus calendar months (negative allowed), as yyyy-MM-dd.</summary>
-    public static string AyEkle(string tarih, int ay)
-    {
-        var t = TarihCozumle(tarih) ?? throw new Hata("Geçersiz tarih: " + tarih);
-        return TarihYaz(t.AddMonths(ay));
-    }
+    public static string AyEkle(string tarih, int ay) => Tr.TarihEkle(tarih, ay, "month");
 
     /// <summary>Items of a comma-separated multi-value field, trimmed, blanks dropped.</summary>
     public static List<string> ListeAyir(object? deger) =>
-        Metin(deger).Split([',', ';', '\n', '\r'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Where(x => x.Length > 0).ToList();
+        Metin(deger).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
 
     /// <summary>First word of a name, for greetings.</summary>
-    public static string IlkAd(object? adSoyad)
-    {
-        var m = Metin(adSoyad);
-        if (m.Length == 0) return string.Empty;
-        var i = m.IndexOfAny([' ', '\t']);
-        return i < 0 ? m : m[..i];
-    }
+    public static string IlkAd(object? adSoyad) => Metin(adSoyad).Split(' ', '\t')[0];
 
     /// <summary>The text with its first letter upper-cased by Turkish rules (i → İ, ı → I); the rest unchanged.</summary>
-    public static string IlkBuyuk(string metin)
-    {
-        if (string.IsNullOrEmpty(metin)) return metin ?? string.Empty;
-        var s = metin.TrimStart();
-        if (s.Length == 0) return metin;
-        return TrBuyukHarf(s[0]) + s[1..];
-    }
+    public static string IlkBuyuk(string metin) => metin.Length == 0 ? metin : Tr.TrBuyuk(metin[..1]) + metin[1..];
 
     /// <summary>IBAN in groups of four ("TR12 3456 ...").</summary>
-    public static string IbanGrupla(string iban)
-    {
-        var temiz = new string((iban ?? string.Empty).Where(c => !char.IsWhiteSpace(c)).ToArray()).ToUpperInvariant();
-        var sb = new StringBuilder();
-        for (var i = 0; i < temiz.Length; i++)
-        {
-            if (i > 0 && i % 4 == 0) sb.Append(' ');
-            sb.Append(temiz[i]);
-        }
-        return sb.ToString();
-    }
+    public static string IbanGrupla(string iban) =>
+        string.Join(" ", iban.Where(c => !char.IsWhiteSpace(c)).Select(char.ToUpperInvariant).Chunk(4).Select(g => new string(g)));
 
     /* ==================== telefon ve WhatsApp ==================== */
 
@@ -231,9 +145,8 @@ public static partial class Pp
     {
         var rakam = Rakamlar(Metin(telefon));
         if (rakam.Length == 0) return string.Empty;
-        if (rakam.Length < 10) return "*** ** " + (rakam.Length >= 2 ? rakam[^2..] : rakam);
-        var a = rakam[^10..];
-        return "0" + a[0] + "** *** ** " + a[8..];
+        if (rakam.Length < 10) return "*** ** " + rakam[^Math.Min(2, rakam.Length)..];
+        return "0" + rakam[^10] + "** *** ** " + rakam[^2..];
     }
 
     /// <summary>The contact card registered with this number (main or second phone), other than <paramref name="haricId"/>.</summary>
@@ -252,8 +165,7 @@ public static partial class Pp
     /// </summary>
     public static List<Kayit> TelefonlaAra(Uygulama app, string telefon, int limit)
     {
-        var rakam = Rakamlar(telefon ?? string.Empty);
-        if (limit <= 0) limit = 10;
+        var rakam = Rakamlar(telefon);
         if (rakam.Length >= 10)
         {
             var anahtar = rakam[^10..];
@@ -261,8 +173,8 @@ public static partial class Pp
                 "SELECT * FROM `musteri` WHERE `telefon_anahtar` = ? OR `telefon2_anahtar` = ? ORDER BY `id` LIMIT ?",
                 anahtar, anahtar, (long)limit).ToList();
         }
-        // A key starts with the area code (never 0 or 9), so a typed leading 0 or +90 is dropped.
-        var parca = rakam.StartsWith("90", StringComparison.Ordinal) ? rakam[2..] : rakam.TrimStart('0');
+        // A key starts with the area code, so a typed leading 0 is dropped.
+        var parca = rakam.TrimStart('0');
         if (parca.Length < 3) return [];
         var desen = "%" + parca + "%";
         return app.Db.Satirlar(
@@ -271,23 +183,8 @@ public static partial class Pp
     }
 
     /// <summary>wa.me link with the URL-encoded message; without a number the text is shared freely.</summary>
-    public static string WaUrl(object? telefon, string mesaj)
-    {
-        var ham = Metin(telefon);
-        var rakam = Rakamlar(ham);
-        string? numara = null;
-        if (rakam.Length >= 10)
-        {
-            if (rakam.StartsWith("00", StringComparison.Ordinal) && !rakam.StartsWith("0090", StringComparison.Ordinal))
-                numara = rakam[2..];
-            else if (ham.StartsWith('+') && !rakam.StartsWith("90", StringComparison.Ordinal))
-                numara = rakam;
-            else
-                numara = "90" + rakam[^10..];
-        }
-        var metin = Uri.EscapeDataString(mesaj ?? string.Empty);
-        return numara is null ? "https://wa.me/?text=" + metin : "https://wa.me/" + numara + "?text=" + metin;
-    }
+    public static string WaUrl(object? telefon, string mesaj) =>
+        "https://wa.me/" + (TelAnahtar(telefon) is { } anahtar ? "90" + anahtar : string.Empty) + "?text=" + Uri.EscapeDataString(mesaj);
 
     /// <summary>
     /// Personal WhatsApp text presenting the chosen listings for a request. It carries listing
@@ -296,50 +193,38 @@ public static partial class Pp
     /// </summary>
     public static string WaMesaj(Uygulama app, Kayit talep, IReadOnlyList<Kayit> portfoyler)
     {
-        var musteri = Dolu(talep["musteri_id"]) ? app.Db.Satir("SELECT `ad_soyad` FROM `musteri` WHERE `id` = ?", talep.Tam("musteri_id")) : null;
-        var ad = IlkAd(musteri?["ad_soyad"]);
+        var ad = IlkAd(app.Db.DegerMetin("SELECT `ad_soyad` FROM `musteri` WHERE `id` = ?", talep.Tam("musteri_id")));
         var sb = new StringBuilder();
-        sb.Append("Merhaba").Append(ad.Length > 0 ? " " + ad : string.Empty).Append(", ");
-        sb.Append(portfoyler.Count == 1
-            ? "aradığınız kriterlere uygun bir portföyümüzü paylaşmak isterim:"
-            : "aradığınız kriterlere uygun " + portfoyler.Count + " portföyümüzü paylaşmak isterim:");
-        sb.Append('\n');
-        var n = 0;
-        foreach (var p in portfoyler)
-        {
-            n++;
-            sb.Append('\n').Append(n).Append(") ").Append(PortfoyKisaTanim(p));
-        }
+        sb.Append("Merhaba").Append(ad.Length > 0 ? " " + ad : string.Empty).Append(", aradığınız kriterlere uygun ")
+          .Append(portfoyler.Count == 1 ? "bir" : portfoyler.Count.ToString(Kultur)).Append(" portföyümüzü paylaşmak isterim:\n");
+        for (var n = 0; n < portfoyler.Count; n++)
+            sb.Append('\n').Append(n + 1).Append(") ").Append(PortfoyKisaTanim(portfoyler[n]));
         sb.Append("\n\nDetaylı bilgi ve yer gösterme randevusu için bana bu numaradan ulaşabilirsiniz.");
-        var imza = new List<string>();
-        var danisman = BenimDanisman(app) ?? (Dolu(talep["sorumlu_danisman_id"]) ? talep.Tam("sorumlu_danisman_id") : null);
-        if (danisman is { } did && DanismanAdi(app, did) is { } dad && dad != "—") imza.Add(dad);
-        var firma = app.Ayar("firma_adi") ?? string.Empty;
-        if (firma.Trim().Length > 0) imza.Add(firma.Trim());
-        var yetkiNo = YetkiBelgeNo(app);
-        if (yetkiNo.Length > 0) imza.Add("Yetki belge no: " + yetkiNo);
+        var imza = FirmaImzasi(app);
+        var dad = DanismanAdi(app, BenimDanisman(app) ?? talep.TamVeyaNull("sorumlu_danisman_id"));
+        if (dad != "—") imza.Insert(0, dad);
         if (imza.Count > 0) sb.Append('\n').Append(string.Join(" · ", imza));
         return sb.ToString();
+    }
+
+    /// <summary>Office name and licence number for the foot of a message or ad text.</summary>
+    private static List<string> FirmaImzasi(Uygulama app)
+    {
+        var imza = new List<string>();
+        var firma = (app.Ayar("firma_adi") ?? string.Empty).Trim();
+        if (firma.Length > 0) imza.Add(firma);
+        var yetkiNo = YetkiBelgeNo(app);
+        if (yetkiNo.Length > 0) imza.Add("Yetki belge no: " + yetkiNo);
+        return imza;
     }
 
     /// <summary>One-line listing description without address or owner: "PP-12 · Nilüfer / Beşevler · Satılık 3+1 daire · 125 m² · 3.900.000 ₺".</summary>
     private static string PortfoyKisaTanim(Kayit p)
     {
-        var parcalar = new List<string>();
-        if (Dolu(p["portfoy_no"])) parcalar.Add(p.Metin("portfoy_no"));
-        var konum = KonumOzet(p);
-        if (konum.Length > 0) parcalar.Add(konum);
-        var nitelik = string.Join(" ", new[]
-        {
-            IslemTuruAdlari.TryGetValue(p.Metin("islem_turu"), out var it) ? it : string.Empty,
-            OdaEtiket(p["oda_sayisi"]),
-            EmlakTipleri.TryGetValue(p.Metin("emlak_tipi"), out var et) ? KucukHarf(et) : string.Empty,
-        }.Where(x => x.Length > 0));
-        if (nitelik.Length > 0) parcalar.Add(nitelik);
-        var m2 = M2(p);
-        if (m2 > 0) parcalar.Add(Tr.SayiKisa(m2) + " m²");
-        if (p.Ondalik("fiyat") > 0) parcalar.Add(Para(p.Ondalik("fiyat")));
-        return string.Join(" · ", parcalar);
+        var parcalar = new List<string> { p.Metin("portfoy_no"), KonumOzet(p), Nitelik(p) };
+        if (M2(p) > 0) parcalar.Add(Tr.SayiKisa(M2(p)) + " m²");
+        if (p.Ondalik("fiyat") > 0) parcalar.Add(Tr.ParaBicim(p.Ondalik("fiyat")));
+        return string.Join(" · ", parcalar.Where(x => x.Length > 0));
     }
 
     /* ==================== kullanıcı, erişim, sistem bağlamı ==================== */
@@ -361,15 +246,8 @@ public static partial class Pp
         finally { _sistemDerinligi--; }
     }
 
-    private static T SistemIcinde<T>(Func<T> islem)
-    {
-        var sonuc = default(T)!;
-        Sistemde(() => sonuc = islem());
-        return sonuc;
-    }
-
     /// <summary>Role code of the signed-in user ("yonetici" inside Sistemde, "" when signed out).</summary>
-    public static string Rol(Uygulama app) => SistemBaglami ? "yonetici" : app.Kimlik.Rol ?? string.Empty;
+    public static string Rol(Uygulama app) => SistemBaglami ? "yonetici" : app.Kimlik.Rol;
 
     /// <summary>The consultant card linked to the signed-in user (danisman.kullanici_id), null when none.</summary>
     public static long? BenimDanisman(Uygulama app)
@@ -377,26 +255,22 @@ public static partial class Pp
         var kullanici = app.Kimlik.KullaniciId;
         if (kullanici is not > 0) return null;
         var ob = Onbellegi(app);
-        if (ob.BenimDanisman.TryGetValue(kullanici.Value, out var kayitli)) return kayitli;
-        // An active card wins over a departed one when a user somehow has both.
-        var id = app.Db.DegerTam(
-            "SELECT `id` FROM `danisman` WHERE `kullanici_id` = ? ORDER BY CASE WHEN `durum` = 'ayrildi' THEN 1 ELSE 0 END, `id` LIMIT 1",
-            kullanici.Value);
-        long? sonuc = id > 0 ? id : null;
-        ob.BenimDanisman[kullanici.Value] = sonuc;
-        return sonuc;
+        if (!ob.BenimDanisman.TryGetValue(kullanici.Value, out var id))
+            // An active card wins over a departed one when a user somehow has both.
+            ob.BenimDanisman[kullanici.Value] = id = app.Db.Satir(
+                "SELECT `id` FROM `danisman` WHERE `kullanici_id` = ? ORDER BY CASE WHEN `durum` = 'ayrildi' THEN 1 ELSE 0 END, `id` LIMIT 1",
+                kullanici.Value)?.Id;
+        return id;
     }
 
     /// <summary>Name of a consultant card (departed ones included); "—" for an empty or unknown id.</summary>
     public static string DanismanAdi(Uygulama app, object? danismanId)
     {
-        var id = Dolu(danismanId) ? Cevir.Tam(danismanId) : 0;
+        var id = Cevir.Tam(danismanId);
         if (id <= 0) return "—";
         var ob = Onbellegi(app);
-        if (ob.DanismanAdlari.TryGetValue(id, out var ad)) return ad;
-        var bulunan = app.Db.DegerMetin("SELECT `ad_soyad` FROM `danisman` WHERE `id` = ?", id);
-        ad = string.IsNullOrWhiteSpace(bulunan) ? "—" : bulunan.Trim();
-        ob.DanismanAdlari[id] = ad;
+        if (!ob.DanismanAdlari.TryGetValue(id, out var ad))
+            ob.DanismanAdlari[id] = ad = Metin(app.Db.DegerMetin("SELECT `ad_soyad` FROM `danisman` WHERE `id` = ?", id)) is { Length: > 0 } m ? m : "—";
         return ad;
     }
 
@@ -404,12 +278,8 @@ public static partial class Pp
     /// Access rule shared by the …Acik checks: only the danisman role is restricted, and only for
     /// records whose responsible consultant is another card.
     /// </summary>
-    private static bool SorumluAcik(Uygulama app, object? sorumlu)
-    {
-        if (SistemBaglami || Rol(app) != "danisman") return true;
-        if (!Dolu(sorumlu)) return true;
-        return BenimDanisman(app) is { } benim && Cevir.Tam(sorumlu) == benim;
-    }
+    private static bool SorumluAcik(Uygulama app, object? sorumlu) =>
+        Rol(app) != "danisman" || !Dolu(sorumlu) || BenimDanisman(app) == Cevir.Tam(sorumlu);
 
     public static bool MusteriAcik(Uygulama app, Kayit musteri) => SorumluAcik(app, musteri["sorumlu_danisman_id"]);
 
@@ -429,7 +299,7 @@ public static partial class Pp
     /// <summary>Refuses with <paramref name="mesaj"/> when the record is not open to the user.</summary>
     public static void SahiplikDenetle(Uygulama app, bool acik, string mesaj)
     {
-        if (!acik && !SistemBaglami) throw new Hata(mesaj);
+        if (!acik) throw new Hata(mesaj);
     }
 
     /// <summary>
@@ -438,45 +308,24 @@ public static partial class Pp
     /// </summary>
     public static Kosul? DisaKosul(Uygulama app, string varlik, params string[] roller)
     {
-        if (SistemBaglami) return null;
         var rol = Rol(app);
         if (rol != "danisman" || roller.Contains(rol)) return null;
-        var benim = BenimDanisman(app);
-        // A consultant user without a card owns nothing: "id = 0" matches no row.
-        if (benim is null) return new Kosul { ["id"] = 0L };
-        switch (varlik)
+        var benim = BenimDanisman(app) ?? 0;
+        const string islemlerim = "SELECT `islem_id` FROM `komisyon_paylasim` WHERE `danisman_id` = ?";
+        // A consultant user without a card (benim 0) owns nothing.
+        return varlik switch
         {
-            case "musteri":
-            case "talep":
-                return new Kosul { ["sorumlu_danisman_id"] = benim.Value };
-            case "portfoy":
-                return IdKosulu(app.Db.KolonTam(
-                    "SELECT `id` FROM `portfoy` WHERE `sorumlu_danisman_id` = ? OR `portfoyu_getiren_id` = ?", benim.Value, benim.Value));
-            case "islem":
-                return IdKosulu(IslemlerimSql(app, benim.Value));
-            case "tahsilat":
-            {
-                var islemler = IslemlerimSql(app, benim.Value);
-                if (islemler.Count == 0) return new Kosul { ["id"] = 0L };
-                var yer = string.Join(",", islemler.Select(_ => "?"));
-                return IdKosulu(app.Db.KolonTam(
-                    "SELECT `id` FROM `tahsilat` WHERE `islem_id` IN (" + yer + ")", islemler.Select(x => (object?)x).ToArray()));
-            }
-            default:
-                return null;
-        }
+            "musteri" or "talep" => new Kosul { ["sorumlu_danisman_id"] = benim },
+            "portfoy" => IdKosulu(app.Db.KolonTam("SELECT `id` FROM `portfoy` WHERE `sorumlu_danisman_id` = ? OR `portfoyu_getiren_id` = ?", benim, benim)),
+            "islem" => IdKosulu(app.Db.KolonTam(islemlerim, benim)),
+            "tahsilat" => IdKosulu(app.Db.KolonTam("SELECT `id` FROM `tahsilat` WHERE `islem_id` IN (" + islemlerim + ")", benim)),
+            _ => null,
+        };
     }
 
-    private static List<long> IslemlerimSql(Uygulama app, long danisman) =>
-        app.Db.KolonTam("SELECT DISTINCT `islem_id` FROM `komisyon_paylasim` WHERE `danisman_id` = ? AND `islem_id` IS NOT NULL", danisman)
-            .Where(x => x > 0).ToList();
-
-    private static Kosul IdKosulu(IEnumerable<long> idler)
-    {
-        var liste = idler.Where(x => x > 0).Distinct().ToArray();
-        // An empty IN list is avoided: id 0 never exists.
-        return new Kosul { ["id"] = liste.Length > 0 ? liste : new long[] { 0 } };
-    }
+    /// <summary>"id IN (...)"; an empty list gives id 0, which never exists.</summary>
+    private static Kosul IdKosulu(List<long> idler) =>
+        new() { ["id"] = idler.Count > 0 ? idler.Distinct().ToArray() : new long[] { 0 } };
 
     /// <summary>Shows a notice through the framework; muted inside Sistemde (bulk and demo work).</summary>
     public static void Bildir(Uygulama app, string tur, string metin)
@@ -527,26 +376,24 @@ public static partial class Pp
 
         // 1) Signed contracts past their end date expire; their listings are refreshed, together
         //    with listings whose authority or EİDS end date has passed.
-        var portfoyler = new HashSet<long>(app.Db.KolonTam(
-            "SELECT DISTINCT `portfoy_id` FROM `yetki_sozlesmesi` WHERE `durum` = 'imzali' AND `bitis` IS NOT NULL AND `bitis` <> '' AND `bitis` < ? AND `portfoy_id` IS NOT NULL",
-            bugun));
-        app.Db.Sorgu("UPDATE `yetki_sozlesmesi` SET `durum` = 'suresi_doldu' WHERE `durum` = 'imzali' AND `bitis` IS NOT NULL AND `bitis` <> '' AND `bitis` < ?", bugun);
-        foreach (var pid in app.Db.KolonTam(
-            "SELECT `id` FROM `portfoy` WHERE (`yetki_durumu` IS NOT NULL AND `yetki_durumu` <> 'yetkisiz' AND `yetki_bitis` IS NOT NULL AND `yetki_bitis` <> '' AND `yetki_bitis` < ?) " +
-            "OR (`eids_dogrulandi` = 1 AND `eids_yetki_bitis` IS NOT NULL AND `eids_yetki_bitis` <> '' AND `eids_yetki_bitis` < ?)", bugun, bugun))
-            portfoyler.Add(pid);
-        foreach (var pid in portfoyler.Where(x => x > 0))
+        const string bitenYetki = "`durum` = 'imzali' AND `bitis` <> '' AND `bitis` < ?";
+        var portfoyler = app.Db.KolonTam(
+            "SELECT `id` FROM `portfoy` WHERE `id` IN (SELECT `portfoy_id` FROM `yetki_sozlesmesi` WHERE " + bitenYetki + ") " +
+            "OR (`yetki_durumu` <> 'yetkisiz' AND `yetki_bitis` <> '' AND `yetki_bitis` < ?) " +
+            "OR (`eids_dogrulandi` = 1 AND `eids_yetki_bitis` <> '' AND `eids_yetki_bitis` < ?)", bugun, bugun, bugun);
+        app.Db.Sorgu("UPDATE `yetki_sozlesmesi` SET `durum` = 'suresi_doldu' WHERE " + bitenYetki, bugun);
+        foreach (var pid in portfoyler)
             PortfoyYetkiYenile(app, pid);
 
         // 2) Open offers past their validity expire (the save-time rule of TeklifOnce).
-        app.Db.Sorgu("UPDATE `teklif` SET `durum` = 'suresi_doldu' WHERE `durum` IN ('verildi', 'mal_sahibine_iletildi') AND `gecerlilik` IS NOT NULL AND `gecerlilik` <> '' AND `gecerlilik` < ?", bugun);
+        app.Db.Sorgu("UPDATE `teklif` SET `durum` = 'suresi_doldu' WHERE `durum` IN ('verildi', 'mal_sahibine_iletildi') AND `gecerlilik` <> '' AND `gecerlilik` < ?", bugun);
 
         // 3) Published ads past their end date expire.
-        app.Db.Sorgu("UPDATE `ilan_yayini` SET `durum` = 'suresi_doldu' WHERE `durum` = 'yayinda' AND `bitis_tarihi` IS NOT NULL AND `bitis_tarihi` <> '' AND `bitis_tarihi` < ?", bugun);
+        app.Db.Sorgu("UPDATE `ilan_yayini` SET `durum` = 'suresi_doldu' WHERE `durum` = 'yayinda' AND `bitis_tarihi` <> '' AND `bitis_tarihi` < ?", bugun);
 
         // 4) Unpaid accruals past their due date become gecikti (TahakkukDurumu).
         foreach (var tk in app.Db.Satirlar(
-            "SELECT * FROM `kira_tahakkuk` WHERE COALESCE(`durum`, '') NOT IN ('odendi', 'gecikti') AND `vade_tarihi` IS NOT NULL AND `vade_tarihi` <> '' AND `vade_tarihi` < ?", bugun))
+            "SELECT * FROM `kira_tahakkuk` WHERE COALESCE(`durum`, '') NOT IN ('odendi', 'gecikti') AND `vade_tarihi` <> '' AND `vade_tarihi` < ?", bugun))
         {
             var durum = TahakkukDurumu(tk);
             if (durum != tk.Metin("durum"))
@@ -561,51 +408,10 @@ public static partial class Pp
 
     private static string Rakamlar(string metin) => new(metin.Where(char.IsAsciiDigit).ToArray());
 
-    private static DateTime? TarihCozumle(string? metin)
-    {
-        if (string.IsNullOrWhiteSpace(metin)) return null;
-        var m = metin.Trim();
-        if (m.Length >= 10 && DateTime.TryParseExact(m[..10], "yyyy-MM-dd", Kultur, DateTimeStyles.None, out var t)) return t;
-        if (DateTime.TryParseExact(m, ["dd.MM.yyyy", "d.M.yyyy", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-ddTHH:mm:ss"], Kultur, DateTimeStyles.None, out t)) return t;
-        return null;
-    }
-
-    private static string TarihYaz(DateTime t) => t.ToString("yyyy-MM-dd", Kultur);
-
-    private static string GunEkle(string tarih, int gun) =>
-        TarihCozumle(tarih) is { } t ? TarihYaz(t.AddDays(gun)) : tarih;
-
-    /// <summary>Current time as yyyy-MM-dd HH:mm:ss (through the framework clock).</summary>
-    private static string SuAn() => Tr.Simdi();
-
-    private static char TrBuyukHarf(char c) => c switch
-    {
-        'i' => 'İ',
-        'ı' => 'I',
-        _ => char.ToUpperInvariant(c),
-    };
-
-    /// <summary>Turkish lower case without depending on the tr-TR culture data.</summary>
-    private static string KucukHarf(string metin)
-    {
-        var sb = new StringBuilder(metin.Length);
-        foreach (var c in metin)
-            sb.Append(c switch { 'I' => 'ı', 'İ' => 'i', _ => char.ToLowerInvariant(c) });
-        return sb.ToString();
-    }
-
     /// <summary>Comparison form of names: trimmed, Turkish lower case.</summary>
-    private static string Normal(object? metin) => KucukHarf(Metin(metin));
+    private static string Normal(object? metin) => Tr.TrKucuk(Metin(metin));
 
-    private static object? Sayi(decimal deger) => (double)deger;
-
-    /// <summary>Money text for messages: the framework format, without ",00" kuruş for whole amounts.</summary>
-    private static string Para(decimal tutar)
-    {
-        var metin = Tr.ParaBicim(tutar, "₺");
-        return tutar == decimal.Truncate(tutar) ? metin.Replace(",00", string.Empty) : metin;
-    }
-
-    private static string Kisalt(string metin, int uzunluk) =>
-        metin.Length <= uzunluk ? metin : metin[..Math.Max(0, uzunluk - 1)].TrimEnd() + "…";
+    /// <summary>Label of a code in one of the choice lists; the code itself when unknown.</summary>
+    private static string Etiket(Dictionary<string, string> secenekler, string kod) =>
+        secenekler.TryGetValue(kod, out var etiket) ? etiket : kod;
 }

@@ -15,7 +15,7 @@ public class BelgeTestleri
             foreach (var belge in v.Belgeler)
             {
                 var kayit = app.Listele(v.Ad, new Kosul(), "id DESC")
-                    .FirstOrDefault(k => !app.Davranis.BelgeKosullari.TryGetValue(belge.Kod, out var kosul) || kosul(k, app));
+                    .FirstOrDefault(k => app.Davranis.BelgeAcik(belge.Kod, k, app));
                 Assert.True(kayit is not null, belge.Kod + " için uygun kayıt yok");
                 var metin = Ortam.PdfMetni(BelgeServisi.Olustur(app, v.Ad, kayit!.Id, belge.Kod)!);
                 Assert.True(metin.Contains("Nilüfer Pusula Gayrimenkul"), belge.Kod + ": " + metin[..Math.Min(300, metin.Length)]);

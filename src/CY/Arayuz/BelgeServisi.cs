@@ -13,25 +13,22 @@ public static class BelgeServisi
     /// A new document with the title, subtitle and date under a header of the firm's name, address,
     /// phone and authorisation (yetki belge) number, read from the settings <c>firma_adi</c>,
     /// <c>firma_adres</c>, <c>firma_telefon</c> and the sector setting <c>yetki_belge_no</c>.
-    /// <paramref name="belgeNo"/> is an optional reference printed beside the date.
+    /// The callers' fourth argument (<paramref name="ek"/>) is always null and not used.
     /// </summary>
-    public static BelgeYazici Yazici(Uygulama app, string baslik, string? altBaslik, string? belgeNo, DateTime tarih)
+    public static BelgeYazici Yazici(Uygulama app, string baslik, string? altBaslik, object? ek, DateTime tarih)
     {
-        var y = new BelgeYazici(baslik, string.IsNullOrWhiteSpace(altBaslik) ? null : altBaslik.Trim(), tarih)
+        var y = new BelgeYazici(baslik, altBaslik, tarih);
+        string telefon = Tr.TelefonBicim(app.Ayar("firma_telefon"));
+        string yetkiNo = app.SektorAyarMetin("yetki_belge_no").Trim();
+        var iletisim = string.Join(" · ", new[]
         {
-            BelgeNo = string.IsNullOrWhiteSpace(belgeNo) ? null : belgeNo.Trim()
-        };
-        string firma = (app.Ayar("firma_adi") ?? "").Trim();
-        string adres = (app.Ayar("firma_adres") ?? "").Trim();
-        string telefon = (app.Ayar("firma_telefon") ?? "").Trim();
-        string yetkiNo = (app.SektorAyarMetin("yetki_belge_no") ?? "").Trim();
-
-        if (firma.Length > 0) y.UstBilgi.Add(firma);
-        if (adres.Length > 0) y.UstBilgi.Add(string.Join(" ", adres.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)));
-        var iletisim = new List<string>();
-        if (telefon.Length > 0) iletisim.Add("Tel: " + Tr.TelefonBicim(telefon));
-        if (yetkiNo.Length > 0) iletisim.Add("Yetki belge no: " + yetkiNo);
-        if (iletisim.Count > 0) y.UstBilgi.Add(string.Join(" · ", iletisim));
+            telefon.Length > 0 ? "Tel: " + telefon : "",
+            yetkiNo.Length > 0 ? "Yetki belge no: " + yetkiNo : ""
+        }.Where(s => s.Length > 0));
+        foreach (var satir in new[] { app.Ayar("firma_adi"), app.Ayar("firma_adres"), iletisim })
+        {
+            if (!string.IsNullOrWhiteSpace(satir)) y.UstBilgi.Add(satir.Trim());
+        }
         return y;
     }
 
@@ -44,32 +41,14 @@ public static class BelgeServisi
     public static BelgeYazici? Olustur(Uygulama app, string varlik, long id, string kod)
     {
         var d = app.Davranis;
-        if (!d.BelgeYazicilari.TryGetValue(kod, out var yazici)) return null;
         var kayit = app.Bul(varlik, id);
-        if (kayit == null) return null;
-        if (d.BelgeKosullari.TryGetValue(kod, out var kosul) && !kosul(kayit, app)) return null;
-
-        string baslik = BelgeEtiketi(app, varlik, kod);
-        string altBaslik = app.GorunumAdi(varlik, id);
-        var belge = Yazici(app, baslik, altBaslik, null, Saat.Bugun);
+        if (kayit == null || !d.BelgeYazicilari.TryGetValue(kod, out var yazici) || !d.BelgeAcik(kod, kayit, app)) return null;
+        var belge = Yazici(app, BelgeEtiketi(app, varlik, kod), app.GorunumAdi(varlik, id), null, Saat.Bugun);
         yazici(belge, kayit, app);
         return belge;
     }
 
-    /// <summary>The document label of the entity's schema, or a readable form of the code.</summary>
-    public static string BelgeEtiketi(Uygulama app, string varlik, string kod)
-    {
-        string? etiket = null;
-        try
-        {
-            etiket = app.Varlik(varlik).Belgeler.FirstOrDefault(b => b.Kod == kod)?.Etiket;
-        }
-        catch (Hata)
-        {
-            // Unknown entity: fall back to the code.
-        }
-        if (!string.IsNullOrWhiteSpace(etiket)) return etiket;
-        var metin = kod.Replace('-', ' ').Replace('_', ' ').Trim();
-        return metin.Length == 0 ? "Belge" : char.ToUpper(metin[0], new System.Globalization.CultureInfo("tr-TR")) + metin[1..];
-    }
+    /// <summary>The document label of the entity's schema, or the code.</summary>
+    public static string BelgeEtiketi(Uygulama app, string varlik, string kod) =>
+        app.Sema.Bul(varlik)?.Belgeler.FirstOrDefault(b => b.Kod == kod)?.Etiket ?? kod;
 }

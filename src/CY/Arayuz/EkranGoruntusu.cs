@@ -9,7 +9,7 @@ using CY.Veri;
 
 namespace CY.Arayuz;
 
-/// <summary>--ekran: renders the dashboard and each sector screen scenario of a demo database to PNG files.</summary>
+/// <summary>--ekran: renders each sector screen scenario of a demo database to PNG files.</summary>
 internal static class EkranGoruntusu
 {
     private const double Genislik = 1280;
@@ -24,54 +24,13 @@ internal static class EkranGoruntusu
 
         int hata = 0, yazilan = 0;
         var app = Calistirici.DemoUygulama(sektor);
-        try
-        {
-            Gezgin.App = app;
-            Gezgin.Sifirla();
-            hata = Ciz(sektor, app, klasor, ref yazilan);
-        }
-        finally
-        {
-            var gecici = app.VeriKlasoru;
-            app.Dispose();
-            try
-            {
-                Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-                if (gecici.StartsWith(Path.GetTempPath(), StringComparison.OrdinalIgnoreCase)) Directory.Delete(gecici, true);
-            }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-            {
-                // A temp folder left behind is harmless.
-            }
-        }
-        Console.WriteLine(yazilan + " written, " + hata + " failed");
-        wpf.Shutdown();
-        return hata;
-    }
-
-    private static int Ciz(ArayuzSektoru sektor, Uygulama app, string klasor, ref int yazilan)
-    {
-        int hata = 0;
-
-        var senaryolar = new List<EkranSenaryosu> { new("pano", "pano", new { }) };
-        try
-        {
-            senaryolar.AddRange(sektor.EkranSenaryolari(app));
-        }
-        catch (Exception ex) when (ex is not OutOfMemoryException)
-        {
-            hata++;
-            Console.WriteLine("✗ senaryolar: " + ex.Message);
-        }
-
-        foreach (var s in senaryolar)
+        Gezgin.App = app;
+        foreach (var s in sektor.EkranSenaryolari(app))
         {
             try
             {
-                var hedef = Gezgin.SenaryoHedefi(s.Hedef, s.Parametreler);
-                var gorunum = Gezgin.Hazirla(hedef, () => { });
                 var yol = Path.Combine(klasor, Kabuk.DosyaAdi(s.Ad) + ".png");
-                PngYaz(gorunum, yol);
+                PngYaz(Gezgin.Hazirla(Gezgin.SenaryoHedefi(s.Hedef, s.Parametreler), () => { }), yol);
                 yazilan++;
                 Console.WriteLine("✓ " + s.Ad + " → " + yol);
             }
@@ -81,11 +40,19 @@ internal static class EkranGoruntusu
                 Console.WriteLine("✗ " + s.Ad + ": " + ex.Message);
             }
         }
+        // The demo database lives in a temporary folder of its own.
+        var gecici = app.VeriKlasoru;
+        app.Dispose();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        try { Directory.Delete(gecici, true); }
+        catch (IOException) { /* a temp folder left behind is harmless */ }
+        Console.WriteLine(yazilan + " written, " + hata + " failed");
+        wpf.Shutdown();
         return hata;
     }
 
     /// <summary>Lays the element out at the fixed width and writes it as a PNG.</summary>
-    internal static void PngYaz(FrameworkElement gorunum, string yol)
+    private static void PngYaz(FrameworkElement gorunum, string yol)
     {
         var kok = new Border
         {
@@ -93,15 +60,13 @@ internal static class EkranGoruntusu
             Width = Genislik,
             Child = gorunum,
         };
-        YaziAyarla(kok);
+        TextElement.SetFontFamily(kok, new FontFamily("Segoe UI"));
+        TextElement.SetFontSize(kok, 13);
+        TextOptions.SetTextFormattingMode(kok, TextFormattingMode.Display);
         Yerlesim(kok);
         // Pending dispatcher work (deferred layout, images) before the final pass.
         Dispatcher.CurrentDispatcher.Invoke(DispatcherPriority.ApplicationIdle, new Action(() => { }));
-        Yerlesim(kok);
-
-        var yukseklik = Math.Min(EnCokYukseklik, Math.Max(200, Math.Ceiling(kok.DesiredSize.Height)));
-        kok.Arrange(new Rect(0, 0, Genislik, yukseklik));
-        kok.UpdateLayout();
+        var yukseklik = Yerlesim(kok);
 
         var resim = new RenderTargetBitmap((int)Genislik, (int)yukseklik, 96, 96, PixelFormats.Pbgra32);
         resim.Render(kok);
@@ -109,21 +74,15 @@ internal static class EkranGoruntusu
         kodlayici.Frames.Add(BitmapFrame.Create(resim));
         using var akis = File.Create(yol);
         kodlayici.Save(akis);
-        kok.Child = null;
     }
 
-    private static void Yerlesim(FrameworkElement kok)
+    /// <summary>Measures and arranges at the fixed width; returns the height used.</summary>
+    private static double Yerlesim(FrameworkElement kok)
     {
         kok.Measure(new Size(Genislik, double.PositiveInfinity));
-        var h = Math.Min(EnCokYukseklik, kok.DesiredSize.Height);
+        var h = Math.Min(EnCokYukseklik, Math.Max(200, Math.Ceiling(kok.DesiredSize.Height)));
         kok.Arrange(new Rect(0, 0, Genislik, h));
         kok.UpdateLayout();
-    }
-
-    private static void YaziAyarla(FrameworkElement e)
-    {
-        TextElement.SetFontFamily(e, new FontFamily("Segoe UI"));
-        TextElement.SetFontSize(e, 13);
-        TextOptions.SetTextFormattingMode(e, TextFormattingMode.Display);
+        return h;
     }
 }

@@ -9,8 +9,8 @@ public static class KayitIslemleri
     public static event Action<string>? Degisti;
 
     /// <summary>
-    /// Runs the action; a business error (Hata, DogrulamaHatasi) or any other failure is shown as a
-    /// message and false is returned.
+    /// Runs the action; a business error (Hata, DogrulamaHatasi) is shown as a message and false is
+    /// returned. Other failures reach the application's unhandled-error handler, which shows them.
     /// </summary>
     public static bool Dene(Uygulama app, Action islem)
     {
@@ -19,42 +19,13 @@ public static class KayitIslemleri
             islem();
             return true;
         }
-        catch (DogrulamaHatasi e)
-        {
-            var satirlar = e.Hatalar.Values.Where(m => !string.IsNullOrWhiteSpace(m)).Distinct().ToList();
-            Ileti.Hata(satirlar.Count > 0 ? string.Join(Environment.NewLine, satirlar.Select(m => "• " + m)) : e.Message,
-                "Kayıt doğrulanamadı");
-            return false;
-        }
         catch (Hata e)
         {
             Ileti.Hata(e.Message);
             return false;
         }
-        catch (Exception e) when (e is not OutOfMemoryException and not StackOverflowException)
-        {
-            Baslat.HataGunlugu(app, e);
-            Ileti.Hata("Beklenmeyen bir hata oluştu: " + e.Message);
-            return false;
-        }
     }
 
-    /// <summary>Announces that records of the entity changed (id 0: several / unknown).</summary>
-    public static void Duyur(string varlik, long id = 0)
-    {
-        var isleyiciler = Degisti?.GetInvocationList();
-        if (isleyiciler is null) return;
-        // One failing screen must not stop the others from refreshing.
-        foreach (var isleyici in isleyiciler)
-        {
-            try
-            {
-                ((Action<string>)isleyici)(varlik);
-            }
-            catch (Exception e) when (e is not OutOfMemoryException)
-            {
-                Baslat.HataGunlugu(Gezgin.App, e);
-            }
-        }
-    }
+    /// <summary>Announces that records of the entity changed (the callers' id, 0 for several, is not used).</summary>
+    public static void Duyur(string varlik, long id = 0) => Degisti?.Invoke(varlik);
 }

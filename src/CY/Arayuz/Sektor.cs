@@ -15,21 +15,21 @@ public abstract class ArayuzSektoru
     public abstract void Davranislar(Davranis d);
 
     /// <summary>Screen scenarios rendered by the screenshot option.</summary>
-    public virtual IEnumerable<EkranSenaryosu> EkranSenaryolari(Uygulama app) => Array.Empty<EkranSenaryosu>();
+    public abstract IEnumerable<EkranSenaryosu> EkranSenaryolari(Uygulama app);
 }
 
 public sealed class Marka
 {
-    public string Ad { get; set; } = "";
-    public string AsciiAd { get; set; } = "";
-    public string UrunKodu { get; set; } = "";
-    public string Sektor { get; set; } = "";
-    public string Slogan { get; set; } = "";
-    public string Renk { get; set; } = "#1d4e89";
-    public string Ikon { get; set; } = "";
-    public string Surum { get; set; } = "1.0.0";
+    public required string Ad { get; init; }
+    public required string AsciiAd { get; init; }
+    public required string UrunKodu { get; init; }
+    public required string Sektor { get; init; }
+    public required string Slogan { get; init; }
+    public required string Renk { get; init; }
+    public required string Ikon { get; init; }
+    public required string Surum { get; init; }
     /// <summary>Login-screen bullet points, each "ikon|metin".</summary>
-    public string[] GirisMaddeleri { get; set; } = Array.Empty<string>();
+    public required string[] GirisMaddeleri { get; init; }
 }
 
 /// <summary>Hedef is "s:&lt;page&gt;" or "r:&lt;report&gt;"; Parametreler an anonymous object.</summary>

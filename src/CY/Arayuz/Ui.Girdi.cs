@@ -9,14 +9,13 @@ public static partial class Ui
 {
     // ========== Girdiler ==========
 
-    /// <summary>Tek satırlık metin girdisi; ipucu = yer tutucu, aciklama = altta yardım satırı,
-    /// degisti = her değişiklikte yeni metin, enCokUzunluk = karakter sınırı.</summary>
+    /// <summary>Tek satırlık metin girdisi; ipucu = yer tutucu, enCokUzunluk = karakter sınırı.
+    /// aciklama ve degisti çağıranlarda hep null; yok sayılır.</summary>
     public static MetinAlani Metin(string? etiket, string? deger = null, string? ipucu = null, bool zorunlu = false,
         string? aciklama = null, Action<string>? degisti = null, int? enCokUzunluk = null)
     {
-        var m = new MetinAlani(etiket, deger, ipucu) { Zorunlu = zorunlu, Aciklama = aciklama };
-        if (enCokUzunluk is > 0) m.EnCokUzunluk = enCokUzunluk.Value;
-        if (degisti is not null) m.Degisti += (_, _) => degisti(m.Deger);
+        var m = new MetinAlani(etiket, deger, ipucu) { Zorunlu = zorunlu };
+        if (enCokUzunluk is { } n) m.Kutu.MaxLength = n;
         return m;
     }
 
@@ -46,8 +45,7 @@ public static partial class Ui
         int sutun = 12, satir = -1;
         foreach (var (girdi, genislik) in alanlar)
         {
-            if (girdi is null) continue;
-            int w = Math.Clamp((int)genislik, 1, 12);
+            int w = (int)genislik;
             if (sutun + w > 12)
             {
                 g.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -75,104 +73,78 @@ public static class AlanGirdisi
         "metin" or "ref" or "eposta" => AlanGenisligi.Yarim,
         _ => AlanGenisligi.UcteBir,
     };
-
-    public static AlanKontrolu Olustur(Uygulama app, Alan tanim, object? deger) => new(app, tanim, deger);
 }
 
 /// <summary>Bir şema alanının girdisi: Girdi forma konan öğe, Deger girilen değer (Alan.GirdidenAl'a verilir).
 /// Metin → string (boşsa null), sayılar → decimal (çözülemezse yazılan metin), tarih → "yyyy-MM-dd",
-/// tarihsaat → "yyyy-MM-dd HH:mm:ss", evethayir → bool, secim/coklusecim → kod(lar), ref → long.</summary>
+/// tarihsaat → "yyyy-MM-dd HH:mm:ss", evethayir → bool, secim/coklusecim → kod(lar), ref → long.
+/// Formüllü ve salt okunur alanlar kapalı gelir.</summary>
 public sealed class AlanKontrolu
 {
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-    private static readonly CultureInfo TrKultur = CultureInfo.GetCultureInfo("tr-TR");
 
     private readonly EtiketliGirdi _kabuk;
     private readonly Func<object?> _oku;
-    private readonly Action<object?> _yaz;
 
     public AlanKontrolu(Uygulama app, Alan alan, object? deger)
     {
         Alan = alan;
-        bool kilitli = alan.SaltOkunur || !string.IsNullOrEmpty(alan.Formul);
-        string etiket = string.IsNullOrEmpty(alan.Etiket) ? alan.Ad : alan.Etiket;
+        string etiket = alan.Etiket;
         switch (alan.Tip)
         {
-            case "uzunmetin":
-                {
-                    var m = new MetinAlani(etiket, null, null, uzun: true) { SaltOkunur = kilitli };
-                    _kabuk = m; Girdi = m;
-                    _oku = () => Bosluk(m.Deger);
-                    _yaz = v => m.Deger = Cevir.Metin(v);
-                    break;
-                }
             case "tam" or "para" or "ondalik":
                 {
-                    var m = new MetinAlani(etiket) { SaltOkunur = kilitli };
+                    var m = new MetinAlani(etiket, SayiYaz(deger, alan.Tip), alan.Tip == "para" ? "₺" : null);
                     m.Kutu.TextAlignment = TextAlignment.Right;
-                    if (alan.Tip == "para") m.YerTutucu = "₺";
                     _kabuk = m; Girdi = m;
-                    _oku = () =>
-                    {
-                        var t = Bosluk(m.Deger);
-                        if (t is null) return null;
-                        return Tr.SayiCoz(t) is { } d ? d : t;
-                    };
-                    _yaz = v => m.Deger = SayiYaz(v, alan.Tip);
+                    _oku = () => Bosluk(m.Deger) is { } t ? Tr.SayiCoz(t) ?? (object)t : null;
                     break;
                 }
             case "tarih" or "tarihsaat":
                 {
                     bool saatli = alan.Tip == "tarihsaat";
-                    var t = new TarihAlani(etiket, null, saatli) { IsEnabled = !kilitli };
+                    var t = new TarihAlani(etiket, Tr.TarihAl(deger), saatli);
                     _kabuk = t; Girdi = t;
                     _oku = () => t.Deger?.ToString(saatli ? "yyyy-MM-dd HH:mm:ss" : "yyyy-MM-dd", Inv);
-                    _yaz = v => t.Deger = TarihOku(v);
                     break;
                 }
             case "evethayir":
                 {
-                    var a = new AnahtarAlani(etiket) { IsEnabled = !kilitli };
+                    var a = new AnahtarAlani(etiket, Cevir.Bool(deger));
                     _kabuk = a; Girdi = a;
                     _oku = () => a.Deger;
-                    _yaz = v => a.Deger = Cevir.Bool(v);
                     break;
                 }
             case "secim":
                 {
-                    var s = new SecimAlani(etiket, alan.Secenekler.Select(x => new SecimOgesi(x.Kod, x.Etiket)), null, "Seçiniz…") { IsEnabled = !kilitli };
+                    var s = new SecimAlani(etiket, alan.Secenekler.Select(x => new SecimOgesi(x.Kod, x.Etiket)), Cevir.MetinVeyaNull(deger), "Seçiniz…");
                     _kabuk = s; Girdi = s;
                     _oku = () => s.SeciliDeger;
-                    _yaz = v => s.SeciliDeger = Cevir.MetinVeyaNull(v);
                     break;
                 }
             case "coklusecim":
                 {
-                    var c = new CokluSecimAlani(etiket, alan.Secenekler.Select(x => new SecimOgesi(x.Kod, x.Etiket))) { IsEnabled = !kilitli };
+                    var c = new CokluSecimAlani(etiket, alan.Secenekler.Select(x => new SecimOgesi(x.Kod, x.Etiket)), Cevir.MetinVeyaNull(deger));
                     _kabuk = c; Girdi = c;
                     _oku = () => c.Deger;
-                    _yaz = v => c.Deger = Cevir.MetinVeyaNull(v);
                     break;
                 }
             case "ref":
                 {
-                    var hedef = alan.Referans ?? "";
-                    var s = new SecimAlani(etiket, ReferansSecenekleri(app, hedef), null, "Seçiniz…") { IsEnabled = !kilitli };
+                    // İlk 500 kayıt; mevcut değer bunların dışındaysa ayrıca eklenir.
+                    var hedef = app.Varlik(alan.Referans!);
+                    var secenekler = app.Listele(hedef.Ad, null, null, 500).Select(k => new SecimOgesi(k.Id.ToString(Inv), app.GorunumAdi(hedef, k))).ToList();
+                    long id = Cevir.Tam(deger);
+                    string? secili = id > 0 ? id.ToString(Inv) : null;
+                    if (secili is not null && secenekler.All(x => x.Deger != secili)) secenekler.Add(new SecimOgesi(secili, app.GorunumAdi(hedef.Ad, id)));
+                    var s = new SecimAlani(etiket, secenekler, secili, "Seçiniz…");
                     _kabuk = s; Girdi = s;
-                    _oku = () => s.SeciliDeger is { } id && long.TryParse(id, NumberStyles.Integer, Inv, out var n) && n > 0 ? n : null;
-                    _yaz = v =>
-                    {
-                        long id = Cevir.Tam(v);
-                        if (id <= 0) { s.SeciliDeger = null; return; }
-                        var kod = id.ToString(Inv);
-                        s.SecenekEkle(kod, GorunumGuvenli(app, hedef, id));
-                        s.SeciliDeger = kod;
-                    };
+                    _oku = () => Cevir.Tam(s.SeciliDeger) is var n && n > 0 ? n : null;
                     break;
                 }
             case "dosya" or "gorsel":
                 {
-                    var m = new MetinAlani(etiket, null, "Dosya yolu") { SaltOkunur = kilitli };
+                    var m = new MetinAlani(etiket, Cevir.Metin(deger), "Dosya yolu");
                     var sec = Ui.Buton("Seç…", "ikincil", "klasor", () =>
                     {
                         var pencere = new Microsoft.Win32.OpenFileDialog
@@ -183,29 +155,27 @@ public sealed class AlanKontrolu
                     });
                     sec.VerticalAlignment = VerticalAlignment.Top;
                     sec.Margin = new Thickness(8, string.IsNullOrEmpty(etiket) ? 0 : 20, 0, 0);
-                    sec.IsEnabled = !kilitli;
                     var d = new DockPanel();
                     DockPanel.SetDock(sec, Dock.Right);
                     d.Children.Add(sec);
                     d.Children.Add(m);
                     _kabuk = m; Girdi = d;
                     _oku = () => Bosluk(m.Deger);
-                    _yaz = v => m.Deger = Cevir.Metin(v);
                     break;
                 }
-            default: // metin, telefon, eposta ve bilinmeyenler
+            default: // metin, uzunmetin, telefon, eposta ve bilinmeyenler
                 {
-                    var m = new MetinAlani(etiket) { SaltOkunur = kilitli };
-                    if (alan.Tip == "telefon") m.YerTutucu = "05xx xxx xx xx";
+                    bool telefon = alan.Tip == "telefon";
+                    var metin = telefon && !Cevir.NullVeyaBos(deger) ? Tr.TelefonBicim(Cevir.Metin(deger)) : Cevir.Metin(deger);
+                    var m = new MetinAlani(etiket, metin, telefon ? "05xx xxx xx xx" : null, uzun: alan.Tip == "uzunmetin");
                     _kabuk = m; Girdi = m;
                     _oku = () => Bosluk(m.Deger);
-                    _yaz = v => m.Deger = alan.Tip == "telefon" && !Cevir.NullVeyaBos(v) ? Tr.TelefonBicim(Cevir.Metin(v)) : Cevir.Metin(v);
                     break;
                 }
         }
+        bool kilitli = alan.SaltOkunur || !string.IsNullOrEmpty(alan.Formul);
         _kabuk.Zorunlu = alan.Zorunlu && !kilitli;
-        if (!string.IsNullOrEmpty(alan.Formul)) _kabuk.Aciklama = "Otomatik hesaplanır";
-        DegerAta(deger);
+        if (kilitli) Girdi.IsEnabled = false;
     }
 
     /// <summary>Alan tanımı.</summary>
@@ -216,9 +186,6 @@ public sealed class AlanKontrolu
 
     /// <summary>Girilen değer (bkz. sınıf açıklaması).</summary>
     public object? Deger => _oku();
-
-    /// <summary>Girdiyi verilen (saklanan biçimdeki) değerle doldurur.</summary>
-    public void DegerAta(object? deger) => _yaz(deger);
 
     /// <summary>Girdinin altında gösterilen doğrulama mesajı (null gizler).</summary>
     public string? Hata { get => _kabuk.Hata; set => _kabuk.Hata = value; }
@@ -239,54 +206,6 @@ public sealed class AlanKontrolu
             case string s when Tr.SayiCoz(s) is { } x: d = x; break;
             default: return Cevir.Metin(v);
         }
-        return tip switch
-        {
-            "tam" => d.ToString("0", TrKultur),
-            "para" => d.ToString("#,##0.##", TrKultur),
-            _ => d.ToString("0.####", TrKultur),
-        };
-    }
-
-    private static DateTime? TarihOku(object? v)
-    {
-        switch (v)
-        {
-            case null: return null;
-            case DateTime t: return t;
-            case DateOnly d: return d.ToDateTime(TimeOnly.MinValue);
-        }
-        var s = Cevir.Metin(v).Trim();
-        if (s.Length == 0) return null;
-        if (DateTime.TryParseExact(s, new[] { "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-ddTHH:mm:ss", "yyyy-MM-dd" }, Inv, DateTimeStyles.None, out var tam))
-            return tam;
-        return Alan.TarihCoz(s) is { } g && DateTime.TryParseExact(g, "yyyy-MM-dd", Inv, DateTimeStyles.None, out var gun) ? gun : null;
-    }
-
-    private static List<SecimOgesi> ReferansSecenekleri(Uygulama app, string hedef)
-    {
-        var liste = new List<SecimOgesi>();
-        if (hedef.Length == 0) return liste;
-        try
-        {
-            string? sablon = null;
-            try { sablon = app.Varlik(hedef).Gorunum; } catch (Exception e) when (e is not OutOfMemoryException) { }
-            foreach (var k in app.Listele(hedef, new Kosul(), null, 500))
-            {
-                var ad = sablon is null ? null : Doldur(sablon, k);
-                liste.Add(new SecimOgesi(k.Id.ToString(Inv), string.IsNullOrWhiteSpace(ad) ? GorunumGuvenli(app, hedef, k.Id) : ad));
-            }
-        }
-        catch (Hata) { }
-        return liste;
-    }
-
-    /// <summary>"{portfoy_no} {baslik}" gibi şablonu kaydın alanlarıyla doldurur.</summary>
-    private static string Doldur(string sablon, Kayit k) =>
-        System.Text.RegularExpressions.Regex.Replace(sablon, @"\{([A-Za-z0-9_]+)\}", m => k.Metin(m.Groups[1].Value)).Trim();
-
-    private static string GorunumGuvenli(Uygulama app, string hedef, long id)
-    {
-        try { return app.GorunumAdi(hedef, id); }
-        catch (Hata) { return "#" + id.ToString(Inv); }
+        return d.ToString(tip switch { "tam" => "0", "para" => "#,##0.##", _ => "0.####" }, Tr.Kultur);
     }
 }

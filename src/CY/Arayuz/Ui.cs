@@ -49,22 +49,9 @@ public static partial class Ui
     {
         var t = new TextBlock { TextWrapping = TextWrapping.Wrap };
         foreach (var p in parcalar)
-        {
-            switch (p)
-            {
-                case ValueTuple<string, bool> (var metin, var kalin):
-                    t.Inlines.Add(new Run(metin) { FontWeight = kalin ? FontWeights.SemiBold : FontWeights.Normal });
-                    break;
-                case string s:
-                    t.Inlines.Add(new Run(s));
-                    break;
-                case null:
-                    break;
-                default:
-                    t.Inlines.Add(new Run(Convert.ToString(p, System.Globalization.CultureInfo.CurrentCulture)));
-                    break;
-            }
-        }
+            t.Inlines.Add(p is ValueTuple<string, bool> (var metin, var kalin)
+                ? new Run(metin) { FontWeight = kalin ? FontWeights.SemiBold : FontWeights.Normal }
+                : new Run((string)p));
         return t;
     }
 
@@ -91,28 +78,23 @@ public static partial class Ui
             Padding = new Thickness(8, 1, 8, 2),
             HorizontalAlignment = HorizontalAlignment.Left,
             VerticalAlignment = VerticalAlignment.Center,
-            Child = new TextBlock { Text = metin ?? "", Foreground = on, FontSize = 11.5, FontWeight = FontWeights.SemiBold },
+            Child = new TextBlock { Text = metin, Foreground = on, FontSize = 11.5, FontWeight = FontWeights.SemiBold },
         };
     }
 
     /// <summary>Seçim alanı değerinin şemadaki etiketi ve rengiyle rozeti (çoklu seçimde birden çok).</summary>
     public static UIElement SecimRozeti(Uygulama app, string varlik, string alan, object? deger)
     {
-        var metin = Convert.ToString(deger, System.Globalization.CultureInfo.InvariantCulture)?.Trim() ?? "";
+        var metin = Cevir.Metin(deger).Trim();
         if (metin.Length == 0) return Yazi("", true);
-        List<Secenek> secenekler = new();
-        try
-        {
-            if (app.Varlik(varlik).Alanlar.TryGetValue(alan, out var tanim)) secenekler = tanim.Secenekler;
-        }
-        catch (Exception e) when (e is not OutOfMemoryException) { }
+        app.Varlik(varlik).Alanlar.TryGetValue(alan, out var tanim);
         FrameworkElement Tek(string kod)
         {
-            var s = secenekler.FirstOrDefault(x => string.Equals(x.Kod, kod, StringComparison.Ordinal));
+            var s = tanim?.SecenekBul(kod);
             return Rozet(s?.Etiket ?? kod, s?.Renk ?? "gri");
         }
         var kodlar = metin.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        if (kodlar.Length <= 1 || secenekler.Any(x => x.Kod == metin)) return Tek(metin);
+        if (kodlar.Length <= 1 || tanim?.SecenekBul(metin) is not null) return Tek(metin);
         var p = new WrapPanel();
         foreach (var k in kodlar) { var r = Tek(k); r.Margin = new Thickness(0, 0, 4, 2); p.Children.Add(r); }
         return p;
@@ -123,22 +105,22 @@ public static partial class Ui
     /// <summary>Düğme; stil: ana, ikincil, hayalet, basari (bilinmeyen → ikincil).</summary>
     public static Button Buton(string metin, string stil, string? ikon, Action tiklandi, string? ipucu = null)
     {
-        var b = new Button { Template = DugmeSablonu, Padding = new Thickness(12, 6, 12, 6), Cursor = Cursors.Hand, FontSize = 13, Focusable = true };
+        var b = new Button { Template = DugmeSablonu, Padding = new Thickness(12, 6, 12, 6), Cursor = Cursors.Hand, FontSize = 13 };
         switch (stil)
         {
             case "ana":
-                b.SetResourceReference(Control.BackgroundProperty, "AccentBrush");
+                b.Background = Tema.Vurgu;
                 b.Foreground = Brushes.White;
                 b.BorderBrush = Brushes.Transparent;
                 break;
             case "basari":
-                b.Background = Tema.Renk("yesil");
+                b.Background = Tema.Tamam;
                 b.Foreground = Brushes.White;
                 b.BorderBrush = Brushes.Transparent;
                 break;
             case "hayalet":
                 b.Background = Brushes.Transparent;
-                b.SetResourceReference(Control.ForegroundProperty, "AccentBrush");
+                b.Foreground = Tema.Vurgu;
                 b.BorderBrush = Brushes.Transparent;
                 break;
             default:
@@ -165,17 +147,19 @@ public static partial class Ui
     /// <summary>Bağlantı görünümlü düğme (vurgu renginde, üzerine gelince altı çizili).</summary>
     public static Button Baglanti(string metin, Action tiklandi)
     {
-        var t = new TextBlock { Text = metin ?? "", TextTrimming = TextTrimming.CharacterEllipsis };
+        var t = new TextBlock { Text = metin, TextTrimming = TextTrimming.CharacterEllipsis };
         var b = new Button
         {
-            Template = BaglantiSablonu,
+            Template = DugmeSablonu,
             Content = t,
             Cursor = Cursors.Hand,
             HorizontalAlignment = HorizontalAlignment.Left,
             VerticalAlignment = VerticalAlignment.Center,
-            ToolTip = metin is { Length: > 40 } ? metin : null,
+            Background = Brushes.Transparent,
+            BorderBrush = Brushes.Transparent,
+            Padding = new Thickness(0),
+            Foreground = Tema.Vurgu,
         };
-        b.SetResourceReference(Control.ForegroundProperty, "AccentBrush");
         b.MouseEnter += (_, _) => t.TextDecorations = TextDecorations.Underline;
         b.MouseLeave += (_, _) => t.TextDecorations = null;
         b.Click += (_, _) => tiklandi();
@@ -196,34 +180,18 @@ public static partial class Ui
                 Cursor = Cursors.Hand,
                 BorderBrush = Brushes.Transparent,
                 Margin = new Thickness(2),
+                Background = secili ? Tema.Vurgu : Brushes.Transparent,
+                Foreground = secili ? Brushes.White : Tema.Yazi,
             };
-            if (secili)
-            {
-                b.SetResourceReference(Control.BackgroundProperty, "AccentBrush");
-                b.Foreground = Brushes.White;
-            }
-            else
-            {
-                b.Background = Brushes.Transparent;
-                b.Foreground = Tema.Yazi;
-            }
-            var eylem = tiklandi;
-            b.Click += (_, _) => eylem();
+            b.Click += (_, _) => tiklandi();
             p.Children.Add(b);
         }
-        return new Border
-        {
-            Child = p,
-            Background = Brushes.White,
-            BorderBrush = Tema.Cizgi,
-            BorderThickness = new Thickness(1),
-            CornerRadius = new CornerRadius(8),
-            Padding = new Thickness(1),
-            HorizontalAlignment = HorizontalAlignment.Left,
-        };
+        var c = Cerceve(p, new Thickness(1));
+        c.HorizontalAlignment = HorizontalAlignment.Left;
+        return c;
     }
 
-    private static ControlTemplate? _dugmeSablonu, _baglantiSablonu;
+    private static ControlTemplate? _dugmeSablonu;
 
     /// <summary>Düz düğme şablonu: köşeleri yuvarlak zemin + ortalanmış içerik; üstünde/basılıyken hafif soluklaşır.</summary>
     private static ControlTemplate DugmeSablonu => _dugmeSablonu ??= DugmeSablonuKur();
@@ -246,18 +214,6 @@ public static partial class Ui
         s.Triggers.Add(new Trigger { Property = System.Windows.Controls.Primitives.ButtonBase.IsPressedProperty, Value = true, Setters = { new Setter(UIElement.OpacityProperty, 0.72) } });
         s.Triggers.Add(new Trigger { Property = UIElement.IsEnabledProperty, Value = false, Setters = { new Setter(UIElement.OpacityProperty, 0.45) } });
         s.Seal(); // mühürlü şablon iş parçacıkları arasında paylaşılabilir
-        return s;
-    }
-
-    private static ControlTemplate BaglantiSablonu => _baglantiSablonu ??= BaglantiSablonuKur();
-
-    private static ControlTemplate BaglantiSablonuKur()
-    {
-        var zemin = new FrameworkElementFactory(typeof(Border));
-        zemin.SetValue(Border.BackgroundProperty, Brushes.Transparent);
-        zemin.AppendChild(new FrameworkElementFactory(typeof(ContentPresenter)));
-        var s = new ControlTemplate(typeof(Button)) { VisualTree = zemin };
-        s.Seal();
         return s;
     }
 
@@ -288,14 +244,14 @@ public static partial class Ui
     /// <summary>Eşit sütunlu ızgara; enAzGenislik &gt; 0 ise dar alanda sütun sayısı azalır.</summary>
     public static UIElement Izgara(UIElement?[] ogeler, int sutun, double aralik, double enAzGenislik)
     {
-        var p = new IzgaraPaneli { Sutun = Math.Max(1, sutun), Aralik = aralik, EnAzGenislik = enAzGenislik };
+        var p = new IzgaraPaneli { Sutun = sutun, Aralik = aralik, EnAzGenislik = enAzGenislik };
         foreach (var o in ogeler) if (o is not null) p.Children.Add(o);
         return p;
     }
 
     /// <summary>Öğeleri tek satırda eşit genişlikte dizer (dar alanda alta kayar).</summary>
     public static UIElement DengeliIzgara(params UIElement[] ogeler) =>
-        Izgara(ogeler, Math.Max(1, ogeler.Length), 12, 170);
+        Izgara(ogeler, ogeler.Length, 12, 170);
 
     /// <summary>Geniş tablo: alan genişse doldurur, enAzGenislik'ten darsa yatay kaydırılır.</summary>
     public static UIElement GenisTablo(UIElement tablo, double enAzGenislik)
@@ -332,23 +288,26 @@ public static partial class Ui
                 if (sag is FrameworkElement fe) { fe.VerticalAlignment = VerticalAlignment.Center; fe.Margin = new Thickness(12, 0, 0, 0); }
                 ust.Children.Add(sag);
             }
-            var t = Yazi(baslik ?? "", false, 15, true, true);
+            var t = Yazi(baslik, false, 15, true, true);
             t.VerticalAlignment = VerticalAlignment.Center;
             ust.Children.Add(t);
             y.Children.Add(ust);
         }
         y.Children.Add(icerik);
-        return new Border
-        {
-            Child = y,
-            Background = Tema.Yuzey,
-            BorderBrush = Tema.Cizgi,
-            BorderThickness = new Thickness(1),
-            CornerRadius = new CornerRadius(8),
-            Padding = new Thickness(16),
-            SnapsToDevicePixels = true,
-        };
+        return Cerceve(y, new Thickness(16));
     }
+
+    /// <summary>Beyaz zeminli, ince çerçeveli, köşeleri yuvarlak kutu (kart, kutucuk, tablo, segment).</summary>
+    private static Border Cerceve(UIElement icerik, Thickness dolgu) => new()
+    {
+        Child = icerik,
+        Background = Tema.Yuzey,
+        BorderBrush = Tema.Cizgi,
+        BorderThickness = new Thickness(1),
+        CornerRadius = new CornerRadius(8),
+        Padding = dolgu,
+        SnapsToDevicePixels = true,
+    };
 
     /// <summary>Başlıklı bölüm (kartsız).</summary>
     public static UIElement Bolum(string baslik, UIElement icerik)
@@ -375,7 +334,7 @@ public static partial class Ui
         var d = new DockPanel();
         DockPanel.SetDock(i, Dock.Left);
         d.Children.Add(i);
-        d.Children.Add(new TextBlock { Text = mesaj ?? "", TextWrapping = TextWrapping.Wrap, Foreground = Tema.Yazi });
+        d.Children.Add(new TextBlock { Text = mesaj, TextWrapping = TextWrapping.Wrap, Foreground = Tema.Yazi });
         return new Border
         {
             Child = d,
@@ -417,7 +376,6 @@ public static partial class Ui
 
     private static UIElement TanimIzgarasi(IReadOnlyList<(string Etiket, object? Deger)> satirlar, int sutun)
     {
-        sutun = Math.Max(1, sutun);
         var g = new Grid();
         for (int c = 0; c < sutun; c++)
         {
@@ -434,22 +392,14 @@ public static partial class Ui
             e.VerticalAlignment = VerticalAlignment.Top;
             Grid.SetRow(e, r); Grid.SetColumn(e, c);
             g.Children.Add(e);
-            var d = Hucre(satirlar[i].Deger, true);
-            if (d is FrameworkElement fe) { fe.Margin = new Thickness(0, 4, 0, 4); fe.VerticalAlignment = VerticalAlignment.Top; }
+            var d = satirlar[i].Deger as FrameworkElement ?? Yazi(Convert.ToString(satirlar[i].Deger), false, 13, false, true);
+            d.Margin = new Thickness(0, 4, 0, 4);
+            d.VerticalAlignment = VerticalAlignment.Top;
             Grid.SetRow(d, r); Grid.SetColumn(d, c + 1);
             g.Children.Add(d);
         }
         return g;
     }
-
-    /// <summary>Hücre değerini öğeye çevirir: UIElement olduğu gibi, metin TextBlock, null boş.</summary>
-    private static UIElement Hucre(object? deger, bool sar) => deger switch
-    {
-        UIElement e => e,
-        null => new TextBlock(),
-        string s => Yazi(s, false, 13, false, sar),
-        _ => Yazi(Convert.ToString(deger, System.Globalization.CultureInfo.CurrentCulture), false, 13, false, sar),
-    };
 
     /// <summary>Kutucuk: renkli ikon, başlık, büyük değer, alt not; tıklanırsa eylem.</summary>
     public static UIElement Istatistik(string baslik, string deger, string ikon, string renk, string? alt = null, Action? tiklandi = null)
@@ -469,21 +419,11 @@ public static partial class Ui
         DockPanel.SetDock(ikonKutusu, Dock.Left);
         d.Children.Add(ikonKutusu);
         d.Children.Add(metin);
-        var k = new Border
-        {
-            Child = d,
-            Background = Tema.Yuzey,
-            BorderBrush = Tema.Cizgi,
-            BorderThickness = new Thickness(1),
-            CornerRadius = new CornerRadius(8),
-            Padding = new Thickness(14, 12, 14, 12),
-        };
+        var k = Cerceve(d, new Thickness(14, 12, 14, 12));
         if (tiklandi is not null)
         {
             k.Cursor = Cursors.Hand;
-            k.MouseEnter += (_, _) => k.BorderBrush = Tema.Renk(renk);
-            k.MouseLeave += (_, _) => k.BorderBrush = Tema.Cizgi;
-            k.MouseLeftButtonUp += (_, e) => { e.Handled = true; tiklandi(); };
+            k.MouseLeftButtonUp += (_, _) => tiklandi();
         }
         return k;
     }

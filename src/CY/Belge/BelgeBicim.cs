@@ -22,17 +22,6 @@ public static class BelgeBicim
         return sb.ToString();
     }
 
-    /// <summary>The text without markup: escapes resolved, bold markers removed.</summary>
-    public static string Duz(string? metin)
-    {
-        var sb = new StringBuilder();
-        foreach (var p in Parcala(metin))
-        {
-            sb.Append(p.SatirSonu ? "\n" : p.Metin);
-        }
-        return sb.ToString();
-    }
-
     /// <summary>Splits markup into runs of equal weight. A line break is its own run
     /// (<see cref="MetinParcasi.SatirSonu"/>). An unclosed <c>**</c> makes the rest bold.</summary>
     internal static List<MetinParcasi> Parcala(string? metin, bool kalin = false)

@@ -92,7 +92,6 @@ internal static class PdfCizici
         private static readonly XColor Vurgu = XColor.FromArgb(28, 61, 100);
         private static readonly XColor Cizgi = XColor.FromArgb(205, 211, 218);
         private static readonly XColor Zemin = XColor.FromArgb(240, 243, 246);
-        private static readonly XColor Zebra = XColor.FromArgb(248, 249, 251);
 
         private readonly BelgeYazici belge;
         private readonly XGraphics olcer;
@@ -136,18 +135,13 @@ internal static class PdfCizici
 
         private static double SatirYuksekligi(double boyut) => Math.Round(boyut * 1.32, 2);
 
-        /// <summary>Wraps markup text to a width. Every line break of the text starts a new line.</summary>
-        private Metin Sar(string isaretli, double boyut, bool kalin, double genislik, bool duz = false)
+        /// <summary>Wraps markup text (plain text when <paramref name="duz"/>) to a width. Every line break
+        /// of the text starts a new line.</summary>
+        private Metin Sar(string? isaretli, double boyut, bool kalin, double genislik, bool duz = false)
         {
             var m = new Metin { Boyut = boyut, SatirH = SatirYuksekligi(boyut) };
             genislik = Math.Max(genislik, 10);
-            var parcalar = duz
-                ? (isaretli ?? "").Replace("\r\n", "\n").Split('\n')
-                    .SelectMany((s, i) => i == 0
-                        ? new[] { new MetinParcasi(s, kalin, false) }
-                        : new[] { new MetinParcasi("", kalin, true), new MetinParcasi(s, kalin, false) })
-                    .ToList()
-                : BelgeBicim.Parcala(isaretli, kalin);
+            var parcalar = BelgeBicim.Parcala(duz ? BelgeBicim.Kacis(isaretli) : isaretli, kalin);
 
             var paragraf = new List<Kelime>();
             Kelime? kelime = null;
@@ -281,9 +275,6 @@ internal static class PdfCizici
                 case Hiza.Sag:
                     basla = x + genislik - satir.G;
                     break;
-                case Hiza.Orta:
-                    basla = x + (genislik - satir.G) / 2;
-                    break;
                 case Hiza.IkiYana:
                     if (!satir.Son && satir.Kelimeler.Count > 1)
                     {
@@ -370,44 +361,34 @@ internal static class PdfCizici
         private void UstKisim()
         {
             var bos = Array.Empty<Kap>();
-            string tarih = belge.TarihSatiri();
-            if (belge.UstBilgi.Count > 0 || tarih.Length > 0)
+            var sag = Sar("Tarih: " + belge.Tarih.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture), 8.8, false, IcG * 0.35, true);
+            double sagG = sag.EnGenis;
+            double solG = IcG - sagG - 16;
+            var satirlar = belge.UstBilgi.Select((u, i) => i == 0
+                ? (M: Sar(u, 13, true, solG, true), R: Vurgu)
+                : (M: Sar(u, 8.3, false, solG, true), R: Gri)).ToList();
+            double solH = satirlar.Sum(s => s.M.H) + (satirlar.Count > 1 ? 2 : 0);
+            double h = Math.Max(solH, sag.H) + 8;
+            Ekle(h + 1.2, 0, (g, y) =>
             {
-                var sag = tarih.Length > 0 ? Sar(tarih, 8.8, false, IcG * 0.35, true) : null;
-                double sagG = sag?.EnGenis ?? 0;
-                double solG = IcG - sagG - 16;
-                var satirlar = new List<(Metin M, XColor R)>();
-                for (int i = 0; i < belge.UstBilgi.Count; i++)
+                double cy = y;
+                for (int i = 0; i < satirlar.Count; i++)
                 {
-                    satirlar.Add(i == 0
-                        ? (Sar(belge.UstBilgi[i], 13, true, solG, true), Vurgu)
-                        : (Sar(belge.UstBilgi[i], 8.3, false, solG, true), Gri));
+                    MetinCiz(g, satirlar[i].M, Sol, cy, solG, Hiza.Sol, satirlar[i].R);
+                    cy += satirlar[i].M.H + (i == 0 ? 2 : 0);
                 }
-                double solH = satirlar.Sum(s => s.M.H) + (satirlar.Count > 1 ? 2 : 0);
-                double h = Math.Max(solH, sag?.H ?? 0) + 8;
-                Ekle(h + 1.2, 0, (g, y) =>
-                {
-                    double cy = y;
-                    for (int i = 0; i < satirlar.Count; i++)
-                    {
-                        MetinCiz(g, satirlar[i].M, Sol, cy, solG, Hiza.Sol, satirlar[i].R);
-                        cy += satirlar[i].M.H + (i == 0 ? 2 : 0);
-                    }
-                    if (sag != null) MetinCiz(g, sag, Sol + IcG - sagG, y + 2, sagG, Hiza.Sag, Gri);
-                    g.DrawLine(new XPen(Vurgu, 1.2), Sol, y + h, Sol + IcG, y + h);
-                }, bos, true);
-            }
-            if (belge.Baslik.Length > 0 || !string.IsNullOrEmpty(belge.AltBaslik))
+                MetinCiz(g, sag, Sol + IcG - sagG, y + 2, sagG, Hiza.Sag, Gri);
+                g.DrawLine(new XPen(Vurgu, 1.2), Sol, y + h, Sol + IcG, y + h);
+            }, bos, true);
+
+            var bas = Sar(belge.Baslik, 16, true, IcG, true);
+            var alt = string.IsNullOrEmpty(belge.AltBaslik) ? null : Sar(belge.AltBaslik, 10.3, false, IcG, true);
+            double bh = bas.H + (alt != null ? alt.H + 2 : 0);
+            Ekle(bh, 12, (g, y) =>
             {
-                var bas = Sar(belge.Baslik, 16, true, IcG, true);
-                var alt = string.IsNullOrEmpty(belge.AltBaslik) ? null : Sar(belge.AltBaslik, 10.3, false, IcG, true);
-                double h = bas.H + (alt != null ? alt.H + 2 : 0);
-                Ekle(h, 12, (g, y) =>
-                {
-                    MetinCiz(g, bas, Sol, y, IcG, Hiza.Sol, Koyu);
-                    if (alt != null) MetinCiz(g, alt, Sol, y + bas.H + 2, IcG, Hiza.Sol, Gri);
-                }, bos, true);
-            }
+                MetinCiz(g, bas, Sol, y, IcG, Hiza.Sol, Koyu);
+                if (alt != null) MetinCiz(g, alt, Sol, y + bas.H + 2, IcG, Hiza.Sol, Gri);
+            }, bos, true);
         }
 
         private void Bloklar(List<Blok> bloklar, double x, double g, Kap[] kaplar)
@@ -417,7 +398,7 @@ internal static class PdfCizici
                 switch (blok)
                 {
                     case BolumBlok b: Bolum(b, x, g, kaplar); break;
-                    case ParagrafBlok p: Paragraf(p.Metin, p.Punto ?? Taban, p.Kalin, p.Hiza, Koyu, 5, x, g, kaplar); break;
+                    case ParagrafBlok p: Paragraf(p.Metin, Taban, p.Kalin, p.Hiza, Koyu, 5, x, g, kaplar); break;
                     case UzunMetinBlok u: UzunMetin(u, x, g, kaplar); break;
                     case NotBlok n: Paragraf(n.Metin, 7.8, false, Hiza.Sol, Gri, 10, x, g, kaplar); break;
                     case KutuBlok k: Kutu(k, x, g, kaplar); break;
@@ -459,11 +440,8 @@ internal static class PdfCizici
 
         private void UzunMetin(UzunMetinBlok u, double x, double g, Kap[] kaplar)
         {
-            if (u.Baslik.Length > 0)
-            {
-                var bas = Sar(u.Baslik, 10, true, g);
-                Ekle(bas.H + 1, 11, (gr, y) => MetinCiz(gr, bas, x, y, g, Hiza.Sol, Vurgu), kaplar, true);
-            }
+            var bas = Sar(u.Baslik, 10, true, g);
+            Ekle(bas.H + 1, 11, (gr, y) => MetinCiz(gr, bas, x, y, g, Hiza.Sol, Vurgu), kaplar, true);
             var m = Sar(u.Metin, Taban, false, g);
             bool ilk = true, yeniParagraf = false;
             foreach (var s in m.Satirlar)
@@ -481,11 +459,10 @@ internal static class PdfCizici
             const double pad = 7;
             var kap = new Kap { X = x, G = g };
             var ic = kaplar.Append(kap).ToArray();
-            var bas = k.Baslik.Length > 0 ? Sar(k.Baslik, 9.8, true, g - 2 * pad) : null;
-            double bantH = bas != null ? bas.H + 8 : 0;
+            var bas = Sar(k.Baslik, 9.8, true, g - 2 * pad);
+            double bantH = bas.H + 8;
             var baslik = Ekle(bantH + pad - 4, 9, (gr, y) =>
             {
-                if (bas == null) return;
                 gr.DrawRectangle(new XSolidBrush(Zemin), x, y, g, bantH);
                 gr.DrawLine(new XPen(Cizgi, 0.6), x, y + bantH, x + g, y + bantH);
                 MetinCiz(gr, bas, x + pad, y + 4, g - 2 * pad, Hiza.Sol, Vurgu);
@@ -535,30 +512,24 @@ internal static class PdfCizici
 
         private void Tanim(TanimBlok t, double x, double g, Kap[] kaplar)
         {
-            const double ara = 14, padY = 3.2, etiketBoyut = 8.6;
-            int n = t.Sutun;
-            double sg = (g - ara * (n - 1)) / n;
+            const double padY = 3.2, etiketBoyut = 8.6;
             double enUzunEtiket = t.Satirlar.Max(s => Sar(s.Item1, etiketBoyut, false, 10000).EnGenis);
-            double eg = Math.Clamp(enUzunEtiket + 8, sg * 0.22, sg * 0.42);
-            double dg = sg - eg - 6;
+            double eg = Math.Clamp(enUzunEtiket + 8, g * 0.22, g * 0.42);
+            double dg = g - eg - 6;
             bool ilk = true;
-            foreach (var sira in t.Satirlar.Chunk(n))
+            foreach (var (etiket, deger) in t.Satirlar)
             {
-                var hucreler = sira.Select(s => (E: Sar(s.Item1, etiketBoyut, false, eg - 4), D: Sar(s.Item2, Taban, false, dg))).ToList();
-                double h = hucreler.Max(c => Math.Max(c.E.H, c.D.H)) + 2 * padY;
+                var e = Sar(etiket, etiketBoyut, false, eg - 4);
+                var d = Sar(deger, Taban, false, dg);
+                double h = Math.Max(e.H, d.H) + 2 * padY;
                 bool ustCizgi = ilk;
                 Ekle(h, ilk ? 6 : 0, (gr, y) =>
                 {
                     var kalem = new XPen(Cizgi, 0.5);
                     if (ustCizgi) gr.DrawLine(kalem, x, y, x + g, y);
-                    for (int i = 0; i < hucreler.Count; i++)
-                    {
-                        double cx = x + i * (sg + ara);
-                        // Label text is a little smaller; put it on the baseline of the first value line.
-                        double ey = y + padY + (Taban - etiketBoyut);
-                        MetinCiz(gr, hucreler[i].E, cx, ey, eg - 4, Hiza.Sol, Gri);
-                        MetinCiz(gr, hucreler[i].D, cx + eg + 6, y + padY, dg, Hiza.Sol, Koyu);
-                    }
+                    // Label text is a little smaller; put it on the baseline of the first value line.
+                    MetinCiz(gr, e, x, y + padY + (Taban - etiketBoyut), eg - 4, Hiza.Sol, Gri);
+                    MetinCiz(gr, d, x + eg + 6, y + padY, dg, Hiza.Sol, Koyu);
                     gr.DrawLine(kalem, x, y + h, x + g, y + h);
                 }, kaplar);
                 ilk = false;
@@ -594,23 +565,16 @@ internal static class PdfCizici
         private void Tablo(TabloBlok t, double x, double g, Kap[] kaplar)
         {
             const double padX = 4, padY = 3, boyut = 8.6, basBoyut = 8.4;
-            if (!string.IsNullOrEmpty(t.Baslik))
-            {
-                var cap = Sar(t.Baslik, 9.6, true, g);
-                Ekle(cap.H, 10, (gr, y) => MetinCiz(gr, cap, x, y, g, Hiza.Sol, Vurgu), kaplar, true);
-            }
-            int n = Math.Max(t.Basliklar.Count, t.Satirlar.Count == 0 ? 0 : t.Satirlar.Max(r => r.Count));
-            if (n == 0) return;
-            string Hucre(IReadOnlyList<string> r, int i) => i < r.Count ? r[i] : "";
-            var basliklar = Enumerable.Range(0, n).Select(i => i < t.Basliklar.Count ? t.Basliklar[i] : "").ToList();
+            var basliklar = t.Basliklar;
+            int n = basliklar.Count;
 
-            // Column widths: given ratios, or from the natural (unwrapped) and minimal (longest word) widths.
+            // Column widths from the natural (unwrapped) and minimal (longest word) widths.
             var dogal = new double[n];
             var asgari = new double[n];
             for (int i = 0; i < n; i++)
             {
                 var hepsi = new List<(string, double, bool)> { (basliklar[i], basBoyut, true) };
-                hepsi.AddRange(t.Satirlar.Select(r => (Hucre(r, i), boyut, false)));
+                hepsi.AddRange(t.Satirlar.Select(r => (r[i], boyut, false)));
                 foreach (var (m, b, k) in hepsi)
                 {
                     var genis = Sar(m, b, k, 100000);
@@ -625,12 +589,7 @@ internal static class PdfCizici
                 dogal[i] = Math.Max(dogal[i], asgari[i]);
             }
             var gen = new double[n];
-            if (t.Oranlar != null && t.Oranlar.Count >= n && t.Oranlar.Take(n).All(o => o > 0))
-            {
-                double top = t.Oranlar.Take(n).Sum();
-                for (int i = 0; i < n; i++) gen[i] = g * t.Oranlar[i] / top;
-            }
-            else if (dogal.Sum() <= g)
+            if (dogal.Sum() <= g)
             {
                 double fazla = g - dogal.Sum(), top = dogal.Sum();
                 for (int i = 0; i < n; i++) gen[i] = dogal[i] + fazla * dogal[i] / top;
@@ -651,7 +610,7 @@ internal static class PdfCizici
 
             var basM = basliklar.Select((b, i) => Sar(b, basBoyut, true, gen[i] - 2 * padX)).ToList();
             double basH = basM.Max(m => m.H) + 2 * padY + 1;
-            var baslikBirimi = Ekle(basH, string.IsNullOrEmpty(t.Baslik) ? 8 : 3, (gr, y) =>
+            var baslikBirimi = Ekle(basH, 8, (gr, y) =>
             {
                 gr.DrawRectangle(new XSolidBrush(Zemin), x, y, g, basH);
                 gr.DrawLine(new XPen(Cizgi, 0.8), x, y + basH, x + g, y + basH);
@@ -663,7 +622,7 @@ internal static class PdfCizici
 
             if (t.Satirlar.Count == 0)
             {
-                var bos = Sar(string.IsNullOrEmpty(t.BosMetin) ? "Kayıt yok." : t.BosMetin!, boyut, false, g - 2 * padX);
+                var bos = Sar("Kayıt yok.", boyut, false, g - 2 * padX);
                 double h = bos.H + 2 * padY;
                 Ekle(h, 0, (gr, y) =>
                 {
@@ -672,15 +631,12 @@ internal static class PdfCizici
                 }, kaplar);
                 return;
             }
-            int sira = 0;
             foreach (var r in t.Satirlar)
             {
-                var hucreler = Enumerable.Range(0, n).Select(i => Sar(Hucre(r, i), boyut, false, gen[i] - 2 * padX)).ToList();
+                var hucreler = Enumerable.Range(0, n).Select(i => Sar(r[i], boyut, false, gen[i] - 2 * padX)).ToList();
                 double h = hucreler.Max(m => m.H) + 2 * padY;
-                bool zebra = sira % 2 == 1;
                 var b = Ekle(h, 0, (gr, y) =>
                 {
-                    if (zebra) gr.DrawRectangle(new XSolidBrush(Zebra), x, y, g, h);
                     for (int i = 0; i < n; i++)
                     {
                         MetinCiz(gr, hucreler[i], x + xs[i] + padX, y + padY, gen[i] - 2 * padX, HizaOf(i), Koyu);
@@ -688,13 +644,11 @@ internal static class PdfCizici
                     gr.DrawLine(new XPen(Cizgi, 0.5), x, y + h, x + g, y + h);
                 }, kaplar);
                 b.Baslik = baslikBirimi;
-                sira++;
             }
         }
 
         private void Gorsel(GorselBlok gb, double x, double g, Kap[] kaplar)
         {
-            if (gb.Yol.Length == 0 || !File.Exists(gb.Yol)) return;
             XImage resim;
             try
             {
@@ -706,22 +660,9 @@ internal static class PdfCizici
                 return;
             }
             gorseller.Add(resim);
-            double w = Math.Min(gb.Genislik > 0 ? gb.Genislik : resim.PointWidth, g);
-            double oran = resim.PixelWidth > 0 ? (double)resim.PixelHeight / resim.PixelWidth : 1;
-            double h = gb.Yukseklik is > 0 ? gb.Yukseklik.Value : w * oran;
-            double enFazla = (SayfaH - Ust - Alt) * 0.8;
-            if (h > enFazla)
-            {
-                w *= enFazla / h;
-                h = enFazla;
-            }
-            double rx = gb.Hiza switch
-            {
-                Hiza.Sag => x + g - w,
-                Hiza.Orta => x + (g - w) / 2,
-                _ => x
-            };
-            Ekle(h, 6, (gr, y) => gr.DrawImage(resim, rx, y, w, h), kaplar);
+            double w = Math.Min(gb.Genislik, g);
+            double h = w * resim.PixelHeight / resim.PixelWidth;
+            Ekle(h, 6, (gr, y) => gr.DrawImage(resim, x, y, w, h), kaplar);
         }
 
         private void Imzalar(ImzaBlok ib, double x, double g, Kap[] kaplar)
@@ -809,8 +750,6 @@ internal static class PdfCizici
 
             var doc = new PdfDocument();
             doc.Info.Title = belge.Baslik;
-            doc.Info.Creator = "CY.Belge";
-            if (belge.UstBilgi.Count > 0) doc.Info.Author = belge.UstBilgi[0];
             for (int s = 0; s < sayfalar.Count; s++)
             {
                 var sayfa = doc.AddPage();
@@ -857,20 +796,8 @@ internal static class PdfCizici
         {
             double y = SayfaH - Alt + 18;
             gr.DrawLine(new XPen(Cizgi, 0.5), Sol, y, Sol + IcG, y);
-            var firca = new XSolidBrush(Gri);
-            var yazi = Yazi(7.3, false);
             string sag = "Sayfa " + no.ToString(CultureInfo.InvariantCulture) + " / " + toplam.ToString(CultureInfo.InvariantCulture);
-            double sagG = Olc(sag, 7.3, false);
-            string sol = (belge.UstBilgi.Count > 0 ? belge.UstBilgi[0] + " · " : "") + belge.Baslik;
-            double enFazla = IcG - sagG - 20;
-            if (Olc(sol, 7.3, false) > enFazla)
-            {
-                var kisa = sol;
-                while (kisa.Length > 1 && Olc(kisa + "…", 7.3, false) > enFazla) kisa = kisa[..^1];
-                sol = kisa.TrimEnd() + "…";
-            }
-            gr.DrawString(sol, yazi, firca, Sol, y + 4, XStringFormats.TopLeft);
-            gr.DrawString(sag, yazi, firca, Sol + IcG - sagG, y + 4, XStringFormats.TopLeft);
+            gr.DrawString(sag, Yazi(7.3, false), new XSolidBrush(Gri), Sol + IcG - Olc(sag, 7.3, false), y + 4, XStringFormats.TopLeft);
         }
     }
 }

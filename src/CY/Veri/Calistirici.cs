@@ -11,8 +11,9 @@ public static class Calistirici
     /// an existing dosya is replaced.</summary>
     public static Uygulama DemoUygulama(ArayuzSektoru sektor, string? dosya = null)
     {
-        dosya ??= GeciciDosya();
-        DosyalariSil(dosya);
+        dosya ??= Path.Combine(Path.GetTempPath(), "cy_demo_" + Guid.NewGuid().ToString("N"), "demo.db");
+        foreach (var ek in new[] { "", "-wal", "-shm", "-journal" })
+            if (File.Exists(dosya + ek)) File.Delete(dosya + ek);
         var app = new Uygulama(sektor, dosya);
         try
         {
@@ -36,49 +37,28 @@ public static class Calistirici
         for (int i = 0; i < kayit.Testler.Count; i++)
         {
             var ad = kayit.Testler[i].Ad;
-            var klasor = Path.Combine(Path.GetTempPath(), "cy_test_" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(klasor);
+            string? klasor = null;
             TestSonucu sonuc;
             try
             {
-                using var app = DemoUygulama(sektor, Path.Combine(klasor, "test.db"));
+                using var app = DemoUygulama(sektor);
+                klasor = app.VeriKlasoru;
                 // the app registered its own delegates; run the one at the same position
                 app.Davranis.Testler[i].Govde(app);
                 sonuc = new TestSonucu(ad, true, null);
             }
-            catch (Exception e)
+            catch (Exception h)
             {
-                var h = e is System.Reflection.TargetInvocationException { InnerException: { } ic } ? ic : e;
                 sonuc = new TestSonucu(ad, false, h is Hata ? h.Message : $"{h.GetType().Name}: {h.Message}");
             }
-            finally
+            try
             {
-                Saat.Sabitle(null);
-                KlasorSil(klasor);
+                if (klasor is not null) Directory.Delete(klasor, true);
             }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
             sonuclar.Add(sonuc);
             her?.Invoke(sonuc);
         }
         return sonuclar;
-    }
-
-    private static string GeciciDosya() =>
-        Path.Combine(Path.GetTempPath(), "cy_demo_" + Guid.NewGuid().ToString("N"), "demo.db");
-
-    private static void DosyalariSil(string dosya)
-    {
-        foreach (var ek in new[] { "", "-wal", "-shm", "-journal" })
-            if (File.Exists(dosya + ek)) File.Delete(dosya + ek);
-    }
-
-    private static void KlasorSil(string klasor)
-    {
-        try
-        {
-            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-            if (Directory.Exists(klasor)) Directory.Delete(klasor, true);
-        }
-        catch (IOException) { }
-        catch (UnauthorizedAccessException) { }
     }
 }

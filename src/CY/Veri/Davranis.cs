@@ -59,8 +59,6 @@ public sealed class Davranis
     public void Demo(Action<Uygulama> a) => DemoYukleyici = a;
     public void Test(string ad, Action<Uygulama> a) => Testler.Add((ad, a));
 
-    // --- helpers used by the engine and the screens ---
-
     /// <summary>True when action n of the entity is enabled for the record (no condition = enabled).</summary>
     public bool IslemAcik(string varlik, int sira, Kayit k, Uygulama app) =>
         !IslemKosullari.TryGetValue((varlik, sira), out var f) || f(k, app);

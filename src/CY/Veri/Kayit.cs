@@ -1,10 +1,4 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Collections;
-using System.Globalization;
-using System.Text;
 
 namespace CY.Veri
 {
@@ -12,11 +6,6 @@ namespace CY.Veri
     public class Kayit : Dictionary<string, object?>
     {
         public Kayit() : base(StringComparer.Ordinal) { }
-
-        public Kayit(IDictionary<string, object?> kaynak) : base(StringComparer.Ordinal)
-        {
-            foreach (var (k, v) in kaynak) base[k] = v;
-        }
 
         /// <summary>Alanın değeri; alan yoksa null.</summary>
         public new object? this[string alan]
@@ -50,28 +39,13 @@ namespace CY.Veri
         /// <summary>Kayıt bu alanı taşıyor mu (değeri null olsa da).</summary>
         public bool Var(string alan) => ContainsKey(alan);
 
-        /// <summary>Bağımsız kopya (diziler ve listeler de kopyalanır).</summary>
+        /// <summary>Alanları aynı değerlerle taşıyan yeni kayıt.</summary>
         public Kayit Kopya()
         {
             var k = new Kayit();
-            foreach (var (a, d) in this) k[a] = KopyaDeger(d);
+            foreach (var (a, d) in this) k[a] = d;
             return k;
         }
-
-        static object? KopyaDeger(object? d) => d switch
-        {
-            Kayit alt => alt.Kopya(),
-            string or null => d,
-            Array dizi => dizi.Clone(),
-            List<Kayit> liste => liste.Select(x => x.Kopya()).ToList(),
-            List<object?> liste => new List<object?>(liste),
-            List<string> liste => new List<string>(liste),
-            List<long> liste => new List<long>(liste),
-            _ => d
-        };
-
-        public override string ToString()
-            => "{" + string.Join(", ", this.Select(kv => kv.Key + "=" + Cevir.Metin(kv.Value))) + "}";
     }
 
     /// <summary>
@@ -82,43 +56,21 @@ namespace CY.Veri
     {
         public Kosul() : base(StringComparer.Ordinal) { }
 
-        public Kosul(IDictionary<string, object?> kaynak) : base(StringComparer.Ordinal)
-        {
-            foreach (var (k, v) in kaynak) base[k] = v;
-        }
-
         public new object? this[string anahtar]
         {
             get => TryGetValue(anahtar, out var d) ? d : null;
             set => base[anahtar] = value;
         }
 
-        static readonly string[] Operatorler = { "!=", "<>", ">=", "<=", "=", ">", "<" };
+        static readonly string[] Operatorler = { "!=", ">=", "<=", "=", ">", "<" };
 
         /// <summary>Anahtarı alan adı ve operatöre ayırır ("fiyat >=" → ("fiyat", ">=")).</summary>
         public static (string Alan, string Op) Ayir(string anahtar)
         {
-            var a = anahtar.Trim();
-            int bosluk = a.LastIndexOf(' ');
-            if (bosluk > 0)
-            {
-                var op = a[(bosluk + 1)..];
-                if (Operatorler.Contains(op)) return (a[..bosluk].Trim(), op == "<>" ? "!=" : op);
-            }
-            foreach (var op in Operatorler)
-                if (a.Length > op.Length && a.EndsWith(op, StringComparison.Ordinal))
-                {
-                    var alan = a[..^op.Length].Trim();
-                    if (alan.Length > 0 && !Operatorler.Any(o => alan.EndsWith(o[0]))) return (alan, op == "<>" ? "!=" : op);
-                }
-            return (a, "=");
-        }
-
-        /// <summary>Alan adını ters tırnakla yazar ("p.fiyat" → `p`.`fiyat`).</summary>
-        public static string Ad(string alan)
-        {
-            if (alan.StartsWith('`')) return alan;
-            return string.Join(".", alan.Split('.').Select(p => "`" + p.Replace("`", "``") + "`"));
+            int bosluk = anahtar.LastIndexOf(' ');
+            return bosluk > 0 && Operatorler.Contains(anahtar[(bosluk + 1)..])
+                ? (anahtar[..bosluk].Trim(), anahtar[(bosluk + 1)..])
+                : (anahtar, "=");
         }
 
         /// <summary>" WHERE ..." metni (koşul yoksa "") ve ? yer tutucularının değerleri.</summary>
@@ -130,28 +82,18 @@ namespace CY.Veri
             foreach (var (anahtar, deger) in k)
             {
                 var (alan, op) = Ayir(anahtar);
-                var ad = Ad(alan);
-                if (deger is null || deger is DBNull)
+                var ad = "`" + alan + "`";
+                if (deger is null)
                 {
                     parcalar.Add(ad + (op == "!=" ? " IS NOT NULL" : " IS NULL"));
                     continue;
                 }
-                if (deger is IEnumerable liste && deger is not string && deger is not byte[])
+                if (deger is IEnumerable liste && deger is not string)
                 {
                     var ogeler = liste.Cast<object?>().ToList();
-                    if (ogeler.Count == 0)
-                    {
-                        parcalar.Add(op == "!=" ? "1 = 1" : "1 = 0");
-                        continue;
-                    }
-                    var sb = new StringBuilder(ad).Append(op == "!=" ? " NOT IN (" : " IN (");
-                    for (int i = 0; i < ogeler.Count; i++)
-                    {
-                        if (i > 0) sb.Append(", ");
-                        sb.Append('?');
-                        degerler.Add(ogeler[i]);
-                    }
-                    parcalar.Add(sb.Append(')').ToString());
+                    parcalar.Add(ogeler.Count == 0 ? (op == "!=" ? "1 = 1" : "1 = 0")
+                        : ad + (op == "!=" ? " NOT IN (" : " IN (") + string.Join(", ", ogeler.Select(_ => "?")) + ")");
+                    degerler.AddRange(ogeler);
                     continue;
                 }
                 parcalar.Add(ad + " " + op + " ?");

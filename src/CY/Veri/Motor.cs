@@ -9,50 +9,30 @@ public sealed class Motor
     /// An empty operand counts as 0; money results are rounded to 2 places.</summary>
     public void FormulHesapla(VarlikTanimi varlik, Kayit kayit)
     {
-        var formuller = varlik.AlanListesi.Where(a => !string.IsNullOrWhiteSpace(a.Formul)).ToList();
-        if (formuller.Count == 0) return;
-        var agaclar = formuller.ToDictionary(a => a.Ad, a => Coz(a.Formul!));
+        var agaclar = varlik.AlanListesi.Where(a => a.Formul is not null).ToDictionary(a => a.Ad, a => Coz(a.Formul!));
         var bitti = new HashSet<string>();
-        var yolda = new HashSet<string>();
 
-        void Hesapla(Alan a)
+        void Hesapla(string ad)
         {
-            if (bitti.Contains(a.Ad)) return;
-            if (!yolda.Add(a.Ad)) throw new Hata($"Formül döngüsü: {varlik.Ad}.{a.Ad}");
-            var agac = agaclar[a.Ad];
-            foreach (var ad in agac.Adlar())
-                if (agaclar.ContainsKey(ad)) Hesapla(varlik.Alanlar[ad]);
-            var sonuc = agac.Hesapla(ad => kayit.Ondalik(ad));
-            kayit[a.Ad] = a.Tip switch
-            {
-                "tam" => (object)(long)Math.Round(sonuc, MidpointRounding.AwayFromZero),
-                "para" => Math.Round(sonuc, 2, MidpointRounding.AwayFromZero),
-                _ => sonuc,
-            };
-            yolda.Remove(a.Ad);
-            bitti.Add(a.Ad);
+            if (!bitti.Add(ad)) return;
+            var agac = agaclar[ad];
+            foreach (var ic in agac.Adlar().Where(agaclar.ContainsKey)) Hesapla(ic);
+            var sonuc = agac.Hesapla(kayit.Ondalik);
+            kayit[ad] = varlik.Alanlar[ad].Tip == "para" ? Math.Round(sonuc, 2, MidpointRounding.AwayFromZero) : sonuc;
         }
 
-        foreach (var a in formuller) Hesapla(a);
+        foreach (var ad in agaclar.Keys) Hesapla(ad);
     }
 
-    private static readonly Dictionary<string, Dugum> Onbellek = new();
-
-    /// <summary>Parses a formula (cached).</summary>
-    public static Dugum Coz(string formul)
+    private static Dugum Coz(string formul)
     {
-        lock (Onbellek)
-        {
-            if (Onbellek.TryGetValue(formul, out var d)) return d;
-            var c = new Cozucu(formul);
-            d = c.Ifade();
-            c.BosluklariAtla();
-            if (!c.Bitti) throw new Hata($"Formül çözülemedi: {formul}");
-            return Onbellek[formul] = d;
-        }
+        var c = new Cozucu(formul);
+        var d = c.Ifade();
+        if (!c.Bitti) throw new Hata($"Formül çözülemedi: {formul}");
+        return d;
     }
 
-    public abstract class Dugum
+    private abstract class Dugum
     {
         public abstract decimal Hesapla(Func<string, decimal> deger);
         public abstract IEnumerable<string> Adlar();
@@ -68,12 +48,6 @@ public sealed class Motor
     {
         public override decimal Hesapla(Func<string, decimal> deger) => deger(ad);
         public override IEnumerable<string> Adlar() => new[] { ad };
-    }
-
-    private sealed class Eksi(Dugum ic) : Dugum
-    {
-        public override decimal Hesapla(Func<string, decimal> deger) => -ic.Hesapla(deger);
-        public override IEnumerable<string> Adlar() => ic.Adlar();
     }
 
     private sealed class Ikili(char op, Dugum sol, Dugum sag) : Dugum
@@ -96,14 +70,15 @@ public sealed class Motor
     private sealed class Cozucu(string m)
     {
         private int _i;
-        public bool Bitti => _i >= m.Length;
 
-        public void BosluklariAtla() { while (_i < m.Length && char.IsWhiteSpace(m[_i])) _i++; }
+        public bool Bitti { get { BosluklariAtla(); return _i >= m.Length; } }
+
+        private void BosluklariAtla() { while (_i < m.Length && char.IsWhiteSpace(m[_i])) _i++; }
 
         private bool Al(char c)
         {
             BosluklariAtla();
-            if (_i < m.Length && (m[_i] == c || (c == '-' && m[_i] == '−'))) { _i++; return true; }
+            if (_i < m.Length && m[_i] == c) { _i++; return true; }
             return false;
         }
 
@@ -131,8 +106,6 @@ public sealed class Motor
 
         private Dugum Carpan()
         {
-            if (Al('-')) return new Eksi(Carpan());
-            if (Al('+')) return Carpan();
             if (Al('('))
             {
                 var d = Ifade();
@@ -141,10 +114,10 @@ public sealed class Motor
             }
             BosluklariAtla();
             int bas = _i;
-            if (_i < m.Length && (char.IsDigit(m[_i]) || m[_i] == '.'))
+            if (_i < m.Length && char.IsDigit(m[_i]))
             {
                 while (_i < m.Length && (char.IsDigit(m[_i]) || m[_i] == '.')) _i++;
-                return new Sayi(decimal.Parse(m[bas.._i], NumberStyles.Number, CultureInfo.InvariantCulture));
+                return new Sayi(decimal.Parse(m[bas.._i], CultureInfo.InvariantCulture));
             }
             while (_i < m.Length && (char.IsLetterOrDigit(m[_i]) || m[_i] == '_')) _i++;
             if (_i == bas) throw new Hata($"Formül çözülemedi: {m}");

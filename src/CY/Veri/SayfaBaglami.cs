@@ -6,11 +6,11 @@ namespace CY.Veri;
 /// <summary>Parameters of a page or report, plus a way to redraw it.</summary>
 public sealed class SayfaBaglami
 {
-    private readonly Action<SayfaBaglami>? _yenileyici;
+    private readonly Action<SayfaBaglami> _yenileyici;
 
-    public SayfaBaglami(Dictionary<string, string>? parametreler = null, Action<SayfaBaglami>? yenileyici = null)
+    public SayfaBaglami(Dictionary<string, string> parametreler, Action<SayfaBaglami> yenileyici)
     {
-        Parametreler = parametreler is null ? new() : new Dictionary<string, string>(parametreler);
+        Parametreler = new Dictionary<string, string>(parametreler);
         _yenileyici = yenileyici;
     }
 
@@ -21,7 +21,7 @@ public sealed class SayfaBaglami
     /// <summary>The "id" parameter as a number; null when absent or not a number.</summary>
     public long? Id => long.TryParse(Al("id"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var i) ? i : null;
 
-    public void Yenile() => _yenileyici?.Invoke(this);
+    public void Yenile() => _yenileyici(this);
 
     public SayfaBaglami Parametre(string anahtar, string deger)
     {
@@ -33,32 +33,16 @@ public sealed class SayfaBaglami
     public static Dictionary<string, string> Nesneden(object? anonim)
     {
         var s = new Dictionary<string, string>();
-        if (anonim is null) return s;
         if (anonim is System.Collections.IDictionary sozluk)
         {
             foreach (System.Collections.DictionaryEntry e in sozluk)
-            {
-                var m = Metne(e.Value);
-                if (m is not null) s[Convert.ToString(e.Key, CultureInfo.InvariantCulture) ?? ""] = m;
-            }
-            return s;
+                if (e.Value is not null) s[Cevir.Metin(e.Key)] = Cevir.Metin(e.Value);
         }
-        foreach (var p in anonim.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
+        else if (anonim is not null)
         {
-            if (p.GetIndexParameters().Length > 0) continue;
-            var m = Metne(p.GetValue(anonim));
-            if (m is not null) s[p.Name] = m;
+            foreach (var p in anonim.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
+                if (p.GetValue(anonim) is { } d) s[p.Name] = Cevir.Metin(d);
         }
         return s;
     }
-
-    private static string? Metne(object? d) => d switch
-    {
-        null => null,
-        string t => t,
-        bool b => b ? "1" : "0",
-        DateTime t => t.TimeOfDay == TimeSpan.Zero ? t.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : t.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
-        IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
-        _ => d.ToString(),
-    };
 }

@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Reflection;
 using System.Text.Json;
 
 namespace CY.Veri;
@@ -35,18 +34,14 @@ public sealed class Alan
     {
         get => _varsayilan switch
         {
-            "$bugun" => Saat.Bugun.ToString("yyyy-MM-dd", Inv),
-            "$simdi" => Saat.Simdi.ToString("yyyy-MM-dd HH:mm:ss", Inv),
+            "$bugun" => Tr.Bugun(),
+            "$simdi" => Tr.Simdi(),
             _ => _varsayilan,
         };
         init => _varsayilan = value;
     }
     /// <summary>Virtual field (d.Sanal): listed for display, never stored.</summary>
     public bool Sanal { get; init; }
-
-    public bool SayiMi => Tip is "tam" or "para" or "ondalik" or "evethayir" or "ref";
-    public bool OndalikMi => Tip is "para" or "ondalik";
-    public bool SecimMi => Tip is "secim" or "coklusecim";
 
     /// <summary>SQLite column type of the field.</summary>
     public string KolonTipi => Tip switch
@@ -62,35 +57,8 @@ public sealed class Alan
 
     // --- static helpers ---
 
-    private static readonly string[] TarihBicimleri =
-    {
-        "yyyy-MM-dd", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-ddTHH:mm:ss", "yyyy-MM-ddTHH:mm",
-        "dd.MM.yyyy", "d.M.yyyy", "dd.MM.yyyy HH:mm", "d.M.yyyy HH:mm", "dd.MM.yyyy HH:mm:ss",
-        "dd/MM/yyyy", "d/M/yyyy", "yyyy/MM/dd", "yyyy.MM.dd", "yyyyMMdd",
-    };
-
-    /// <summary>Parses a date/time value; null when unparseable.</summary>
-    public static DateTime? TarihSaatAl(object? deger)
-    {
-        switch (deger)
-        {
-            case null: return null;
-            case DateTime t: return t;
-            case DateTimeOffset o: return o.DateTime;
-            case DateOnly d: return d.ToDateTime(TimeOnly.MinValue);
-        }
-        var m = Convert.ToString(deger, Inv)?.Trim();
-        if (string.IsNullOrEmpty(m)) return null;
-        if (DateTime.TryParseExact(m, TarihBicimleri, Inv, DateTimeStyles.AllowWhiteSpaces, out var x)) return x;
-        if (DateTime.TryParse(m, CultureInfo.GetCultureInfo("tr-TR"), DateTimeStyles.AllowWhiteSpaces, out x)) return x;
-        return null;
-    }
-
     /// <summary>Date as yyyy-MM-dd; null when empty or unparseable.</summary>
-    public static string? TarihCoz(object? metin) => TarihSaatAl(metin)?.ToString("yyyy-MM-dd", Inv);
-
-    /// <summary>Date-time as yyyy-MM-dd HH:mm:ss; null when empty or unparseable.</summary>
-    public static string? TarihSaatCoz(object? metin) => TarihSaatAl(metin)?.ToString("yyyy-MM-dd HH:mm:ss", Inv);
+    public static string? TarihCoz(object? metin) => Tr.TarihAl(metin)?.ToString("yyyy-MM-dd", Inv);
 
     /// <summary>Normalises a typed phone number: Turkish numbers to 0XXXXXXXXXX, others to their digits (with +).</summary>
     public static string? TelefonCoz(string? metin)
@@ -106,36 +74,6 @@ public sealed class Alan
         return t.StartsWith('+') ? "+" + rakam : rakam;
     }
 
-    /// <summary>Parses a number in invariant ("1250000.50") or Turkish ("1.250.000,50") form.</summary>
-    public static decimal? SayiAl(object? deger)
-    {
-        switch (deger)
-        {
-            case null: return null;
-            case decimal d: return d;
-            case double d: return double.IsFinite(d) ? (decimal)d : null;
-            case float f: return float.IsFinite(f) ? (decimal)f : null;
-            case long or int or short or byte or ulong or uint or ushort or sbyte: return Convert.ToDecimal(deger, Inv);
-            case bool b: return b ? 1 : 0;
-        }
-        var m = Convert.ToString(deger, Inv)?.Trim();
-        if (string.IsNullOrEmpty(m)) return null;
-        m = m.Replace("₺", "").Replace("TL", "").Replace("%", "").Replace(" ", "").Replace("\u00a0", "").Trim();
-        if (m.Length == 0) return null;
-        int virgul = m.LastIndexOf(','), nokta = m.LastIndexOf('.');
-        string norm;
-        if (virgul >= 0 && nokta >= 0)
-            norm = virgul > nokta ? m.Replace(".", "").Replace(',', '.') : m.Replace(",", "");
-        else if (virgul >= 0)
-            norm = m.Count(c => c == ',') == 1 ? m.Replace(',', '.') : m.Replace(",", "");
-        else if (nokta >= 0 && m.Count(c => c == '.') > 1)
-            norm = m.Replace(".", "");
-        else if (nokta >= 0 && m.Length - nokta - 1 == 3 && nokta > 0 && nokta <= 3 && !m.StartsWith("0") && !m.StartsWith("-0"))
-            norm = m.Replace(".", ""); // "1.250" read as a Turkish thousands group
-        else norm = m;
-        return decimal.TryParse(norm, NumberStyles.Number, Inv, out var s) ? s : null;
-    }
-
     /// <summary>
     /// Converts a raw form/parameter value to the field's stored value: numbers (long/decimal),
     /// 0/1 for yes/no, yyyy-MM-dd / yyyy-MM-dd HH:mm:ss text for dates, comma lists for multiple
@@ -144,52 +82,30 @@ public sealed class Alan
     /// </summary>
     public static object? GirdidenAl(Alan alan, object? girdi)
     {
-        if (girdi is null || girdi is DBNull) return alan.Tip == "evethayir" ? 0L : null;
-        if (girdi is string s0 && string.IsNullOrWhiteSpace(s0)) return alan.Tip == "evethayir" ? 0L : null;
+        if (Cevir.NullVeyaBos(girdi)) return alan.Tip == "evethayir" ? 0L : null;
+        var metin = Cevir.Metin(girdi).Trim();
         switch (alan.Tip)
         {
             case "tam":
             case "ref":
-            {
-                var d = SayiAl(girdi);
-                if (d is null) return Convert.ToString(girdi, Inv)?.Trim();
-                return (long)Math.Round(d.Value, MidpointRounding.AwayFromZero);
-            }
+                return Cevir.OndalikVeyaNull(girdi) is decimal t ? (long)Math.Round(t, MidpointRounding.AwayFromZero) : (object)metin;
             case "para":
+                return Cevir.OndalikVeyaNull(girdi) is decimal p ? Math.Round(p, 2, MidpointRounding.AwayFromZero) : (object)metin;
             case "ondalik":
-            {
-                var d = SayiAl(girdi);
-                if (d is null) return Convert.ToString(girdi, Inv)?.Trim();
-                return alan.Tip == "para" ? Math.Round(d.Value, 2, MidpointRounding.AwayFromZero) : d.Value;
-            }
+                return Cevir.OndalikVeyaNull(girdi) ?? (object)metin;
             case "evethayir":
-                return girdi switch
-                {
-                    bool b => b ? 1L : 0L,
-                    string t => t.Trim().ToLowerInvariant() is "1" or "true" or "evet" or "e" or "on" or "yes" ? 1L : 0L,
-                    _ => (SayiAl(girdi) ?? 0) != 0 ? 1L : 0L,
-                };
+                return Cevir.Bool(girdi) ? 1L : 0L;
             case "tarih":
-                return TarihCoz(girdi) ?? (object?)Convert.ToString(girdi, Inv)?.Trim();
+                return TarihCoz(girdi) ?? metin;
             case "tarihsaat":
-                return TarihSaatCoz(girdi) ?? (object?)Convert.ToString(girdi, Inv)?.Trim();
+                return Tr.TarihAl(girdi)?.ToString("yyyy-MM-dd HH:mm:ss", Inv) ?? metin;
             case "coklusecim":
-                if (girdi is not string && girdi is System.Collections.IEnumerable liste)
-                {
-                    var parcalar = liste.Cast<object?>().Select(x => Convert.ToString(x, Inv)?.Trim()).Where(x => !string.IsNullOrEmpty(x));
-                    var birlesik = string.Join(",", parcalar);
-                    return birlesik.Length == 0 ? null : birlesik;
-                }
-                {
-                    var t = string.Join(",", (Convert.ToString(girdi, Inv) ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
-                    return t.Length == 0 ? null : t;
-                }
-            case "telefon":
-                return Convert.ToString(girdi, Inv)?.Trim();
+                var parcalar = girdi is System.Collections.IEnumerable liste and not string
+                    ? liste.Cast<object?>().Select(Cevir.Metin) : metin.Split(',');
+                var birlesik = string.Join(",", parcalar.Select(x => x.Trim()).Where(x => x.Length > 0));
+                return birlesik.Length == 0 ? null : birlesik;
             default:
-                if (girdi is DateTime dt) return dt.ToString(dt.TimeOfDay == TimeSpan.Zero ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss", Inv);
-                if (girdi is IFormattable f && girdi is not string) return f.ToString(null, Inv);
-                return Convert.ToString(girdi, Inv)?.Trim();
+                return metin;
         }
     }
 }
@@ -223,8 +139,6 @@ public sealed class VarlikTanimi
     /// <summary>Stored (non-virtual) fields, in schema order.</summary>
     public IEnumerable<Alan> Kolonlar => AlanListesi.Where(a => !a.Sanal);
 
-    public bool KolonMu(string ad) => Alanlar.TryGetValue(ad, out var a) && !a.Sanal;
-
     public Alan? Alan(string ad) => Alanlar.TryGetValue(ad, out var a) ? a : null;
 
     public override string ToString() => Ad;
@@ -249,164 +163,83 @@ public sealed class Sema
 
     public AyarTanimi? Ayar(string anahtar) => Ayarlar.FirstOrDefault(a => a.Anahtar == anahtar);
 
-    private static Sema? _onbellek;
-    private static readonly object Kilit = new();
+    private static readonly Sema Gomulu = Oku();
 
-    /// <summary>Reads the embedded sema.json (parsed once per process).</summary>
-    public static Sema Yukle()
-    {
-        lock (Kilit)
-        {
-            if (_onbellek is not null) return _onbellek;
-            var asm = typeof(Sema).Assembly;
-            using var akis = asm.GetManifestResourceStream("sema.json")
-                ?? throw new InvalidOperationException("Gömülü sema.json bulunamadı.");
-            using var okuyucu = new StreamReader(akis);
-            return _onbellek = Coz(okuyucu.ReadToEnd());
-        }
-    }
+    /// <summary>The embedded sema.json (parsed once per process).</summary>
+    public static Sema Yukle() => Gomulu;
 
-    /// <summary>Parses schema JSON text.</summary>
-    public static Sema Coz(string json)
+    private static Sema Oku()
     {
-        using var belge = JsonDocument.Parse(json, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
+        using var akis = typeof(Sema).Assembly.GetManifestResourceStream("sema.json")!;
+        using var belge = JsonDocument.Parse(akis);
         var kok = belge.RootElement;
-        var sema = new Sema();
-        if (kok.TryGetProperty("varliklar", out var vs))
-            foreach (var v in vs.EnumerateArray()) sema.Varliklar.Add(VarlikOku(v));
-        if (kok.TryGetProperty("ayarlar", out var ay))
-            foreach (var a in ay.EnumerateArray())
-                sema.Ayarlar.Add(new AyarTanimi(Str(a, "anahtar")!, Str(a, "etiket") ?? Str(a, "anahtar")!,
-                    DegerMetni(a, "varsayilan") ?? "", Str(a, "tip") ?? "metin"));
-        if (kok.TryGetProperty("roller", out var roller))
-            foreach (var r in roller.EnumerateObject())
-            {
-                var izin = new Dictionary<string, string>();
-                foreach (var p in r.Value.EnumerateObject()) izin[p.Name] = p.Value.GetString() ?? "";
-                sema.Roller[r.Name] = izin;
-            }
-        SozlukOku(kok, "rol_adlari", sema.RolAdlari);
-        SozlukOku(kok, "raporlar", sema.RaporAdlari);
-        SozlukOku(kok, "sayfalar", sema.SayfaAdlari);
-        return sema;
-    }
-
-    private static void SozlukOku(JsonElement kok, string ad, Dictionary<string, string> hedef)
-    {
-        if (kok.TryGetProperty(ad, out var o))
-            foreach (var p in o.EnumerateObject()) hedef[p.Name] = p.Value.GetString() ?? p.Name;
-    }
-
-    private static string? Str(JsonElement e, string ad) =>
-        e.TryGetProperty(ad, out var x) && x.ValueKind == JsonValueKind.String ? x.GetString() : null;
-
-    private static bool Bool(JsonElement e, string ad) =>
-        e.TryGetProperty(ad, out var x) && (x.ValueKind == JsonValueKind.True || (x.ValueKind == JsonValueKind.Number && x.GetInt32() != 0));
-
-    private static string? DegerMetni(JsonElement e, string ad)
-    {
-        if (!e.TryGetProperty(ad, out var x)) return null;
-        return x.ValueKind switch
+        return new Sema
         {
-            JsonValueKind.String => x.GetString(),
-            JsonValueKind.Number => x.GetRawText(),
-            JsonValueKind.True => "1",
-            JsonValueKind.False => "0",
-            _ => null,
+            Varliklar = Dizi(kok, "varliklar").Select(VarlikOku).ToList(),
+            Ayarlar = Dizi(kok, "ayarlar").Select(a => new AyarTanimi(Str(a, "anahtar")!, Str(a, "etiket")!, Str(a, "varsayilan")!, Str(a, "tip")!)).ToList(),
+            Roller = kok.GetProperty("roller").EnumerateObject().ToDictionary(r => r.Name, r => Sozluk(r.Value)),
+            RolAdlari = Sozluk(kok.GetProperty("rol_adlari")),
+            RaporAdlari = Sozluk(kok.GetProperty("raporlar")),
+            SayfaAdlari = Sozluk(kok.GetProperty("sayfalar")),
         };
     }
 
-    private static List<string> Liste(JsonElement e, string ad) =>
-        e.TryGetProperty(ad, out var x) && x.ValueKind == JsonValueKind.Array
-            ? x.EnumerateArray().Select(s => s.GetString() ?? "").ToList()
-            : new List<string>();
+    private static Dictionary<string, string> Sozluk(JsonElement o) => o.EnumerateObject().ToDictionary(p => p.Name, p => p.Value.GetString()!);
 
-    /// <summary>JSON value → CLR value: string, long, decimal, bool→1/0, array → string[] (IN), null.</summary>
+    private static IEnumerable<JsonElement> Dizi(JsonElement e, string ad) =>
+        e.TryGetProperty(ad, out var x) ? x.EnumerateArray() : Enumerable.Empty<JsonElement>();
+
+    private static string? Str(JsonElement e, string ad) => e.TryGetProperty(ad, out var x) ? x.GetString() : null;
+
+    private static bool Bool(JsonElement e, string ad) => e.TryGetProperty(ad, out var x) && x.GetBoolean();
+
+    private static List<string> Liste(JsonElement e, string ad) => Dizi(e, ad).Select(s => s.GetString()!).ToList();
+
+    /// <summary>JSON value → CLR value: string, long, decimal, array → string[] (IN).</summary>
     private static object? Deger(JsonElement x) => x.ValueKind switch
     {
         JsonValueKind.String => x.GetString(),
         JsonValueKind.Number => x.TryGetInt64(out var l) ? l : x.GetDecimal(),
-        JsonValueKind.True => 1L,
-        JsonValueKind.False => 0L,
-        JsonValueKind.Array => x.EnumerateArray().Select(s => s.ValueKind == JsonValueKind.String ? s.GetString()! : s.GetRawText()).ToArray(),
-        _ => null,
+        _ => x.EnumerateArray().Select(s => s.GetString()!).ToArray(),
     };
 
-    private static VarlikTanimi VarlikOku(JsonElement v)
+    private static VarlikTanimi VarlikOku(JsonElement v) => new()
     {
-        var ad = Str(v, "ad")!;
-        var alanlar = new List<Alan>();
-        if (v.TryGetProperty("alanlar", out var als))
-            foreach (var a in als.EnumerateArray()) alanlar.Add(AlanOku(a));
-        var modlar = new List<ListeModu>();
-        if (v.TryGetProperty("modlar", out var ms))
-            foreach (var m in ms.EnumerateArray())
-            {
-                var k = new Kosul();
-                if (m.TryGetProperty("kosul", out var ko))
-                    foreach (var p in ko.EnumerateObject()) k[p.Name] = Deger(p.Value);
-                modlar.Add(new ListeModu(Str(m, "ad")!, Str(m, "etiket") ?? Str(m, "ad")!, k));
-            }
-        var islemler = new List<KayitIslemi>();
-        if (v.TryGetProperty("islemler", out var isl))
-            foreach (var i in isl.EnumerateArray())
-            {
-                var prm = new Dictionary<string, string>();
-                if (i.TryGetProperty("parametreler", out var po))
-                    foreach (var p in po.EnumerateObject()) prm[p.Name] = p.Value.ValueKind == JsonValueKind.String ? p.Value.GetString()! : p.Value.GetRawText();
-                islemler.Add(new KayitIslemi(Str(i, "etiket")!, Str(i, "ikon") ?? "", Str(i, "sayfa")!, prm));
-            }
-        var belgeler = new List<BelgeTanimi>();
-        if (v.TryGetProperty("belgeler", out var bs))
-            foreach (var b in bs.EnumerateArray()) belgeler.Add(new BelgeTanimi(Str(b, "kod")!, Str(b, "etiket") ?? Str(b, "kod")!));
-        var etiket = Str(v, "etiket") ?? ad;
-        return new VarlikTanimi
+        Ad = Str(v, "ad")!,
+        Etiket = Str(v, "etiket")!,
+        CogulEtiket = Str(v, "cogul")!,
+        Grup = Str(v, "grup")!,
+        Ikon = Str(v, "ikon")!,
+        AlanListesi = Dizi(v, "alanlar").Select(AlanOku).ToList(),
+        ListeSutunlari = Liste(v, "liste"),
+        Modlar = Dizi(v, "modlar").Select(m =>
         {
-            Ad = ad,
-            Etiket = etiket,
-            CogulEtiket = Str(v, "cogul") ?? etiket,
-            Grup = Str(v, "grup") ?? "",
-            Ikon = Str(v, "ikon") ?? "",
-            AlanListesi = alanlar,
-            ListeSutunlari = Liste(v, "liste"),
-            Modlar = modlar,
-            Islemler = islemler,
-            Belgeler = belgeler,
-            MaskeliGizli = Liste(v, "maskeli"),
-            KalemVarlik = Str(v, "kalem_varlik"),
-            KalemBag = Str(v, "kalem_bag"),
-            Kalem = Bool(v, "kalem"),
-            Gorunum = Str(v, "gorunum"),
-            NumaraAlani = Str(v, "numara"),
-            NumaraOnEki = Str(v, "onek"),
-            Siralama = Str(v, "siralama"),
-        };
-    }
+            var k = new Kosul();
+            foreach (var p in m.GetProperty("kosul").EnumerateObject()) k[p.Name] = Deger(p.Value);
+            return new ListeModu(Str(m, "ad")!, Str(m, "etiket")!, k);
+        }).ToList(),
+        Islemler = Dizi(v, "islemler").Select(i => new KayitIslemi(Str(i, "etiket")!, Str(i, "ikon")!, Str(i, "sayfa")!,
+            Sozluk(i.GetProperty("parametreler")))).ToList(),
+        Belgeler = Dizi(v, "belgeler").Select(b => new BelgeTanimi(Str(b, "kod")!, Str(b, "etiket")!)).ToList(),
+        MaskeliGizli = Liste(v, "maskeli"),
+        KalemVarlik = Str(v, "kalem_varlik"),
+        KalemBag = Str(v, "kalem_bag"),
+        Kalem = Bool(v, "kalem"),
+        Gorunum = Str(v, "gorunum"),
+        NumaraAlani = Str(v, "numara"),
+        NumaraOnEki = Str(v, "onek"),
+        Siralama = Str(v, "siralama"),
+    };
 
     private static Alan AlanOku(JsonElement a)
     {
-        var secenekler = new List<Secenek>();
-        if (a.TryGetProperty("secenekler", out var ss))
-            foreach (var s in ss.EnumerateArray())
-            {
-                if (s.ValueKind == JsonValueKind.Array)
-                {
-                    var p = s.EnumerateArray().Select(x => x.GetString()).ToArray();
-                    secenekler.Add(new Secenek(p[0]!, p.Length > 1 ? p[1]! : p[0]!, p.Length > 2 ? p[2] : null));
-                }
-                else if (s.ValueKind == JsonValueKind.String)
-                {
-                    var p = s.GetString()!.Split('|');
-                    secenekler.Add(new Secenek(p[0], p.Length > 1 ? p[1] : p[0], p.Length > 2 && p[2].Length > 0 ? p[2] : null));
-                }
-                else secenekler.Add(new Secenek(Str(s, "kod")!, Str(s, "etiket") ?? Str(s, "kod")!, Str(s, "renk")));
-            }
-        var ad = Str(a, "ad")!;
+        // a choice is "kod|etiket" or "kod|etiket|renk"
+        var secenekler = Liste(a, "secenekler").Select(s => s.Split('|')).Select(p => new Secenek(p[0], p[1], p.Length > 2 ? p[2] : null)).ToList();
         return new Alan
         {
-            Ad = ad,
-            Etiket = Str(a, "etiket") ?? ad,
-            Tip = Str(a, "tip") ?? "metin",
+            Ad = Str(a, "ad")!,
+            Etiket = Str(a, "etiket")!,
+            Tip = Str(a, "tip")!,
             Formul = Str(a, "formul"),
             Zorunlu = Bool(a, "zorunlu"),
             Referans = Str(a, "ref"),

@@ -1,36 +1,23 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Globalization;
 using System.Numerics;
 using System.Text;
 
 namespace CY.Veri
 {
-    /// <summary>Programın saati. Sınamalar <see cref="Sabitle"/> ile saati sabitleyebilir.</summary>
+    /// <summary>Programın saati.</summary>
     public static class Saat
     {
-        static DateTime? _sabit;
-
-        /// <summary>Şimdiki an (sabitlenmişse sabit an).</summary>
-        public static DateTime Simdi => _sabit ?? DateTime.Now;
+        /// <summary>Şimdiki an.</summary>
+        public static DateTime Simdi => DateTime.Now;
 
         /// <summary>Bugünün tarihi (saat 00:00).</summary>
         public static DateTime Bugun => Simdi.Date;
-
-        /// <summary>Saati verilen ana sabitler; null gerçek saate döner.</summary>
-        public static void Sabitle(DateTime? t) => _sabit = t;
-
-        /// <summary>Saat sabitlenmiş mi.</summary>
-        public static bool Sabit => _sabit.HasValue;
     }
 
     /// <summary>Kullanıcıya gösterilen iş kuralı hatası (kaydı reddeder).</summary>
     public class Hata : Exception
     {
         public Hata(string mesaj) : base(mesaj) { }
-        public Hata(string mesaj, Exception? ic) : base(mesaj, ic) { }
     }
 
     /// <summary>Alan doğrulama hatası: alan → mesaj.</summary>
@@ -38,13 +25,7 @@ namespace CY.Veri
     {
         public IReadOnlyDictionary<string, string> Hatalar { get; }
 
-        public DogrulamaHatasi(Dictionary<string, string> hatalar)
-            : base(hatalar.Count == 0 ? "Kayıt doğrulanamadı." : string.Join(" ", hatalar.Values.Select(m => m.TrimEnd().EndsWith('.') ? m.Trim() : m.Trim() + ".")))
-        {
-            Hatalar = new Dictionary<string, string>(hatalar);
-        }
-
-        public DogrulamaHatasi(string alan, string mesaj) : this(new Dictionary<string, string> { [alan] = mesaj }) { }
+        public DogrulamaHatasi(Dictionary<string, string> hatalar) : base(string.Join(" ", hatalar.Values)) => Hatalar = hatalar;
     }
 
     /// <summary>
@@ -58,23 +39,18 @@ namespace CY.Veri
 
         public static KaydetSecenek SessizSecenek => new() { Sessiz = true };
         public static KaydetSecenek DenetimsizSecenek => new() { Sessiz = true, Denetim = false };
-        public static KaydetSecenek Varsayilan => new();
     }
 
     /// <summary>Örnek veri üreteçleri. Sabit tohumlu tek rastgele kaynak: demo her seferinde aynı çıkar.</summary>
     public static class Demo
     {
         const int Tohum = 20260514;
-        static Random _rnd = new(Tohum);
+        static readonly Random _rnd = new(Tohum);
         static readonly object Kilit = new();
 
-        /// <summary>Rastgele kaynağı baştan başlatır (her demo yüklemesinde aynı veri için).</summary>
-        public static void Sifirla(int? tohum = null) { lock (Kilit) _rnd = new Random(tohum ?? Tohum); }
-
-        /// <summary>min (dahil) ile max (hariç) arasında sayı; max ≤ min ise min.</summary>
+        /// <summary>min (dahil) ile max (hariç) arasında sayı.</summary>
         public static long Sayi(long min, long max)
         {
-            if (max <= min) return min;
             lock (Kilit) return _rnd.NextInt64(min, max);
         }
 
@@ -91,15 +67,6 @@ namespace CY.Veri
             d[9] = ((tek * 7 - cift) % 10 + 10) % 10;
             d[10] = (tek + cift + d[9]) % 10;
             return string.Concat(d.Select(x => x.ToString(CultureInfo.InvariantCulture)));
-        }
-
-        /// <summary>T.C. kimlik numarası denetimi.</summary>
-        public static bool TcknGecerli(string? s)
-        {
-            if (s is null || s.Length != 11 || !s.All(char.IsAsciiDigit) || s[0] == '0') return false;
-            var d = s.Select(c => c - '0').ToArray();
-            int tek = d[0] + d[2] + d[4] + d[6] + d[8], cift = d[1] + d[3] + d[5] + d[7];
-            return ((tek * 7 - cift) % 10 + 10) % 10 == d[9] && (tek + cift + d[9]) % 10 == d[10];
         }
 
         /// <summary>Geçerli denetim haneli 10 haneli vergi kimlik numarası.</summary>
@@ -125,14 +92,6 @@ namespace CY.Veri
             return (10 - toplam % 10) % 10;
         }
 
-        /// <summary>Vergi kimlik numarası denetimi.</summary>
-        public static bool VknGecerli(string? s)
-        {
-            if (s is null || s.Length != 10 || !s.All(char.IsAsciiDigit)) return false;
-            var d = s.Select(c => c - '0').ToArray();
-            return VknDenetim(d[..9]) == d[9];
-        }
-
         /// <summary>Geçerli mod-97 denetimli 26 karakterlik TR IBAN.</summary>
         public static string Iban()
         {
@@ -148,41 +107,24 @@ namespace CY.Veri
             return "TR" + kontrol.ToString("00", CultureInfo.InvariantCulture) + bban;
         }
 
-        /// <summary>IBAN mod-97 denetimi (boşluklar yok sayılır).</summary>
-        public static bool IbanGecerli(string? iban)
-        {
-            if (string.IsNullOrWhiteSpace(iban)) return false;
-            var s = iban.Replace(" ", "").ToUpperInvariant();
-            if (s.Length < 15 || s.Length > 34 || !s.All(char.IsAsciiLetterOrDigit)) return false;
-            var yeni = s[4..] + s[..4];
-            var sb = new StringBuilder();
-            foreach (var c in yeni) sb.Append(char.IsAsciiDigit(c) ? c.ToString() : (c - 'A' + 10).ToString(CultureInfo.InvariantCulture));
-            return BigInteger.Parse(sb.ToString(), CultureInfo.InvariantCulture) % 97 == 1;
-        }
-
         static readonly string[] Alanlar = { "ornek.com.tr", "demo.local", "posta.ornek.tr" };
 
         /// <summary>Adın ASCII küçük harfli biçiminden örnek e-posta ("Ayşe Yılmaz" → ayse.yilmaz@ornek.com.tr).</summary>
         public static string Eposta(string? ad)
         {
             var sb = new StringBuilder();
-            foreach (var c in Tr.TrKucuk(ad ?? "").Trim())
+            foreach (var c in Tr.TrKucuk(ad).Trim())
             {
                 var a = c switch { 'ç' => 'c', 'ğ' => 'g', 'ı' => 'i', 'ö' => 'o', 'ş' => 's', 'ü' => 'u', 'â' => 'a', 'î' => 'i', 'û' => 'u', _ => c };
                 if (char.IsAsciiLetterOrDigit(a)) sb.Append(a);
                 else if ((char.IsWhiteSpace(a) || a is '.' or '-' or '_') && sb.Length > 0 && sb[^1] != '.') sb.Append('.');
             }
-            var yerel = sb.ToString().Trim('.');
-            if (yerel.Length == 0) yerel = "kisi" + Sayi(100, 1000).ToString(CultureInfo.InvariantCulture);
-            return yerel + "@" + Alanlar[Sayi(0, Alanlar.Length)];
+            return sb.ToString().Trim('.') + "@" + Alanlar[Sayi(0, Alanlar.Length)];
         }
 
         static readonly Dictionary<string, string[]> Ilceler = new(StringComparer.OrdinalIgnoreCase)
         {
             ["Bursa"] = new[] { "Nilüfer", "Osmangazi", "Yıldırım", "Mudanya", "Gemlik", "İnegöl" },
-            ["İstanbul"] = new[] { "Kadıköy", "Beşiktaş", "Üsküdar", "Ataşehir", "Bakırköy", "Şişli" },
-            ["Ankara"] = new[] { "Çankaya", "Keçiören", "Yenimahalle", "Etimesgut", "Mamak" },
-            ["İzmir"] = new[] { "Karşıyaka", "Bornova", "Konak", "Buca", "Çiğli" },
         };
 
         static readonly string[] Mahalleler =
@@ -192,16 +134,15 @@ namespace CY.Veri
             { "Lale", "Menekşe", "Papatya", "Çınar", "Ihlamur", "Zambak", "Defne", "Gül", "Akasya", "Manolya", "Karanfil", "Leylak" };
 
         /// <summary>İlde örnek açık adres ("Fatih Mah. Lale Sok. No: 12 D: 4, Nilüfer/Bursa").</summary>
-        public static string Adres(string? il)
+        public static string Adres(string il)
         {
-            var ilAd = string.IsNullOrWhiteSpace(il) ? "Bursa" : il.Trim();
-            var ilceler = Ilceler.TryGetValue(ilAd, out var l) ? l : new[] { "Merkez" };
+            var ilceler = Ilceler.TryGetValue(il, out var l) ? l : new[] { "Merkez" };
             var mahalle = Mahalleler[Sayi(0, Mahalleler.Length)];
             var sokak = Sokaklar[Sayi(0, Sokaklar.Length)];
             var cadde = Sayi(0, 3) == 0;
             var ilce = ilceler[Sayi(0, ilceler.Length)];
             return mahalle + " Mah. " + sokak + (cadde ? " Cad." : " Sok.") + " No: " + Sayi(1, 120).ToString(CultureInfo.InvariantCulture)
-                + " D: " + Sayi(1, 25).ToString(CultureInfo.InvariantCulture) + ", " + ilce + "/" + ilAd;
+                + " D: " + Sayi(1, 25).ToString(CultureInfo.InvariantCulture) + ", " + ilce + "/" + il;
         }
     }
 }

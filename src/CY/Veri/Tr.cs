@@ -1,7 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Globalization;
 using System.Text;
 
@@ -49,19 +45,24 @@ namespace CY.Veri
         /// <summary>Ayın ilk günü ("yyyy-MM-dd"); tarih verilmezse bu ay.</summary>
         public static string AyBasi(object? tarih = null)
         {
-            var t = Cevir.NullVeyaBos(tarih) ? Saat.Bugun : TarihAl(tarih) ?? Saat.Bugun;
+            var t = TarihAl(tarih) ?? Saat.Bugun;
             return new DateTime(t.Year, t.Month, 1).ToString("yyyy-MM-dd", Inv);
         }
 
         /// <summary>Ay adı (1 = Ocak ... 12 = Aralık).</summary>
         public static string AyAdi(int ay) => ay >= 1 && ay <= 12 ? Aylar[ay - 1] : "";
 
-        /// <summary>Gün adı (Pazartesi ...).</summary>
-        public static string GunAdi(DateTime t) => Gunler[(int)t.DayOfWeek];
+        static readonly string[] Kaliplar =
+        {
+            "yyyy-MM-dd", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-ddTHH:mm:ss", "yyyy-MM-ddTHH:mm",
+            "yyyy-MM-dd HH:mm:ss.FFFFFFF", "yyyy-MM-ddTHH:mm:ss.FFFFFFF", "yyyy-MM-ddTHH:mm:ssK", "yyyy-MM-ddTHH:mm:ss.FFFFFFFK",
+            "dd.MM.yyyy", "d.M.yyyy", "dd.MM.yyyy HH:mm", "d.M.yyyy HH:mm", "dd.MM.yyyy HH:mm:ss",
+            "dd/MM/yyyy", "d/M/yyyy", "yyyy/MM/dd", "yyyy.MM.dd", "yyyy-MM", "yyyyMMdd"
+        };
 
         /// <summary>
-        /// Metin ("yyyy-MM-dd", "yyyy-MM-dd HH:mm[:ss]", "dd.MM.yyyy"), DateTime ya da DateOnly
-        /// değerini tarihe çevirir; olmazsa null.
+        /// Metin ("yyyy-MM-dd", "yyyy-MM-dd HH:mm[:ss]", "dd.MM.yyyy", ya da Türkçe yazılmış bir tarih), DateTime
+        /// ya da DateOnly değerini tarihe çevirir; olmazsa null.
         /// </summary>
         public static DateTime? TarihAl(object? tarih)
         {
@@ -69,19 +70,12 @@ namespace CY.Veri
             {
                 case null or DBNull: return null;
                 case DateTime t: return t;
-                case DateTimeOffset o: return o.DateTime;
                 case DateOnly d: return d.ToDateTime(TimeOnly.MinValue);
             }
             var s = Cevir.Metin(tarih).Trim();
             if (s.Length == 0) return null;
-            string[] kaliplar =
-            {
-                "yyyy-MM-dd", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-ddTHH:mm:ss", "yyyy-MM-ddTHH:mm",
-                "yyyy-MM-dd HH:mm:ss.FFFFFFF", "yyyy-MM-ddTHH:mm:ss.FFFFFFF", "yyyy-MM-ddTHH:mm:ssK", "yyyy-MM-ddTHH:mm:ss.FFFFFFFK",
-                "dd.MM.yyyy", "d.M.yyyy", "dd.MM.yyyy HH:mm", "d.M.yyyy HH:mm", "dd.MM.yyyy HH:mm:ss",
-                "dd/MM/yyyy", "d/M/yyyy", "yyyy-MM", "yyyyMMdd"
-            };
-            if (DateTime.TryParseExact(s, kaliplar, Inv, DateTimeStyles.AllowWhiteSpaces, out var sonuc)) return sonuc;
+            if (DateTime.TryParseExact(s, Kaliplar, Inv, DateTimeStyles.AllowWhiteSpaces, out var sonuc)
+                || DateTime.TryParse(s, Kultur, DateTimeStyles.AllowWhiteSpaces, out sonuc)) return sonuc;
             return null;
         }
 
@@ -93,23 +87,13 @@ namespace CY.Veri
         }
 
         /// <summary>
-        /// Tarihe gün/ay/yıl ekler. birim: "day"/"gun", "week"/"hafta", "month"/"ay", "year"/"yil".
-        /// Saatli girdi ("yyyy-MM-dd HH:mm:ss") saatli döner, diğerleri "yyyy-MM-dd". Boş girdi bugünden sayılır.
+        /// Tarihe gün ya da ay (birim "month") ekler. Saatli girdi ("yyyy-MM-dd HH:mm:ss") saatli döner,
+        /// diğerleri "yyyy-MM-dd". Boş girdi bugünden sayılır.
         /// </summary>
         public static string TarihEkle(object? tarih, int miktar, string birim = "day")
         {
-            var t = (Cevir.NullVeyaBos(tarih) ? Saat.Bugun : TarihAl(tarih))
-                ?? throw new Hata("Geçersiz tarih: " + Cevir.Metin(tarih));
-            t = (birim ?? "day").Trim().ToLowerInvariant() switch
-            {
-                "day" or "days" or "gun" or "gün" or "d" => t.AddDays(miktar),
-                "week" or "weeks" or "hafta" or "w" => t.AddDays(7 * miktar),
-                "month" or "months" or "ay" or "m" => t.AddMonths(miktar),
-                "year" or "years" or "yil" or "yıl" or "y" => t.AddYears(miktar),
-                "hour" or "hours" or "saat" or "h" => t.AddHours(miktar),
-                "minute" or "minutes" or "dakika" => t.AddMinutes(miktar),
-                _ => throw new ArgumentException("Bilinmeyen tarih birimi: " + birim, nameof(birim))
-            };
+            var t = TarihAl(tarih) ?? (Cevir.NullVeyaBos(tarih) ? Saat.Bugun : throw new Hata("Geçersiz tarih: " + Cevir.Metin(tarih)));
+            t = birim == "month" ? t.AddMonths(miktar) : t.AddDays(miktar);
             return SaatliMi(tarih) ? t.ToString("yyyy-MM-dd HH:mm:ss", Inv) : t.ToString("yyyy-MM-dd", Inv);
         }
 
@@ -145,7 +129,7 @@ namespace CY.Veri
             var t = TarihAl(tarih);
             if (t is null) return Cevir.Metin(tarih);
             var s = t.Value.Day.ToString(Inv) + " " + Aylar[t.Value.Month - 1] + " " + t.Value.Year.ToString(Inv);
-            return gunAdi ? s + " " + GunAdi(t.Value) : s;
+            return gunAdi ? s + " " + Gunler[(int)t.Value.DayOfWeek] : s;
         }
 
         // ---------------------------------------------------------------- sayı
@@ -169,9 +153,8 @@ namespace CY.Veri
         {
             var d = Cevir.OndalikVeyaNull(sayi);
             if (d is null) return "";
-            if (basamak < 0) basamak = 0;
-            var r = Math.Round(d.Value, Math.Min(basamak, 28), MidpointRounding.AwayFromZero);
-            var s = r.ToString("#,##0." + new string('#', Math.Max(basamak, 0)), Kultur).TrimEnd(',');
+            var r = Math.Round(d.Value, basamak, MidpointRounding.AwayFromZero);
+            var s = r.ToString("#,##0." + new string('#', basamak), Kultur).TrimEnd(',');
             return s == "-0" ? "0" : s;
         }
 
@@ -180,8 +163,7 @@ namespace CY.Veri
         {
             var d = Cevir.OndalikVeyaNull(sayi);
             if (d is null) return "";
-            if (basamak < 0) basamak = 0;
-            var r = Math.Round(d.Value, Math.Min(basamak, 28), MidpointRounding.AwayFromZero);
+            var r = Math.Round(d.Value, basamak, MidpointRounding.AwayFromZero);
             var s = r.ToString(basamak == 0 ? "#,##0" : "#,##0." + new string('0', basamak), Kultur);
             return s.StartsWith("-") && r == 0m ? s[1..] : s;
         }
@@ -195,18 +177,12 @@ namespace CY.Veri
             if (string.IsNullOrWhiteSpace(metin)) return null;
             var s = metin.Trim();
             if (s.EndsWith("TL", StringComparison.OrdinalIgnoreCase)) s = s[..^2];
-            s = s.Replace("₺", "").Replace("%", "").Trim().Trim('\u00A0', '\u202F');
-            return SayiCozSade(s);
-        }
-
-        internal static decimal? SayiCozSade(string s)
-        {
+            s = s.Replace("₺", "").Replace("%", "").Replace(" ", "").Replace("\u00A0", "").Replace("\u202F", "");
             if (s.Length == 0) return null;
             bool eksi = false;
             if (s[0] is '-' or '+' or '−') { eksi = s[0] != '+'; s = s[1..]; }
             if (s.Length == 0) return null;
             foreach (var c in s) if (!(char.IsAsciiDigit(c) || c == '.' || c == ',')) return null;
-            if (!char.IsAsciiDigit(s[0]) && s[0] != ',' && s[0] != '.') return null;
 
             int nokta = s.Count(c => c == '.'), virgul = s.Count(c => c == ',');
             string tam, kesir;
@@ -242,9 +218,7 @@ namespace CY.Veri
                 }
             }
             if (tam.Length == 0) tam = "0";
-            if (tam.Length == 0 && kesir.Length == 0) return null;
-            var metin = kesir.Length > 0 ? tam + "." + kesir : tam;
-            if (!decimal.TryParse(metin, NumberStyles.AllowDecimalPoint, Inv, out var d)) return null;
+            if (!decimal.TryParse(kesir.Length > 0 ? tam + "." + kesir : tam, NumberStyles.AllowDecimalPoint, Inv, out var d)) return null;
             return eksi ? -d : d;
         }
 
@@ -277,9 +251,7 @@ namespace CY.Veri
         {
             if (string.IsNullOrEmpty(metin)) return "";
             var s = metin.Trim();
-            if (uzunluk <= 0) return "";
             if (s.Length <= uzunluk) return s;
-            if (uzunluk == 1) return "…";
             return s[..(uzunluk - 1)].TrimEnd() + "…";
         }
 
@@ -290,7 +262,7 @@ namespace CY.Veri
             var sb = new StringBuilder(metin.Length);
             foreach (var c in metin)
                 sb.Append(c switch { 'I' => 'ı', 'İ' => 'i', _ => char.ToLowerInvariant(c) });
-            return sb.ToString().Replace("i\u0307", "i");
+            return sb.ToString();
         }
 
         /// <summary>Türkçe büyük harf (i → İ, ı → I).</summary>
@@ -324,10 +296,9 @@ namespace CY.Veri
             return string.Join(" ", parcalar);
         }
 
-        /// <summary>Tam sayıyı Türkçe yazıyla yazar (1000 → "bin", 1001 → "bin bir").</summary>
-        public static string SayiYaziyla(decimal sayi)
+        /// <summary>Negatif olmayan tam sayıyı Türkçe yazıyla yazar (1000 → "bin", 1001 → "bin bir").</summary>
+        static string SayiYaziyla(decimal n)
         {
-            var n = decimal.Truncate(Math.Abs(sayi));
             if (n == 0) return "sıfır";
             var gruplar = new List<int>();
             while (n > 0) { gruplar.Add((int)(n % 1000)); n = decimal.Truncate(n / 1000); }
@@ -336,12 +307,10 @@ namespace CY.Veri
             {
                 int g = gruplar[i];
                 if (g == 0) continue;
-                if (i >= Buyukler.Length) throw new ArgumentOutOfRangeException(nameof(sayi));
                 if (!(i == 1 && g == 1)) kelimeler.Add(UcBasamak(g));
                 if (i > 0) kelimeler.Add(Buyukler[i]);
             }
-            var s = string.Join(" ", kelimeler.Where(k => k.Length > 0));
-            return sayi < 0 ? "eksi " + s : s;
+            return string.Join(" ", kelimeler);
         }
 
         static string UcBasamak(int g)

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using CY.Arayuz;
 
 namespace CY.Veri;
@@ -9,24 +10,22 @@ namespace CY.Veri;
 public sealed class Uygulama : IDisposable
 {
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-    private static readonly CultureInfo TrKultur = CultureInfo.GetCultureInfo("tr-TR");
     private const int SifreTur = 100_000;
     private static readonly string[] OrtakKolonlar = { "id", "olusturma", "olusturan_id" };
 
     private int _sessiz;
-    private int _gorunumDerinlik;
 
     public Uygulama(ArayuzSektoru sektor, string dosyaYolu)
     {
         Sektor = sektor;
-        DbDosyasi = Path.GetFullPath(dosyaYolu);
-        VeriKlasoru = Path.GetDirectoryName(DbDosyasi) ?? Directory.GetCurrentDirectory();
+        var dosya = Path.GetFullPath(dosyaYolu);
+        VeriKlasoru = Path.GetDirectoryName(dosya)!;
         Directory.CreateDirectory(VeriKlasoru);
         Sema = Sema.Yukle();
         Kimlik = new Kimlik(Sema);
         Motor = new Motor();
         Davranis = new Davranis();
-        Db = new Db(DbDosyasi);
+        Db = new Db(dosya);
         TablolariKur();
         sektor.Davranislar(Davranis);
     }
@@ -39,7 +38,6 @@ public sealed class Uygulama : IDisposable
     public Motor Motor { get; }
     /// <summary>Folder of the database file; attachments live under it.</summary>
     public string VeriKlasoru { get; }
-    public string DbDosyasi { get; }
 
     /// <summary>(tur, metin); tur ∈ basari, hata, uyari, bilgi.</summary>
     public event Action<string, string>? Bildirildi;
@@ -79,10 +77,10 @@ public sealed class Uygulama : IDisposable
         var sb = new StringBuilder($"CREATE TABLE IF NOT EXISTS `{tablo}` (`id` INTEGER PRIMARY KEY AUTOINCREMENT, `olusturma` TEXT, `olusturan_id` INTEGER");
         foreach (var (ad, tip) in liste) sb.Append($", `{ad}` {tip}");
         Db.Sorgu(sb.Append(')').ToString());
-        var var_ = new HashSet<string>(Db.Kolonlar(tablo), StringComparer.OrdinalIgnoreCase);
-        foreach (var (ad, tip) in liste.Prepend(("olusturan_id", "INTEGER")).Prepend(("olusturma", "TEXT")))
-            if (!var_.Contains(ad))
-                Db.Sorgu($"ALTER TABLE `{tablo}` ADD COLUMN `{ad}` {tip}");
+        // columns added to the schema since the file was made
+        var var_ = Db.Kolonlar(tablo);
+        foreach (var (ad, tip) in liste.Where(k => !var_.Contains(k.Ad)))
+            Db.Sorgu($"ALTER TABLE `{tablo}` ADD COLUMN `{ad}` {tip}");
     }
 
     // ------------------------------------------------------------------ schema
@@ -153,12 +151,7 @@ public sealed class Uygulama : IDisposable
         if (!yeni) k["id"] = id!.Value;
 
         // normalise, formulas, validation
-        foreach (var a in v.Kolonlar)
-            if (k.ContainsKey(a.Ad)) k[a.Ad] = Normal(a, k[a.Ad]);
-        if (yeni)
-            foreach (var a in v.Kolonlar.Where(a => a.Tip == "evethayir"))
-                if (k[a.Ad] is null) k[a.Ad] = 0L;
-        Motor.FormulHesapla(v, k);
+        Hazirla(v, k, yeni);
 
         VarlikTanimi? kv = v.KalemVarlik is null ? null : Sema.Bul(v.KalemVarlik);
         var hatalar = Dogrulama(v, k);
@@ -166,13 +159,8 @@ public sealed class Uygulama : IDisposable
         {
             for (int i = 0; i < kalemler.Count; i++)
             {
-                var s = kalemler[i];
-                foreach (var a in kv.Kolonlar)
-                    if (s.ContainsKey(a.Ad)) s[a.Ad] = Normal(a, s[a.Ad]);
-                foreach (var a in kv.Kolonlar.Where(a => a.Tip == "evethayir"))
-                    if (s[a.Ad] is null) s[a.Ad] = 0L;
-                Motor.FormulHesapla(kv, s);
-                foreach (var (alan, mesaj) in Dogrulama(kv, s, v.KalemBag ?? kv.KalemBag))
+                Hazirla(kv, kalemler[i], true);
+                foreach (var (alan, mesaj) in Dogrulama(kv, kalemler[i], v.KalemBag))
                     hatalar.TryAdd($"{kv.Ad}[{i}].{alan}", $"{i + 1}. satır: {mesaj}");
             }
         }
@@ -183,7 +171,7 @@ public sealed class Uygulama : IDisposable
             k[no] = YeniNumara(v);
 
         // write
-        string simdi = Saat.Simdi.ToString("yyyy-MM-dd HH:mm:ss", Inv);
+        string simdi = Tr.Simdi();
         long kayitId = Db.Islem(() =>
         {
             long yid;
@@ -192,24 +180,20 @@ public sealed class Uygulama : IDisposable
             {
                 k["olusturma"] = simdi;
                 k["olusturan_id"] = Kimlik.KullaniciId;
-                var adlar = new List<string> { "olusturma", "olusturan_id" };
-                var degerler = new List<object?> { simdi, Kimlik.KullaniciId };
-                foreach (var a in kolonlar) { adlar.Add(a.Ad); degerler.Add(Yazilacak(a, k[a.Ad])); }
-                Db.Sorgu($"INSERT INTO `{v.Ad}` ({string.Join(", ", adlar.Select(x => "`" + x + "`"))}) VALUES ({string.Join(", ", adlar.Select(_ => "?"))})", degerler.ToArray());
-                yid = Db.SonEklenenId();
+                yid = SatirEkle(v.Ad, kolonlar.Select(a => a.Ad).Prepend("olusturan_id").Prepend("olusturma").ToList(), k);
             }
             else
             {
                 yid = id!.Value;
                 if (kolonlar.Count > 0)
                 {
-                    var degerler = kolonlar.Select(a => Yazilacak(a, k[a.Ad])).ToList();
+                    var degerler = kolonlar.Select(a => k[a.Ad]).ToList();
                     degerler.Add(yid);
                     Db.Sorgu($"UPDATE `{v.Ad}` SET {string.Join(", ", kolonlar.Select(a => "`" + a.Ad + "` = ?"))} WHERE `id` = ?", degerler.ToArray());
                 }
             }
-            if (kalemler is not null && kv is not null && v.KalemBag is { } bag)
-                KalemleriYaz(kv, bag, yid, kalemler, simdi);
+            if (kalemler is not null && kv is not null)
+                KalemleriYaz(kv, v.KalemBag!, yid, kalemler, simdi);
             return yid;
         });
         k["id"] = kayitId;
@@ -233,6 +217,17 @@ public sealed class Uygulama : IDisposable
         return kayitId;
     }
 
+    /// <summary>Stored forms of the given fields, 0 for an empty yes/no when bosEvetHayir, then the formulas.</summary>
+    private void Hazirla(VarlikTanimi v, Kayit k, bool bosEvetHayir)
+    {
+        foreach (var a in v.Kolonlar)
+        {
+            if (k.ContainsKey(a.Ad)) k[a.Ad] = Normal(a, k[a.Ad]);
+            if (bosEvetHayir && a.Tip == "evethayir" && k[a.Ad] is null) k[a.Ad] = 0L;
+        }
+        Motor.FormulHesapla(v, k);
+    }
+
     private void KalemleriYaz(VarlikTanimi kv, string bag, long ustId, List<Kayit> kalemler, string simdi)
     {
         var eskiIdler = new HashSet<long>(Db.KolonTam($"SELECT `id` FROM `{kv.Ad}` WHERE `{bag}` = ?", ustId));
@@ -240,75 +235,42 @@ public sealed class Uygulama : IDisposable
         var kolonlar = kv.Kolonlar.Where(a => !OrtakKolonlar.Contains(a.Ad) && a.Ad != bag).ToList();
         foreach (var s in kalemler)
         {
-            var adlar = new List<string>();
-            var degerler = new List<object?>();
-            long sid = s.Id;
-            if (sid > 0 && eskiIdler.Contains(sid)) { adlar.Add("id"); degerler.Add(sid); }
-            adlar.Add(bag); degerler.Add(ustId);
-            adlar.Add("olusturma"); degerler.Add(s.MetinVeyaNull("olusturma") ?? simdi);
-            adlar.Add("olusturan_id"); degerler.Add(s.TamVeyaNull("olusturan_id") ?? Kimlik.KullaniciId);
-            foreach (var a in kolonlar.Where(a => s.ContainsKey(a.Ad))) { adlar.Add(a.Ad); degerler.Add(Yazilacak(a, s[a.Ad])); }
-            Db.Sorgu($"INSERT INTO `{kv.Ad}` ({string.Join(", ", adlar.Select(x => "`" + x + "`"))}) VALUES ({string.Join(", ", adlar.Select(_ => "?"))})", degerler.ToArray());
-            s["id"] = Db.SonEklenenId();
+            // a line that was stored before keeps its id
+            var adlar = new List<string> { bag, "olusturma", "olusturan_id" };
+            if (eskiIdler.Contains(s.Id)) adlar.Add("id");
             s[bag] = ustId;
+            s["olusturma"] = s.MetinVeyaNull("olusturma") ?? simdi;
+            s["olusturan_id"] = s.TamVeyaNull("olusturan_id") ?? Kimlik.KullaniciId;
+            adlar.AddRange(kolonlar.Where(a => s.ContainsKey(a.Ad)).Select(a => a.Ad));
+            s["id"] = SatirEkle(kv.Ad, adlar, s);
         }
+    }
+
+    private long SatirEkle(string tablo, List<string> adlar, Kayit k)
+    {
+        Db.Sorgu($"INSERT INTO `{tablo}` ({string.Join(", ", adlar.Select(x => "`" + x + "`"))}) VALUES ({string.Join(", ", adlar.Select(_ => "?"))})",
+            adlar.Select(x => k[x]).ToArray());
+        return Db.SonEklenenId();
     }
 
     /// <summary>Next record number: prefix-year-sequence, e.g. PF-2026-0001.</summary>
     private string YeniNumara(VarlikTanimi v)
     {
-        var onek = $"{(string.IsNullOrEmpty(v.NumaraOnEki) ? v.Ad.ToUpperInvariant() : v.NumaraOnEki)}-{Saat.Bugun.Year.ToString(Inv)}-";
+        var onek = $"{v.NumaraOnEki}-{Saat.Bugun.Year.ToString(Inv)}-";
         long son = Db.DegerTam(
             $"SELECT COALESCE(MAX(CAST(SUBSTR(`{v.NumaraAlani}`, ?) AS INTEGER)), 0) FROM `{v.Ad}` WHERE `{v.NumaraAlani}` LIKE ?",
             onek.Length + 1, onek + "%");
         return onek + (son + 1).ToString("0000", Inv);
     }
 
-    /// <summary>Value as written to the column (decimal → double for REAL, bool → 0/1).</summary>
-    private static object? Yazilacak(Alan a, object? d) => d switch
-    {
-        null => null,
-        decimal m when a.KolonTipi == "REAL" => (double)m,
-        bool b => b ? 1L : 0L,
-        string s when s.Length == 0 && a.KolonTipi != "TEXT" => null,
-        _ => d,
-    };
-
     /// <summary>Brings a value to the field's stored form; unparseable input stays as it is for validation.</summary>
-    private static object? Normal(Alan a, object? d)
+    private static object? Normal(Alan a, object? d) => d switch
     {
-        if (d is null || d is DBNull) return null;
-        switch (a.Tip)
-        {
-            case "tam":
-            case "ref":
-            case "evethayir":
-            case "para":
-            case "ondalik":
-            case "tarih":
-            case "tarihsaat":
-            case "coklusecim":
-                if (d is string s && s.Trim().Length == 0) return null;
-                var x = Alan.GirdidenAl(a, d);
-                // a number given as text that GirdidenAl could not read stays as text
-                return x;
-            default:
-                return d switch
-                {
-                    string t => t,
-                    DateTime dt => dt.ToString(dt.TimeOfDay == TimeSpan.Zero ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss", Inv),
-                    bool b => b ? "1" : "0",
-                    IFormattable f => f.ToString(null, Inv),
-                    _ => d.ToString(),
-                };
-        }
-    }
-
-    private static bool TarihMi(string s) =>
-        DateTime.TryParseExact(s, "yyyy-MM-dd", Inv, DateTimeStyles.None, out _);
-
-    private static bool TarihSaatMi(string s) =>
-        DateTime.TryParseExact(s, new[] { "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd" }, Inv, DateTimeStyles.None, out _);
+        null or DBNull => null,
+        _ when a.Tip is not ("tam" or "ref" or "evethayir" or "para" or "ondalik" or "tarih" or "tarihsaat" or "coklusecim") => Cevir.Metin(d),
+        string s when s.Trim().Length == 0 => null,
+        _ => Alan.GirdidenAl(a, d),
+    };
 
     /// <summary>Per-field validation messages (required, numbers, dates, choice codes).</summary>
     private Dictionary<string, string> Dogrulama(VarlikTanimi v, Kayit k, string? haricAlan = null)
@@ -318,8 +280,7 @@ public sealed class Uygulama : IDisposable
         {
             if (OrtakKolonlar.Contains(a.Ad) || a.Ad == haricAlan) continue;
             var d = k[a.Ad];
-            bool bos = d is null || (d is string s0 && s0.Trim().Length == 0);
-            if (bos)
+            if (Cevir.NullVeyaBos(d))
             {
                 if (a.Zorunlu && string.IsNullOrEmpty(a.Formul)) h[a.Ad] = $"{a.Etiket} zorunludur.";
                 continue;
@@ -336,17 +297,16 @@ public sealed class Uygulama : IDisposable
                     if (d is not decimal) h[a.Ad] = $"{a.Etiket} bir sayı olmalıdır.";
                     break;
                 case "tarih":
-                    if (d is not string t1 || !TarihMi(t1)) h[a.Ad] = $"{a.Etiket} geçerli bir tarih olmalıdır.";
-                    break;
                 case "tarihsaat":
-                    if (d is not string t2 || !TarihSaatMi(t2)) h[a.Ad] = $"{a.Etiket} geçerli bir tarih ve saat olmalıdır.";
+                    // a date the input step could not read is still the typed text
+                    if (Tr.TarihAl(d) is null) h[a.Ad] = $"{a.Etiket} geçerli bir tarih{(a.Tip == "tarihsaat" ? " ve saat" : "")} olmalıdır.";
                     break;
                 case "secim":
-                    if (!a.SaltOkunur && a.Secenekler.Count > 0 && a.SecenekBul(Cevir.Metin(d)) is null)
+                    if (!a.SaltOkunur && a.SecenekBul(Cevir.Metin(d)) is null)
                         h[a.Ad] = $"{a.Etiket}: geçersiz seçim \"{Cevir.Metin(d)}\".";
                     break;
                 case "coklusecim":
-                    if (!a.SaltOkunur && a.Secenekler.Count > 0)
+                    if (!a.SaltOkunur)
                     {
                         var yanlis = Cevir.Metin(d).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                             .Where(x => a.SecenekBul(x) is null).ToList();
@@ -365,38 +325,27 @@ public sealed class Uygulama : IDisposable
         foreach (var a in v.Kolonlar)
         {
             if (OrtakKolonlar.Contains(a.Ad) || a.Gizli || a.SaltOkunur || !yeni.ContainsKey(a.Ad)) continue;
-            if (Ayni(a, eski[a.Ad], yeni[a.Ad])) continue;
+            if (Ayni(eski[a.Ad], yeni[a.Ad])) continue;
             if (a.Tip == "uzunmetin") { parcalar.Add($"{a.Etiket} değişti"); continue; }
-            parcalar.Add($"{a.Etiket}: {OzetDegeri(a, eski[a.Ad])} → {OzetDegeri(a, yeni[a.Ad])}");
+            parcalar.Add($"{a.Etiket}: {OzetDegeri(v, a, eski[a.Ad])} → {OzetDegeri(v, a, yeni[a.Ad])}");
         }
         return string.Join("; ", parcalar);
     }
 
-    private static bool Ayni(Alan a, object? x, object? y)
-    {
-        switch (a.KolonTipi)
-        {
-            case "INTEGER": return Cevir.TamVeyaNull(x) == Cevir.TamVeyaNull(y) && (Cevir.TamVeyaNull(x) is not null || Cevir.Metin(x) == Cevir.Metin(y));
-            case "REAL":
-                var m = Cevir.OndalikVeyaNull(x);
-                var n = Cevir.OndalikVeyaNull(y);
-                return m is null || n is null ? m is null && n is null : Math.Round(m.Value, 6) == Math.Round(n.Value, 6);
-            default: return Cevir.Metin(x) == Cevir.Metin(y);
-        }
-    }
+    /// <summary>Both values are in stored form; numbers within 6 decimals count as the same.</summary>
+    private static bool Ayni(object? x, object? y) =>
+        x is decimal m && y is decimal n ? Math.Round(m, 6) == Math.Round(n, 6) : Cevir.Metin(x) == Cevir.Metin(y);
 
-    private string OzetDegeri(Alan a, object? d)
+    private string OzetDegeri(VarlikTanimi v, Alan a, object? d)
     {
-        if (d is null || (d is string s && s.Trim().Length == 0)) return "—";
+        if (Cevir.NullVeyaBos(d)) return "—";
         string m = a.Tip switch
         {
             "para" => Tr.ParaBicim(d),
-            "ondalik" => Cevir.Ondalik(d).ToString("#,0.####", TrKultur),
+            "ondalik" => Tr.SayiKisa(d, 4),
             "tarih" => Tr.TarihBicim(d),
             "tarihsaat" => Tr.TarihSaatBicim(d),
-            "evethayir" => Cevir.Bool(d) ? "Evet" : "Hayır",
-            "secim" or "coklusecim" or "ref" => SecimGoster(a, d),
-            _ => Cevir.Metin(d),
+            _ => Goster(v.Ad, a.Ad, d),
         };
         m = m.Replace(';', ',').Replace("→", "->").Replace('\n', ' ').Replace("\r", "").Trim();
         if (m.Length > 80) m = m[..77] + "...";
@@ -412,11 +361,11 @@ public sealed class Uygulama : IDisposable
         var k = HamBul(v, id) ?? throw new Hata($"{v.Etiket} kaydı bulunamadı (#{id}).");
         if (Davranis.SilOnceler.TryGetValue(v.Ad, out var onceler))
             foreach (var a in onceler) a(k, this);
-        var ad = GorunumAdi(v.Ad, id);
+        var ad = GorunumAdi(v, k);
         Db.Islem(() =>
         {
-            if (v.KalemVarlik is { } kalem && v.KalemBag is { } bag && Sema.Bul(kalem) is not null)
-                Db.Sorgu($"DELETE FROM `{kalem}` WHERE `{bag}` = ?", id);
+            if (v.KalemVarlik is { } kalem)
+                Db.Sorgu($"DELETE FROM `{kalem}` WHERE `{v.KalemBag}` = ?", id);
             Db.Sorgu($"DELETE FROM `{v.Ad}` WHERE `id` = ?", id);
         });
         KayitEkle("sil", v.Ad, id, $"{v.Etiket} silindi: {ad}");
@@ -438,131 +387,34 @@ public sealed class Uygulama : IDisposable
     }
 
     /// <summary>Adds the entity's d.Sanal fields to a row read otherwise.</summary>
-    public void SanalEkle(string varlik, Kayit k)
+    private void SanalEkle(string varlik, Kayit k)
     {
         if (Davranis.Sanallar.TryGetValue(varlik, out var s))
             foreach (var (alan, f) in s) k[alan] = f(k, this);
     }
 
-    private bool SanalMi(VarlikTanimi v, string alan) =>
-        !v.KolonMu(alan) && !OrtakKolonlar.Contains(alan) && Davranis.Sanallar.TryGetValue(v.Ad, out var s) && s.ContainsKey(alan);
-
-    /// <summary>Rows matching the filter, with virtual fields. siralama: "alan [ASC|DESC], ..." (may name virtual fields).</summary>
-    public List<Kayit> Listele(string varlik, Kosul? kosul = null, string? siralama = null, int? limit = null)
+    /// <summary>Rows matching the filter, with virtual fields. siralama: "alan [ASC|DESC], ..." over stored fields (default: the entity's order).</summary>
+    public List<Kayit> Listele(string varlik, Kosul? kosul, string? siralama = null, int? limit = null)
     {
         var v = Varlik(varlik);
-        // filters on virtual fields are applied in memory
-        Kosul? sqlKosul = kosul;
-        var bellekKosul = new List<(string Alan, string Op, object? Deger)>();
-        if (kosul is not null && kosul.Keys.Any(a => SanalMi(v, Kosul.Ayir(a).Alan)))
-        {
-            sqlKosul = new Kosul();
-            foreach (var (anahtar, deger) in kosul)
-            {
-                var (alan, op) = Kosul.Ayir(anahtar);
-                if (SanalMi(v, alan)) bellekKosul.Add((alan, op, deger));
-                else sqlKosul[anahtar] = deger;
-            }
-        }
-        var sirala = SiralamaCoz(siralama ?? v.Siralama ?? "id DESC");
-        bool sqlSira = sirala.All(s => !SanalMi(v, s.Alan));
-        bool sqlLimit = sqlSira && bellekKosul.Count == 0;
-        var (where, degerler) = Kosul.Sql(sqlKosul);
-        var sql = new StringBuilder($"SELECT * FROM `{v.Ad}`").Append(where);
-        if (sqlSira && sirala.Count > 0)
-            sql.Append(" ORDER BY ").Append(string.Join(", ", sirala.Select(s => Kosul.Ad(s.Alan) + (s.Azalan ? " DESC" : " ASC"))));
-        if (sqlLimit && limit is > 0) sql.Append(" LIMIT ").Append(limit.Value.ToString(Inv));
-        var satirlar = Db.Satirlar(sql.ToString(), degerler);
+        var (where, degerler) = Kosul.Sql(kosul);
+        var sql = $"SELECT * FROM `{v.Ad}`{where} ORDER BY {siralama ?? v.Siralama}" + (limit is > 0 ? " LIMIT " + limit.Value.ToString(Inv) : "");
+        var satirlar = Db.Satirlar(sql, degerler);
         foreach (var k in satirlar) SanalEkle(v.Ad, k);
-        IEnumerable<Kayit> sonuc = satirlar;
-        if (bellekKosul.Count > 0) sonuc = sonuc.Where(k => bellekKosul.All(c => Uyar(k[c.Alan], c.Op, c.Deger)));
-        if (!sqlSira)
-        {
-            IOrderedEnumerable<Kayit>? sirali = null;
-            foreach (var (alan, azalan) in sirala)
-            {
-                Func<Kayit, object?> anahtar = k => SiraAnahtari(k[alan]);
-                sirali = sirali is null
-                    ? (azalan ? sonuc.OrderByDescending(anahtar, SiraKarsilastirici.Ornek) : sonuc.OrderBy(anahtar, SiraKarsilastirici.Ornek))
-                    : (azalan ? sirali.ThenByDescending(anahtar, SiraKarsilastirici.Ornek) : sirali.ThenBy(anahtar, SiraKarsilastirici.Ornek));
-            }
-            if (sirali is not null) sonuc = sirali;
-        }
-        if (!sqlLimit && limit is > 0) sonuc = sonuc.Take(limit.Value);
-        return sonuc as List<Kayit> ?? sonuc.ToList();
+        return satirlar;
     }
 
-    private static List<(string Alan, bool Azalan)> SiralamaCoz(string siralama)
+    public long Say(string varlik, Kosul? kosul)
     {
-        var l = new List<(string, bool)>();
-        foreach (var parca in siralama.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-        {
-            var p = parca.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            var alan = p[0].Trim('`');
-            bool azalan = p.Length > 1 && p[1].Equals("DESC", StringComparison.OrdinalIgnoreCase);
-            l.Add((alan, azalan));
-        }
-        return l;
-    }
-
-    private static object? SiraAnahtari(object? d) => d switch
-    {
-        null => null,
-        string s => s,
-        bool b => b ? 1m : 0m,
-        _ => Cevir.OndalikVeyaNull(d) is decimal m ? m : Cevir.Metin(d),
-    };
-
-    private sealed class SiraKarsilastirici : IComparer<object?>
-    {
-        public static readonly SiraKarsilastirici Ornek = new();
-        public int Compare(object? x, object? y)
-        {
-            if (x is null) return y is null ? 0 : -1;
-            if (y is null) return 1;
-            if (x is decimal a && y is decimal b) return a.CompareTo(b);
-            return string.CompareOrdinal(Cevir.Metin(x), Cevir.Metin(y));
-        }
-    }
-
-    private static bool Uyar(object? deger, string op, object? hedef)
-    {
-        if (hedef is System.Collections.IEnumerable liste && hedef is not string)
-        {
-            bool icinde = liste.Cast<object?>().Any(h => SiraKarsilastirici.Ornek.Compare(SiraAnahtari(deger), SiraAnahtari(h)) == 0);
-            return op == "!=" ? !icinde : icinde;
-        }
-        if (hedef is null) return op == "!=" ? deger is not null : deger is null;
-        if (deger is null) return false;
-        int c = SiraKarsilastirici.Ornek.Compare(SiraAnahtari(deger), SiraAnahtari(hedef));
-        return op switch
-        {
-            "!=" => c != 0,
-            ">" => c > 0,
-            ">=" => c >= 0,
-            "<" => c < 0,
-            "<=" => c <= 0,
-            _ => c == 0,
-        };
-    }
-
-    public long Say(string varlik, Kosul? kosul = null)
-    {
-        var v = Varlik(varlik);
-        if (kosul is not null && kosul.Keys.Any(a => SanalMi(v, Kosul.Ayir(a).Alan)))
-            return Listele(varlik, kosul).Count;
         var (where, degerler) = Kosul.Sql(kosul);
-        return Db.DegerTam($"SELECT COUNT(*) FROM `{v.Ad}`{where}", degerler);
+        return Db.DegerTam($"SELECT COUNT(*) FROM `{Varlik(varlik).Ad}`{where}", degerler);
     }
 
-    /// <summary>Sum of a field over the matching rows.</summary>
-    public decimal Topla(string varlik, string alan, Kosul? kosul = null)
+    /// <summary>Sum of a stored field over the matching rows.</summary>
+    public decimal Topla(string varlik, string alan, Kosul kosul)
     {
-        var v = Varlik(varlik);
-        if (SanalMi(v, alan) || (kosul is not null && kosul.Keys.Any(a => SanalMi(v, Kosul.Ayir(a).Alan))))
-            return Listele(varlik, kosul).Sum(k => k.Ondalik(alan));
         var (where, degerler) = Kosul.Sql(kosul);
-        return Db.DegerOndalik($"SELECT COALESCE(SUM({Kosul.Ad(alan)}), 0) FROM `{v.Ad}`{where}", degerler);
+        return Db.DegerOndalik($"SELECT COALESCE(SUM(`{alan}`), 0) FROM `{Varlik(varlik).Ad}`{where}", degerler);
     }
 
     /// <summary>Line items (child rows) of a record, in id order, with their virtual fields.</summary>
@@ -588,41 +440,9 @@ public sealed class Uygulama : IDisposable
     /// <summary>Display name of a row already read.</summary>
     public string GorunumAdi(VarlikTanimi v, Kayit k)
     {
-        string sonuc;
-        if (string.IsNullOrEmpty(v.Gorunum)) sonuc = "";
-        else
-        {
-            var sb = new StringBuilder();
-            var t = v.Gorunum;
-            for (int i = 0; i < t.Length; i++)
-            {
-                if (t[i] == '{')
-                {
-                    int j = t.IndexOf('}', i);
-                    if (j > i)
-                    {
-                        var alan = t[(i + 1)..j];
-                        var d = k[alan];
-                        if (v.Alanlar.TryGetValue(alan, out var a) && a.Tip is "secim" or "coklusecim" or "ref")
-                        {
-                            // a reference inside a template shows the referenced record's name (one level only)
-                            if (a.Tip == "ref" && _gorunumDerinlik > 0) sb.Append(Cevir.Metin(d));
-                            else
-                            {
-                                _gorunumDerinlik++;
-                                try { sb.Append(SecimGoster(a, d)); }
-                                finally { _gorunumDerinlik--; }
-                            }
-                        }
-                        else sb.Append(Cevir.Metin(d));
-                        i = j;
-                        continue;
-                    }
-                }
-                sb.Append(t[i]);
-            }
-            sonuc = string.Join(' ', sb.ToString().Split(' ', StringSplitOptions.RemoveEmptyEntries)).Trim(' ', '-', '·', '—', ',');
-        }
+        // "{alan}" shows the field's display text (a reference shows the referenced record's name)
+        var sonuc = v.Gorunum is null ? "" : Regex.Replace(v.Gorunum, @"\{(\w+)\}", m => Goster(v.Ad, m.Groups[1].Value, k[m.Groups[1].Value]));
+        sonuc = string.Join(' ', sonuc.Split(' ', StringSplitOptions.RemoveEmptyEntries)).Trim(' ', '-', '·', '—', ',');
         return sonuc.Length > 0 ? sonuc : $"{v.Etiket} #{k.Id.ToString(Inv)}";
     }
 
@@ -630,29 +450,22 @@ public sealed class Uygulama : IDisposable
     public string Goster(string varlik, string alan, object? deger)
     {
         if (deger is null || deger is DBNull) return "";
-        var v = Sema.Bul(varlik);
-        if (v is null || !v.Alanlar.TryGetValue(alan, out var a)) return Cevir.Metin(deger);
-        return SecimGoster(a, deger);
-    }
-
-    private string SecimGoster(Alan a, object? deger)
-    {
-        if (deger is null) return "";
-        switch (a.Tip)
+        var a = Sema.Bul(varlik)?.Alan(alan);
+        switch (a?.Tip)
         {
             case "secim":
             {
                 var kod = Cevir.Metin(deger);
-                return a.SecenekBul(kod)?.Etiket ?? kod;
+                return a!.SecenekBul(kod)?.Etiket ?? kod;
             }
             case "coklusecim":
                 return string.Join(", ", Cevir.Metin(deger).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-                    .Select(kod => a.SecenekBul(kod)?.Etiket ?? kod));
+                    .Select(kod => a!.SecenekBul(kod)?.Etiket ?? kod));
             case "ref":
             {
                 var rid = Cevir.Tam(deger);
-                if (rid <= 0 || a.Referans is null) return "";
-                var ad = GorunumAdi(a.Referans, rid);
+                if (rid <= 0) return "";
+                var ad = GorunumAdi(a!.Referans!, rid);
                 return ad.Length > 0 ? ad : "#" + rid.ToString(Inv);
             }
             case "evethayir":
@@ -681,44 +494,23 @@ public sealed class Uygulama : IDisposable
         return string.IsNullOrWhiteSpace(m) ? null : m;
     }
 
-    /// <summary>Setting "sektor_"+anahtar: numbers come back as long/decimal when the default (or the schema type) is numeric.</summary>
-    public object? SektorAyar(string anahtar, object? varsayilan = null)
+    /// <summary>Setting "sektor_"+anahtar, or varsayilan when unset; a numeric default gives a number back (long for int/long when whole).</summary>
+    public object? SektorAyar(string anahtar, object varsayilan)
     {
-        var tanim = Sema.Ayar(anahtar);
         var ham = SektorHam(anahtar);
-        if (ham is null)
-        {
-            if (varsayilan is not null) return varsayilan;
-            if (tanim is null) return null;
-            ham = tanim.Varsayilan;
-        }
-        bool sayisal = varsayilan is int or long or decimal or double or float || tanim?.Tip is "tam" or "ondalik" or "para";
-        if (!sayisal) return ham;
-        var s = Alan.SayiAl(ham);
-        if (s is null) return varsayilan ?? ham;
-        if (varsayilan is int or long || (varsayilan is null && tanim?.Tip == "tam")) return s.Value == Math.Truncate(s.Value) ? (long)s.Value : s.Value;
-        return s.Value;
+        if (ham is null) return varsayilan;
+        if (varsayilan is string) return ham;
+        if (Cevir.OndalikVeyaNull(ham) is not decimal s) return varsayilan;
+        return varsayilan is int or long && s == decimal.Truncate(s) ? (long)s : s;
     }
 
-    public long SektorAyarTam(string anahtar, long? varsayilan = null)
-    {
-        var s = Alan.SayiAl(SektorHam(anahtar));
-        if (s is not null) return (long)Math.Round(s.Value, MidpointRounding.AwayFromZero);
-        if (varsayilan is not null) return varsayilan.Value;
-        var t = Alan.SayiAl(Sema.Ayar(anahtar)?.Varsayilan);
-        return t is null ? 0 : (long)Math.Round(t.Value, MidpointRounding.AwayFromZero);
-    }
+    public long SektorAyarTam(string anahtar, long varsayilan) =>
+        Cevir.OndalikVeyaNull(SektorHam(anahtar)) is decimal s ? (long)Math.Round(s, MidpointRounding.AwayFromZero) : varsayilan;
 
-    public decimal SektorAyarOndalik(string anahtar, decimal? varsayilan = null)
-    {
-        var s = Alan.SayiAl(SektorHam(anahtar));
-        if (s is not null) return s.Value;
-        if (varsayilan is not null) return varsayilan.Value;
-        return Alan.SayiAl(Sema.Ayar(anahtar)?.Varsayilan) ?? 0m;
-    }
+    public decimal SektorAyarOndalik(string anahtar, decimal? varsayilan = null) =>
+        Cevir.OndalikVeyaNull(SektorHam(anahtar)) ?? varsayilan ?? Cevir.Ondalik(Sema.Ayar(anahtar)?.Varsayilan);
 
-    public string SektorAyarMetin(string anahtar, string? varsayilan = null) =>
-        Ayar("sektor_" + anahtar) ?? varsayilan ?? Sema.Ayar(anahtar)?.Varsayilan ?? "";
+    public string SektorAyarMetin(string anahtar) => Ayar("sektor_" + anahtar) ?? Sema.Ayar(anahtar)?.Varsayilan ?? "";
 
     // ------------------------------------------------------------------ users
 
@@ -731,17 +523,16 @@ public sealed class Uygulama : IDisposable
 
     public long KullaniciOlustur(string ad, string eposta, string sifre, string rol)
     {
-        ad = (ad ?? "").Trim();
-        eposta = (eposta ?? "").Trim();
+        ad = ad.Trim();
+        eposta = eposta.Trim();
         if (ad.Length == 0) throw new Hata("Ad soyad zorunludur.");
-        if (eposta.Length == 0 || !eposta.Contains('@')) throw new Hata("Geçerli bir e-posta adresi girin.");
-        if (string.IsNullOrEmpty(sifre) || sifre.Length < 4) throw new Hata("Şifre en az 4 karakter olmalıdır.");
-        if (string.IsNullOrWhiteSpace(rol)) throw new Hata("Rol seçilmelidir.");
+        if (!eposta.Contains('@')) throw new Hata("Geçerli bir e-posta adresi girin.");
+        if (sifre.Length < 4) throw new Hata("Şifre en az 4 karakter olmalıdır.");
         if (Db.DegerTam("SELECT COUNT(*) FROM `kullanici` WHERE LOWER(`eposta`) = LOWER(?)", eposta) > 0)
             throw new Hata($"{eposta} adresiyle bir kullanıcı zaten var.");
         var (ozet, tuz) = SifreOzeti(sifre);
         Db.Sorgu("INSERT INTO `kullanici` (`olusturma`, `olusturan_id`, `ad`, `eposta`, `sifre_ozet`, `tuz`, `rol`, `aktif`) VALUES (?, ?, ?, ?, ?, ?, ?, 1)",
-            Saat.Simdi.ToString("yyyy-MM-dd HH:mm:ss", Inv), Kimlik.KullaniciId, ad, eposta, ozet, tuz, rol.Trim());
+            Tr.Simdi(), Kimlik.KullaniciId, ad, eposta, ozet, tuz, rol);
         return Db.SonEklenenId();
     }
 
@@ -755,43 +546,32 @@ public sealed class Uygulama : IDisposable
     /// <summary>Signs in an active user; false when the e-mail or password is wrong.</summary>
     public bool Giris(string eposta, string sifre)
     {
-        var u = Db.Satir("SELECT * FROM `kullanici` WHERE LOWER(`eposta`) = LOWER(?) AND `aktif` = 1", (eposta ?? "").Trim());
+        var u = Db.Satir("SELECT * FROM `kullanici` WHERE LOWER(`eposta`) = LOWER(?) AND `aktif` = 1", eposta.Trim());
         if (u is null) return false;
-        byte[] tuz;
-        byte[] kayitli;
-        try
-        {
-            tuz = Convert.FromBase64String(u.Metin("tuz"));
-            kayitli = Convert.FromBase64String(u.Metin("sifre_ozet"));
-        }
-        catch (FormatException) { return false; }
-        var ozet = Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(sifre ?? ""), tuz, SifreTur, HashAlgorithmName.SHA256, 32);
-        if (!CryptographicOperations.FixedTimeEquals(ozet, kayitli)) return false;
-        Kimlik.Ata(u.Id, u.Metin("ad"), u.Metin("eposta"), u.Metin("rol"));
+        var (ozet, _) = SifreOzeti(sifre, Convert.FromBase64String(u.Metin("tuz")));
+        if (ozet != u.Metin("sifre_ozet")) return false;
+        Kimlik.Ata(u.Id, u.Metin("ad"), u.Metin("rol"));
         return true;
     }
-
-    public void Cikis() => Kimlik.Temizle();
 
     public long KullaniciSayisi() => Db.DegerTam("SELECT COUNT(*) FROM `kullanici`");
 
     /// <summary>id, ad, eposta, rol, aktif of every user.</summary>
     public List<Kayit> Kullanicilar() =>
-        Db.Satirlar("SELECT `id`, `ad`, `eposta`, `rol`, `aktif` FROM `kullanici` ORDER BY `ad`").ToList();
+        Db.Satirlar("SELECT `id`, `ad`, `eposta`, `rol`, `aktif` FROM `kullanici` ORDER BY `ad`");
 
     /// <summary>Changes a user's role and/or password (null leaves it unchanged).</summary>
     public void KullaniciGuncelle(long id, string? rol, string? yeniSifre)
     {
-        if (Db.DegerTam("SELECT COUNT(*) FROM `kullanici` WHERE `id` = ?", id) == 0) throw new Hata("Kullanıcı bulunamadı.");
-        if (!string.IsNullOrWhiteSpace(rol))
+        if (!string.IsNullOrEmpty(rol))
         {
             if (rol != "yonetici" && Db.DegerMetin("SELECT `rol` FROM `kullanici` WHERE `id` = ?", id) == "yonetici"
                 && Db.DegerTam("SELECT COUNT(*) FROM `kullanici` WHERE `rol` = 'yonetici' AND `aktif` = 1") <= 1)
                 throw new Hata("En az bir yönetici kalmalıdır.");
-            Db.Sorgu("UPDATE `kullanici` SET `rol` = ? WHERE `id` = ?", rol.Trim(), id);
-            if (Kimlik.KullaniciId == id) Kimlik.Ata(id, Kimlik.Ad, Kimlik.Eposta, rol.Trim());
+            Db.Sorgu("UPDATE `kullanici` SET `rol` = ? WHERE `id` = ?", rol, id);
+            if (Kimlik.KullaniciId == id) Kimlik.Ata(id, Kimlik.Ad!, rol);
         }
-        if (!string.IsNullOrEmpty(yeniSifre))
+        if (yeniSifre is not null)
         {
             if (yeniSifre.Length < 4) throw new Hata("Şifre en az 4 karakter olmalıdır.");
             var (ozet, tuz) = SifreOzeti(yeniSifre);
@@ -810,7 +590,7 @@ public sealed class Uygulama : IDisposable
     /// <summary>Writes an entry to the change log sistem_kayit.</summary>
     public void KayitEkle(string islem, string varlik, long? kayitId, string ozet)
     {
-        var simdi = Saat.Simdi.ToString("yyyy-MM-dd HH:mm:ss", Inv);
+        var simdi = Tr.Simdi();
         Db.Sorgu("INSERT INTO `sistem_kayit` (`olusturma`, `olusturan_id`, `tarih`, `kullanici_ad`, `varlik`, `kayit_id`, `islem`, `ozet`) VALUES (?, ?, ?, ?, ?, ?, ?, ?)",
             simdi, Kimlik.KullaniciId, simdi, string.IsNullOrEmpty(Kimlik.Ad) ? "Sistem" : Kimlik.Ad, varlik, kayitId, islem, ozet);
     }
@@ -825,11 +605,8 @@ public sealed class Uygulama : IDisposable
     }
 
     /// <summary>Full path of a stored attachment (relative to VeriKlasoru; absolute paths as they are).</summary>
-    public string DosyaYolu(string kayitliYol)
-    {
-        if (string.IsNullOrWhiteSpace(kayitliYol)) return VeriKlasoru;
-        return Path.IsPathRooted(kayitliYol) ? kayitliYol : Path.GetFullPath(Path.Combine(VeriKlasoru, kayitliYol));
-    }
+    public string DosyaYolu(string kayitliYol) =>
+        Path.IsPathRooted(kayitliYol) ? kayitliYol : Path.GetFullPath(Path.Combine(VeriKlasoru, kayitliYol));
 
     public const string DemoEposta = "yonetici@demo.local";
     public const string DemoSifre = "Demo1234";
