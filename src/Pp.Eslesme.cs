@@ -142,7 +142,7 @@ public static partial class Pp
     /* ==================== eşleştirme ==================== */
 
     /// <summary>Match score threshold: sector setting eslesme_esigi, default 60.</summary>
-    public static int Esik(Uygulama app) => Onbellegi(app).Esik ??= (int)app.SektorAyarTam("eslesme_esigi", 60);
+    public static int Esik(Uygulama app) => (int)app.SektorAyarTam("eslesme_esigi", 60);
 
     /// <summary>Active requests (durum aktif) — the candidates of matching.</summary>
     public static List<Kayit> AktifTalepler(Uygulama app) =>
@@ -379,12 +379,13 @@ public static partial class Pp
                 var portfoy = app.Db.Satir("SELECT `id`, `portfoy_no` FROM `portfoy` WHERE `id` = ?", pid);
                 if (portfoy is null) continue;
                 var es = EslesmeBul(app, talepId, pid);
+                // A match already sent keeps its first send time and channel (commission evidence).
+                var ilk = Dolu(es?["gonderim_tarihi"]);
                 var kayit = new Kayit
                 {
                     ["durum"] = es?.Metin("durum") == "teklif_verildi" ? "teklif_verildi" : "gonderildi",
-                    ["gonderim_kanali"] = kanal,
-                    // A match already sent keeps its first send time (commission evidence).
-                    ["gonderim_tarihi"] = Dolu(es?["gonderim_tarihi"]) ? es!["gonderim_tarihi"] : Tr.Simdi(),
+                    ["gonderim_kanali"] = ilk ? es!["gonderim_kanali"] : kanal,
+                    ["gonderim_tarihi"] = ilk ? es!["gonderim_tarihi"] : Tr.Simdi(),
                 };
                 // A pair the user sent without a notification is a hand-made match.
                 if (es is null)

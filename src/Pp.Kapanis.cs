@@ -273,7 +273,7 @@ public static partial class Pp
             var gun = Gun(ilkTemas);
             var kapsayan = sozlesmeler.Any(y => string.CompareOrdinal(Gun(y["baslangic"]), gun) <= 0
                 && Gun(y["bitis"]) is var bitis && (bitis.Length == 0 || string.CompareOrdinal(bitis, gun) >= 0));
-            var once = ilkTeklifIslem is null || string.CompareOrdinal(ilkBelgeli, ilkTeklifIslem) <= 0;
+            var once = ilkTeklifIslem is null || string.CompareOrdinal(Gun(ilkBelgeli), Gun(ilkTeklifIslem)) <= 0;
             var eksikler = new List<string>();
             if (!kapsayan) eksikler.Add("ilk temas tarihini kapsayan yazılı yetki sözleşmesi yok");
             if (!onayliGosterme) eksikler.Add("müşteri onaylı ya da imzalı taşınmaz gösterme belgesi yok");

@@ -108,8 +108,8 @@ public static partial class Pp
     /// <summary>Commercial rounding (midpoint away from zero); 2 digits by default.</summary>
     public static decimal Yuvarla(decimal deger, int basamak = 2) => Math.Round(deger, basamak, MidpointRounding.AwayFromZero);
 
-    /// <summary>Rounds a double (e.g. a month count); whole number by default.</summary>
-    public static decimal Yuvarla(double deger, int basamak = 0) => Yuvarla((decimal)deger, basamak);
+    /// <summary>Rounds a double (e.g. a month count) to a whole number.</summary>
+    public static decimal Yuvarla(double deger) => Yuvarla((decimal)deger, 0);
 
     /// <summary>The yyyy-MM-dd part of a date or date-time value; "" when empty or unreadable.</summary>
     public static string Gun(object? tarih) => Tr.TarihAl(tarih)?.ToString("yyyy-MM-dd", Kultur) ?? string.Empty;
@@ -340,7 +340,6 @@ public static partial class Pp
     {
         public readonly Dictionary<long, long?> BenimDanisman = new();
         public readonly Dictionary<long, string> DanismanAdlari = new();
-        public int? Esik;
         public List<Kayit>? AktifTalepler;
         public List<Kayit>? AktifPortfoyler;
     }
@@ -349,7 +348,7 @@ public static partial class Pp
 
     private static Onbellek Onbellegi(Uygulama app) => Onbellekler.GetValue(app, _ => new Onbellek());
 
-    /// <summary>Clears the shared cache (consultant lookups, threshold, active request/listing sets).</summary>
+    /// <summary>Clears the shared cache (consultant lookups, active request/listing sets).</summary>
     public static void OnbellekSifirla() => Onbellekler.Clear();
 
     private static readonly Dictionary<string, object?> GeciciDepo = new(StringComparer.Ordinal);
@@ -375,12 +374,15 @@ public static partial class Pp
         if (!zorla && app.Ayar(BakimAyari) == bugun) return;
 
         // 1) Signed contracts past their end date expire; their listings are refreshed, together
-        //    with listings whose authority or EİDS end date has passed.
+        //    with listings whose authority or EİDS end date has passed and unauthorised listings
+        //    whose signed contract has started.
         const string bitenYetki = "`durum` = 'imzali' AND `bitis` <> '' AND `bitis` < ?";
         var portfoyler = app.Db.KolonTam(
             "SELECT `id` FROM `portfoy` WHERE `id` IN (SELECT `portfoy_id` FROM `yetki_sozlesmesi` WHERE " + bitenYetki + ") " +
             "OR (`yetki_durumu` <> 'yetkisiz' AND `yetki_bitis` <> '' AND `yetki_bitis` < ?) " +
-            "OR (`eids_dogrulandi` = 1 AND `eids_yetki_bitis` <> '' AND `eids_yetki_bitis` < ?)", bugun, bugun, bugun);
+            "OR (`eids_dogrulandi` = 1 AND `eids_yetki_bitis` <> '' AND `eids_yetki_bitis` < ?) " +
+            "OR (COALESCE(`yetki_durumu`, 'yetkisiz') = 'yetkisiz' AND `id` IN (SELECT `portfoy_id` FROM `yetki_sozlesmesi` WHERE `durum` = 'imzali' AND " + Kapsar + "))",
+            bugun, bugun, bugun, bugun, bugun);
         app.Db.Sorgu("UPDATE `yetki_sozlesmesi` SET `durum` = 'suresi_doldu' WHERE " + bitenYetki, bugun);
         foreach (var pid in portfoyler)
             PortfoyYetkiYenile(app, pid);

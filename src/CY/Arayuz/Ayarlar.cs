@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Windows;
 using CY.Veri;
 
@@ -54,20 +55,12 @@ public static class Ayarlar
 
     private static UIElement KullaniciBolumu(Uygulama app, SayfaBaglami b)
     {
-        var satirlar = app.Kullanicilar().Select(k =>
+        // The number is what a sector card (e.g. danisman.kullanici_id) links a user by.
+        var satirlar = app.Kullanicilar().Select(k => new object?[]
         {
-            var id = k.Id;
-            var ad = k.Metin("ad");
-            var rol = k.Metin("rol");
-            return new object?[]
-            {
-                ad, k.Metin("eposta"), app.Sema.RolAdlari.GetValueOrDefault(rol, rol),
-                Ui.Yatay(10,
-                    Ui.Baglanti("Rolü değiştir", () => RolDegistir(app, b, id, ad, rol)),
-                    Ui.Baglanti("Şifre sıfırla", () => SifreSifirla(app, id, ad))),
-            };
+            k.Id.ToString(CultureInfo.InvariantCulture), k.Metin("ad"), k.Metin("eposta"), app.Sema.RolAdlari.GetValueOrDefault(k.Metin("rol"), k.Metin("rol")),
         });
-        var tablo = Ui.Tablo(new TabloSutunu[] { "Ad", "E-posta", "Rol", new("İşlem", false, "Auto") }, satirlar, "Kullanıcı yok.");
+        var tablo = Ui.Tablo(new TabloSutunu[] { "No", "Ad", "E-posta", "Rol" }, satirlar, "Kullanıcı yok.");
         return Ui.Kart(tablo, "Kullanıcılar", Ui.Buton("Yeni kullanıcı", "ikincil", "ekle", () => YeniKullanici(app, b)));
     }
 
@@ -81,27 +74,5 @@ public static class Ayarlar
             () => KayitIslemleri.Dene(app, () => app.KullaniciOlustur(ad.Deger, eposta.Deger, sifre.Password, rol.SeciliDeger ?? "")))) return;
         Bildirim.Basari("Kullanıcı oluşturuldu", ad.Deger.Trim());
         b.Yenile();
-    }
-
-    private static void RolDegistir(Uygulama app, SayfaBaglami b, long id, string ad, string mevcut)
-    {
-        // The engine refuses to take the role of the last manager.
-        var secim = Ui.Secim("Yeni rol", app.Sema.RolAdlari, mevcut);
-        if (!Kabuk.Diyalog("Rolü değiştir", Ui.Dikey(10, Ui.Yazi(ad + " için rol seçin.", true), secim), "Kaydet",
-            () => KayitIslemleri.Dene(app, () => app.KullaniciGuncelle(id, secim.SeciliDeger, null)))) return;
-        Bildirim.Basari("Rol değiştirildi", ad);
-        b.Yenile();
-    }
-
-    private static void SifreSifirla(Uygulama app, long id, string ad)
-    {
-        var sifre = Kabuk.Sifre();
-        if (Kabuk.Diyalog("Şifre sıfırla", Kabuk.Etiketli(ad + " için yeni şifre", sifre), "Şifreyi değiştir",
-            () => KayitIslemleri.Dene(app, () =>
-            {
-                if (sifre.Password.Length == 0) throw new Hata("Yeni şifreyi yazın.");
-                app.KullaniciGuncelle(id, null, sifre.Password);
-            })))
-            Bildirim.Basari("Şifre değiştirildi", ad);
     }
 }

@@ -1,4 +1,3 @@
-using System.IO;
 using CY.Belge;
 using CY.Veri;
 

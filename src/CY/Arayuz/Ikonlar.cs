@@ -30,8 +30,8 @@ public static class Ikonlar
         ["kalkan"] = '\uEA18', ["anahtar"] = '\uE8D7',
         // işlemler
         ["ekle"] = '\uE710', ["duzenle"] = '\uE70F', ["sil"] = '\uE74D', ["kaydet"] = '\uE74E', ["kapat"] = '\uE711',
-        ["ara"] = '\uE721', ["filtre"] = '\uE71C', ["yenile"] = '\uE72C', ["onay"] = '\uE73E', ["goz"] = '\uE890',
-        ["ayarlar"] = '\uE713', ["cikis"] = '\uE7E8', ["geri"] = '\uE72B',
+        ["ara"] = '\uE721', ["filtre"] = '\uE71C', ["onay"] = '\uE73E', ["goz"] = '\uE890',
+        ["ayarlar"] = '\uE713', ["geri"] = '\uE72B',
         // durum
         ["uyari"] = '\uE7BA', ["hata"] = '\uE783', ["bilgi"] = '\uE946', ["basari"] = '\uE930',
     };

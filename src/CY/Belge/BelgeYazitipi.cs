@@ -1,4 +1,3 @@
-using System.IO;
 using PdfSharp.Fonts;
 
 namespace CY.Belge;

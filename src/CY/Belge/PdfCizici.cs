@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.IO;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 

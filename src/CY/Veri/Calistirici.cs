@@ -12,8 +12,7 @@ public static class Calistirici
     public static Uygulama DemoUygulama(ArayuzSektoru sektor, string? dosya = null)
     {
         dosya ??= Path.Combine(Path.GetTempPath(), "cy_demo_" + Guid.NewGuid().ToString("N"), "demo.db");
-        foreach (var ek in new[] { "", "-wal", "-shm", "-journal" })
-            if (File.Exists(dosya + ek)) File.Delete(dosya + ek);
+        if (File.Exists(dosya)) File.Delete(dosya);
         var app = new Uygulama(sektor, dosya);
         try
         {

@@ -24,16 +24,20 @@ namespace CY.Veri
             _ => false
         };
 
-        /// <summary>Değerin metni (sayılar değişmez kültürle); null → "".</summary>
+        /// <summary>Değerin metni (sayılar değişmez kültürle, Tr.SayiCoz'un aynı sayı olarak geri okuyacağı biçimde); null → "".</summary>
         public static string Metin(object? x) => x switch
         {
             null or DBNull => "",
             string s => s,
             bool b => b ? "1" : "0",
             DateTime t => t.TimeOfDay == TimeSpan.Zero ? t.ToString("yyyy-MM-dd", Inv) : t.ToString("yyyy-MM-dd HH:mm:ss", Inv),
+            decimal or double or float => UcHaneliKesir(((IFormattable)x).ToString(null, Inv)),
             IFormattable f => f.ToString(null, Inv),
             _ => x.ToString() ?? ""
         };
+
+        /// <summary>Tr.SayiCoz "1.875"i Türkçe binlik (1875) okur; tam üç haneli kesre bir 0 eklenir ("1.8750"), metin aynı sayı olarak geri okunur.</summary>
+        static string UcHaneliKesir(string s) => s.IndexOf('.') is var i && i > 0 && s.Length - i == 4 ? s + "0" : s;
 
         /// <summary>Metni; null ya da boş metinse null.</summary>
         public static string? MetinVeyaNull(object? x)

@@ -2,7 +2,7 @@ using System.Globalization;
 
 namespace CY.Veri;
 
-/// <summary>Formula engine: + - * / and parentheses over field names and numbers.</summary>
+/// <summary>Formula engine: + - * / over field names and numbers.</summary>
 public sealed class Motor
 {
     /// <summary>Computes the entity's formula fields into the record in place, in dependency order.
@@ -106,12 +106,6 @@ public sealed class Motor
 
         private Dugum Carpan()
         {
-            if (Al('('))
-            {
-                var d = Ifade();
-                if (!Al(')')) throw new Hata($"Formülde ')' eksik: {m}");
-                return d;
-            }
             BosluklariAtla();
             int bas = _i;
             if (_i < m.Length && char.IsDigit(m[_i]))

@@ -46,13 +46,9 @@ namespace CY.Veri
     {
         const int Tohum = 20260514;
         static readonly Random _rnd = new(Tohum);
-        static readonly object Kilit = new();
 
         /// <summary>min (dahil) ile max (hariç) arasında sayı.</summary>
-        public static long Sayi(long min, long max)
-        {
-            lock (Kilit) return _rnd.NextInt64(min, max);
-        }
+        public static long Sayi(long min, long max) => _rnd.NextInt64(min, max);
 
         static int Rakam() => (int)Sayi(0, 10);
 

@@ -169,43 +169,39 @@ namespace CY.Veri
         }
 
         /// <summary>
-        /// Sayı metnini çözer: "4.500.000", "12,5", "1250000.00", "4.500.000,75", "-3", "1,250,000.5";
-        /// "₺"/"TL" ve "%" işaretleri atılır. Çözülemezse null.
+        /// Sayı metnini çözer: "4.500.000", "12,5", "1250000.00", "4.500.000,75", "-3";
+        /// "₺" ve "%" işaretleri atılır. Çözülemezse null.
         /// </summary>
         public static decimal? SayiCoz(string? metin)
         {
             if (string.IsNullOrWhiteSpace(metin)) return null;
-            var s = metin.Trim();
-            if (s.EndsWith("TL", StringComparison.OrdinalIgnoreCase)) s = s[..^2];
-            s = s.Replace("₺", "").Replace("%", "").Replace(" ", "").Replace("\u00A0", "").Replace("\u202F", "");
+            var s = metin.Trim().Replace("₺", "").Replace("%", "").Replace(" ", "").Replace("\u00A0", "").Replace("\u202F", "");
             if (s.Length == 0) return null;
             bool eksi = false;
-            if (s[0] is '-' or '+' or '−') { eksi = s[0] != '+'; s = s[1..]; }
+            if (s[0] is '-' or '+') { eksi = s[0] == '-'; s = s[1..]; }
             if (s.Length == 0) return null;
             foreach (var c in s) if (!(char.IsAsciiDigit(c) || c == '.' || c == ',')) return null;
 
             int nokta = s.Count(c => c == '.'), virgul = s.Count(c => c == ',');
             string tam, kesir;
+            if (virgul > 1) return null;
             if (nokta > 0 && virgul > 0)
             {
-                char ondalik = s.LastIndexOf('.') > s.LastIndexOf(',') ? '.' : ',';
-                char binlik = ondalik == '.' ? ',' : '.';
-                if (s.Count(c => c == ondalik) > 1) return null;
-                var i = s.LastIndexOf(ondalik);
+                // "4.500.000,75": dots group thousands, the comma is the decimal mark.
+                var i = s.IndexOf(',');
                 tam = s[..i]; kesir = s[(i + 1)..];
-                if (!BinlikGecerli(tam, binlik)) return null;
-                tam = tam.Replace(binlik.ToString(), "");
+                if (!BinlikGecerli(tam, '.')) return null;
+                tam = tam.Replace(".", "");
             }
             else if (nokta + virgul == 0) { tam = s; kesir = ""; }
             else
             {
                 char ayrac = nokta > 0 ? '.' : ',';
-                int adet = Math.Max(nokta, virgul);
-                if (adet > 1)
+                if (nokta > 1)
                 {
-                    // Several of the same mark: thousands separators ("4.500.000").
-                    if (!BinlikGecerli(s, ayrac)) return null;
-                    tam = s.Replace(ayrac.ToString(), ""); kesir = "";
+                    // Several dots: thousands separators ("4.500.000").
+                    if (!BinlikGecerli(s, '.')) return null;
+                    tam = s.Replace(".", ""); kesir = "";
                 }
                 else
                 {

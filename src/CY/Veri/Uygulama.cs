@@ -560,25 +560,6 @@ public sealed class Uygulama : IDisposable
     public List<Kayit> Kullanicilar() =>
         Db.Satirlar("SELECT `id`, `ad`, `eposta`, `rol`, `aktif` FROM `kullanici` ORDER BY `ad`");
 
-    /// <summary>Changes a user's role and/or password (null leaves it unchanged).</summary>
-    public void KullaniciGuncelle(long id, string? rol, string? yeniSifre)
-    {
-        if (!string.IsNullOrEmpty(rol))
-        {
-            if (rol != "yonetici" && Db.DegerMetin("SELECT `rol` FROM `kullanici` WHERE `id` = ?", id) == "yonetici"
-                && Db.DegerTam("SELECT COUNT(*) FROM `kullanici` WHERE `rol` = 'yonetici' AND `aktif` = 1") <= 1)
-                throw new Hata("En az bir yönetici kalmalıdır.");
-            Db.Sorgu("UPDATE `kullanici` SET `rol` = ? WHERE `id` = ?", rol, id);
-            if (Kimlik.KullaniciId == id) Kimlik.Ata(id, Kimlik.Ad!, rol);
-        }
-        if (yeniSifre is not null)
-        {
-            if (yeniSifre.Length < 4) throw new Hata("Şifre en az 4 karakter olmalıdır.");
-            var (ozet, tuz) = SifreOzeti(yeniSifre);
-            Db.Sorgu("UPDATE `kullanici` SET `sifre_ozet` = ?, `tuz` = ? WHERE `id` = ?", ozet, tuz, id);
-        }
-    }
-
     // ------------------------------------------------------------------ misc
 
     /// <summary>Throws Hata with the message when the condition is false.</summary>
