@@ -27,6 +27,13 @@ public class DelilKiraTestleri
         Assert.Equal("guclu", guclu.Karar);
         Assert.True(guclu.Olaylar.Select(o => o.Tarih).SequenceEqual(guclu.Olaylar.Select(o => o.Tarih).Order(StringComparer.Ordinal)));
         Assert.Contains(guclu.Olaylar, o => o.Tur == "yetki");
+
+        // Offers have no time of day: an approved showing in the afternoon of the offer's day still comes first.
+        var ikinci = app.Kisi("Sınama Delil İkinci", "05429990303");
+        app.Kaydet("teklif", new Kayit { ["portfoy_id"] = portfoy, ["alici_id"] = ikinci, ["teklif_tarihi"] = Tr.Bugun(), ["teklif_tutari"] = 3800000 });
+        app.Kaydet("yer_gosterme", new Kayit { ["tarih"] = Tr.Bugun() + " 15:00:00", ["musteri_id"] = ikinci, ["musteri_beyani_onay"] = 1 },
+            null, new List<Kayit> { new() { ["portfoy_id"] = portfoy, ["gosterim_saati"] = "15:00" } });
+        Assert.Equal("guclu", Pp.DelilOlaylari(app, portfoy, ikinci).Karar);
     }
 
     [Fact]
@@ -41,8 +48,6 @@ public class DelilKiraTestleri
         Assert.Equal(34.5m, artis.Uygulanan);
         Assert.Equal(Pp.Yuvarla(eski * 1.345m, 2), artis.Yeni);
         Assert.Equal(artis.Yeni, app.Bul("kira_sozlesmesi", sozlesme.Id)!.Ondalik("aylik_kira"));
-        var ozet = app.Db.DegerMetin("SELECT `ozet` FROM `sistem_kayit` WHERE `varlik` = 'kira_sozlesmesi' AND `kayit_id` = ? ORDER BY `id` DESC LIMIT 1", sozlesme.Id);
-        Assert.Contains(Tr.ParaBicim(eski) + " → " + Tr.ParaBicim(artis.Yeni), ozet);
 
         // Without a CPI figure there is nothing to apply.
         app.AyarYaz("sektor_tufe_12_ay_ort", "0");

@@ -25,16 +25,24 @@ public class DemoTestleri
     public void GunlukBakimSuresiGecenleriKapatir()
     {
         var app = Ortam.Demo();
-        var yetki = app.Listele("yetki_sozlesmesi", new Kosul { ["durum"] = "imzali" }, "id ASC", 1)[0];
+        // A listing whose only signed contract is the one that expires.
+        var yetki = app.Db.Satir("SELECT * FROM `yetki_sozlesmesi` WHERE `durum` = 'imzali' AND `portfoy_id` IN " +
+            "(SELECT `portfoy_id` FROM `yetki_sozlesmesi` WHERE `durum` = 'imzali' GROUP BY `portfoy_id` HAVING COUNT(*) = 1) ORDER BY `id` LIMIT 1")!;
         var portfoyId = yetki.Tam("portfoy_id");
         app.Db.Sorgu("UPDATE `yetki_sozlesmesi` SET `bitis` = ? WHERE `id` = ?", Tr.TarihEkle(Tr.Bugun(), -1), yetki.Id);
         app.Db.Sorgu("UPDATE `kira_tahakkuk` SET `vade_tarihi` = ?, `durum` = 'bekliyor' WHERE `kalan` > 0", Tr.TarihEkle(Tr.Bugun(), -3));
+        // A contract signed in advance leaves its listing unauthorised until its start date comes.
+        var ileri = app.Portfoy(app.Kisi("Sınama İleri Sahibi", "05429990601"));
+        var ileriYetki = app.Yetki(ileri);
+        app.Kaydet("yetki_sozlesmesi", new Kayit { ["baslangic"] = Tr.TarihEkle(Tr.Bugun(), 1) }, ileriYetki);
+        Assert.Equal("yetkisiz", app.Db.DegerMetin("SELECT `yetki_durumu` FROM `portfoy` WHERE `id` = ?", ileri));
+        app.Db.Sorgu("UPDATE `yetki_sozlesmesi` SET `baslangic` = ? WHERE `id` = ?", Tr.Bugun(), ileriYetki);
 
         Pp.GunlukBakim(app, true);
 
         Assert.Equal("suresi_doldu", app.Db.DegerMetin("SELECT `durum` FROM `yetki_sozlesmesi` WHERE `id` = ?", yetki.Id));
-        if (Pp.GecerliYetki(app, portfoyId) is null)
-            Assert.Equal("yetkisiz", app.Db.DegerMetin("SELECT `yetki_durumu` FROM `portfoy` WHERE `id` = ?", portfoyId));
+        Assert.Equal("yetkisiz", app.Db.DegerMetin("SELECT `yetki_durumu` FROM `portfoy` WHERE `id` = ?", portfoyId));
         Assert.Equal(0, app.Say("kira_tahakkuk", new Kosul { ["kalan >"] = 0.009m, ["durum"] = "bekliyor" }));
+        Assert.Equal("tek_yetki", app.Db.DegerMetin("SELECT `yetki_durumu` FROM `portfoy` WHERE `id` = ?", ileri));
     }
 }

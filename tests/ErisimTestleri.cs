@@ -20,12 +20,13 @@ public class ErisimTestleri
         var hata = Assert.Throws<Hata>(() => app.Kaydet("musteri", new Kayit { ["ad_soyad"] = "Değişti" }, baskasi));
         Assert.Contains("başka bir danışman", hata.Message);
 
-        var kosul = Pp.DisaKosul(app, "musteri");
+        // The list goes through the condition the sector registered for it.
+        var kosul = app.Davranis.ListeKosullari["musteri"](app);
         var liste = app.Listele("musteri", kosul!);
         Assert.NotEmpty(liste);
         Assert.All(liste, k => Assert.Equal(benim, k.Tam("sorumlu_danisman_id")));
         Assert.True(liste.Count < app.Say("musteri", new Kosul()));
         // Accounting is exempt from the closing restriction the sector registers for it.
-        Assert.Null(Pp.DisaKosul(app.Kullanici("muhasebe@demo.local"), "islem", "muhasebe"));
+        Assert.Null(app.Davranis.ListeKosullari["islem"](app.Kullanici("muhasebe@demo.local")));
     }
 }

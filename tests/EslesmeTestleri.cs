@@ -36,6 +36,10 @@ public class EslesmeTestleri
         // Below the threshold the list stays short; a lower floor lets the weaker listing in.
         Assert.DoesNotContain(liste, x => x.Portfoy.Id == baskaOda);
         Assert.Contains(Pp.TalepIcinPortfoyler(app, t, 0), x => x.Portfoy.Id == baskaOda);
+        // A changed threshold setting takes effect at once.
+        app.AyarYaz("sektor_eslesme_esigi", Cevir.Metin(hesap.Skor));
+        Assert.Contains(Pp.TalepIcinPortfoyler(app, t), x => x.Portfoy.Id == baskaOda);
+        app.AyarYaz("sektor_eslesme_esigi", null);
         Assert.Contains(Pp.PortfoyIcinTalepler(app, app.Bul("portfoy", tam)!), x => x.Talep.Id == talep);
 
         Assert.Equal(1, Pp.GonderimKaydet(app, talep, new[] { tam }, "whatsapp"));
@@ -44,6 +48,11 @@ public class EslesmeTestleri
         Assert.Equal("whatsapp", es.Metin("gonderim_kanali"));
         Assert.False(string.IsNullOrEmpty(es.Metin("gonderim_tarihi")));
         Assert.Equal(1, app.Say("aktivite", new Kosul { ["talep_id"] = talep, ["tur"] = "whatsapp" }));
+        // A second send keeps the first send's channel with its time (commission evidence).
+        Pp.GonderimKaydet(app, talep, new[] { tam }, "secki");
+        var ikinci = Pp.EslesmeBul(app, talep, tam)!;
+        Assert.Equal("whatsapp", ikinci.Metin("gonderim_kanali"));
+        Assert.Equal(es.Metin("gonderim_tarihi"), ikinci.Metin("gonderim_tarihi"));
     }
 
     [Fact]

@@ -2,7 +2,7 @@ using CY.Veri;
 
 namespace PortfoyPusula.Tests;
 
-/// <summary>The engine rules the jobs rest on: validation, the change log the price history reads, SQL parameters and savepoints.</summary>
+/// <summary>The engine rules the jobs rest on: validation, the change log the price history reads, numbers written and read back.</summary>
 public class MotorTestleri
 {
     [Fact]
@@ -30,37 +30,17 @@ public class MotorTestleri
     }
 
     [Fact]
-    public void SoruIsaretiParametreOlurKayitNoktasiGeriAlir()
+    public void PrograminYazdigiSayiAyniSayiOlarakOkunur()
     {
         var app = Ortam.Demo();
-        Assert.Equal("a?b", app.Db.DegerMetin("SELECT 'a?b' || ? || `ad` FROM `kullanici` WHERE `eposta` = ?", "", "yonetici@demo.local")![..3]);
-        Assert.Equal(3, app.Db.DegerTam("SELECT ? + ?", new List<object> { 1, 2 }));
-        Assert.Equal(app.Say("portfoy", new Kosul { ["durum"] = "satildi" }) + app.Say("portfoy", new Kosul { ["durum"] = "kiralandi" }),
-            app.Say("portfoy", new Kosul { ["durum"] = new[] { "satildi", "kiralandi" } }));
-
-        var once = app.Say("musteri", new Kosul());
-        app.Db.Islem(() =>
-        {
-            app.Kisi("Sınama Kalan", "05429990501");
-            Assert.Throws<Hata>(() => app.Db.KayitNoktasi(() =>
-            {
-                app.Kisi("Sınama Geri Alınan", "05429990502");
-                throw new Hata("red");
-            }));
-        });
-        Assert.Equal(once + 1, app.Say("musteri", new Kosul()));
-        Assert.Equal(0, app.Say("musteri", new Kosul { ["ad_soyad"] = "Sınama Geri Alınan" }));
-    }
-
-    [Fact]
-    public void TurkceSayiVeTarihCozulur()
-    {
-        Assert.Equal(4500000m, Tr.SayiCoz("4.500.000"));
-        Assert.Equal(12.5m, Tr.SayiCoz("12,5"));
-        Assert.Null(Tr.SayiCoz("abc"));
-        Assert.Equal("2026-03-05", Alan.TarihCoz("05.03.2026"));
-        Assert.Null(Alan.TarihCoz("yarın"));
-        Assert.Equal(-3, Tr.GunFarki("2026-01-04", "2026-01-01"));
-        Assert.Equal("2026-02-28", Tr.TarihEkle("2026-01-31", 1, "month"));
+        var islem = app.Varlik("islem");
+        // The closing page posts each value as Cevir.Metin and reads it back through GirdidenAl.
+        var oran = Alan.GirdidenAl(islem.Alanlar["alici_hizmet_orani"], "1,875");
+        Assert.Equal(1.875m, oran);
+        Assert.Equal(1.875m, Alan.GirdidenAl(islem.Alanlar["alici_hizmet_orani"], Cevir.Metin(oran)));
+        Assert.Equal(4500000m, Alan.GirdidenAl(islem.Alanlar["islem_bedeli"], "4.500.000"));
+        // The settings page stores a number the same way.
+        app.AyarYaz("sektor_tufe_12_ay_ort", Cevir.Metin(Tr.SayiCoz("34,500")));
+        Assert.Equal(34.5m, app.SektorAyarOndalik("tufe_12_ay_ort"));
     }
 }

@@ -7,15 +7,26 @@ public class RaporTestleri
     [Fact]
     public void DanismanIstatistigiPaylasimlariToplar()
     {
-        var app = Ortam.Ortak;
-        var bas = Saat.Bugun.Year + "-01-01";
-        var liste = PpRaporlar.DanismanIstatistik(app, bas, Tr.Bugun());
-        Assert.Equal(5, liste.Count);
-        Assert.Contains(liste, d => d.Kapanis > 0 && d.Prim > 0);
-        var paylar = app.Db.DegerOndalik("SELECT COALESCE(SUM(k.`tutar`),0) FROM `komisyon_paylasim` k JOIN `islem` i ON i.`id` = k.`islem_id` " +
-            "WHERE k.`danisman_id` IS NOT NULL AND i.`durum` <> 'iptal' AND i.`islem_tarihi` BETWEEN ? AND ?", bas, Tr.Bugun());
-        Assert.Equal(paylas(paylar), paylas(liste.Sum(d => d.Prim)));
-        static decimal paylas(decimal x) => Math.Round(x, 2);
+        var app = Ortam.Demo();
+        var danisman = app.Kaydet("danisman", new Kayit { ["ad_soyad"] = "Sınama Danışman", ["durum"] = "aktif" });
+        var portfoy = app.Portfoy(app.Kisi("Sınama Rapor Sahibi", "05429990701"));
+        // 2 % + 2 % of 5,000,000 = 200,000 fee; the consultant's 30 % share is 60,000.
+        app.Kaydet("islem", new Kayit
+        {
+            ["islem_turu"] = "satis", ["durum"] = "kaporali", ["islem_tarihi"] = Tr.Bugun(), ["portfoy_id"] = portfoy,
+            ["alici_id"] = app.Kisi("Sınama Rapor Alıcı", "05429990702"), ["islem_bedeli"] = 5000000,
+            ["alici_hizmet_orani"] = 2, ["satici_hizmet_orani"] = 2,
+        }, null, new List<Kayit>
+        {
+            new() { ["danisman_id"] = danisman, ["rol"] = "satisi_yapan", ["oran_yuzde"] = 30 },
+            new() { ["danisman_id"] = null, ["rol"] = "ofis", ["oran_yuzde"] = 70 },
+        });
+        var d = Assert.Single(PpRaporlar.DanismanIstatistik(app, Tr.Bugun(), Tr.Bugun()), x => x.Id == danisman);
+        Assert.Equal(200000m, d.Ciro);
+        Assert.Equal(60000m, d.Prim);
+        // Only completed closings count as closings and unpaid commission.
+        Assert.Equal(0, d.Kapanis);
+        Assert.Equal(0m, d.Odenmemis);
     }
 
     [Fact]
