@@ -11,11 +11,11 @@ public static partial class Pp
 {
     /* ==================== portföy ve talep tanımları ==================== */
 
-    /// <summary>Location at neighbourhood level, without address: "İlçe / Mahalle".</summary>
+    /// <summary>Adres olmadan mahalle düzeyinde konum: "İlçe / Mahalle".</summary>
     public static string KonumOzet(Kayit portfoy) =>
         string.Join(" / ", new[] { Metin(portfoy["ilce"]), Metin(portfoy["mahalle"]) }.Where(x => x.Length > 0));
 
-    /// <summary>Net m² when positive, else gross m², else 0.</summary>
+    /// <summary>Pozitifse net m², değilse brüt m², o da değilse 0.</summary>
     public static decimal M2(Kayit portfoy)
     {
         var net = portfoy.Ondalik("net_m2");
@@ -24,23 +24,23 @@ public static partial class Pp
         return brut > 0 ? brut : 0m;
     }
 
-    /// <summary>Label of a room code ("o31" → "3+1"); "" for empty, the code itself when unknown.</summary>
+    /// <summary>Oda kodunun etiketi ("o31" → "3+1"); boşsa "", bilinmiyorsa kodun kendisi.</summary>
     public static string OdaEtiket(object? oda) => Etiket(Oda, Metin(oda));
 
-    /// <summary>Deal kind, rooms and property type: "Satılık 3+1 daire".</summary>
+    /// <summary>İşlem türü, oda ve emlak tipi: "Satılık 3+1 daire".</summary>
     private static string Nitelik(Kayit portfoy) => string.Join(" ", new[]
     {
         Etiket(IslemTuruAdlari, portfoy.Metin("islem_turu")), OdaEtiket(portfoy["oda_sayisi"]), Tr.TrKucuk(Etiket(EmlakTipleri, portfoy.Metin("emlak_tipi"))),
     }.Where(x => x.Length > 0));
 
-    /// <summary>Floor label: negative → bodrum, 0 → zemin, n → n + katEki.</summary>
+    /// <summary>Kat etiketi: negatif → bodrum, 0 → zemin, n → n + katEki.</summary>
     public static string KatMetni(Kayit portfoy, string bodrum, string zemin, string katEki)
     {
         var kat = portfoy.Tam("bulundugu_kat");
         return kat < 0 ? bodrum : kat == 0 ? zemin : kat.ToString(Kultur) + katEki;
     }
 
-    /// <summary>Title for a listing saved without one, e.g. "Nilüfer Beşevler satılık 3+1 daire" (no address).</summary>
+    /// <summary>Başlıksız kaydedilen portföy için başlık, ör. "Nilüfer Beşevler satılık 3+1 daire" (adressiz).</summary>
     public static string OtomatikBaslik(Kayit portfoy)
     {
         var baslik = string.Join(" ", new[] { Metin(portfoy["ilce"]), Metin(portfoy["mahalle"]), Tr.TrKucuk(Nitelik(portfoy)) }.Where(x => x.Length > 0));
@@ -48,9 +48,9 @@ public static partial class Pp
     }
 
     /// <summary>
-    /// Advertisement text for a listing saved without one: title, location at neighbourhood
-    /// level, features, description, price, office and licence number. No address, block/parcel
-    /// or owner.
+    /// İlan metni olmadan kaydedilen portföy için ilan metni: başlık, mahalle düzeyinde konum,
+    /// özellikler, açıklama, fiyat, ofis ve yetki belge numarası. Adres, ada/parsel ya da mal
+    /// sahibi yer almaz.
     /// </summary>
     public static string IlanMetni(Uygulama app, Kayit portfoy)
     {
@@ -89,7 +89,7 @@ public static partial class Pp
         return sb.ToString().Trim();
     }
 
-    /// <summary>One-line summary of a request's criteria.</summary>
+    /// <summary>Talep kriterlerinin tek satırlık özeti.</summary>
     public static string TalepOzet(Uygulama app, Kayit talep)
     {
         var p = new List<string>();
@@ -119,12 +119,12 @@ public static partial class Pp
         return p.Count > 0 ? string.Join(" · ", p) : "Kriter girilmemiş";
     }
 
-    /// <summary>The office's real-estate trade licence number (setting yetki_belge_no); "" when unset.</summary>
+    /// <summary>Ofisin taşınmaz ticareti yetki belge numarası (yetki_belge_no ayarı); girilmemişse "".</summary>
     public static string YetkiBelgeNo(Uygulama app) => app.SektorAyarMetin("yetki_belge_no").Trim();
 
     /// <summary>
-    /// Another open listing with the same location key: province, district, neighbourhood, deal
-    /// kind, property type, rooms and floor. Sold, rented and passive listings are not compared.
+    /// Aynı konum anahtarına sahip başka bir açık portföy: il, ilçe, mahalle, işlem türü, emlak
+    /// tipi, oda ve kat. Satılmış, kiralanmış ve pasif portföyler karşılaştırılmaz.
     /// </summary>
     public static Kayit? MukerrerPortfoy(Uygulama app, Kayit portfoy, long? haricId)
     {
@@ -141,22 +141,22 @@ public static partial class Pp
 
     /* ==================== eşleştirme ==================== */
 
-    /// <summary>Match score threshold: sector setting eslesme_esigi, default 60.</summary>
+    /// <summary>Eşleşme puanı eşiği: sektör ayarı eslesme_esigi, varsayılan 60.</summary>
     public static int Esik(Uygulama app) => (int)app.SektorAyarTam("eslesme_esigi", 60);
 
-    /// <summary>Active requests (durum aktif) — the candidates of matching.</summary>
+    /// <summary>Aktif talepler (durum aktif) — eşleştirmenin adayları.</summary>
     public static List<Kayit> AktifTalepler(Uygulama app) =>
         Onbellegi(app).AktifTalepler ??= app.Db.Satirlar("SELECT * FROM `talep` WHERE `durum` = 'aktif' ORDER BY `id`");
 
-    /// <summary>Listings on the market (durum aktif or opsiyonlu) — the candidates of matching.</summary>
+    /// <summary>Piyasadaki portföyler (durum aktif ya da opsiyonlu) — eşleştirmenin adayları.</summary>
     public static List<Kayit> AktifPortfoyler(Uygulama app) =>
         Onbellegi(app).AktifPortfoyler ??= app.Db.Satirlar("SELECT * FROM `portfoy` WHERE `durum` IN ('aktif', 'opsiyonlu') ORDER BY `id`");
 
     /// <summary>
-    /// Scores a listing against a request. Prerequisites: deal kind, property type, province and a
-    /// price at most 10 % over the maximum budget. Points: district/neighbourhood 30, budget 20,
-    /// rooms 15, m² 10, building age 10, site 5, furnished 5, credit 5; a criterion the request
-    /// leaves empty scores in full. "Zemin kat olmasın" costs 10 points when broken.
+    /// Portföyü bir talebe göre puanlar. Ön koşullar: işlem türü, emlak tipi, il ve en yüksek
+    /// bütçeyi en çok %10 aşan fiyat. Puanlar: ilçe/mahalle 30, bütçe 20, oda 15, m² 10, bina
+    /// yaşı 10, site 5, eşyalı 5, kredi 5; talebin boş bıraktığı kriter tam puan alır.
+    /// "Zemin kat olmasın" ihlal edilirse 10 puan düşer.
     /// </summary>
     public static EslesmeSonucu EslesmeHesapla(Uygulama app, Kayit portfoy, Kayit talep)
     {
@@ -265,10 +265,10 @@ public static partial class Pp
         _ => null,
     };
 
-    /// <summary>Deal family: devren_ kinds count as the plain kind.</summary>
+    /// <summary>İşlem ailesi: devren_ türleri yalın tür sayılır.</summary>
     private static string IslemAilesi(string kod) => kod.Replace("devren_", string.Empty);
 
-    /// <summary>Eligible listings for a request with score at least the floor (threshold by default), best first.</summary>
+    /// <summary>Talep için puanı en az alt sınır (varsayılan eşik) olan uygun portföyler, en iyisi önce.</summary>
     public static List<(Kayit Portfoy, EslesmeSonucu Sonuc)> TalepIcinPortfoyler(Uygulama app, Kayit talep, int? altSinir = null)
     {
         var sinir = altSinir ?? Esik(app);
@@ -284,7 +284,7 @@ public static partial class Pp
         return sonuc.OrderByDescending(x => x.Sonuc.Skor).ThenByDescending(x => x.Portfoy.Id).ToList();
     }
 
-    /// <summary>Eligible active requests for a listing with score at least the floor (threshold by default), best first.</summary>
+    /// <summary>Portföy için puanı en az alt sınır (varsayılan eşik) olan uygun aktif talepler, en iyisi önce.</summary>
     public static List<(Kayit Talep, EslesmeSonucu Sonuc)> PortfoyIcinTalepler(Uygulama app, Kayit portfoy, int? altSinir = null)
     {
         var sinir = altSinir ?? Esik(app);
@@ -299,15 +299,15 @@ public static partial class Pp
         return sonuc.OrderByDescending(x => x.Sonuc.Skor).ThenByDescending(x => x.Talep.Id).ToList();
     }
 
-    /// <summary>The match row of a (request, listing) pair, or null.</summary>
+    /// <summary>Bir (talep, portföy) çiftinin eşleşme satırı ya da null.</summary>
     public static Kayit? EslesmeBul(Uygulama app, long talepId, long portfoyId) =>
         app.Db.Satir("SELECT * FROM `eslesme` WHERE `talep_id` = ? AND `portfoy_id` = ? ORDER BY `id` LIMIT 1", talepId, portfoyId);
 
     /// <summary>
-    /// Creates match notifications (durum yeni) for the active requests that fit the listing at the
-    /// threshold. On a price drop, sent or dismissed matches are reopened as yeni with neden
-    /// fiyat_dususu and pending ones get that reason; closed and offered ones are left alone.
-    /// Returns how many notifications were created or reopened.
+    /// Portföye eşikte uyan aktif talepler için eşleşme bildirimleri (durum yeni) oluşturur. Fiyat
+    /// düşüşünde gönderilmiş ya da ilgilenilmemiş eşleşmeler neden fiyat_dususu ile yeni olarak
+    /// yeniden açılır, bekleyenler bu nedeni alır; kapanmış ve teklif verilmişlere dokunulmaz.
+    /// Oluşturulan ya da yeniden açılan bildirim sayısını döndürür.
     /// </summary>
     public static int EslestirPortfoy(Uygulama app, long portfoyId, string neden)
     {
@@ -338,9 +338,9 @@ public static partial class Pp
     }
 
     /// <summary>
-    /// Creates match notifications for the listings that fit an active request at the threshold;
-    /// pairs that already have a row are skipped. Request-triggered rows carry neden yeni_talep.
-    /// Returns how many were created.
+    /// Aktif bir talebe eşikte uyan portföyler için eşleşme bildirimleri oluşturur; zaten satırı
+    /// olan çiftler atlanır. Talepten tetiklenen satırlar neden yeni_talep taşır.
+    /// Oluşturulan bildirim sayısını döndürür.
     /// </summary>
     public static int EslestirTalep(Uygulama app, long talepId)
     {
@@ -363,10 +363,10 @@ public static partial class Pp
     }
 
     /// <summary>
-    /// Records that listings were sent to the request's customer on a channel: each pair's match
-    /// (created when missing) becomes gonderildi with the channel and the send time (an offered
-    /// match keeps its state), one completed activity is logged and the contact time is updated.
-    /// Returns the number of listings recorded.
+    /// Portföylerin talebin müşterisine bir kanaldan gönderildiğini kaydeder: her çiftin eşleşmesi
+    /// (yoksa oluşturulur) kanal ve gönderim zamanıyla gonderildi olur (teklif verilmiş eşleşme
+    /// durumunu korur), tamamlanmış bir aktivite işlenir ve temas zamanı güncellenir.
+    /// Kaydedilen portföy sayısını döndürür.
     /// </summary>
     public static int GonderimKaydet(Uygulama app, long talepId, IEnumerable<long> portfoyIdleri, string kanal)
     {
@@ -420,8 +420,8 @@ public static partial class Pp
     }
 
     /// <summary>
-    /// A listing became sold/rented: its matches close, its open offers are rejected and its
-    /// signed authority contracts are concluded (sonuclandi), then its authority is refreshed.
+    /// Portföy satıldı/kiralandı: eşleşmeleri kapanır, açık teklifleri reddedilir ve imzalı yetki
+    /// sözleşmeleri sonuçlandırılır (sonuclandi), ardından yetkisi yenilenir.
     /// </summary>
     public static void PortfoyKapandi(Uygulama app, Kayit portfoy)
     {

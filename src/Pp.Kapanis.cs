@@ -10,13 +10,13 @@ public static partial class Pp
 {
     /* ==================== yetki sözleşmesi ==================== */
 
-    /// <summary>SQL condition: the row's baslangic–bitis term (either end may be empty) covers [?, ?].</summary>
+    /// <summary>SQL koşulu: satırın baslangic–bitis süresi (uçlarından her biri boş olabilir) [?, ?] aralığını kapsar.</summary>
     private const string Kapsar = "COALESCE(`baslangic`, '') <= ? AND (COALESCE(`bitis`, '') = '' OR `bitis` >= ?)";
 
     /// <summary>
-    /// An authority contract of the listing whose status is one of <paramref name="durumlar"/>
-    /// (imzali when none given) and, when a date is given, whose term covers it. The one ending
-    /// last wins.
+    /// Portföyün, durumu <paramref name="durumlar"/> içinden biri olan (hiçbiri verilmezse
+    /// imzali) ve tarih verilmişse süresi o tarihi kapsayan yetki sözleşmesi. En son biten
+    /// kazanır.
     /// </summary>
     public static Kayit? GecerliYetki(Uygulama app, long portfoyId, string? tarih = null, params string[] durumlar)
     {
@@ -37,9 +37,9 @@ public static partial class Pp
     }
 
     /// <summary>
-    /// Recomputes the listing's authority and EİDS fields from its contracts (SQL, since the
-    /// portfolio hook restores these system fields): a valid signed tek_yetkili contract gives
-    /// tek_yetki, a genel one genel, none yetkisiz. The published ads' eids_dogrulama follows.
+    /// Portföyün yetki ve EİDS alanlarını sözleşmelerinden yeniden hesaplar (SQL ile, çünkü portföy
+    /// kancası bu sistem alanlarını geri yükler): geçerli imzalı tek_yetkili sözleşme tek_yetki,
+    /// genel olan genel, hiçbiri yoksa yetkisiz verir. Yayındaki ilanların eids_dogrulama alanı buna uyar.
     /// </summary>
     public static void PortfoyYetkiYenile(Uygulama app, long portfoyId)
     {
@@ -77,7 +77,7 @@ public static partial class Pp
 
     /* ==================== yer gösterme ve temas ==================== */
 
-    /// <summary>The customer's earliest showing certificate with a line for the listing, other than <paramref name="haricId"/>.</summary>
+    /// <summary>Müşterinin, portföy için kalemi olan en erken gösterme belgesi; <paramref name="haricId"/> hariç.</summary>
     public static Kayit? IlkGosterme(Uygulama app, long musteriId, long portfoyId, long? haricId = null) =>
         app.Db.Satir(
             "SELECT y.* FROM `yer_gosterme` y WHERE y.`musteri_id` = ? AND y.`id` <> ? " +
@@ -85,7 +85,7 @@ public static partial class Pp
             "ORDER BY y.`tarih`, y.`id` LIMIT 1",
             musteriId, haricId ?? 0L, portfoyId);
 
-    /// <summary>Recounts the listing's showings (lines of showing certificates); SQL write of a system field.</summary>
+    /// <summary>Portföyün gösterimlerini (gösterme belgesi kalemleri) yeniden sayar; sistem alanı SQL ile yazılır.</summary>
     public static void PortfoyGosterimYenile(Uygulama app, long portfoyId)
     {
         app.Db.Sorgu("UPDATE `portfoy` SET `gosterim_sayisi` = (SELECT COUNT(*) FROM `yer_gosterme_kalem` WHERE `portfoy_id` = ?) WHERE `id` = ?",
@@ -93,8 +93,8 @@ public static partial class Pp
     }
 
     /// <summary>
-    /// After a showing certificate is saved: recounts the showings of the listings now on it and
-    /// of those it had before the edit, and updates the contact time of its customer and request.
+    /// Gösterme belgesi kaydedildikten sonra: belgede şimdi olan ve düzenlemeden önce olan portföylerin
+    /// gösterimlerini yeniden sayar, müşterisinin ve talebinin temas zamanını günceller.
     /// </summary>
     public static void GostermeSonrasi(Uygulama app, Kayit yerGosterme, Kayit? eski)
     {
@@ -112,8 +112,8 @@ public static partial class Pp
     }
 
     /// <summary>
-    /// Sets son_temas of the customer and of the request (never moving it backwards); the
-    /// request's follow-up date moves to the contact day + soguma_gunu (default 14).
+    /// Müşterinin ve talebin son_temas alanını yazar (asla geriye almaz); talebin takip tarihi
+    /// temas günü + soguma_gunu (varsayılan 14) olur.
     /// </summary>
     public static void TemasGuncelle(Uygulama app, long? musteriId, long? talepId, string zaman)
     {
@@ -132,9 +132,9 @@ public static partial class Pp
     }
 
     /// <summary>
-    /// People with documented contact with the listing (shown, sent or made an offer), keyed by
-    /// customer id, ordered by their first contact: earliest showing (with its certificate
-    /// number), earliest send and highest offer.
+    /// Portföyle belgeli teması olan kişiler (gösterilen, gönderilen ya da teklif veren), müşteri
+    /// id'siyle anahtarlı, ilk temasa göre sıralı: en erken gösterme (belge numarasıyla), en erken
+    /// gönderim ve en yüksek teklif.
     /// </summary>
     public static Dictionary<long, TemasBilgisi> PortfoyTemaslari(Uygulama app, long portfoyId)
     {
@@ -187,10 +187,10 @@ public static partial class Pp
     }
 
     /// <summary>
-    /// The commission-evidence timeline of a listing and a customer from documented records only:
-    /// authority contracts, sends, showings, completed activities, offers and closings, in time
-    /// order, with a verdict. Date-only sources get fixed times: contracts 00:00, offers 12:00,
-    /// closings 18:00.
+    /// Bir portföy ve müşteri için yalnızca belgeli kayıtlardan komisyon delili zaman çizelgesi:
+    /// yetki sözleşmeleri, gönderimler, gösterimler, tamamlanan aktiviteler, teklifler ve kapanışlar,
+    /// zaman sırasıyla ve bir kararla. Yalnızca tarihi olan kaynaklara sabit saat verilir:
+    /// sözleşmeler 00:00, teklifler 12:00, kapanışlar 18:00.
     /// </summary>
     public static DelilSonucu DelilOlaylari(Uygulama app, long portfoyId, long musteriId)
     {
@@ -294,13 +294,13 @@ public static partial class Pp
 
     /* ==================== kapanış, hizmet bedeli, paylar ==================== */
 
-    /// <summary>Default buyer/seller fee rates: sale 2 % / 2 % of the price, rental 50 % / 50 % of a month's rent (sector settings).</summary>
+    /// <summary>Varsayılan alıcı/satıcı hizmet bedeli oranları: satışta bedelin %2 / %2'si, kiralamada bir aylık kiranın %50 / %50'si (sektör ayarları).</summary>
     public static (decimal Alici, decimal Satici) VarsayilanOranlar(Uygulama app, string islemTuru) =>
         islemTuru == "kiralama"
             ? (app.SektorAyarOndalik("kira_alici_orani", 50m), app.SektorAyarOndalik("kira_satici_orani", 50m))
             : (app.SektorAyarOndalik("satis_alici_orani", 2m), app.SektorAyarOndalik("satis_satici_orani", 2m));
 
-    /// <summary>Legal fee ceiling (VAT excluded): satis_tavani % of the price, or kira_tavani_ay months of rent.</summary>
+    /// <summary>Yasal hizmet bedeli tavanı (KDV hariç): bedelin satis_tavani yüzdesi ya da kira_tavani_ay aylık kira.</summary>
     public static decimal Tavan(Uygulama app, Kayit islem)
     {
         var bedel = islem.Ondalik("islem_bedeli");
@@ -309,7 +309,7 @@ public static partial class Pp
             : Yuvarla(bedel * app.SektorAyarOndalik("satis_tavani", 4m) / 100m);
     }
 
-    /// <summary>Null when the total fee is within the legal ceiling (0.01 tolerance), otherwise the refusal message.</summary>
+    /// <summary>Toplam hizmet bedeli yasal tavan içindeyse (0.01 tolerans) null, değilse ret mesajı.</summary>
     public static string? TavanHatasi(Uygulama app, Kayit islem)
     {
         var tavan = Tavan(app, islem);
@@ -325,9 +325,9 @@ public static partial class Pp
     }
 
     /// <summary>
-    /// Commission share template: the listing's bringer (getiren_payi, default 20), the seller
-    /// (satan_payi, default 30) — a consultant card's own default rate wins — an optional team
-    /// leader with the given rate, and the office row with the rest.
+    /// Komisyon paylaşım şablonu: portföyü getiren (getiren_payi, varsayılan 20), satışı yapan
+    /// (satan_payi, varsayılan 30) — danışman kartının kendi varsayılan oranı önceliklidir — verilen
+    /// oranla isteğe bağlı bir ekip lideri ve kalanıyla ofis satırı.
     /// </summary>
     public static List<Kayit> PaylasimSablonu(Uygulama app, long? getirenId, long? satanId, long? liderId, decimal liderOran)
     {
@@ -348,10 +348,10 @@ public static partial class Pp
     }
 
     /// <summary>
-    /// After a closing is saved: share amounts from ofis_net_hizmet, collection fields, and the
-    /// listing/request states — kaporali or tapu_bekliyor → listing opsiyonlu; tamamlandi →
-    /// listing satildi/kiralandi, the buyer's active request of that kind sonuclandi, each share's
-    /// odeme_vadesi = today + prim_vadesi; iptal → listing back to aktif when no other live deal.
+    /// Kapanış kaydedildikten sonra: ofis_net_hizmet'ten pay tutarları, tahsilat alanları ve
+    /// portföy/talep durumları — kaporali ya da tapu_bekliyor → portföy opsiyonlu; tamamlandi →
+    /// portföy satildi/kiralandi, alıcının o türdeki aktif talebi sonuclandi, her payın
+    /// odeme_vadesi = bugün + prim_vadesi; iptal → başka canlı işlem yoksa portföy yeniden aktif.
     /// </summary>
     public static void IslemSonrasi(Uygulama app, Kayit islem, Kayit? eski)
     {
@@ -395,7 +395,7 @@ public static partial class Pp
         OnbellekSifirla();
     }
 
-    /// <summary>Collected fee (hizmet_bedeli payments) and the remaining receivable (fee + VAT − collected), written with SQL.</summary>
+    /// <summary>Tahsil edilen hizmet bedeli (hizmet_bedeli tahsilatları) ve kalan alacak (bedel + KDV − tahsil edilen), SQL ile yazılır.</summary>
     public static void IslemTahsilatYenile(Uygulama app, long islemId)
     {
         var islem = app.Db.Satir("SELECT `id`, `toplam_hizmet_bedeli`, `kdv_tutari` FROM `islem` WHERE `id` = ?", islemId);

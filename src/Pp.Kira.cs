@@ -11,30 +11,30 @@ public static partial class Pp
 {
     /* ==================== dönem ve vade ==================== */
 
-    /// <summary>True for a yyyy-MM period with a real month.</summary>
+    /// <summary>Gerçek bir ay içeren yyyy-MM dönemi için true.</summary>
     public static bool DonemGecerli(object? donem) =>
         Metin(donem) is { Length: 7 } d && DateTime.TryParseExact(d, "yyyy-MM", Kultur, DateTimeStyles.None, out _);
 
-    /// <summary>First day of a period; refused when it is not yyyy-MM.</summary>
+    /// <summary>Dönemin ilk günü; yyyy-MM değilse reddedilir.</summary>
     private static DateTime DonemBasi(string donem) => DonemGecerli(donem)
         ? DateTime.ParseExact(donem, "yyyy-MM", Kultur)
         : throw new Hata("Dönem YYYY-AA biçiminde olmalı: " + donem);
 
-    /// <summary>Readable period name, e.g. "Mart 2025"; the raw text when it is not a period.</summary>
+    /// <summary>Okunur dönem adı, ör. "Mart 2025"; dönem değilse ham metin.</summary>
     public static string DonemAdi(object? donem)
     {
         var d = Metin(donem);
         return d.Length >= 7 && DonemGecerli(d[..7]) ? Tr.AyAdi(int.Parse(d[5..7], Kultur)) + " " + d[..4] : d;
     }
 
-    /// <summary>Due date of a period for a payment day, the day limited to the month's length.</summary>
+    /// <summary>Bir ödeme günü için dönemin vade tarihi; gün, ayın uzunluğuyla sınırlanır.</summary>
     public static string Vade(string donem, long odemeGunu)
     {
         var ilk = DonemBasi(donem);
         return Gun(ilk.AddDays(Math.Clamp(odemeGunu, 1, DateTime.DaysInMonth(ilk.Year, ilk.Month)) - 1));
     }
 
-    /// <summary>Lease end: start + N months − 1 day (a 12-month lease from 1 January ends on 31 December); null when an input is missing.</summary>
+    /// <summary>Kira bitişi: başlangıç + N ay − 1 gün (1 Ocak'tan 12 aylık kira 31 Aralık'ta biter); bir girdi eksikse null.</summary>
     public static string? KiraBitis(object? baslangic, object? sureAy)
     {
         var bas = Tr.TarihAl(baslangic);
@@ -42,7 +42,7 @@ public static partial class Pp
         return bas is null || ay <= 0 ? null : Gun(bas.Value.AddMonths((int)ay).AddDays(-1));
     }
 
-    /// <summary>Next yearly increase: 12 months after the last increase, or after the start.</summary>
+    /// <summary>Sonraki yıllık artış: son artıştan, yoksa başlangıçtan 12 ay sonra.</summary>
     public static string? SonrakiArtis(Kayit sozlesme)
     {
         var temel = Gun(sozlesme["son_artis_tarihi"]);
@@ -53,9 +53,9 @@ public static partial class Pp
     /* ==================== tahakkuk ==================== */
 
     /// <summary>
-    /// Creates the period's rent accruals, one per active contract (aktif or tahliye_bildirildi,
-    /// started by the period's last day, not ended before its first day); existing ones are
-    /// skipped. Returns how many were created.
+    /// Dönemin kira tahakkuklarını her aktif sözleşme için bir tane oluşturur (aktif ya da
+    /// tahliye_bildirildi, dönemin son gününe kadar başlamış, ilk gününden önce bitmemiş); var
+    /// olanlar atlanır. Oluşturulan sayıyı döndürür.
     /// </summary>
     public static int KiraTahakkukOlustur(Uygulama app, string donem, IEnumerable<long>? sozlesmeIdleri = null)
     {
@@ -75,7 +75,7 @@ public static partial class Pp
         return adet;
     }
 
-    /// <summary>Status from the amounts: odendi (nothing left), gecikti (past due), kismi (partly paid), bekliyor.</summary>
+    /// <summary>Tutarlardan durum: odendi (kalan yok), gecikti (vadesi geçmiş), kismi (kısmen ödenmiş), bekliyor.</summary>
     public static string TahakkukDurumu(Kayit tahakkuk)
     {
         var odenen = tahakkuk.Ondalik("odenen");
@@ -89,7 +89,7 @@ public static partial class Pp
         ? tahakkuk.Ondalik("toplam")
         : tahakkuk.Ondalik("kira_tutari") + tahakkuk.Ondalik("aidat_tutari");
 
-    /// <summary>Recomputes an accrual from its kira and aidat payments: odenen, kalan and durum (SQL write).</summary>
+    /// <summary>Tahakkuku kira ve aidat tahsilatlarından yeniden hesaplar: odenen, kalan ve durum (SQL ile yazılır).</summary>
     public static void TahakkukYenile(Uygulama app, long tahakkukId)
     {
         var tk = app.Db.Satir("SELECT * FROM `kira_tahakkuk` WHERE `id` = ?", tahakkukId);
@@ -104,9 +104,9 @@ public static partial class Pp
     /* ==================== kira artışı (TBK 344) ==================== */
 
     /// <summary>
-    /// The yearly increase of a lease: a fixed rate is capped by the CPI 12-month average
-    /// (tufe_12_ay_ort) with a warning when capped; the CPI method applies the average. Tarih is
-    /// the next anniversary.
+    /// Kira sözleşmesinin yıllık artışı: sabit oran TÜFE 12 aylık ortalamasıyla (tufe_12_ay_ort)
+    /// sınırlanır, sınırlanınca uyarı verilir; TÜFE yöntemi ortalamayı uygular. Tarih sonraki
+    /// yıl dönümüdür.
     /// </summary>
     public static KiraArtisi KiraArtis(Uygulama app, Kayit sozlesme)
     {
@@ -130,8 +130,8 @@ public static partial class Pp
     }
 
     /// <summary>
-    /// Applies the increase: writes the new rent and the increase date (the anniversary, so the
-    /// next one moves a year on) through a logged save that keeps the old value in the change log.
+    /// Artışı uygular: yeni kirayı ve artış tarihini (yıl dönümü; böylece sonraki artış bir yıl ileri
+    /// kayar) eski değeri değişiklik günlüğünde tutan günlüklü bir kayıtla yazar.
     /// </summary>
     public static KiraArtisi KiraArtisUygula(Uygulama app, long sozlesmeId)
     {
@@ -151,9 +151,9 @@ public static partial class Pp
     /* ==================== danışman devri ==================== */
 
     /// <summary>
-    /// Moves a departing consultant's contacts, open listings, open requests, planned activities
-    /// and pending matches to the successor (SQL, no ownership hooks). Closed listings, finished
-    /// activities and commission shares stay with the leaver.
+    /// Ayrılan danışmanın kişilerini, açık portföylerini, açık taleplerini, planlı aktivitelerini
+    /// ve bekleyen eşleşmelerini devralana aktarır (SQL ile, sahiplik kancaları olmadan). Kapanmış
+    /// portföyler, biten aktiviteler ve komisyon payları ayrılanda kalır.
     /// </summary>
     public static DevirSonucu DanismanDevret(Uygulama app, Kayit ayrilan, long devralanId)
     {

@@ -14,9 +14,9 @@ namespace PortfoyPusula;
 /// kira kuralları Pp.*.cs dosyalarındadır.
 /// </summary>
 /// <remarks>
-/// src/PpDemo.cs imports this class statically, so no member (public or private) may be named like
-/// a framework type (Kayit, Kosul, Tr, Cevir, Demo, Saat, Hata, Db, Alan, ...) or like the demo's
-/// own unqualified helpers.
+/// src/PpDemo.cs bu sınıfı statik olarak içe aktarır; bu yüzden hiçbir üye (public ya da private)
+/// bir çerçeve türü (Kayit, Kosul, Tr, Cevir, Demo, Saat, Hata, Db, Alan, ...) ya da demonun
+/// kendi nitelenmemiş yardımcıları gibi adlandırılamaz.
 /// </remarks>
 public static partial class Pp
 {
@@ -59,7 +59,7 @@ public static partial class Pp
         ["ofis_web_sitesi"] = "Ofis web sitesi",
     };
 
-    /// <summary>Portals that do not publish a listing without an EİDS authorisation check.</summary>
+    /// <summary>EİDS yetki doğrulaması olmadan ilan yayımlamayan portallar.</summary>
     public static readonly HashSet<string> EidsPortallari = new(StringComparer.Ordinal)
     {
         "sahibinden", "hepsiemlak", "emlakjet", "zingat",
@@ -75,7 +75,7 @@ public static partial class Pp
         ["o6"] = "6+1 ve üzeri",
     };
 
-    /// <summary>Bursa districts (the default province), suggestions for the free-text district box.</summary>
+    /// <summary>Bursa ilçeleri (varsayılan il); serbest metinli ilçe kutusu için öneriler.</summary>
     public static readonly string[] Ilceler =
     [
         "Büyükorhan", "Gemlik", "Gürsu", "Harmancık", "İnegöl", "İznik", "Karacabey", "Keles", "Kestel",
@@ -92,55 +92,55 @@ public static partial class Pp
 
     /* ==================== değer ve metin yardımcıları ==================== */
 
-    /// <summary>True when the value carries something: not null, not blank text, not zero, not false.</summary>
+    /// <summary>Değer bir şey taşıyorsa true: null değil, boş metin değil, sıfır değil, false değil.</summary>
     public static bool Dolu(object? deger) => !Cevir.Bos(deger);
 
-    /// <summary>True when a value is present, zero included (null and blank text are absent).</summary>
+    /// <summary>Değer varsa true, sıfır dahil (null ve boş metin yok sayılır).</summary>
     public static bool Var(object? deger) => !Cevir.NullVeyaBos(deger);
 
-    /// <summary>Text of a value (page parameter), trimmed; "" for null.</summary>
+    /// <summary>Bir değerin (sayfa parametresi) kırpılmış metni; null için "".</summary>
     public static string Metin(object? deger) => Cevir.Metin(deger).Trim();
 
-    /// <summary>A positive whole number in a page parameter; 0 when missing or invalid.</summary>
+    /// <summary>Sayfa parametresindeki pozitif tam sayı; yoksa ya da geçersizse 0.</summary>
     public static long SayiParametre(object? deger) =>
         long.TryParse(Metin(deger), NumberStyles.Integer, Kultur, out var sayi) && sayi > 0 ? sayi : 0;
 
-    /// <summary>Commercial rounding (midpoint away from zero); 2 digits by default.</summary>
+    /// <summary>Ticari yuvarlama (yarım değer sıfırdan uzağa); varsayılan 2 basamak.</summary>
     public static decimal Yuvarla(decimal deger, int basamak = 2) => Math.Round(deger, basamak, MidpointRounding.AwayFromZero);
 
-    /// <summary>Rounds a double (e.g. a month count) to a whole number.</summary>
+    /// <summary>Bir double değeri (ör. ay sayısı) tam sayıya yuvarlar.</summary>
     public static decimal Yuvarla(double deger) => Yuvarla((decimal)deger, 0);
 
-    /// <summary>The yyyy-MM-dd part of a date or date-time value; "" when empty or unreadable.</summary>
+    /// <summary>Tarih ya da tarih-saat değerinin yyyy-MM-dd kısmı; boşsa ya da okunamıyorsa "".</summary>
     public static string Gun(object? tarih) => Tr.TarihAl(tarih)?.ToString("yyyy-MM-dd", Kultur) ?? string.Empty;
 
-    /// <summary>Date plus calendar months (negative allowed), as yyyy-MM-dd.</summary>
+    /// <summary>Tarihe takvim ayı eklenmiş hali (negatif olabilir), yyyy-MM-dd olarak.</summary>
     public static string AyEkle(string tarih, int ay) => Tr.TarihEkle(tarih, ay, "month");
 
-    /// <summary>Items of a comma-separated multi-value field, trimmed, blanks dropped.</summary>
+    /// <summary>Virgülle ayrılmış çok değerli alanın öğeleri; kırpılmış, boşlar atılmış.</summary>
     public static List<string> ListeAyir(object? deger) =>
         Metin(deger).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
 
-    /// <summary>First word of a name, for greetings.</summary>
+    /// <summary>Hitap için adın ilk sözcüğü.</summary>
     public static string IlkAd(object? adSoyad) => Metin(adSoyad).Split(' ', '\t')[0];
 
-    /// <summary>The text with its first letter upper-cased by Turkish rules (i → İ, ı → I); the rest unchanged.</summary>
+    /// <summary>İlk harfi Türkçe kurallarla büyütülmüş metin (i → İ, ı → I); gerisi değişmez.</summary>
     public static string IlkBuyuk(string metin) => metin.Length == 0 ? metin : Tr.TrBuyuk(metin[..1]) + metin[1..];
 
-    /// <summary>IBAN in groups of four ("TR12 3456 ...").</summary>
+    /// <summary>Dörderli gruplanmış IBAN ("TR12 3456 ...").</summary>
     public static string IbanGrupla(string iban) =>
         string.Join(" ", iban.Where(c => !char.IsWhiteSpace(c)).Select(char.ToUpperInvariant).Chunk(4).Select(g => new string(g)));
 
     /* ==================== telefon ve WhatsApp ==================== */
 
-    /// <summary>Comparison key of a phone number: its last ten digits; null when it has fewer.</summary>
+    /// <summary>Telefon numarasının karşılaştırma anahtarı: son on hanesi; daha az hanesi varsa null.</summary>
     public static string? TelAnahtar(object? telefon)
     {
         var rakam = Rakamlar(Metin(telefon));
         return rakam.Length < 10 ? null : rakam[^10..];
     }
 
-    /// <summary>Masked phone number: only the operator prefix and the last two digits stay visible.</summary>
+    /// <summary>Maskelenmiş telefon numarası: yalnızca operatör ön eki ve son iki hane görünür.</summary>
     public static string TelMaske(object? telefon)
     {
         var rakam = Rakamlar(Metin(telefon));
@@ -149,7 +149,7 @@ public static partial class Pp
         return "0" + rakam[^10] + "** *** ** " + rakam[^2..];
     }
 
-    /// <summary>The contact card registered with this number (main or second phone), other than <paramref name="haricId"/>.</summary>
+    /// <summary>Bu numarayla (ana ya da ikinci telefon) kayıtlı kişi kartı; <paramref name="haricId"/> hariç.</summary>
     public static Kayit? TelefonSahibi(Uygulama app, object? telefon, long? haricId = null)
     {
         var anahtar = TelAnahtar(telefon);
@@ -160,8 +160,8 @@ public static partial class Pp
     }
 
     /// <summary>
-    /// Contacts registered with the searched number. Ten or more digits match the key exactly;
-    /// 4–9 digits match a part of either key (a leading 0 is ignored).
+    /// Aranan numarayla kayıtlı kişiler. On ya da daha fazla hane anahtarla birebir eşleşir;
+    /// 4–9 hane iki anahtardan birinin bir kısmıyla eşleşir (baştaki 0 yok sayılır).
     /// </summary>
     public static List<Kayit> TelefonlaAra(Uygulama app, string telefon, int limit)
     {
@@ -182,14 +182,14 @@ public static partial class Pp
             desen, desen, (long)limit).ToList();
     }
 
-    /// <summary>wa.me link with the URL-encoded message; without a number the text is shared freely.</summary>
+    /// <summary>URL kodlanmış mesajlı wa.me bağlantısı; numara yoksa metin serbestçe paylaşılır.</summary>
     public static string WaUrl(object? telefon, string mesaj) =>
         "https://wa.me/" + (TelAnahtar(telefon) is { } anahtar ? "90" + anahtar : string.Empty) + "?text=" + Uri.EscapeDataString(mesaj);
 
     /// <summary>
-    /// Personal WhatsApp text presenting the chosen listings for a request. It carries listing
-    /// number, neighbourhood-level location, kind, rooms, area and price — never the address,
-    /// block/parcel or the owner.
+    /// Bir talep için seçilen portföyleri sunan kişisel WhatsApp metni. Portföy numarası, mahalle
+    /// düzeyinde konum, tür, oda, alan ve fiyat içerir — adres, ada/parsel ya da mal sahibi
+    /// asla yer almaz.
     /// </summary>
     public static string WaMesaj(Uygulama app, Kayit talep, IReadOnlyList<Kayit> portfoyler)
     {
@@ -207,7 +207,7 @@ public static partial class Pp
         return sb.ToString();
     }
 
-    /// <summary>Office name and licence number for the foot of a message or ad text.</summary>
+    /// <summary>Mesaj ya da ilan metninin altı için ofis adı ve yetki belge numarası.</summary>
     private static List<string> FirmaImzasi(Uygulama app)
     {
         var imza = new List<string>();
@@ -218,7 +218,7 @@ public static partial class Pp
         return imza;
     }
 
-    /// <summary>One-line listing description without address or owner: "PP-12 · Nilüfer / Beşevler · Satılık 3+1 daire · 125 m² · 3.900.000 ₺".</summary>
+    /// <summary>Adres ve mal sahibi içermeyen tek satırlık portföy tanımı: "PP-12 · Nilüfer / Beşevler · Satılık 3+1 daire · 125 m² · 3.900.000 ₺".</summary>
     private static string PortfoyKisaTanim(Kayit p)
     {
         var parcalar = new List<string> { p.Metin("portfoy_no"), KonumOzet(p), Nitelik(p) };
@@ -231,13 +231,13 @@ public static partial class Pp
 
     private static int _sistemDerinligi;
 
-    /// <summary>True while a <see cref="Sistemde"/> action runs.</summary>
+    /// <summary>Bir <see cref="Sistemde"/> işlemi çalışırken true.</summary>
     private static bool SistemBaglami => _sistemDerinligi > 0;
 
     /// <summary>
-    /// Runs the action in the system context: Rol reads "yonetici", every …Acik check is true,
-    /// SahiplikDenetle passes and Pp.Bildir notices are muted. Re-entrant; the previous state is
-    /// restored afterwards.
+    /// İşlemi sistem bağlamında çalıştırır: Rol "yonetici" okunur, her …Acik denetimi true olur,
+    /// SahiplikDenetle geçer ve Pp.Bildir bildirimleri susturulur. İç içe çağrılabilir; önceki
+    /// durum sonrasında geri yüklenir.
     /// </summary>
     public static void Sistemde(Action islem)
     {
@@ -246,10 +246,10 @@ public static partial class Pp
         finally { _sistemDerinligi--; }
     }
 
-    /// <summary>Role code of the signed-in user ("yonetici" inside Sistemde, "" when signed out).</summary>
+    /// <summary>Oturum açmış kullanıcının rol kodu (Sistemde içinde "yonetici", oturum yoksa "").</summary>
     public static string Rol(Uygulama app) => SistemBaglami ? "yonetici" : app.Kimlik.Rol;
 
-    /// <summary>The consultant card linked to the signed-in user (danisman.kullanici_id), null when none.</summary>
+    /// <summary>Oturum açmış kullanıcıya bağlı danışman kartı (danisman.kullanici_id); yoksa null.</summary>
     public static long? BenimDanisman(Uygulama app)
     {
         var kullanici = app.Kimlik.KullaniciId;
@@ -263,7 +263,7 @@ public static partial class Pp
         return id;
     }
 
-    /// <summary>Name of a consultant card (departed ones included); "—" for an empty or unknown id.</summary>
+    /// <summary>Danışman kartının adı (ayrılanlar dahil); boş ya da bilinmeyen id için "—".</summary>
     public static string DanismanAdi(Uygulama app, object? danismanId)
     {
         var id = Cevir.Tam(danismanId);
@@ -275,8 +275,8 @@ public static partial class Pp
     }
 
     /// <summary>
-    /// Access rule shared by the …Acik checks: only the danisman role is restricted, and only for
-    /// records whose responsible consultant is another card.
+    /// …Acik denetimlerinin ortak erişim kuralı: yalnızca danisman rolü kısıtlanır, o da yalnızca
+    /// sorumlu danışmanı başka bir kart olan kayıtlar için.
     /// </summary>
     private static bool SorumluAcik(Uygulama app, object? sorumlu) =>
         Rol(app) != "danisman" || !Dolu(sorumlu) || BenimDanisman(app) == Cevir.Tam(sorumlu);
@@ -287,7 +287,7 @@ public static partial class Pp
 
     public static bool TalepAcik(Uygulama app, Kayit talep) => SorumluAcik(app, talep["sorumlu_danisman_id"]);
 
-    /// <summary>A showing certificate is open when its consultant is the user's card or its contact is open.</summary>
+    /// <summary>Gösterme belgesi, danışmanı kullanıcının kartıysa ya da kişisi açıksa açıktır.</summary>
     public static bool GostermeAcik(Uygulama app, Kayit yerGosterme)
     {
         if (SorumluAcik(app, yerGosterme["danisman_id"])) return true;
@@ -296,15 +296,15 @@ public static partial class Pp
         return musteri is not null && MusteriAcik(app, musteri);
     }
 
-    /// <summary>Refuses with <paramref name="mesaj"/> when the record is not open to the user.</summary>
+    /// <summary>Kayıt kullanıcıya açık değilse <paramref name="mesaj"/> ile reddeder.</summary>
     public static void SahiplikDenetle(Uygulama app, bool acik, string mesaj)
     {
         if (!acik) throw new Hata(mesaj);
     }
 
     /// <summary>
-    /// List/export restriction. None for other roles, for the roles given and inside Sistemde; for
-    /// a danisman the records tied to their own card.
+    /// Liste/dışa aktarım kısıtı. Diğer rollerde, verilen rollerde ve Sistemde içinde yoktur;
+    /// danisman için kendi kartına bağlı kayıtlar.
     /// </summary>
     public static Kosul? DisaKosul(Uygulama app, string varlik, params string[] roller)
     {
@@ -323,11 +323,11 @@ public static partial class Pp
         };
     }
 
-    /// <summary>"id IN (...)"; an empty list gives id 0, which never exists.</summary>
+    /// <summary>"id IN (...)"; boş liste, hiç var olmayan id 0'ı verir.</summary>
     private static Kosul IdKosulu(List<long> idler) =>
         new() { ["id"] = idler.Count > 0 ? idler.Distinct().ToArray() : new long[] { 0 } };
 
-    /// <summary>Shows a notice through the framework; muted inside Sistemde (bulk and demo work).</summary>
+    /// <summary>Çerçeve üzerinden bildirim gösterir; Sistemde içinde (toplu ve demo işleri) susturulur.</summary>
     public static void Bildir(Uygulama app, string tur, string metin)
     {
         if (SistemBaglami) return;
@@ -348,15 +348,15 @@ public static partial class Pp
 
     private static Onbellek Onbellegi(Uygulama app) => Onbellekler.GetValue(app, _ => new Onbellek());
 
-    /// <summary>Clears the shared cache (consultant lookups, active request/listing sets).</summary>
+    /// <summary>Ortak önbelleği temizler (danışman aramaları, aktif talep/portföy kümeleri).</summary>
     public static void OnbellekSifirla() => Onbellekler.Clear();
 
     private static readonly Dictionary<string, object?> GeciciDepo = new(StringComparer.Ordinal);
 
-    /// <summary>Stashes a value from a before-hook for the matching after-hook.</summary>
+    /// <summary>Önce kancasından gelen bir değeri karşılık gelen sonra kancası için saklar.</summary>
     public static void GeciciYaz(string anahtar, object? deger) => GeciciDepo[anahtar] = deger;
 
-    /// <summary>Reads and removes a stashed value (null when absent).</summary>
+    /// <summary>Saklanan değeri okur ve siler (yoksa null).</summary>
     public static object? GeciciAl(string anahtar) =>
         GeciciDepo.Remove(anahtar, out var deger) ? deger : null;
 
@@ -365,8 +365,8 @@ public static partial class Pp
     private const string BakimAyari = "pp_gunluk_bakim";
 
     /// <summary>
-    /// Date-driven state changes, done at most once a day (unless forced): expired signed
-    /// authority contracts, offers, published ads and unpaid rent accruals.
+    /// Tarihe bağlı durum değişiklikleri, günde en çok bir kez (zorlanmadıkça): süresi dolan imzalı
+    /// yetki sözleşmeleri, teklifler, yayındaki ilanlar ve ödenmemiş kira tahakkukları.
     /// </summary>
     public static void GunlukBakim(Uygulama app, bool zorla = false)
     {
@@ -410,10 +410,10 @@ public static partial class Pp
 
     private static string Rakamlar(string metin) => new(metin.Where(char.IsAsciiDigit).ToArray());
 
-    /// <summary>Comparison form of names: trimmed, Turkish lower case.</summary>
+    /// <summary>Adların karşılaştırma biçimi: kırpılmış, Türkçe küçük harf.</summary>
     private static string Normal(object? metin) => Tr.TrKucuk(Metin(metin));
 
-    /// <summary>Label of a code in one of the choice lists; the code itself when unknown.</summary>
+    /// <summary>Seçim listelerinden birindeki kodun etiketi; bilinmiyorsa kodun kendisi.</summary>
     private static string Etiket(Dictionary<string, string> secenekler, string kod) =>
         secenekler.TryGetValue(kod, out var etiket) ? etiket : kod;
 }
