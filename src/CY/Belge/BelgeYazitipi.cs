@@ -14,7 +14,7 @@ internal sealed class BelgeYazitipi(string normalYol, string kalinYol) : IFontRe
     private const string KalinYuz = "cybelge#kalin";
 
     /// <summary>Installs the resolver once (GlobalFontSettings.FontResolver may be set only once);
-    /// called under <see cref="PdfCizici"/>'s lock.</summary>
+    /// called by <see cref="PdfCizici"/> before each document.</summary>
     public static void Kur()
     {
         if (GlobalFontSettings.FontResolver != null) return;

@@ -7,41 +7,26 @@ namespace CY.Belge;
 /// <summary>
 /// Lays the blocks of a <see cref="BelgeYazici"/> out on A4 pages with PDFsharp. Two passes: the blocks
 /// are turned into units of fixed height (a paragraph line, a table row, a box title...), the units are
-/// placed on pages (a table repeats its header on a new page, headings stay with what follows), then
-/// each page is drawn with its box frames and footer.
+/// placed on pages (a table repeats its header on a new page), then each page is drawn with its footer.
+/// A box gets its frame when it ends on the page where it starts.
 /// </summary>
 internal static class PdfCizici
 {
-    private static readonly object Kilit = new();
-
     public static byte[] Olustur(BelgeYazici belge)
     {
-        lock (Kilit)
-        {
-            BelgeYazitipi.Kur();
-            using var c = new Cizim(belge);
-            return c.Calistir();
-        }
+        BelgeYazitipi.Kur();
+        using var c = new Cizim(belge);
+        return c.Calistir();
     }
 
     // ---- units and placement ------------------------------------------------------------------
-
-    private sealed class Kap
-    {
-        public double X, G;
-    }
 
     private sealed class Birim
     {
         public double H;
         public double Once;
-        public bool Birlikte;
-        public bool Esnek;
         public Action<XGraphics, double>? Ciz;
-        public Kap[] Kaplar = Array.Empty<Kap>();
         public Birim? Baslik;
-        public Kap? KapBasi;
-        public Kap? KapSonu;
     }
 
     private sealed record Yer(Birim B, double Y);
@@ -160,7 +145,7 @@ internal static class PdfCizici
             void ParagrafBitir()
             {
                 KelimeBitir();
-                Diz(paragraf, genislik, boyut, m.Satirlar);
+                Diz(paragraf, genislik, m.Satirlar);
                 paragraf.Clear();
                 bekleyenBosluk = 0;
             }
@@ -197,71 +182,24 @@ internal static class PdfCizici
             return m;
         }
 
-        /// <summary>Greedy line filling of one paragraph; a word wider than the line is cut by letters.</summary>
-        private void Diz(List<Kelime> kelimeler, double genislik, double boyut, List<Satir> satirlar)
+        /// <summary>Greedy line filling of one paragraph; a word wider than the line stays whole on its own line.</summary>
+        private static void Diz(List<Kelime> kelimeler, double genislik, List<Satir> satirlar)
         {
             var satir = new Satir();
-            foreach (var k0 in kelimeler)
+            foreach (var k in kelimeler)
             {
-                foreach (var k in Bol(k0, genislik, boyut))
+                double ek = (satir.Kelimeler.Count == 0 ? 0 : k.Bosluk) + k.G;
+                if (satir.Kelimeler.Count > 0 && satir.G + ek > genislik + 0.01)
                 {
-                    double ek = (satir.Kelimeler.Count == 0 ? 0 : k.Bosluk) + k.G;
-                    if (satir.Kelimeler.Count > 0 && satir.G + ek > genislik + 0.01)
-                    {
-                        satirlar.Add(satir);
-                        satir = new Satir();
-                        ek = k.G;
-                    }
-                    satir.Kelimeler.Add(k);
-                    satir.G += ek;
+                    satirlar.Add(satir);
+                    satir = new Satir();
+                    ek = k.G;
                 }
+                satir.Kelimeler.Add(k);
+                satir.G += ek;
             }
             satir.Son = true;
             satirlar.Add(satir);
-        }
-
-        private IEnumerable<Kelime> Bol(Kelime k, double genislik, double boyut)
-        {
-            if (k.G <= genislik)
-            {
-                yield return k;
-                yield break;
-            }
-            var parca = new Kelime { Bosluk = k.Bosluk };
-            foreach (var p in k.Parcalar)
-            {
-                var sb = new System.Text.StringBuilder();
-                foreach (var ch in StringInfoElemanlari(p.Metin))
-                {
-                    double g = Olc(sb + ch, boyut, p.Kalin);
-                    if (parca.G + g > genislik && (sb.Length > 0 || parca.Parcalar.Count > 0))
-                    {
-                        if (sb.Length > 0)
-                        {
-                            var gg = Olc(sb.ToString(), boyut, p.Kalin);
-                            parca.Parcalar.Add(new Parca { Metin = sb.ToString(), Kalin = p.Kalin, G = gg });
-                            parca.G += gg;
-                        }
-                        yield return parca;
-                        parca = new Kelime { Bosluk = 0 };
-                        sb.Clear();
-                    }
-                    sb.Append(ch);
-                }
-                if (sb.Length > 0)
-                {
-                    var gg = Olc(sb.ToString(), boyut, p.Kalin);
-                    parca.Parcalar.Add(new Parca { Metin = sb.ToString(), Kalin = p.Kalin, G = gg });
-                    parca.G += gg;
-                }
-            }
-            if (parca.Parcalar.Count > 0) yield return parca;
-        }
-
-        private static IEnumerable<string> StringInfoElemanlari(string s)
-        {
-            var e = StringInfo.GetTextElementEnumerator(s);
-            while (e.MoveNext()) yield return (string)e.Current;
         }
 
         private void SatirCiz(XGraphics g, Satir satir, double boyut, double x, double y, double genislik, Hiza hiza, XColor renk)
@@ -285,46 +223,6 @@ internal static class PdfCizici
             double cx = basla;
             // Text drawn from its top: move it down so the glyphs sit in the middle of the line box.
             double ty = y + (SatirYuksekligi(boyut) - boyut * 1.17) / 2;
-            if (bosluk == 0)
-            {
-                // Runs of one weight go out as one string with their spaces, so that copied or
-                // extracted text keeps its spaces.
-                var sb = new System.Text.StringBuilder();
-                bool kalin = false;
-                double sx = cx;
-                void Bosalt()
-                {
-                    if (sb.Length > 0) g.DrawString(sb.ToString(), Yazi(boyut, kalin), firca, sx, ty, XStringFormats.TopLeft);
-                    sb.Clear();
-                }
-                for (int i = 0; i < satir.Kelimeler.Count; i++)
-                {
-                    var k = satir.Kelimeler[i];
-                    if (i > 0)
-                    {
-                        if (sb.Length == 0) sx += k.Bosluk;
-                        else sb.Append(' ');
-                        cx += k.Bosluk;
-                    }
-                    foreach (var p in k.Parcalar)
-                    {
-                        if (sb.Length > 0 && p.Kalin != kalin)
-                        {
-                            Bosalt();
-                            sx = cx;
-                        }
-                        if (sb.Length == 0)
-                        {
-                            sx = cx;
-                            kalin = p.Kalin;
-                        }
-                        sb.Append(p.Metin);
-                        cx += p.G;
-                    }
-                }
-                Bosalt();
-                return;
-            }
             for (int i = 0; i < satir.Kelimeler.Count; i++)
             {
                 var k = satir.Kelimeler[i];
@@ -350,16 +248,15 @@ internal static class PdfCizici
 
         private readonly List<Birim> birimler = new();
 
-        private Birim Ekle(double h, double once, Action<XGraphics, double>? ciz, Kap[] kaplar, bool birlikte = false)
+        private Birim Ekle(double h, double once, Action<XGraphics, double>? ciz)
         {
-            var b = new Birim { H = h, Once = once, Ciz = ciz, Kaplar = kaplar, Birlikte = birlikte };
+            var b = new Birim { H = h, Once = once, Ciz = ciz };
             birimler.Add(b);
             return b;
         }
 
         private void UstKisim()
         {
-            var bos = Array.Empty<Kap>();
             var sag = Sar("Tarih: " + belge.Tarih.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture), 8.8, false, IcG * 0.35, true);
             double sagG = sag.EnGenis;
             double solG = IcG - sagG - 16;
@@ -378,7 +275,7 @@ internal static class PdfCizici
                 }
                 MetinCiz(g, sag, Sol + IcG - sagG, y + 2, sagG, Hiza.Sag, Gri);
                 g.DrawLine(new XPen(Vurgu, 1.2), Sol, y + h, Sol + IcG, y + h);
-            }, bos, true);
+            });
 
             var bas = Sar(belge.Baslik, 16, true, IcG, true);
             var alt = string.IsNullOrEmpty(belge.AltBaslik) ? null : Sar(belge.AltBaslik, 10.3, false, IcG, true);
@@ -387,93 +284,99 @@ internal static class PdfCizici
             {
                 MetinCiz(g, bas, Sol, y, IcG, Hiza.Sol, Koyu);
                 if (alt != null) MetinCiz(g, alt, Sol, y + bas.H + 2, IcG, Hiza.Sol, Gri);
-            }, bos, true);
+            });
         }
 
-        private void Bloklar(List<Blok> bloklar, double x, double g, Kap[] kaplar)
+        private void Bloklar(List<Blok> bloklar, double x, double g)
         {
             foreach (var blok in bloklar)
             {
                 switch (blok)
                 {
-                    case BolumBlok b: Bolum(b, x, g, kaplar); break;
-                    case ParagrafBlok p: Paragraf(p.Metin, Taban, p.Kalin, p.Hiza, Koyu, 5, x, g, kaplar); break;
-                    case UzunMetinBlok u: UzunMetin(u, x, g, kaplar); break;
-                    case NotBlok n: Paragraf(n.Metin, 7.8, false, Hiza.Sol, Gri, 10, x, g, kaplar); break;
-                    case KutuBlok k: Kutu(k, x, g, kaplar); break;
-                    case KutularBlok ks: Kutular(ks, x, g, kaplar); break;
-                    case TanimBlok t: Tanim(t, x, g, kaplar); break;
-                    case ToplamBlok t: Toplam(t, x, g, kaplar); break;
-                    case TabloBlok t: Tablo(t, x, g, kaplar); break;
-                    case GorselBlok gb: Gorsel(gb, x, g, kaplar); break;
-                    case ImzaBlok i: Imzalar(i, x, g, kaplar); break;
+                    case BolumBlok b: Bolum(b, x, g); break;
+                    case ParagrafBlok p: Paragraf(p.Metin, Taban, p.Kalin, p.Hiza, Koyu, 5, x, g); break;
+                    case UzunMetinBlok u: UzunMetin(u, x, g); break;
+                    case NotBlok n: Paragraf(n.Metin, 7.8, false, Hiza.Sol, Gri, 10, x, g); break;
+                    case KutuBlok k: Kutu(k, x, g); break;
+                    case KutularBlok ks: Kutular(ks, x, g); break;
+                    case TanimBlok t: Tanim(t, x, g); break;
+                    case ToplamBlok t: Toplam(t, x, g); break;
+                    case TabloBlok t: Tablo(t, x, g); break;
+                    case GorselBlok gb: Gorsel(gb, x, g); break;
+                    case ImzaBlok i: Imzalar(i, x, g); break;
                 }
             }
         }
 
-        private void Bolum(BolumBlok b, double x, double g, Kap[] kaplar)
+        private void Bolum(BolumBlok b, double x, double g)
         {
             var m = Sar(b.Baslik, 11.3, true, g);
             Ekle(m.H + 4, 14, (gr, y) =>
             {
                 MetinCiz(gr, m, x, y, g, Hiza.Sol, Vurgu);
                 gr.DrawLine(new XPen(Cizgi, 0.8), x, y + m.H + 2, x + g, y + m.H + 2);
-            }, kaplar, true);
+            });
         }
 
         private void Paragraf(string metin, double boyut, bool kalin, Hiza hiza, XColor renk, double once,
-            double x, double g, Kap[] kaplar)
+            double x, double g)
         {
             var m = Sar(metin, boyut, kalin, g);
             bool ilk = true;
-            Birim? son = null;
             foreach (var s in m.Satirlar)
             {
                 var satir = s;
-                son = Ekle(m.SatirH, ilk ? once : 0, (gr, y) => SatirCiz(gr, satir, boyut, x, y, g, hiza, renk), kaplar);
+                Ekle(m.SatirH, ilk ? once : 0, (gr, y) => SatirCiz(gr, satir, boyut, x, y, g, hiza, renk));
                 ilk = false;
             }
-            // A bold paragraph works as a label ("Müşteri imzası:"): it stays with what follows.
-            if (kalin && son != null) son.Birlikte = true;
         }
 
-        private void UzunMetin(UzunMetinBlok u, double x, double g, Kap[] kaplar)
+        private void UzunMetin(UzunMetinBlok u, double x, double g)
         {
             var bas = Sar(u.Baslik, 10, true, g);
-            Ekle(bas.H + 1, 11, (gr, y) => MetinCiz(gr, bas, x, y, g, Hiza.Sol, Vurgu), kaplar, true);
+            Ekle(bas.H + 1, 11, (gr, y) => MetinCiz(gr, bas, x, y, g, Hiza.Sol, Vurgu));
             var m = Sar(u.Metin, Taban, false, g);
             bool ilk = true, yeniParagraf = false;
             foreach (var s in m.Satirlar)
             {
                 var satir = s;
                 Ekle(m.SatirH, ilk ? 3 : yeniParagraf ? 2.5 : 0,
-                    (gr, y) => SatirCiz(gr, satir, Taban, x, y, g, Hiza.IkiYana, Koyu), kaplar);
+                    (gr, y) => SatirCiz(gr, satir, Taban, x, y, g, Hiza.IkiYana, Koyu));
                 ilk = false;
                 yeniParagraf = s.Son;
             }
         }
 
-        private void Kutu(KutuBlok k, double x, double g, Kap[] kaplar)
+        private void Kutu(KutuBlok k, double x, double g)
         {
             const double pad = 7;
-            var kap = new Kap { X = x, G = g };
-            var ic = kaplar.Append(kap).ToArray();
             var bas = Sar(k.Baslik, 9.8, true, g - 2 * pad);
             double bantH = bas.H + 8;
-            var baslik = Ekle(bantH + pad - 4, 9, (gr, y) =>
+            // The title unit notes the page and the top it is drawn at; the box's last unit, which also
+            // takes the bottom padding, draws the frame when it is on that same page.
+            XGraphics? ustSayfa = null;
+            double ustY = 0;
+            Ekle(bantH + pad - 4, 9, (gr, y) =>
             {
+                ustSayfa = gr;
+                ustY = y;
                 gr.DrawRectangle(new XSolidBrush(Zemin), x, y, g, bantH);
                 gr.DrawLine(new XPen(Cizgi, 0.6), x, y + bantH, x + g, y + bantH);
                 MetinCiz(gr, bas, x + pad, y + 4, g - 2 * pad, Hiza.Sol, Vurgu);
-            }, ic, true);
-            baslik.KapBasi = kap;
-            Bloklar(k.Icerik, x + pad, g - 2 * pad, ic);
-            var son = Ekle(pad, 0, null, ic);
-            son.Esnek = true;
-            son.KapSonu = kap;
+            });
+            Bloklar(k.Icerik, x + pad, g - 2 * pad);
+            var son = birimler[^1];
+            son.H += pad;
+            double sonH = son.H;
+            var icerik = son.Ciz;
+            son.Ciz = (gr, y) =>
+            {
+                icerik?.Invoke(gr, y);
+                if (ReferenceEquals(gr, ustSayfa)) gr.DrawRectangle(new XPen(Cizgi, 0.8), x, ustY, g, y + sonH - ustY);
+            };
         }
 
-        private void Kutular(KutularBlok ks, double x, double g, Kap[] kaplar)
+        private void Kutular(KutularBlok ks, double x, double g)
         {
             const double ara = 10, pad = 7;
             bool ilkSira = true;
@@ -504,12 +407,12 @@ internal static class PdfCizici
                         }
                         gr.DrawRectangle(new XPen(Cizgi, 0.8), kx, y, kg, h);
                     }
-                }, kaplar);
+                });
                 ilkSira = false;
             }
         }
 
-        private void Tanim(TanimBlok t, double x, double g, Kap[] kaplar)
+        private void Tanim(TanimBlok t, double x, double g)
         {
             const double padY = 3.2, etiketBoyut = 8.6;
             double enUzunEtiket = t.Satirlar.Max(s => Sar(s.Item1, etiketBoyut, false, 10000).EnGenis);
@@ -530,12 +433,12 @@ internal static class PdfCizici
                     MetinCiz(gr, e, x, y + padY + (Taban - etiketBoyut), eg - 4, Hiza.Sol, Gri);
                     MetinCiz(gr, d, x + eg + 6, y + padY, dg, Hiza.Sol, Koyu);
                     gr.DrawLine(kalem, x, y + h, x + g, y + h);
-                }, kaplar);
+                });
                 ilk = false;
             }
         }
 
-        private void Toplam(ToplamBlok t, double x, double g, Kap[] kaplar)
+        private void Toplam(ToplamBlok t, double x, double g)
         {
             const double padY = 3.2, padX = 5;
             double tx = x + g * 0.42, tg = g * 0.58;
@@ -557,11 +460,11 @@ internal static class PdfCizici
                     MetinCiz(gr, e, tx + padX, y + padY, eg, Hiza.Sol, son ? Koyu : Gri);
                     MetinCiz(gr, d, tx + tg - padX - dg, y + padY, dg, Hiza.Sag, Koyu);
                     if (!son) gr.DrawLine(new XPen(Cizgi, 0.5), tx, y + h, tx + tg, y + h);
-                }, kaplar);
+                });
             }
         }
 
-        private void Tablo(TabloBlok t, double x, double g, Kap[] kaplar)
+        private void Tablo(TabloBlok t, double x, double g)
         {
             const double padX = 4, padY = 3, boyut = 8.6, basBoyut = 8.4;
             var basliklar = t.Basliklar;
@@ -617,7 +520,7 @@ internal static class PdfCizici
                 {
                     MetinCiz(gr, basM[i], x + xs[i] + padX, y + padY + 0.5, gen[i] - 2 * padX, HizaOf(i), Vurgu);
                 }
-            }, kaplar, true);
+            });
 
             if (t.Satirlar.Count == 0)
             {
@@ -627,7 +530,7 @@ internal static class PdfCizici
                 {
                     MetinCiz(gr, bos, x + padX, y + padY, g - 2 * padX, Hiza.Sol, Gri);
                     gr.DrawLine(new XPen(Cizgi, 0.5), x, y + h, x + g, y + h);
-                }, kaplar);
+                });
                 return;
             }
             foreach (var r in t.Satirlar)
@@ -641,12 +544,12 @@ internal static class PdfCizici
                         MetinCiz(gr, hucreler[i], x + xs[i] + padX, y + padY, gen[i] - 2 * padX, HizaOf(i), Koyu);
                     }
                     gr.DrawLine(new XPen(Cizgi, 0.5), x, y + h, x + g, y + h);
-                }, kaplar);
+                });
                 b.Baslik = baslikBirimi;
             }
         }
 
-        private void Gorsel(GorselBlok gb, double x, double g, Kap[] kaplar)
+        private void Gorsel(GorselBlok gb, double x, double g)
         {
             XImage resim;
             try
@@ -661,10 +564,10 @@ internal static class PdfCizici
             gorseller.Add(resim);
             double w = Math.Min(gb.Genislik, g);
             double h = w * resim.PixelHeight / resim.PixelWidth;
-            Ekle(h, 6, (gr, y) => gr.DrawImage(resim, x, y, w, h), kaplar);
+            Ekle(h, 6, (gr, y) => gr.DrawImage(resim, x, y, w, h));
         }
 
-        private void Imzalar(ImzaBlok ib, double x, double g, Kap[] kaplar)
+        private void Imzalar(ImzaBlok ib, double x, double g)
         {
             const double ara = 28, bosluk = 34;
             bool ilk = true;
@@ -692,7 +595,7 @@ internal static class PdfCizici
                         MetinCiz(gr, o.Ad, cx, cy + 3, sg, Hiza.Sol, Koyu);
                         if (o.Alt != null) MetinCiz(gr, o.Alt, cx, cy + 3 + adH, sg, Hiza.Sol, Gri);
                     }
-                }, kaplar);
+                });
                 ilk = false;
             }
         }
@@ -702,7 +605,7 @@ internal static class PdfCizici
         public byte[] Calistir()
         {
             UstKisim();
-            Bloklar(belge.Bloklar, Sol, IcG, Array.Empty<Kap>());
+            Bloklar(belge.Bloklar, Sol, IcG);
 
             const double ustSinir = Ust, altSinir = SayfaH - Alt;
             var sayfalar = new List<List<Yer>> { new() };
@@ -715,23 +618,10 @@ internal static class PdfCizici
                 y = ustSinir;
             }
 
-            for (int i = 0; i < birimler.Count; i++)
+            foreach (var b in birimler)
             {
-                var b = birimler[i];
                 double once = SayfaBasi() ? 0 : b.Once;
-                double gerek = once + b.H;
-                if (b.Birlikte)
-                {
-                    // Keep a heading (or a chain of them) with the first unit that follows.
-                    for (int j = i + 1; j < birimler.Count && j <= i + 6; j++)
-                    {
-                        gerek += birimler[j].Once + birimler[j].H;
-                        if (!birimler[j].Birlikte) break;
-                    }
-                    if (gerek > altSinir - ustSinir) gerek = once + b.H;
-                }
-                bool sigmaz = y + gerek > altSinir + 0.01 && !(b.Esnek && y + once + b.H <= SayfaH - Alt / 2);
-                if (sigmaz && !SayfaBasi())
+                if (y + once + b.H > altSinir + 0.01 && !SayfaBasi())
                 {
                     YeniSayfa();
                     once = 0;
@@ -759,36 +649,11 @@ internal static class PdfCizici
                 {
                     yer.B.Ciz?.Invoke(gr, yer.Y);
                 }
-                Cerceveler(gr, sayfalar[s]);
                 Altlik(gr, s + 1, sayfalar.Count);
             }
             using var ms = new MemoryStream();
             doc.Save(ms, false);
             return ms.ToArray();
-        }
-
-        /// <summary>Frames of the boxes that have units on this page; a box cut by a page break gets
-        /// a frame on each page.</summary>
-        private void Cerceveler(XGraphics gr, List<Yer> yerler)
-        {
-            var kaplar = new List<Kap>();
-            foreach (var yer in yerler)
-            {
-                foreach (var k in yer.B.Kaplar)
-                {
-                    if (!kaplar.Contains(k)) kaplar.Add(k);
-                }
-            }
-            var kalem = new XPen(Cizgi, 0.8);
-            foreach (var k in kaplar)
-            {
-                var icindekiler = yerler.Where(yer => yer.B.Kaplar.Contains(k)).ToList();
-                double ust = icindekiler.Min(yer => yer.Y);
-                double alt = icindekiler.Max(yer => yer.Y + yer.B.H);
-                if (!icindekiler.Any(yer => yer.B.KapBasi == k)) ust -= 4;
-                if (!icindekiler.Any(yer => yer.B.KapSonu == k)) alt += 4;
-                gr.DrawRectangle(kalem, k.X, ust, k.G, alt - ust);
-            }
         }
 
         private void Altlik(XGraphics gr, int no, int toplam)
