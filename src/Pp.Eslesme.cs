@@ -365,7 +365,8 @@ public static partial class Pp
     /// <summary>
     /// Portföylerin talebin müşterisine bir kanaldan gönderildiğini kaydeder: her çiftin eşleşmesi
     /// (yoksa oluşturulur) kanal ve gönderim zamanıyla gonderildi olur (teklif verilmiş eşleşme
-    /// durumunu korur), tamamlanmış bir aktivite işlenir ve temas zamanı güncellenir.
+    /// durumunu korur; daha önce gönderilmiş eşleşme ilk kanalını ve zamanını korur), tamamlanmış
+    /// bir aktivite işlenir ve temas zamanı güncellenir.
     /// Kaydedilen portföy sayısını döndürür.
     /// </summary>
     public static int GonderimKaydet(Uygulama app, long talepId, IEnumerable<long> portfoyIdleri, string kanal)

@@ -366,7 +366,8 @@ public static partial class Pp
 
     /// <summary>
     /// Tarihe bağlı durum değişiklikleri, günde en çok bir kez (zorlanmadıkça): süresi dolan imzalı
-    /// yetki sözleşmeleri, teklifler, yayındaki ilanlar ve ödenmemiş kira tahakkukları.
+    /// yetki sözleşmeleri (başlangıcı gelenler de portföye işlenir), teklifler, yayındaki ilanlar ve
+    /// ödenmemiş kira tahakkukları.
     /// </summary>
     public static void GunlukBakim(Uygulama app, bool zorla = false)
     {
