@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Windows;
 using CY.Veri;
 
@@ -58,7 +57,7 @@ public static class Ayarlar
         // The number is what a sector card (e.g. danisman.kullanici_id) links a user by.
         var satirlar = app.Kullanicilar().Select(k => new object?[]
         {
-            k.Id.ToString(CultureInfo.InvariantCulture), k.Metin("ad"), k.Metin("eposta"), app.Sema.RolAdlari.GetValueOrDefault(k.Metin("rol"), k.Metin("rol")),
+            k.Metin("id"), k.Metin("ad"), k.Metin("eposta"), app.Sema.RolAdlari.GetValueOrDefault(k.Metin("rol"), k.Metin("rol")),
         });
         var tablo = Ui.Tablo(new TabloSutunu[] { "No", "Ad", "E-posta", "Rol" }, satirlar, "Kullanıcı yok.");
         return Ui.Kart(tablo, "Kullanıcılar", Ui.Buton("Yeni kullanıcı", "ikincil", "ekle", () => YeniKullanici(app, b)));

@@ -635,7 +635,6 @@ internal static class PdfCizici
                 sayfalar[^1].Add(new Yer(b, y));
                 y += b.H;
             }
-            if (sayfalar.Count > 1 && sayfalar[^1].Count == 0) sayfalar.RemoveAt(sayfalar.Count - 1);
 
             var doc = new PdfDocument();
             doc.Info.Title = belge.Baslik;

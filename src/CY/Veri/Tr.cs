@@ -190,7 +190,7 @@ namespace CY.Veri
                 // "4.500.000,75": dots group thousands, the comma is the decimal mark.
                 var i = s.IndexOf(',');
                 tam = s[..i]; kesir = s[(i + 1)..];
-                if (!BinlikGecerli(tam, '.')) return null;
+                if (!BinlikGecerli(tam)) return null;
                 tam = tam.Replace(".", "");
             }
             else if (nokta + virgul == 0) { tam = s; kesir = ""; }
@@ -200,7 +200,7 @@ namespace CY.Veri
                 if (nokta > 1)
                 {
                     // Several dots: thousands separators ("4.500.000").
-                    if (!BinlikGecerli(s, '.')) return null;
+                    if (!BinlikGecerli(s)) return null;
                     tam = s.Replace(".", ""); kesir = "";
                 }
                 else
@@ -218,9 +218,10 @@ namespace CY.Veri
             return eksi ? -d : d;
         }
 
-        static bool BinlikGecerli(string s, char ayrac)
+        /// <summary>Noktalar binlik ayırıcı mı ("4.500.000").</summary>
+        static bool BinlikGecerli(string s)
         {
-            var parcalar = s.Split(ayrac);
+            var parcalar = s.Split('.');
             if (parcalar[0].Length is 0 or > 3) return false;
             for (int i = 1; i < parcalar.Length; i++) if (parcalar[i].Length != 3) return false;
             return true;
