@@ -312,28 +312,25 @@ public static partial class Pp
     public static int EslestirPortfoy(Uygulama app, long portfoyId, string neden)
     {
         var portfoy = app.Db.Satir("SELECT * FROM `portfoy` WHERE `id` = ?", portfoyId);
-        if (portfoy is null || portfoy.Metin("durum") is not ("aktif" or "opsiyonlu")) return 0;
+        if (portfoy is null) return 0;
         var adet = 0;
-        Sistemde(() =>
+        foreach (var (talep, _) in PortfoyIcinTalepler(app, portfoy))
         {
-            foreach (var (talep, _) in PortfoyIcinTalepler(app, portfoy))
+            var es = EslesmeBul(app, talep.Id, portfoyId);
+            if (es is null)
             {
-                var es = EslesmeBul(app, talep.Id, portfoyId);
-                if (es is null)
+                app.Kaydet("eslesme", new Kayit
                 {
-                    app.Kaydet("eslesme", new Kayit
-                    {
-                        ["talep_id"] = talep.Id, ["portfoy_id"] = portfoyId, ["durum"] = "yeni", ["neden"] = neden,
-                    }, null, null, KaydetSecenek.DenetimsizSecenek);
-                    adet++;
-                }
-                else if (neden == "fiyat_dususu" && es.Metin("durum") is "gonderildi" or "ilgilenmedi" or "yeni")
-                {
-                    app.Kaydet("eslesme", new Kayit { ["durum"] = "yeni", ["neden"] = neden }, es.Id, null, KaydetSecenek.DenetimsizSecenek);
-                    adet++;
-                }
+                    ["talep_id"] = talep.Id, ["portfoy_id"] = portfoyId, ["durum"] = "yeni", ["neden"] = neden,
+                }, null, null, KaydetSecenek.DenetimsizSecenek);
+                adet++;
             }
-        });
+            else if (neden == "fiyat_dususu" && es.Metin("durum") is "gonderildi" or "ilgilenmedi" or "yeni")
+            {
+                app.Kaydet("eslesme", new Kayit { ["durum"] = "yeni", ["neden"] = neden }, es.Id, null, KaydetSecenek.DenetimsizSecenek);
+                adet++;
+            }
+        }
         return adet;
     }
 
@@ -345,20 +342,17 @@ public static partial class Pp
     public static int EslestirTalep(Uygulama app, long talepId)
     {
         var talep = app.Db.Satir("SELECT * FROM `talep` WHERE `id` = ?", talepId);
-        if (talep is null || talep.Metin("durum") != "aktif") return 0;
+        if (talep is null) return 0;
         var adet = 0;
-        Sistemde(() =>
+        foreach (var (portfoy, _) in TalepIcinPortfoyler(app, talep))
         {
-            foreach (var (portfoy, _) in TalepIcinPortfoyler(app, talep))
+            if (EslesmeBul(app, talepId, portfoy.Id) is not null) continue;
+            app.Kaydet("eslesme", new Kayit
             {
-                if (EslesmeBul(app, talepId, portfoy.Id) is not null) continue;
-                app.Kaydet("eslesme", new Kayit
-                {
-                    ["talep_id"] = talepId, ["portfoy_id"] = portfoy.Id, ["durum"] = "yeni", ["neden"] = "yeni_talep",
-                }, null, null, KaydetSecenek.DenetimsizSecenek);
-                adet++;
-            }
-        });
+                ["talep_id"] = talepId, ["portfoy_id"] = portfoy.Id, ["durum"] = "yeni", ["neden"] = "yeni_talep",
+            }, null, null, KaydetSecenek.DenetimsizSecenek);
+            adet++;
+        }
         return adet;
     }
 
@@ -373,38 +367,35 @@ public static partial class Pp
     {
         var talep = app.Db.Satir("SELECT * FROM `talep` WHERE `id` = ?", talepId) ?? throw new Hata("Talep bulunamadı.");
         var numaralar = new List<string>();
-        Sistemde(() =>
+        foreach (var pid in portfoyIdleri.Where(x => x > 0).Distinct().ToList())
         {
-            foreach (var pid in portfoyIdleri.Where(x => x > 0).Distinct().ToList())
+            var portfoy = app.Db.Satir("SELECT `id`, `portfoy_no` FROM `portfoy` WHERE `id` = ?", pid);
+            if (portfoy is null) continue;
+            var es = EslesmeBul(app, talepId, pid);
+            // A match already sent keeps its first send time and channel (commission evidence).
+            var ilk = Dolu(es?["gonderim_tarihi"]);
+            var kayit = new Kayit
             {
-                var portfoy = app.Db.Satir("SELECT `id`, `portfoy_no` FROM `portfoy` WHERE `id` = ?", pid);
-                if (portfoy is null) continue;
-                var es = EslesmeBul(app, talepId, pid);
-                // A match already sent keeps its first send time and channel (commission evidence).
-                var ilk = Dolu(es?["gonderim_tarihi"]);
-                var kayit = new Kayit
-                {
-                    ["durum"] = es?.Metin("durum") == "teklif_verildi" ? "teklif_verildi" : "gonderildi",
-                    ["gonderim_kanali"] = ilk ? es!["gonderim_kanali"] : kanal,
-                    ["gonderim_tarihi"] = ilk ? es!["gonderim_tarihi"] : Tr.Simdi(),
-                };
-                // A pair the user sent without a notification is a hand-made match.
-                if (es is null)
-                {
-                    kayit["talep_id"] = talepId;
-                    kayit["portfoy_id"] = pid;
-                    kayit["neden"] = "manuel";
-                }
-                app.Kaydet("eslesme", kayit, es?.Id, null, KaydetSecenek.DenetimsizSecenek);
-                numaralar.Add(Dolu(portfoy["portfoy_no"]) ? portfoy.Metin("portfoy_no") : "#" + pid.ToString(Kultur));
+                ["durum"] = es?.Metin("durum") == "teklif_verildi" ? "teklif_verildi" : "gonderildi",
+                ["gonderim_kanali"] = ilk ? es!["gonderim_kanali"] : kanal,
+                ["gonderim_tarihi"] = ilk ? es!["gonderim_tarihi"] : Tr.Simdi(),
+            };
+            // A pair the user sent without a notification is a hand-made match.
+            if (es is null)
+            {
+                kayit["talep_id"] = talepId;
+                kayit["portfoy_id"] = pid;
+                kayit["neden"] = "manuel";
             }
-        });
+            app.Kaydet("eslesme", kayit, es?.Id, null, KaydetSecenek.DenetimsizSecenek);
+            numaralar.Add(Dolu(portfoy["portfoy_no"]) ? portfoy.Metin("portfoy_no") : "#" + pid.ToString(Kultur));
+        }
         if (numaralar.Count == 0) return 0;
 
         var kanalAdi = app.Goster("eslesme", "gonderim_kanali", kanal);
         var simdi = Tr.Simdi();
         var musteriId = talep.TamVeyaNull("musteri_id");
-        Sistemde(() => app.Kaydet("aktivite", new Kayit
+        app.Kaydet("aktivite", new Kayit
         {
             ["baslik"] = Tr.Kisalt("Portföy gönderimi (" + kanalAdi + "): " + string.Join(", ", numaralar), 150),
             ["tur"] = kanal switch { "whatsapp" => "whatsapp", "telefon" => "arama", _ => "diger" },
@@ -414,9 +405,7 @@ public static partial class Pp
             ["talep_id"] = talepId,
             ["danisman_id"] = BenimDanisman(app) ?? talep.TamVeyaNull("sorumlu_danisman_id"),
             ["sonuc_notu"] = numaralar.Count + " portföy gönderildi (" + kanalAdi + ", talep " + talep.Metin("talep_no") + "): " + string.Join(", ", numaralar) + ".",
-        }, null, null, KaydetSecenek.SessizSecenek));
-        TemasGuncelle(app, musteriId, talepId, simdi);
-        OnbellekSifirla();
+        }, null, null, KaydetSecenek.SessizSecenek);
         return numaralar.Count;
     }
 
@@ -431,6 +420,5 @@ public static partial class Pp
         app.Db.Sorgu("UPDATE `teklif` SET `durum` = 'red' WHERE `portfoy_id` = ? AND `durum` IN ('verildi', 'mal_sahibine_iletildi', 'karsi_teklif')", pid);
         app.Db.Sorgu("UPDATE `yetki_sozlesmesi` SET `durum` = 'sonuclandi' WHERE `portfoy_id` = ? AND `durum` = 'imzali'", pid);
         PortfoyYetkiYenile(app, pid);
-        OnbellekSifirla();
     }
 }

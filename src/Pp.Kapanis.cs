@@ -196,7 +196,7 @@ public static partial class Pp
     {
         var olaylar = new List<DelilOlayi>();
         var sozlesmeler = app.Db.Satirlar(
-            "SELECT * FROM `yetki_sozlesmesi` WHERE `portfoy_id` = ? AND COALESCE(`durum`, '') <> 'taslak' ORDER BY `baslangic`, `id`", portfoyId).ToList();
+            "SELECT * FROM `yetki_sozlesmesi` WHERE `portfoy_id` = ? AND COALESCE(`durum`, '') <> 'taslak' ORDER BY `baslangic`, `id`", portfoyId);
         foreach (var y in sozlesmeler)
         {
             var tip = y.Metin("yetki_tipi") == "tek_yetkili" ? "Tek yetkili" : "Genel";
@@ -313,9 +313,7 @@ public static partial class Pp
     public static string? TavanHatasi(Uygulama app, Kayit islem)
     {
         var tavan = Tavan(app, islem);
-        var toplam = islem["toplam_hizmet_bedeli"] is not null
-            ? islem.Ondalik("toplam_hizmet_bedeli")
-            : Yuvarla(islem.Ondalik("islem_bedeli") * (islem.Ondalik("alici_hizmet_orani") + islem.Ondalik("satici_hizmet_orani")) / 100m);
+        var toplam = islem.Ondalik("toplam_hizmet_bedeli");
         if (toplam <= tavan + 0.01m) return null;
         var kural = islem.Metin("islem_turu") == "kiralama"
             ? Tr.SayiKisa(app.SektorAyarOndalik("kira_tavani_ay", 1m)) + " aylık kira"
@@ -356,17 +354,14 @@ public static partial class Pp
     public static void IslemSonrasi(Uygulama app, Kayit islem, Kayit? eski)
     {
         var id = islem.Id;
-        var kayit = app.Db.Satir("SELECT * FROM `islem` WHERE `id` = ?", id) ?? islem;
-        var net = kayit["ofis_net_hizmet"] is not null
-            ? kayit.Ondalik("ofis_net_hizmet")
-            : kayit.Ondalik("toplam_hizmet_bedeli") - kayit.Ondalik("ortak_ofis_tutari");
+        var net = islem.Ondalik("ofis_net_hizmet");
         foreach (var pay in app.Db.Satirlar("SELECT `id`, `oran_yuzde` FROM `komisyon_paylasim` WHERE `islem_id` = ?", id))
             app.Db.Sorgu("UPDATE `komisyon_paylasim` SET `tutar` = ? WHERE `id` = ?", Yuvarla(net * pay.Ondalik("oran_yuzde") / 100m), pay.Id);
         IslemTahsilatYenile(app, id);
 
-        var durum = kayit.Metin("durum");
+        var durum = islem.Metin("durum");
         var eskiDurum = eski?.Metin("durum");
-        var pid = kayit.Tam("portfoy_id");
+        var pid = islem.Tam("portfoy_id");
         var portfoyDurumu = pid > 0 ? app.Db.DegerMetin("SELECT `durum` FROM `portfoy` WHERE `id` = ?", pid) : null;
         void PortfoyDurumu(string yeni) =>
             Sistemde(() => app.Kaydet("portfoy", new Kayit { ["durum"] = yeni }, pid, null, KaydetSecenek.SessizSecenek));
@@ -377,12 +372,12 @@ public static partial class Pp
         }
         else if (durum == "tamamlandi" && eskiDurum != "tamamlandi")
         {
-            var kiralama = kayit.Metin("islem_turu") == "kiralama";
+            var kiralama = islem.Metin("islem_turu") == "kiralama";
             if (portfoyDurumu is not (null or "satildi" or "kiralandi"))
                 PortfoyDurumu(kiralama ? "kiralandi" : "satildi");
-            if (Dolu(kayit["alici_id"]))
+            if (Dolu(islem["alici_id"]))
                 foreach (var tid in app.Db.KolonTam("SELECT `id` FROM `talep` WHERE `musteri_id` = ? AND `durum` = 'aktif' AND `aranan_islem` = ?",
-                             kayit.Tam("alici_id"), kiralama ? "kiralik" : "satilik"))
+                             islem.Tam("alici_id"), kiralama ? "kiralik" : "satilik"))
                     Sistemde(() => app.Kaydet("talep", new Kayit { ["durum"] = "sonuclandi" }, tid, null, KaydetSecenek.SessizSecenek));
             var vade = Tr.TarihEkle(Tr.Bugun(), (int)app.SektorAyarTam("prim_vadesi", 15L));
             app.Db.Sorgu("UPDATE `komisyon_paylasim` SET `odeme_vadesi` = ? WHERE `islem_id` = ?", vade, id);
@@ -392,7 +387,6 @@ public static partial class Pp
             var baskaCanli = app.Db.DegerTam("SELECT COUNT(*) FROM `islem` WHERE `portfoy_id` = ? AND `id` <> ? AND COALESCE(`durum`, '') <> 'iptal'", pid, id) > 0;
             if (!baskaCanli && portfoyDurumu is "opsiyonlu" or "satildi" or "kiralandi") PortfoyDurumu("aktif");
         }
-        OnbellekSifirla();
     }
 
     /// <summary>Tahsil edilen hizmet bedeli (hizmet_bedeli tahsilatları) ve kalan alacak (bedel + KDV − tahsil edilen), SQL ile yazılır.</summary>

@@ -69,7 +69,7 @@ public static partial class Pp
             if (secili is not null && !secili.Contains(id)) continue;
             if (app.Db.DegerTam("SELECT COUNT(*) FROM `kira_tahakkuk` WHERE `kira_sozlesmesi_id` = ? AND `donem` = ?", id, donem) > 0) continue;
             // TahakkukOnce fills due date, tenant, amounts, management fee and status.
-            Sistemde(() => app.Kaydet("kira_tahakkuk", new Kayit { ["kira_sozlesmesi_id"] = id, ["donem"] = donem }, null, null, KaydetSecenek.SessizSecenek));
+            app.Kaydet("kira_tahakkuk", new Kayit { ["kira_sozlesmesi_id"] = id, ["donem"] = donem }, null, null, KaydetSecenek.SessizSecenek);
             adet++;
         }
         return adet;
@@ -79,15 +79,11 @@ public static partial class Pp
     public static string TahakkukDurumu(Kayit tahakkuk)
     {
         var odenen = tahakkuk.Ondalik("odenen");
-        if (TahakkukToplami(tahakkuk) - odenen <= 0.009m) return "odendi";
+        if (tahakkuk.Ondalik("toplam") - odenen <= 0.009m) return "odendi";
         var vade = Gun(tahakkuk["vade_tarihi"]);
         if (vade.Length > 0 && string.CompareOrdinal(vade, Tr.Bugun()) < 0) return "gecikti";
         return odenen > 0.009m ? "kismi" : "bekliyor";
     }
-
-    private static decimal TahakkukToplami(Kayit tahakkuk) => tahakkuk["toplam"] is not null
-        ? tahakkuk.Ondalik("toplam")
-        : tahakkuk.Ondalik("kira_tutari") + tahakkuk.Ondalik("aidat_tutari");
 
     /// <summary>Tahakkuku kira ve aidat tahsilatlarından yeniden hesaplar: odenen, kalan ve durum (SQL ile yazılır).</summary>
     public static void TahakkukYenile(Uygulama app, long tahakkukId)
@@ -98,7 +94,7 @@ public static partial class Pp
             "SELECT COALESCE(SUM(`tutar`), 0) FROM `tahsilat` WHERE `kira_tahakkuk_id` = ? AND `tur` IN ('kira', 'aidat')", tahakkukId));
         tk["odenen"] = odenen;
         app.Db.Sorgu("UPDATE `kira_tahakkuk` SET `odenen` = ?, `kalan` = ?, `durum` = ? WHERE `id` = ?",
-            odenen, Yuvarla(TahakkukToplami(tk) - odenen), TahakkukDurumu(tk), tahakkukId);
+            odenen, Yuvarla(tk.Ondalik("toplam") - odenen), TahakkukDurumu(tk), tahakkukId);
     }
 
     /* ==================== kira artışı (TBK 344) ==================== */

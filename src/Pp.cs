@@ -171,7 +171,7 @@ public static partial class Pp
             var anahtar = rakam[^10..];
             return app.Db.Satirlar(
                 "SELECT * FROM `musteri` WHERE `telefon_anahtar` = ? OR `telefon2_anahtar` = ? ORDER BY `id` LIMIT ?",
-                anahtar, anahtar, (long)limit).ToList();
+                anahtar, anahtar, (long)limit);
         }
         // A key starts with the area code, so a typed leading 0 is dropped.
         var parca = rakam.TrimStart('0');
@@ -179,7 +179,7 @@ public static partial class Pp
         var desen = "%" + parca + "%";
         return app.Db.Satirlar(
             "SELECT * FROM `musteri` WHERE `telefon_anahtar` LIKE ? OR `telefon2_anahtar` LIKE ? ORDER BY `ad_soyad` LIMIT ?",
-            desen, desen, (long)limit).ToList();
+            desen, desen, (long)limit);
     }
 
     /// <summary>URL kodlanmış mesajlı wa.me bağlantısı; numara yoksa metin serbestçe paylaşılır.</summary>
@@ -398,13 +398,10 @@ public static partial class Pp
         foreach (var tk in app.Db.Satirlar(
             "SELECT * FROM `kira_tahakkuk` WHERE COALESCE(`durum`, '') NOT IN ('odendi', 'gecikti') AND `vade_tarihi` <> '' AND `vade_tarihi` < ?", bugun))
         {
-            var durum = TahakkukDurumu(tk);
-            if (durum != tk.Metin("durum"))
-                app.Db.Sorgu("UPDATE `kira_tahakkuk` SET `durum` = ? WHERE `id` = ?", durum, tk.Id);
+            app.Db.Sorgu("UPDATE `kira_tahakkuk` SET `durum` = ? WHERE `id` = ?", TahakkukDurumu(tk), tk.Id);
         }
 
         app.AyarYaz(BakimAyari, bugun);
-        OnbellekSifirla();
     }
 
     /* ==================== iç yardımcılar ==================== */

@@ -13,8 +13,7 @@ public static class Ajanda
     public static object Olustur(Uygulama app, SayfaBaglami b)
     {
         var bugun = Saat.Bugun;
-        var hafta = Alan.TarihCoz(b.Al("hafta"));
-        var t = hafta is null ? bugun : DateTime.ParseExact(hafta, "yyyy-MM-dd", Inv);
+        var t = Tr.TarihAl(b.Al("hafta"))?.Date ?? bugun;
         var pazartesi = t.AddDays(-(((int)t.DayOfWeek + 6) % 7));
         var pazar = pazartesi.AddDays(6);
 
@@ -47,19 +46,19 @@ public static class Ajanda
 
     private static UIElement GunSutunu(DateTime gun, bool bugunMu, IEnumerable<Kayit> kayitlar)
     {
-        var liste = Ui.Dikey(8, Kabuk.Yazi(gun.ToString("dddd d MMMM", CultureInfo.GetCultureInfo("tr-TR")), 12.5, true, bugunMu ? Kabuk.Vurgu() : Kabuk.Soluk));
+        var liste = Ui.Dikey(8, Kabuk.Yazi(gun.ToString("dddd d MMMM", Tr.Kultur), 12.5, true, bugunMu ? Tema.Vurgu : Tema.Soluk));
         foreach (var k in kayitlar)
         {
             var id = k.Id;
             var bas = k.Metin("baslangic");
             liste.Children.Add(Ui.Dikey(0,
-                Kabuk.Yazi(bas.Length >= 16 ? bas[11..16] : "", 11.5, true, Kabuk.Soluk, false),
+                Kabuk.Yazi(bas.Length >= 16 ? bas[11..16] : "", 11.5, true, Tema.Soluk, false),
                 Ui.Baglanti(k.Metin("baslik"), () => Gezgin.Ac("aktivite", id))));
         }
         return new Border
         {
-            Background = Kabuk.Yuzey,
-            BorderBrush = bugunMu ? Kabuk.Vurgu() : Kabuk.Cizgi,
+            Background = Tema.Yuzey,
+            BorderBrush = bugunMu ? Tema.Vurgu : Tema.Cizgi,
             BorderThickness = new Thickness(bugunMu ? 2 : 1),
             CornerRadius = new CornerRadius(8),
             Padding = new Thickness(10),

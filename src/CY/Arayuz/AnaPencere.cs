@@ -30,18 +30,18 @@ internal sealed class AnaPencere : Window
         MinWidth = 980;
         MinHeight = 600;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        Background = Kabuk.Zemin;
+        Background = Tema.Sayfa;
         FontFamily = new FontFamily("Segoe UI");
 
         // --- Left: brand and navigation ---
-        var markaSatiri = Ui.Yatay(10, Kabuk.Ikon(marka.Ikon, 20, Kabuk.Vurgu()), Kabuk.Yazi(marka.Ad, 16, true, null, false));
+        var markaSatiri = Ui.Yatay(10, Ikonlar.Olustur(marka.Ikon, 20, Tema.Vurgu), Kabuk.Yazi(marka.Ad, 16, true, null, false));
         markaSatiri.Margin = new Thickness(8, 14, 0, 6);
         var nav = new StackPanel { Margin = new Thickness(10, 4, 10, 12), Children = { markaSatiri } };
         NavDoldur(app, nav);
         var sol = new Border
         {
-            Background = Kabuk.Yuzey,
-            BorderBrush = Kabuk.Cizgi,
+            Background = Tema.Yuzey,
+            BorderBrush = Tema.Cizgi,
             BorderThickness = new Thickness(0, 0, 1, 0),
             Child = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = nav },
         };
@@ -49,7 +49,7 @@ internal sealed class AnaPencere : Window
         // --- Right: back button over the content, toasts on top ---
         _geri.Margin = new Thickness(14, 8, 0, 8);
         _geri.HorizontalAlignment = HorizontalAlignment.Left;
-        var ustCubuk = new Border { Background = Kabuk.Yuzey, BorderBrush = Kabuk.Cizgi, BorderThickness = new Thickness(0, 0, 0, 1), Child = _geri };
+        var ustCubuk = new Border { Background = Tema.Yuzey, BorderBrush = Tema.Cizgi, BorderThickness = new Thickness(0, 0, 0, 1), Child = _geri };
         DockPanel.SetDock(ustCubuk, Dock.Top);
         var bildirimAlani = new StackPanel
         {
@@ -120,14 +120,14 @@ internal sealed class AnaPencere : Window
 
     private static TextBlock GrupBasligi(string metin)
     {
-        var t = Kabuk.Yazi(metin.ToUpper(System.Globalization.CultureInfo.GetCultureInfo("tr-TR")), 11, true, Kabuk.Soluk, false);
+        var t = Kabuk.Yazi(Tr.TrBuyuk(metin), 11, true, Tema.Soluk, false);
         t.Margin = new Thickness(12, 16, 0, 4);
         return t;
     }
 
     private Border NavOgesi(string anahtar, string metin, string? ikon, Action tiklandi)
     {
-        var ikonYazi = Kabuk.Ikon(ikon, 15, Kabuk.Soluk);
+        var ikonYazi = Ikonlar.Olustur(ikon, 15, Tema.Soluk);
         ikonYazi.Width = 22;
         var b = new Border
         {
@@ -136,7 +136,7 @@ internal sealed class AnaPencere : Window
             CornerRadius = new CornerRadius(6),
             Background = Brushes.Transparent,
             Cursor = Cursors.Hand,
-            Child = Ui.Yatay(8, ikonYazi, Kabuk.Yazi(metin, 13, false, Kabuk.Koyu, false)),
+            Child = Ui.Yatay(8, ikonYazi, Kabuk.Yazi(metin, 13, false, Tema.Yazi, false)),
         };
         b.MouseLeftButtonUp += (_, e) =>
         {

@@ -70,7 +70,7 @@ public static class Ayarlar
         var sifre = Kabuk.Sifre();
         var rol = Ui.Secim("Rol", app.Sema.RolAdlari, "danisman");
         if (!Kabuk.Diyalog("Yeni kullanıcı", Ui.Dikey(10, ad, eposta, Kabuk.Etiketli("Geçici şifre", sifre), rol), "Oluştur",
-            () => KayitIslemleri.Dene(app, () => app.KullaniciOlustur(ad.Deger, eposta.Deger, sifre.Password, rol.SeciliDeger ?? "")))) return;
+            () => { app.KullaniciOlustur(ad.Deger, eposta.Deger, sifre.Password, rol.SeciliDeger ?? ""); return true; })) return;
         Bildirim.Basari("Kullanıcı oluşturuldu", ad.Deger.Trim());
         b.Yenile();
     }

@@ -35,7 +35,7 @@ public static class Bildirim
         metin.Children.Add(Kabuk.Yazi(baslik ?? mesaj, 13, true));
         if (baslik is not null)
         {
-            var m = Kabuk.Yazi(mesaj, 12.5, false, Kabuk.Soluk);
+            var m = Kabuk.Yazi(mesaj, 12.5, false, Tema.Soluk);
             m.Margin = new Thickness(0, 2, 0, 0);
             metin.Children.Add(m);
         }

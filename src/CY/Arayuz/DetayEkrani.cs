@@ -88,7 +88,7 @@ public static class DetayEkrani
             var satirlar = app.Kalemler(varlik, id)
                 .Select(kalem => cv.ListeSutunlari.Select(s => (object?)Deger(app, cv, s, kalem[s], onbellek)).ToArray())
                 .ToList();
-            yigin.Children.Add(Ui.Kart(Ui.Tablo(EkranOrtak.Sutunlar(cv, cv.ListeSutunlari), satirlar, "Kalem yok."),
+            yigin.Children.Add(Ui.Kart(Ui.Tablo(EkranOrtak.Sutunlar(cv), satirlar, "Kalem yok."),
                 cv.CogulEtiket + " (" + satirlar.Count + ")"));
         }
         return yigin;

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text;
 using CY.Veri;
 using MiniExcelLibs;
@@ -8,8 +7,6 @@ namespace CY.Arayuz;
 /// <summary>Table export (.xlsx / .csv). The PDF part is in DisaAktar.Pdf.cs.</summary>
 public static partial class DisaAktar
 {
-    private static readonly CultureInfo TrKultur = CultureInfo.GetCultureInfo("tr-TR");
-
     /// <summary>
     /// Asks for a file (.xlsx or .csv) and writes the table there. Returns the written path, or null
     /// when the user cancelled or writing failed (the error is shown).
@@ -55,8 +52,8 @@ public static partial class DisaAktar
             s.Append(string.Join(";", satir.Select(h => CsvHucre(h switch
             {
                 null => "",
-                decimal d => d.ToString("0.##########", TrKultur),
-                IFormattable f => f.ToString(null, TrKultur),
+                decimal d => d.ToString("0.##########", Tr.Kultur),
+                IFormattable f => f.ToString(null, Tr.Kultur),
                 _ => h.ToString() ?? "",
             })))).Append("\r\n");
         }

@@ -42,7 +42,6 @@ internal static class EkranGoruntusu
         // The demo database lives in a temporary folder of its own.
         var gecici = app.VeriKlasoru;
         app.Dispose();
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         try { Directory.Delete(gecici, true); }
         catch (IOException) { /* a temp folder left behind is harmless */ }
         Console.WriteLine(yazilan + " written, " + hata + " failed");
@@ -55,7 +54,7 @@ internal static class EkranGoruntusu
     {
         var kok = new Border
         {
-            Background = Kabuk.Zemin,
+            Background = Tema.Sayfa,
             Width = Genislik,
             Child = gorunum,
         };

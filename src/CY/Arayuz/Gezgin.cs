@@ -1,8 +1,6 @@
-using System.Diagnostics;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Threading;
 using CY.Veri;
 
 namespace CY.Arayuz;
@@ -18,9 +16,6 @@ public static class Gezgin
 
     private static readonly List<Hedef> Gecmis = new();
     private static Hedef? _simdiki;
-    private static bool _yenilemeBekliyor;
-
-    static Gezgin() => KayitIslemleri.Degisti += DegisiklikGeldi;
 
     internal static bool GeriVar => Gecmis.Count > 0;
 
@@ -67,9 +62,9 @@ public static class Gezgin
             var belge = BelgeServisi.Olustur(app, varlik, id, kod)
                 ?? throw new Hata("Bu kayıt için “" + BelgeServisi.BelgeEtiketi(app, varlik, kod) + "” hazırlanamıyor.");
             var yol = Path.Combine(Path.GetTempPath(), Kabuk.DosyaAdi(belge.Baslik + "-" + id)
-                + "-" + DateTime.Now.ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture) + ".pdf");
+                + "-" + Saat.Simdi.ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture) + ".pdf");
             belge.PdfKaydet(yol);
-            Process.Start(new ProcessStartInfo(yol) { UseShellExecute = true });
+            Ileti.Baglanti(yol);
         });
     }
 
@@ -125,19 +120,6 @@ public static class Gezgin
         Pencere.Yerlestir(gorunum, h.NavAnahtari, yerinde);
     }
 
-    /// <summary>On KayitIslemleri.Degisti the dashboard redraws (lists/details refresh themselves).</summary>
-    private static void DegisiklikGeldi(string varlik)
-    {
-        var h = _simdiki;
-        if (h?.Tur != "pano" || Pencere is null || _yenilemeBekliyor) return;
-        _yenilemeBekliyor = true;
-        Pencere.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
-        {
-            _yenilemeBekliyor = false;
-            if (ReferenceEquals(_simdiki, h)) Goruntule(h, true);
-        }));
-    }
-
     /// <summary>Builds the screen of a target (header + body) without showing it.</summary>
     internal static FrameworkElement Hazirla(Hedef h, Action yeniden)
     {
@@ -151,7 +133,7 @@ public static class Gezgin
         return h.Tur switch
         {
             "pano" => Cerceve(CY.Arayuz.Pano.Olustur(app), "Pano"),
-            "liste" => Cerceve(ListeEkrani.Olustur(app, h.Ad, new Dictionary<string, string>(h.Parametreler)), app.Varlik(h.Ad).CogulEtiket),
+            "liste" => Cerceve(ListeEkrani.Olustur(app, h.Ad, h.Parametreler), app.Varlik(h.Ad).CogulEtiket),
             "detay" => Cerceve(DetayEkrani.Olustur(app, h.Ad, h.Id), null),
             "sayfa" when h.Ad == "__ajanda" => Cerceve(Ajanda.Olustur(app, b), null),
             "sayfa" when h.Ad == "__ayarlar" => Cerceve(Ayarlar.Olustur(app, b), null),
@@ -189,7 +171,7 @@ public static class Gezgin
         ust.Children.Add(sag);
         var sol = Ui.Dikey(3,
             string.IsNullOrWhiteSpace(baslik) ? null : Kabuk.Yazi(baslik, 22, true),
-            string.IsNullOrWhiteSpace(si.AltBaslik) ? null : Kabuk.Yazi(si.AltBaslik, 13, false, Kabuk.Soluk));
+            string.IsNullOrWhiteSpace(si.AltBaslik) ? null : Kabuk.Yazi(si.AltBaslik, 13, false, Tema.Soluk));
         sol.VerticalAlignment = VerticalAlignment.Center;
         ust.Children.Add(sol);
         DockPanel.SetDock(ust, Dock.Top);

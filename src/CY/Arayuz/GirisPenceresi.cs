@@ -20,7 +20,7 @@ internal sealed class GirisPenceresi : Window
             Kabuk.Etiketli("E-posta", _eposta),
             Kabuk.Etiketli("Şifre", _sifre),
             Dugme("Giriş yap", true, GirisYap),
-            ipucu is null ? null : Kabuk.Yazi(ipucu, 12, false, Kabuk.Soluk)));
+            ipucu is null ? null : Kabuk.Yazi(ipucu, 12, false, Tema.Soluk)));
         Loaded += (_, _) => _eposta.Focus();
     }
 
@@ -53,18 +53,18 @@ internal sealed class GirisPenceresi : Window
         w.Height = 640;
         w.ResizeMode = ResizeMode.CanMinimize;
         w.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        w.Background = Kabuk.Yuzey;
+        w.Background = Tema.Yuzey;
         w.FontFamily = new FontFamily("Segoe UI");
 
         var beyaz = Brushes.White;
         var sol = Ui.Dikey(14,
-            Ui.Yatay(12, Kabuk.Ikon(marka.Ikon, 26, beyaz), Kabuk.Yazi(marka.Ad, 28, true, beyaz, false)),
+            Ui.Yatay(12, Ikonlar.Olustur(marka.Ikon, 26, beyaz), Kabuk.Yazi(marka.Ad, 28, true, beyaz, false)),
             Kabuk.Yazi(marka.Slogan, 15, true, beyaz),
             Kabuk.Yazi(sektor.GirisBasligi, 13, false, beyaz));
         foreach (var madde in marka.GirisMaddeleri)
         {
             var parca = madde.Split('|', 2);
-            var ikon = Kabuk.Ikon(parca[0], 16, beyaz);
+            var ikon = Ikonlar.Olustur(parca[0], 16, beyaz);
             ikon.Width = 26;
             ikon.VerticalAlignment = VerticalAlignment.Top;
             DockPanel.SetDock(ikon, Dock.Left);
@@ -74,7 +74,7 @@ internal sealed class GirisPenceresi : Window
         sol.VerticalAlignment = VerticalAlignment.Center;
 
         var kok = new Grid { ColumnDefinitions = { new ColumnDefinition(), new ColumnDefinition() } };
-        kok.Children.Add(new Border { Background = Kabuk.Vurgu(), Child = sol });
+        kok.Children.Add(new Border { Background = Tema.Vurgu, Child = sol });
         var sag = new ScrollViewer
         {
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,

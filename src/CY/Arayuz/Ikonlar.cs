@@ -8,7 +8,7 @@ namespace CY.Arayuz;
 public static class Ikonlar
 {
     /// <summary>Glifleri çizen yazı tipi; Windows 11'de Fluent, 10'da MDL2 (kod noktaları aynı).</summary>
-    public static readonly FontFamily Yazi = new("Segoe Fluent Icons, Segoe MDL2 Assets, Segoe UI Symbol");
+    private static readonly FontFamily Yazi = new("Segoe Fluent Icons, Segoe MDL2 Assets, Segoe UI Symbol");
 
     // Yalnız çağıranların (sayfalar, kabuk, şema, marka) verdiği adlar.
     private static readonly Dictionary<string, char> Glifler = new()
@@ -37,7 +37,7 @@ public static class Ikonlar
     };
 
     /// <summary>Adın glifi; null ya da boş ad için "", bilinmeyen ad için genel sayfa glifi.</summary>
-    public static string Glif(string? ad) =>
+    private static string Glif(string? ad) =>
         string.IsNullOrEmpty(ad) ? "" : Glifler.TryGetValue(ad, out var g) ? g.ToString() : "\uE7C3";
 
     /// <summary>İkonu çizen bir TextBlock (renk verilmezse üstten devralır).</summary>

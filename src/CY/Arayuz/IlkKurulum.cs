@@ -26,7 +26,7 @@ internal sealed class IlkKurulum : Window
         _firma = Ui.Metin(sektor.FirmaEtiketi + " adı", null, sektor.FirmaOrnegi, true);
         GirisPenceresi.Kur(this, sektor, "İlk kurulum", Ui.Dikey(12,
             Kabuk.Yazi("Hoş geldiniz", 22, true),
-            Kabuk.Yazi(sektor.FirmaEtiketi + " bilgilerini ve yönetici hesabınızı oluşturun.", 12.5, false, Kabuk.Soluk),
+            Kabuk.Yazi(sektor.FirmaEtiketi + " bilgilerini ve yönetici hesabınızı oluşturun.", 12.5, false, Tema.Soluk),
             _firma, _ad, _eposta,
             Kabuk.Etiketli("Şifre", _sifre),
             Kabuk.Etiketli("Şifre (tekrar)", _tekrar),
@@ -36,7 +36,7 @@ internal sealed class IlkKurulum : Window
                 Demo = true;
                 DialogResult = true;
             }),
-            Kabuk.Yazi("Demo, örnek " + sektor.DemoFirmaAdi + " verileriyle ayrı bir dosyada açılır; ofisinizin veritabanı boş kalır.", 11.5, false, Kabuk.Soluk)));
+            Kabuk.Yazi("Demo, örnek " + sektor.DemoFirmaAdi + " verileriyle ayrı bir dosyada açılır; ofisinizin veritabanı boş kalır.", 11.5, false, Tema.Soluk)));
         Loaded += (_, _) => _firma.Kutu.Focus();
     }
 

@@ -121,6 +121,7 @@ public abstract class EtiketliGirdi : UserControl
     private readonly StackPanel _yigin = new();
     private string? _etiketMetni, _hataMetni;
     private bool _zorunlu;
+    private Control? _cerceveli;
 
     protected EtiketliGirdi()
     {
@@ -130,16 +131,14 @@ public abstract class EtiketliGirdi : UserControl
         Guncelle();
     }
 
-    /// <summary>Girdinin kendisini etiketle hata satırı arasına koyar.</summary>
-    protected void Govde(UIElement govde) => _yigin.Children.Insert(1, govde);
+    /// <summary>Girdinin kendisini etiketle hata satırı arasına koyar; cerceveli verilirse hatada çerçevesi kırmızı olur.</summary>
+    protected void Govde(UIElement govde, Control? cerceveli = null) { _yigin.Children.Insert(1, govde); _cerceveli = cerceveli; }
 
     public string? Etiket { get => _etiketMetni; set { _etiketMetni = value; Guncelle(); } }
     public bool Zorunlu { get => _zorunlu; set { _zorunlu = value; Guncelle(); } }
 
     /// <summary>Doğrulama mesajı; null ya da boş metin gizler.</summary>
-    public string? Hata { get => _hataMetni; set { _hataMetni = value; Guncelle(); HataDurumu(!string.IsNullOrEmpty(value)); } }
-
-    protected virtual void HataDurumu(bool hataVar) { }
+    public string? Hata { get => _hataMetni; set { _hataMetni = value; Guncelle(); if (_cerceveli is not null) _cerceveli.BorderBrush = string.IsNullOrEmpty(value) ? Tema.Cizgi : Tema.HataRengi; } }
 
     private void Guncelle()
     {
@@ -182,15 +181,13 @@ public sealed class MetinAlani : EtiketliGirdi
             Guncelle();
             g.Children.Add(yazi);
         }
-        Govde(g);
+        Govde(g, Kutu);
         Etiket = etiket;
     }
 
     public TextBox Kutu { get; }
 
     public string Deger { get => Kutu.Text ?? ""; set => Kutu.Text = value ?? ""; }
-
-    protected override void HataDurumu(bool hataVar) => Kutu.BorderBrush = hataVar ? Tema.HataRengi : Tema.Cizgi;
 }
 
 /// <summary>Açılır liste; SeciliDeger seçili öğenin değeri (boş öğede null).</summary>
@@ -206,7 +203,7 @@ public sealed class SecimAlani : EtiketliGirdi
         var ogeler = Kutu.Items.Cast<ComboBoxItem>();
         Kutu.SelectedItem = ogeler.FirstOrDefault(o => o.Tag as string == secili) ?? ogeler.FirstOrDefault(o => o.Tag is null);
         Kutu.SelectionChanged += (_, _) => Degisti?.Invoke(this, EventArgs.Empty);
-        Govde(Kutu);
+        Govde(Kutu, Kutu);
         Etiket = etiket;
     }
 
@@ -215,8 +212,6 @@ public sealed class SecimAlani : EtiketliGirdi
     public string? SeciliDeger => (Kutu.SelectedItem as ComboBoxItem)?.Tag as string;
 
     public event EventHandler? Degisti;
-
-    protected override void HataDurumu(bool hataVar) => Kutu.BorderBrush = hataVar ? Tema.HataRengi : Tema.Cizgi;
 }
 
 /// <summary>Açık/kapalı anahtarı (onay kutusu).</summary>
@@ -254,9 +249,9 @@ public sealed class TarihAlani : EtiketliGirdi
             DockPanel.SetDock(_saat, Dock.Right);
             d.Children.Add(_saat);
             d.Children.Add(Kutu);
-            Govde(d);
+            Govde(d, Kutu);
         }
-        else Govde(Kutu);
+        else Govde(Kutu, Kutu);
         Etiket = etiket;
     }
 
@@ -272,8 +267,6 @@ public sealed class TarihAlani : EtiketliGirdi
             return g.Date;
         }
     }
-
-    protected override void HataDurumu(bool hataVar) => Kutu.BorderBrush = hataVar ? Tema.HataRengi : Tema.Cizgi;
 }
 
 /// <summary>Serbest metin; yazarken listedeki önerileri tamamlar ve açılır listede gösterir.</summary>

@@ -71,7 +71,7 @@ public static class ListeEkrani
                 v.Alanlar[ad].Tip == "secim" && s.Metinler[i].Length > 0 && !(s.Maskeli && v.MaskeliGizli.Contains(ad))
                     ? Ui.SecimRozeti(app, varlik, ad, s.Kayit[ad])
                     : (object?)s.Metinler[i]).ToArray());
-            tabloYeri.Content = Ui.Kart(Ui.Tablo(EkranOrtak.Sutunlar(v, v.ListeSutunlari), hucreler, null,
+            tabloYeri.Content = Ui.Kart(Ui.Tablo(EkranOrtak.Sutunlar(v), hucreler, null,
                 i => Gezgin.Ac(varlik, gorunen[i].Kayit.Id), "Kayıt bulunamadı.", true, i => gorunen[i].Renk));
         }
 
@@ -100,8 +100,8 @@ internal static class EkranOrtak
     public static bool Maskeli(Kayit k) => k.Metin("pp_erisim") == "maskeli";
 
     /// <summary>Tablo sütunları: alan başlıkları, sayısal alanlar sağa yaslı.</summary>
-    public static List<TabloSutunu> Sutunlar(VarlikTanimi v, List<string> adlar) =>
-        adlar.Select(ad => new TabloSutunu(v.Alanlar[ad].Etiket, v.Alanlar[ad].Tip is "para" or "tam" or "ondalik")).ToList();
+    public static List<TabloSutunu> Sutunlar(VarlikTanimi v) =>
+        v.ListeSutunlari.Select(ad => new TabloSutunu(v.Alanlar[ad].Etiket, v.Alanlar[ad].Tip is "para" or "tam" or "ondalik")).ToList();
 
     /// <summary>Bir alan değerinin okunur metni: seçim/referans/evet-hayır etiketleri (onbellek'te tutulur),
     /// para, sayı, tarih, telefon, dosya adı.</summary>

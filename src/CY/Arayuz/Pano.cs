@@ -1,11 +1,11 @@
-using System.Globalization;
 using System.Windows;
+using System.Windows.Controls;
 using CY.Veri;
 
 namespace CY.Arayuz;
 
 /// <summary>
-/// Dashboard: count tiles of the main entities in the free slots below 6, then the sector's
+/// Dashboard: six count tiles of the main entities (the sector's parts use slots 6 and up), then the sector's
 /// d.PanoOzel parts in index order as cards.
 /// </summary>
 public static class Pano
@@ -15,15 +15,34 @@ public static class Pano
 
     public static UIElement Olustur(Uygulama app)
     {
+        var kok = new ContentControl { IsTabStop = false, Focusable = false };
+        void Ciz()
+        {
+            try
+            {
+                kok.Content = Govde(app);
+            }
+            catch (Hata h)
+            {
+                kok.Content = Ui.Uyari(h.Message, "hata");
+            }
+        }
+        Ciz();
+        // The tiles and parts show records of any entity, so every announcement redraws.
+        EkranOrtak.DegisinceYenile(kok, _ => true, Ciz);
+        return kok;
+    }
+
+    private static UIElement Govde(Uygulama app)
+    {
         var parcalar = app.Davranis.PanoParcalari;
 
-        // Free slots 0..5 take one count tile each. Main entities: the first of each navigation
+        // Six count tiles. Main entities: the first of each navigation
         // group, then those with list modes, then the rest; shown in schema order.
-        var bosYerler = Enumerable.Range(0, KutuSiniri).Count(i => !parcalar.ContainsKey(i));
         var varliklar = app.Sema.Varliklar.Where(v => !v.Kalem).ToList();
         var kutular = varliklar.GroupBy(v => v.Grup).Select(g => g.First())
             .Concat(varliklar.Where(v => v.Modlar.Count > 0)).Concat(varliklar).Distinct()
-            .Take(bosYerler).OrderBy(varliklar.IndexOf)
+            .Take(KutuSiniri).OrderBy(varliklar.IndexOf)
             .Select((v, i) => SayiKutusu(app, v, Renkler[i % Renkler.Length])).ToArray();
 
         return Ui.Dikey(18,
@@ -35,7 +54,7 @@ public static class Pano
     {
         // The sector's list restriction (d.ListeKosul), so counts match what the list shows.
         var kosul = app.Davranis.ListeKosullari.TryGetValue(v.Ad, out var f) ? f(app) : null;
-        var sayi = app.Say(v.Ad, kosul).ToString("N0", CultureInfo.GetCultureInfo("tr-TR"));
+        var sayi = Tr.SayiBicim(app.Say(v.Ad, kosul), 0);
         return Ui.Istatistik(v.CogulEtiket, sayi, v.Ikon, renk, null, () => Gezgin.Liste(v.Ad));
     }
 }

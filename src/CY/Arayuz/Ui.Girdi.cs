@@ -166,7 +166,7 @@ public sealed class AlanKontrolu
             default: // metin, uzunmetin, telefon, eposta ve bilinmeyenler
                 {
                     bool telefon = alan.Tip == "telefon";
-                    var metin = telefon && !Cevir.NullVeyaBos(deger) ? Tr.TelefonBicim(Cevir.Metin(deger)) : Cevir.Metin(deger);
+                    var metin = telefon ? Tr.TelefonBicim(Cevir.Metin(deger)) : Cevir.Metin(deger);
                     var m = new MetinAlani(etiket, metin, telefon ? "05xx xxx xx xx" : null, uzun: alan.Tip == "uzunmetin");
                     _kabuk = m; Girdi = m;
                     _oku = () => Bosluk(m.Deger);

@@ -9,7 +9,7 @@ namespace CY.Arayuz;
 public static partial class Ui
 {
     /// <summary>Tablo (Grid ile): başlık satırı, satırlar, isteğe bağlı toplam satırı. Hücreler metin, UIElement
-    /// ya da null. cizgili = satırlar dönüşümlü zeminli; satirRengi(i) satırın renk adını verir (null = yok);
+    /// ya da null. Satırlar dönüşümlü zeminli (cizgili yalnız konumsal çağrılar için durur); satirRengi(i) satırın renk adını verir (null = yok);
     /// satirTiklandi(i) satır tıklamasını alır; sik = daha sık satırlar.</summary>
     public static UIElement Tablo(IReadOnlyList<TabloSutunu> sutunlar, IEnumerable<object?[]> satirlar, object?[]? toplam = null,
         Action<int>? satirTiklandi = null, string? emptyText = null, bool cizgili = true, Func<int, string?>? satirRengi = null, bool sik = false)
@@ -72,7 +72,7 @@ public static partial class Ui
         for (int i = 0; i < liste.Count; i++)
         {
             var renk = satirRengi?.Invoke(i);
-            var zemin = !string.IsNullOrEmpty(renk) ? Tema.Zemin(renk) : cizgili && i % 2 == 1 ? Tema.Cizgili : null;
+            var zemin = !string.IsNullOrEmpty(renk) ? Tema.Zemin(renk) : i % 2 == 1 ? Tema.Cizgili : null;
             Satir(zemin, new Thickness(0, 0, 0, 1), liste[i], false, false);
         }
 
@@ -136,7 +136,7 @@ public static partial class Ui
 
     private static string GrafikSayi(double deger, string bicim)
     {
-        if (bicim != "para") return deger.ToString("#,##0.##", Tr.Kultur);
+        if (bicim != "para") return Tr.SayiKisa(deger);
         double m = Math.Abs(deger);
         if (m >= 1_000_000) return (deger / 1_000_000).ToString("#,##0.#", Tr.Kultur) + " mn ₺";
         if (m >= 10_000) return (deger / 1_000).ToString("#,##0", Tr.Kultur) + " bin ₺";

@@ -24,7 +24,7 @@ public static class BelgeBicim
 
     /// <summary>Splits markup into runs of equal weight. A line break is its own run
     /// (<see cref="MetinParcasi.SatirSonu"/>). An unclosed <c>**</c> makes the rest bold.</summary>
-    internal static List<MetinParcasi> Parcala(string? metin, bool kalin = false)
+    internal static List<MetinParcasi> Parcala(string? metin, bool kalin)
     {
         var sonuc = new List<MetinParcasi>();
         if (string.IsNullOrEmpty(metin)) return sonuc;

@@ -27,7 +27,7 @@ public static class Calistirici
     }
 
     /// <summary>Runs every d.Test on its own fresh database with the demo loaded.</summary>
-    public static List<TestSonucu> TestleriCalistir(ArayuzSektoru sektor, Action<TestSonucu>? her = null)
+    public static List<TestSonucu> TestleriCalistir(ArayuzSektoru sektor, Action<TestSonucu> her)
     {
         var sonuclar = new List<TestSonucu>();
         // the registrations are read from a throw-away registry; each test then gets its own app
@@ -56,7 +56,7 @@ public static class Calistirici
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
             sonuclar.Add(sonuc);
-            her?.Invoke(sonuc);
+            her(sonuc);
         }
         return sonuclar;
     }

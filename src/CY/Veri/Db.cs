@@ -16,7 +16,6 @@ namespace CY.Veri
 
         readonly SqliteConnection _baglanti;
         SqliteTransaction? _islem;
-        int _noktaSayac;
 
         public Db(string dosyaYolu)
         {
@@ -107,30 +106,10 @@ namespace CY.Veri
         }
 
         /// <summary>
-        /// Kayıt noktası (SAVEPOINT): gövde hata verirse yalnız kendi yazdıklarını geri alır ve hatayı
-        /// yeniden fırlatır. İşlem içinde ya da dışında çalışır.
+        /// Kayıt noktası: gövde hata verirse yalnız kendi yazdıklarını geri alır ve hatayı yeniden
+        /// fırlatır. Programın tek çağıranı işlem dışındadır; orada kendi işlemidir.
         /// </summary>
-        public void KayitNoktasi(Action govde)
-        {
-            // Outside a transaction the savepoint is a transaction of its own.
-            if (_islem is null) { Islem(govde); return; }
-            var islem = _islem;
-            var ad = "kn" + (++_noktaSayac).ToString(Inv);
-            islem.Save(ad);
-            try
-            {
-                govde();
-            }
-            catch
-            {
-                islem.Rollback(ad);
-                throw;
-            }
-            finally
-            {
-                islem.Release(ad);
-            }
-        }
+        public void KayitNoktasi(Action govde) => Islem(govde);
 
         // ---------------------------------------------------------------- iç işler
 

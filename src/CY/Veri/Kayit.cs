@@ -15,11 +15,7 @@ namespace CY.Veri
         }
 
         /// <summary>"id" alanı; yoksa 0 (yeni kayıt).</summary>
-        public long Id
-        {
-            get => Cevir.Tam(this["id"]);
-            set => base["id"] = value;
-        }
+        public long Id => Cevir.Tam(this["id"]);
 
         /// <summary>Alanın metni; null/yoksa "".</summary>
         public string Metin(string alan) => Cevir.Metin(this[alan]);

@@ -118,10 +118,7 @@ namespace CY.Veri
             return sb.ToString().Trim('.') + "@" + Alanlar[Sayi(0, Alanlar.Length)];
         }
 
-        static readonly Dictionary<string, string[]> Ilceler = new(StringComparer.OrdinalIgnoreCase)
-        {
-            ["Bursa"] = new[] { "Nilüfer", "Osmangazi", "Yıldırım", "Mudanya", "Gemlik", "İnegöl" },
-        };
+        static readonly string[] Ilceler = { "Nilüfer", "Osmangazi", "Yıldırım", "Mudanya", "Gemlik", "İnegöl" };
 
         static readonly string[] Mahalleler =
             { "Cumhuriyet", "Atatürk", "Fatih", "Yeni", "Hürriyet", "İstiklal", "Bahçelievler", "Gazi", "Zafer", "Çamlık" };
@@ -129,14 +126,13 @@ namespace CY.Veri
         static readonly string[] Sokaklar =
             { "Lale", "Menekşe", "Papatya", "Çınar", "Ihlamur", "Zambak", "Defne", "Gül", "Akasya", "Manolya", "Karanfil", "Leylak" };
 
-        /// <summary>İlde örnek açık adres ("Fatih Mah. Lale Sok. No: 12 D: 4, Nilüfer/Bursa").</summary>
+        /// <summary>Bursa'da (demonun ili) örnek açık adres ("Fatih Mah. Lale Sok. No: 12 D: 4, Nilüfer/Bursa").</summary>
         public static string Adres(string il)
         {
-            var ilceler = Ilceler.TryGetValue(il, out var l) ? l : new[] { "Merkez" };
             var mahalle = Mahalleler[Sayi(0, Mahalleler.Length)];
             var sokak = Sokaklar[Sayi(0, Sokaklar.Length)];
             var cadde = Sayi(0, 3) == 0;
-            var ilce = ilceler[Sayi(0, ilceler.Length)];
+            var ilce = Ilceler[Sayi(0, Ilceler.Length)];
             return mahalle + " Mah. " + sokak + (cadde ? " Cad." : " Sok.") + " No: " + Sayi(1, 120).ToString(CultureInfo.InvariantCulture)
                 + " D: " + Sayi(1, 25).ToString(CultureInfo.InvariantCulture) + ", " + ilce + "/" + il;
         }

@@ -61,8 +61,8 @@ namespace CY.Veri
         };
 
         /// <summary>
-        /// Metin ("yyyy-MM-dd", "yyyy-MM-dd HH:mm[:ss]", "dd.MM.yyyy", ya da Türkçe yazılmış bir tarih), DateTime
-        /// ya da DateOnly değerini tarihe çevirir; olmazsa null.
+        /// Metin ("yyyy-MM-dd", "yyyy-MM-dd HH:mm[:ss]", "dd.MM.yyyy", ya da Türkçe yazılmış bir tarih) ya da DateTime
+        /// değerini tarihe çevirir; olmazsa null.
         /// </summary>
         public static DateTime? TarihAl(object? tarih)
         {
@@ -70,7 +70,6 @@ namespace CY.Veri
             {
                 case null or DBNull: return null;
                 case DateTime t: return t;
-                case DateOnly d: return d.ToDateTime(TimeOnly.MinValue);
             }
             var s = Cevir.Metin(tarih).Trim();
             if (s.Length == 0) return null;
@@ -135,8 +134,7 @@ namespace CY.Veri
         // ---------------------------------------------------------------- sayı
 
         /// <summary>
-        /// Para: "1.250.000 ₺", kuruşlu tutarda "1.250,50 ₺" (Türkçe ayraçlar). birim verilirse o birim yazılır
-        /// ("" birimsiz). Boş değer → "".
+        /// Para: "1.250.000 ₺", kuruşlu tutarda "1.250,50 ₺" (Türkçe ayraçlar); birim verilirse o birim yazılır. Boş değer → "".
         /// </summary>
         public static string ParaBicim(object? tutar, string birim = "₺")
         {
@@ -145,7 +143,7 @@ namespace CY.Veri
             var r = Math.Round(d.Value, 2, MidpointRounding.AwayFromZero);
             var s = r.ToString(r == decimal.Truncate(r) ? "#,##0" : "#,##0.00", Kultur);
             if (s == "-0") s = "0";
-            return string.IsNullOrEmpty(birim) ? s : s + " " + birim;
+            return s + " " + birim;
         }
 
         /// <summary>Kısa sayı: en çok basamak kadar ondalık, sondaki sıfırlar atılır ("1.250,5"). Boş → "".</summary>
@@ -159,7 +157,7 @@ namespace CY.Veri
         }
 
         /// <summary>Sabit basamaklı sayı ("1.250,50" basamak 2; "12.345" basamak 0). Boş → "".</summary>
-        public static string SayiBicim(object? sayi, int basamak = 2)
+        public static string SayiBicim(object? sayi, int basamak)
         {
             var d = Cevir.OndalikVeyaNull(sayi);
             if (d is null) return "";

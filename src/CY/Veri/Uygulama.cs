@@ -11,7 +11,6 @@ public sealed class Uygulama : IDisposable
 {
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     private const int SifreTur = 100_000;
-    private static readonly string[] OrtakKolonlar = { "id", "olusturma", "olusturan_id" };
 
     private int _sessiz;
 
@@ -64,7 +63,7 @@ public sealed class Uygulama : IDisposable
             Db.Sorgu("CREATE INDEX IF NOT EXISTS `ix_sistem_kayit_varlik` ON `sistem_kayit` (`varlik`, `kayit_id`)");
             foreach (var v in Sema.Varliklar)
             {
-                TabloKur(v.Ad, v.Kolonlar.Where(a => !OrtakKolonlar.Contains(a.Ad)).Select(a => (a.Ad, a.KolonTipi)));
+                TabloKur(v.Ad, v.Kolonlar.Select(a => (a.Ad, a.KolonTipi)));
                 foreach (var a in v.Kolonlar.Where(a => a.Tip == "ref"))
                     Db.Sorgu($"CREATE INDEX IF NOT EXISTS `ix_{v.Ad}_{a.Ad}` ON `{v.Ad}` (`{a.Ad}`)");
             }
@@ -128,9 +127,6 @@ public sealed class Uygulama : IDisposable
             if (alan == "id") continue;
             k[alan] = v.Alanlar.TryGetValue(alan, out var a) ? Normal(a, deger) : deger;
         }
-        if (!yeni) k["id"] = id!.Value;
-        else k.Remove("id");
-
         // defaults
         if (yeni)
         {
@@ -147,7 +143,7 @@ public sealed class Uygulama : IDisposable
 
         // before-save hooks
         if (Davranis.KaydetOnceler.TryGetValue(v.Ad, out var onceler))
-            foreach (var f in onceler) k = f(k, eski, this, kalemler) ?? k;
+            foreach (var f in onceler) k = f(k, eski, this, kalemler);
         if (!yeni) k["id"] = id!.Value;
 
         // normalise, formulas, validation
@@ -175,7 +171,7 @@ public sealed class Uygulama : IDisposable
         long kayitId = Db.Islem(() =>
         {
             long yid;
-            var kolonlar = v.Kolonlar.Where(a => !OrtakKolonlar.Contains(a.Ad) && k.ContainsKey(a.Ad)).ToList();
+            var kolonlar = v.Kolonlar.Where(a => k.ContainsKey(a.Ad)).ToList();
             if (yeni)
             {
                 k["olusturma"] = simdi;
@@ -201,7 +197,7 @@ public sealed class Uygulama : IDisposable
         // change log
         if (secenek.Denetim)
         {
-            if (yeni) KayitEkle("ekle", v.Ad, kayitId, $"{v.Etiket} oluşturuldu: {GorunumAdi(v.Ad, kayitId)}");
+            if (yeni) KayitEkle("ekle", v.Ad, kayitId, $"{v.Etiket} oluşturuldu: {GorunumAdi(v, k)}");
             else
             {
                 var ozet = DegisiklikOzeti(v, eski!, k);
@@ -232,7 +228,7 @@ public sealed class Uygulama : IDisposable
     {
         var eskiIdler = new HashSet<long>(Db.KolonTam($"SELECT `id` FROM `{kv.Ad}` WHERE `{bag}` = ?", ustId));
         Db.Sorgu($"DELETE FROM `{kv.Ad}` WHERE `{bag}` = ?", ustId);
-        var kolonlar = kv.Kolonlar.Where(a => !OrtakKolonlar.Contains(a.Ad) && a.Ad != bag).ToList();
+        var kolonlar = kv.Kolonlar.Where(a => a.Ad != bag).ToList();
         foreach (var s in kalemler)
         {
             // a line that was stored before keeps its id
@@ -278,11 +274,11 @@ public sealed class Uygulama : IDisposable
         var h = new Dictionary<string, string>();
         foreach (var a in v.Kolonlar)
         {
-            if (OrtakKolonlar.Contains(a.Ad) || a.Ad == haricAlan) continue;
+            if (a.Ad == haricAlan) continue;
             var d = k[a.Ad];
             if (Cevir.NullVeyaBos(d))
             {
-                if (a.Zorunlu && string.IsNullOrEmpty(a.Formul)) h[a.Ad] = $"{a.Etiket} zorunludur.";
+                if (a.Zorunlu) h[a.Ad] = $"{a.Etiket} zorunludur.";
                 continue;
             }
             switch (a.Tip)
@@ -324,7 +320,7 @@ public sealed class Uygulama : IDisposable
         var parcalar = new List<string>();
         foreach (var a in v.Kolonlar)
         {
-            if (OrtakKolonlar.Contains(a.Ad) || a.Gizli || a.SaltOkunur || !yeni.ContainsKey(a.Ad)) continue;
+            if (a.Gizli || a.SaltOkunur || !yeni.ContainsKey(a.Ad)) continue;
             if (Ayni(eski[a.Ad], yeni[a.Ad])) continue;
             if (a.Tip == "uzunmetin") { parcalar.Add($"{a.Etiket} değişti"); continue; }
             parcalar.Add($"{a.Etiket}: {OzetDegeri(v, a, eski[a.Ad])} → {OzetDegeri(v, a, yeni[a.Ad])}");
@@ -510,7 +506,7 @@ public sealed class Uygulama : IDisposable
     public decimal SektorAyarOndalik(string anahtar, decimal? varsayilan = null) =>
         Cevir.OndalikVeyaNull(SektorHam(anahtar)) ?? varsayilan ?? Cevir.Ondalik(Sema.Ayar(anahtar)?.Varsayilan);
 
-    public string SektorAyarMetin(string anahtar) => Ayar("sektor_" + anahtar) ?? Sema.Ayar(anahtar)?.Varsayilan ?? "";
+    public string SektorAyarMetin(string anahtar) => SektorHam(anahtar) ?? Sema.Ayar(anahtar)?.Varsayilan ?? "";
 
     // ------------------------------------------------------------------ users
 
@@ -595,11 +591,9 @@ public sealed class Uygulama : IDisposable
     /// <summary>Loads the demo into this (fresh) database and stays signed in as the manager.</summary>
     public void DemoYukle()
     {
-        if (Db.DegerTam("SELECT COUNT(*) FROM `kullanici` WHERE LOWER(`eposta`) = ?", DemoEposta) == 0)
-            KullaniciOlustur("Demo Yönetici", DemoEposta, DemoSifre, "yonetici");
+        KullaniciOlustur("Demo Yönetici", DemoEposta, DemoSifre, "yonetici");
         if (!Giris(DemoEposta, DemoSifre)) throw new Hata("Demo yöneticisiyle giriş yapılamadı.");
         AyarYaz("firma_adi", Sektor.DemoFirmaAdi);
         Davranis.DemoYukleyici?.Invoke(this);
-        if (Kimlik.KullaniciId is null) Giris(DemoEposta, DemoSifre);
     }
 }
