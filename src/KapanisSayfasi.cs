@@ -85,7 +85,7 @@ public static class KapanisSayfasi
                 if (b.Parametreler.TryGetValue("f_" + alan, out var d)) veri[alan] = d;
                 else if (t.Alanlar[alan].Tip == "evethayir") veri[alan] = 0;
             foreach (var alan in PayAlanlari)
-                if (b.Parametreler.TryGetValue("p_" + alan, out var d)) pay[alan] = d?.Trim();
+                pay[alan] = b.Parametreler.TryGetValue("p_" + alan, out var d) ? d?.Trim() : null;
         }
         var hesap = new Kayit();
         // Only posted or prefilled fields are converted. Everything else stays null so that the

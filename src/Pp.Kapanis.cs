@@ -104,11 +104,11 @@ public static partial class Pp
         foreach (var pid in pids)
             PortfoyGosterimYenile(app, pid);
 
-        // Contact time never goes into the future.
+        // Contact time never goes into the future; an empty date counts as now.
         var tarih = Metin(yerGosterme["tarih"]);
         var simdi = Tr.Simdi();
         TemasGuncelle(app, yerGosterme.TamVeyaNull("musteri_id"), yerGosterme.TamVeyaNull("talep_id"),
-            string.CompareOrdinal(tarih, simdi) < 0 ? tarih : simdi);
+            Dolu(tarih) && string.CompareOrdinal(tarih, simdi) < 0 ? tarih : simdi);
     }
 
     /// <summary>

@@ -441,14 +441,14 @@ public static class PpDemo
             foreach (var tk in app.Listele("kira_tahakkuk", new Kosul { ["donem"] = donem }))
             {
                 var sozlesme = tk.Tam("kira_sozlesmesi_id");
-                // The current month's charge is left unpaid for both the Kükürtlü and Üçevler
-                // contracts, so they show as open this month.
-                var eksik = ek == 0 && (sozlesme == kira["kukurtlu"] || sozlesme == kira["ucevler"]);   // cari ay eksik kalsın
-                // Üçevler also skips last month, so its debt is less than a month overdue and
+                // The current month's charge is left unpaid for the Kükürtlü contract, and for
+                // Üçevler just below, so both show as open this month.
+                var eksik = ek == 0 && sozlesme == kira["kukurtlu"];                                     // cari ay eksik kalsın
+                // Üçevler skips only the current month, so its debt is less than a month overdue and
                 // differs from the Kükürtlü case.
-                var birHafta = ek == -1 && sozlesme == kira["ucevler"];                                  // 1 aydan az gecikmiş
-                // Kükürtlü gets a partial 12000 payment last month instead of being skipped, so
-                // part of that charge stays open alongside the unpaid current month.
+                var birHafta = ek == 0 && sozlesme == kira["ucevler"];                                   // 1 aydan az gecikmiş
+                // Kükürtlü also gets only a partial 12000 payment last month, so part of that
+                // charge stays open alongside the unpaid current month.
                 var tamGec = ek == -1 && sozlesme == kira["kukurtlu"];                                   // hâlâ açık, 2+ ay
                 if (eksik || birHafta) continue;
                 var tutar = tamGec ? 12000m : tk.Ondalik("toplam");

@@ -431,8 +431,8 @@ public static class PpKancalar
         if (!Pp.Dolu(a["musteri_id"]) && !Pp.Dolu(a["talep_id"])) return;
         var simdi = Tr.Simdi();
         // Contact time never goes into the future. A start in the past is used as is, and a future
-        // start is clamped to now.
-        var temasZamani = string.CompareOrdinal(a.Metin("baslangic"), simdi) < 0 ? a.Metin("baslangic") : simdi;
+        // or empty start is clamped to now.
+        var temasZamani = Pp.Dolu(a["baslangic"]) && string.CompareOrdinal(a.Metin("baslangic"), simdi) < 0 ? a.Metin("baslangic") : simdi;
         Pp.TemasGuncelle(app, Pp.Dolu(a["musteri_id"]) ? a.Tam("musteri_id") : null, Pp.Dolu(a["talep_id"]) ? a.Tam("talep_id") : null, temasZamani);
     }
 

@@ -49,6 +49,7 @@ public static partial class PpRaporlar
         var duz = new List<IReadOnlyList<object>>();
         var grafik = new List<(string Ad, double Deger)>();
         var gorulenGrafik = new HashSet<string>(StringComparer.Ordinal);
+        var grafikIlan = new Dictionary<string, List<decimal>>(StringComparer.Ordinal);
         foreach (var (anahtar, g) in grup)
         {
             var p = anahtar.Split('|');
@@ -62,6 +63,10 @@ public static partial class PpRaporlar
             if (ilanOrt is { } orta)
             {
                 var etiket = Tr.Kisalt(!"—".Equals(mahalle) ? mahalle : ilce!, 14);
+                // Gruplar aynı etikete düşerse çubuk, hepsinin ilanlarının ortalamasını gösterir.
+                if (!grafikIlan.TryGetValue(etiket, out var ilanlar)) grafikIlan[etiket] = ilanlar = new List<decimal>();
+                ilanlar.AddRange(g.Ilan);
+                orta = Ort(ilanlar)!.Value;
                 if (gorulenGrafik.Add(etiket)) grafik.Add((etiket, (double)Pp.Yuvarla(orta))); else grafik[grafik.FindIndex(x => x.Ad == etiket)] = (etiket, (double)Pp.Yuvarla(orta));
             }
         }

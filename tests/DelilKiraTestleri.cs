@@ -34,6 +34,12 @@ public class DelilKiraTestleri
         app.Kaydet("yer_gosterme", new Kayit { ["tarih"] = Tr.Bugun() + " 15:00:00", ["musteri_id"] = ikinci, ["musteri_beyani_onay"] = 1 },
             null, new List<Kayit> { new() { ["portfoy_id"] = portfoy, ["gosterim_saati"] = "15:00" } });
         Assert.Equal("guclu", Pp.DelilOlaylari(app, portfoy, ikinci).Karar);
+
+        // A showing whose date is cleared on edit is contact now.
+        var dun = Tr.TarihEkle(Tr.Bugun(), -1) + " 10:00:00";
+        var yg = app.Kaydet("yer_gosterme", new Kayit { ["tarih"] = dun, ["musteri_id"] = sahip }, null, new List<Kayit> { new() { ["portfoy_id"] = portfoy } });
+        app.Kaydet("yer_gosterme", new Kayit { ["tarih"] = null }, yg);
+        Assert.True(string.CompareOrdinal(app.Bul("musteri", sahip)!.Metin("son_temas"), dun) > 0);
     }
 
     [Fact]

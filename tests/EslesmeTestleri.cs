@@ -53,6 +53,10 @@ public class EslesmeTestleri
         var ikinci = Pp.EslesmeBul(app, talep, tam)!;
         Assert.Equal("whatsapp", ikinci.Metin("gonderim_kanali"));
         Assert.Equal(es.Metin("gonderim_tarihi"), ikinci.Metin("gonderim_tarihi"));
+        // A planned call completed with its start cleared is contact now.
+        var arama = app.Kaydet("aktivite", new Kayit { ["baslik"] = "Arama", ["tur"] = "arama", ["musteri_id"] = sahip });
+        app.Kaydet("aktivite", new Kayit { ["baslangic"] = null, ["durum"] = "tamamlandi" }, arama);
+        Assert.False(string.IsNullOrEmpty(app.Bul("musteri", sahip)!.Metin("son_temas")));
     }
 
     [Fact]
