@@ -124,7 +124,6 @@ public static class PpArayuz
     public static object DanismanDetay(Uygulama app, Kayit d)
     {
         long id = d.Id;
-        var v = app.Db;
         var kutular = new UIElement?[]
         {
             Ui.Istatistik("Aktif portföy", d.Tam("aktif_portfoy").ToString(Inv), "bina", "mavi",
@@ -133,7 +132,7 @@ public static class PpArayuz
                 tiklandi: () => Gezgin.Liste("musteri", new { sorumlu_danisman_id = id })),
             Ui.Istatistik("Aktif talep", app.Say("talep", new Kosul { ["sorumlu_danisman_id"] = id, ["durum"] = "aktif" }).ToString(Inv), "hedef", "turuncu",
                 tiklandi: () => Gezgin.Liste("talep", new { sorumlu_danisman_id = id, mod = "aktif" })),
-            Ui.Istatistik("Bu ay gösterim", v.DegerTam(
+            Ui.Istatistik("Bu ay gösterim", app.Db.DegerTam(
                 "SELECT COUNT(*) FROM `yer_gosterme_kalem` k JOIN `yer_gosterme` y ON y.`id` = k.`yer_gosterme_id` "
                 + "WHERE y.`danisman_id` = ? AND y.`tarih` >= ?", id, Tr.AyBasi() + " 00:00:00").ToString(Inv), "goz", "turkuaz"),
         };
@@ -144,9 +143,9 @@ public static class PpArayuz
         if (rol is "yonetici" or "muhasebe" || Pp.BenimDanisman(app) == id)
         {
             var satirlar = new List<object?[]>();
-            decimal odenmemis = 0, buAy = 0;
+            decimal odenmemis = 0, buYil = 0;
             string yil = Saat.Bugun.Year.ToString(Inv);
-            foreach (var k in v.Satirlar(
+            foreach (var k in app.Db.Satirlar(
                 "SELECT k.*, i.`islem_no`, i.`islem_tarihi`, i.`durum` AS islem_durum FROM `komisyon_paylasim` k "
                 + "JOIN `islem` i ON i.`id` = k.`islem_id` WHERE k.`danisman_id` = ? AND i.`durum` <> 'iptal' "
                 + "ORDER BY i.`islem_tarihi` DESC LIMIT 30", id))
@@ -155,11 +154,10 @@ public static class PpArayuz
                 // itself is completed; pending shares of unfinished closings are left out.
                 if (k.Metin("odeme_durumu") == "bekliyor" && k.Metin("islem_durum") == "tamamlandi")
                     odenmemis += k.Ondalik("tutar");
-                // The string is compared against the current year, not the current month, so buAy
-                // sums the whole calendar year; the section title correctly says "bu yıl". Only
-                // the latest 30 shares are read, so both totals cover those rows alone.
+                // buYil sums the shares dated in the current calendar year. Only the latest 30
+                // shares are read, so both totals cover those rows alone.
                 if (k.Metin("islem_tarihi").StartsWith(yil, StringComparison.Ordinal))
-                    buAy += k.Ondalik("tutar");
+                    buYil += k.Ondalik("tutar");
                 long islemId = k.Tam("islem_id");
                 satirlar.Add(new object?[]
                 {
@@ -177,7 +175,7 @@ public static class PpArayuz
                     new TabloSutunu("İşlem"), new TabloSutunu("Tarih"), "Rol", new TabloSutunu("Oran", true),
                     new TabloSutunu("Tutar", true), new TabloSutunu("Ödeme"),
                 }, satirlar, null, null, "Prim kaydı yok.", true, null, true);
-            icerik.Children.Add(Ui.Bolum("Prim dökümü — bu yıl " + Tr.ParaBicim(buAy) + " · ödenmemiş " + Tr.ParaBicim(odenmemis), tablo));
+            icerik.Children.Add(Ui.Bolum("Prim dökümü — bu yıl " + Tr.ParaBicim(buYil) + " · ödenmemiş " + Tr.ParaBicim(odenmemis), tablo));
         }
         return icerik;
     }
@@ -196,13 +194,12 @@ public static class PpArayuz
                 Ui.Uyari("Bu kişi " + Pp.DanismanAdi(app, sorumlu) + " danışmanının sorumluluğunda. Telefon maskeli gösterilir; e-posta, kimlik, adres ve IBAN gizlidir. Kişiyle ilgili bir gelişme varsa sorumlu danışmana not bırakın.", "uyari"),
                 Dugmeler(not)));
         }
-        var v = app.Db;
         string? sonTemas = m.MetinVeyaNull("son_temas");
         var kutular = new UIElement?[]
         {
             Ui.Istatistik("Aktif talep", app.Say("talep", new Kosul { ["musteri_id"] = id, ["durum"] = "aktif" }).ToString(Inv), "hedef", "mor"),
             Ui.Istatistik("Portföyleri", app.Say("portfoy", new Kosul { ["mal_sahibi_id"] = id }).ToString(Inv), "bina", "mavi"),
-            Ui.Istatistik("Gösterim", v.DegerTam(
+            Ui.Istatistik("Gösterim", app.Db.DegerTam(
                 "SELECT COUNT(*) FROM `yer_gosterme_kalem` k JOIN `yer_gosterme` y ON y.`id` = k.`yer_gosterme_id` WHERE y.`musteri_id` = ?", id).ToString(Inv), "goz", "turkuaz"),
             Ui.Istatistik("Son temas", !string.IsNullOrEmpty(sonTemas) ? Tr.TarihBicim(sonTemas) : "—", "saat", "gri",
                 !string.IsNullOrEmpty(sonTemas) ? Tr.GunFarki(Pp.Gun(sonTemas), Tr.Bugun()) + " gün önce" : null),
@@ -298,7 +295,7 @@ public static class PpArayuz
                 () => Ileti.Baglanti(Pp.WaUrl(tel, ozetMetin))));
         }
         icerik.Children.Add(Dugmeler(islemler.ToArray()));
-        var icerik3 = Ui.Dikey(16, Ui.Bolum("Portföy özeti", icerik));
+        var detay = Ui.Dikey(16, Ui.Bolum("Portföy özeti", icerik));
         // Komisyon kalkanı: portföyü gören ya da kendisine gönderilen kişiler.
         var kalkan = new List<object?[]>();
         foreach (var (musteri, temas) in Pp.PortfoyTemaslari(app, id))
@@ -309,7 +306,7 @@ public static class PpArayuz
                 temas.Teklif is not null ? Tr.ParaBicim(temas.Teklif) : PpArayuz.Tire(),
                 Ui.Buton("Delil", "hayalet", "kalkan", () => Gezgin.Sayfa("delil", new { portfoy = id, musteri }), "Komisyon delil dosyası"),
             });
-        icerik3.Children.Add(Ui.Bolum("Komisyon kalkanı — portföyü görenler / gönderilenler (" + kalkan.Count + ")", Ui.Tablo(new TabloSutunu[]
+        detay.Children.Add(Ui.Bolum("Komisyon kalkanı — portföyü görenler / gönderilenler (" + kalkan.Count + ")", Ui.Tablo(new TabloSutunu[]
             {
                 "Kişi", new TabloSutunu("Gösterim"), new TabloSutunu("Gönderim"), new TabloSutunu("En yüksek teklif", true), new TabloSutunu(""),
             }, kalkan, null, null, "Henüz bu portföyle belgeli temas eden kişi yok.", true, null, true)));
@@ -325,12 +322,12 @@ public static class PpArayuz
                 fiyatlar.Add(new object?[] { Tr.TarihSaatBicim(k["tarih"]), m.Groups[1].Value.Trim(), Kalin(m.Groups[2].Value.Trim()), k.Metin("kullanici_ad") });
         }
         if (fiyatlar.Count > 0)
-            icerik3.Children.Add(Ui.Bolum("Fiyat geçmişi", Ui.Tablo(new TabloSutunu[]
+            detay.Children.Add(Ui.Bolum("Fiyat geçmişi", Ui.Tablo(new TabloSutunu[]
                 {
                     new TabloSutunu("Tarih"), new TabloSutunu("Eski fiyat", true, "*"),
                     new TabloSutunu("Yeni fiyat", true, "*"), "Değiştiren",
                 }, fiyatlar, null, null, "Kayıt bulunamadı.", true, null, false)));
-        return icerik3;
+        return detay;
     }
 
     public static object? TalepDetay(Uygulama app, Kayit t)
@@ -408,7 +405,7 @@ public static class PpArayuz
         decimal kalan = Pp.Yuvarla(i.Ondalik("islem_bedeli") - i.Ondalik("kapora_tutari"));
         // The 0.01 tolerance keeps a fee that differs from the cap only by rounding green. When
         // the cap is zero the usage percent is shown as 0 to avoid dividing by zero.
-        UIElement kutular6 = Izgara(
+        UIElement kutular = Izgara(
             Ui.Istatistik("Yasal tavan (KDV hariç)", Tr.ParaBicim(tavan), "kalkan", bedel <= tavan + 0.01m ? "yesil" : "kirmizi", "Kullanılan %" + Tr.SayiKisa(tavan > 0 ? bedel / tavan * 100 : 0, 1)),
             Ui.Istatistik("Fatura edilecek (KDV dahil)", Tr.ParaBicim(bedel + i.Ondalik("kdv_tutari")), "fis", "mavi",
                 "Tahsil edilen " + Tr.ParaBicim(i["tahsil_edilen"] ?? 0)),
@@ -421,8 +418,7 @@ public static class PpArayuz
             i.Tam("masak_kimlik_tespiti") != 0 ? ("MASAK kimlik tespiti yapıldı", "yesil") : ("MASAK kimlik tespiti bekliyor", "sari"),
             Pp.Dolu(i["fatura_no"]) ? ("Fatura " + i.Metin("fatura_no"), "mavi") : ("Fatura no girilmedi", "gri"));
         long id = i.Id;
-        Action evrak1 = () => Gezgin.Sayfa("delil", new { v = "islem", id });
-        return Ui.Bolum("Kapanış kontrolü", Ui.Dikey(12, kutular6, rozetler, Dugmeler(Ui.Buton("Komisyon delil dosyası", "ikincil", "kalkan", evrak1))));
+        return Ui.Bolum("Kapanış kontrolü", Ui.Dikey(12, kutular, rozetler, Dugmeler(Ui.Buton("Komisyon delil dosyası", "ikincil", "kalkan", () => Gezgin.Sayfa("delil", new { v = "islem", id })))));
     }
 
     public static object KiraDetay(Uygulama app, Kayit s)
@@ -433,7 +429,7 @@ public static class PpArayuz
         // orange.
         int? gunKaldi = artis.Tarih is null ? null : Tr.GunFarki(Tr.Bugun(), artis.Tarih);
         var icerik = Ui.Dikey(12);
-        var kutular14 = new UIElement?[]
+        var kutular = new UIElement?[]
         {
             Ui.Istatistik("Mevcut kira", Tr.ParaBicim(artis.Eski), "para", "mavi"),
             Ui.Istatistik("Sonraki artış", artis.Tarih is not null ? Tr.TarihBicim(artis.Tarih) : "—", "takvim",
@@ -444,12 +440,10 @@ public static class PpArayuz
             Ui.Istatistik("Yeni kira", Tr.ParaBicim(artis.Yeni), "artis", "yesil"),
         };
         if (artis.Uyari is not null) icerik.Children.Add(Ui.Uyari(artis.Uyari, "uyari"));
-        icerik.Children.Add(Izgara(kutular14));
-        Action evrak2 = () => Gezgin.Yazdir("kira_sozlesmesi", s.Id, "kira-artis");
-        Action ac = () => Gezgin.Sayfa("kira-donem");
+        icerik.Children.Add(Izgara(kutular));
         icerik.Children.Add(Dugmeler(
-            Ui.Buton("Artış bildirim yazısı", "ikincil", "yazdir", evrak2),
-            app.Kimlik.RolIzinli("asistan", "muhasebe") ? Ui.Buton("Aylık kira dönemi", "hayalet", "fis", ac) : null));
+            Ui.Buton("Artış bildirim yazısı", "ikincil", "yazdir", () => Gezgin.Yazdir("kira_sozlesmesi", s.Id, "kira-artis")),
+            app.Kimlik.RolIzinli("asistan", "muhasebe") ? Ui.Buton("Aylık kira dönemi", "hayalet", "fis", () => Gezgin.Sayfa("kira-donem")) : null));
         return Ui.Bolum("Yıllık artış (TBK 344) ve borç", icerik);
     }
 

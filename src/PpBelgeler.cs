@@ -414,12 +414,12 @@ public static class PpBelgeler
         string ayBasi = Tr.AyBasi(null) + " 00:00:00";
         string malSahibi = Pp.Dolu(kayit["mal_sahibi_id"]) ? app.GorunumAdi("musteri", kayit.Tam("mal_sahibi_id")) : "";
 
-        long gosterimBuAy = db.DegerTam("SELECT COUNT(*) FROM `yer_gosterme_kalem` k JOIN `yer_gosterme` y ON y.`id` = k.`yer_gosterme_id` WHERE k.`portfoy_id` = ? AND y.`tarih` >= ?", new object[] { id, ayBasi });
-        long gosterimToplam = db.DegerTam("SELECT COUNT(*) FROM `yer_gosterme_kalem` WHERE `portfoy_id` = ?", new object[] { id });
-        long gonderimBuAy = db.DegerTam("SELECT COUNT(*) FROM `eslesme` WHERE `portfoy_id` = ? AND `gonderim_tarihi` >= ?", new object[] { id, ayBasi });
-        long gonderimToplam = db.DegerTam("SELECT COUNT(*) FROM `eslesme` WHERE `portfoy_id` = ? AND `gonderim_tarihi` IS NOT NULL", new object[] { id });
-        long teklifSayisi = db.DegerTam("SELECT COUNT(*) FROM `teklif` WHERE `portfoy_id` = ?", new object[] { id });
-        decimal enYuksekTeklif = db.DegerOndalik("SELECT MAX(`teklif_tutari`) FROM `teklif` WHERE `portfoy_id` = ?", new object[] { id });
+        long gosterimBuAy = db.DegerTam("SELECT COUNT(*) FROM `yer_gosterme_kalem` k JOIN `yer_gosterme` y ON y.`id` = k.`yer_gosterme_id` WHERE k.`portfoy_id` = ? AND y.`tarih` >= ?", id, ayBasi);
+        long gosterimToplam = db.DegerTam("SELECT COUNT(*) FROM `yer_gosterme_kalem` WHERE `portfoy_id` = ?", id);
+        long gonderimBuAy = db.DegerTam("SELECT COUNT(*) FROM `eslesme` WHERE `portfoy_id` = ? AND `gonderim_tarihi` >= ?", id, ayBasi);
+        long gonderimToplam = db.DegerTam("SELECT COUNT(*) FROM `eslesme` WHERE `portfoy_id` = ? AND `gonderim_tarihi` IS NOT NULL", id);
+        long teklifSayisi = db.DegerTam("SELECT COUNT(*) FROM `teklif` WHERE `portfoy_id` = ?", id);
+        decimal enYuksekTeklif = db.DegerOndalik("SELECT MAX(`teklif_tutari`) FROM `teklif` WHERE `portfoy_id` = ?", id);
 
         string durum = kayit.Metin("durum");
         // Pending matching requests are counted only while the listing is active or optioned;
@@ -428,7 +428,7 @@ public static class PpBelgeler
 
         var ilanlar = new List<IReadOnlyList<string>>();
         long goruntulenme = 0, gelenArama = 0;
-        foreach (var ilan in db.Satirlar("SELECT * FROM `ilan_yayini` WHERE `portfoy_id` = ? ORDER BY `yayin_tarihi` DESC", new object[] { id }))
+        foreach (var ilan in db.Satirlar("SELECT * FROM `ilan_yayini` WHERE `portfoy_id` = ? ORDER BY `yayin_tarihi` DESC", id))
         {
             goruntulenme += ilan.Tam("goruntulenme");
             gelenArama += ilan.Tam("gelen_arama");
@@ -447,7 +447,7 @@ public static class PpBelgeler
         int ziyaretci = 0;
         // Only the ten most recent visits are listed, and visitors are numbered in that order
         // instead of being named.
-        foreach (var ziyaret in db.Satirlar("SELECT k.`sonuc`, k.`musteri_yorumu`, y.`tarih` FROM `yer_gosterme_kalem` k JOIN `yer_gosterme` y ON y.`id` = k.`yer_gosterme_id` WHERE k.`portfoy_id` = ? ORDER BY y.`tarih` DESC LIMIT 10", new object[] { id }))
+        foreach (var ziyaret in db.Satirlar("SELECT k.`sonuc`, k.`musteri_yorumu`, y.`tarih` FROM `yer_gosterme_kalem` k JOIN `yer_gosterme` y ON y.`id` = k.`yer_gosterme_id` WHERE k.`portfoy_id` = ? ORDER BY y.`tarih` DESC LIMIT 10", id))
         {
             ziyaretci++;
             ziyaretler.Add(new[]
@@ -480,7 +480,7 @@ public static class PpBelgeler
             {
                 // Only the latest completed deal for that listing counts; a zero or missing amount
                 // is left out so it cannot pull the average down.
-                decimal bedel = db.DegerOndalik("SELECT `islem_bedeli` FROM `islem` WHERE `portfoy_id` = ? AND `durum` = 'tamamlandi' ORDER BY `id` DESC LIMIT 1", new object[] { diger.Id });
+                decimal bedel = db.DegerOndalik("SELECT `islem_bedeli` FROM `islem` WHERE `portfoy_id` = ? AND `durum` = 'tamamlandi' ORDER BY `id` DESC LIMIT 1", diger.Id);
                 if (bedel != 0)
                 {
                     gerceklesenBirim.Add(bedel / digerM2);
@@ -662,7 +662,7 @@ public static class PpBelgeler
         b.Imzalar(new[]
         {
             new Imza("Kişi", kayit.Metin("ad_soyad"),
-                "Tarih: " + Tr.TarihBicim(Pp.Dolu(kayit["kvkk_onay_tarihi"]) ? kayit["kvkk_onay_tarihi"] : (object)Tr.Bugun())),
+                "Tarih: " + Tr.TarihBicim(Pp.Dolu(kayit["kvkk_onay_tarihi"]) ? kayit["kvkk_onay_tarihi"] : Tr.Bugun())),
             new Imza("Veri sorumlusu", firma, null)
         });
         b.Not("Bu metin şablondur; işletmenizin veri envanterine göre hukuk danışmanınızla güncelleyiniz.");

@@ -250,7 +250,7 @@ public static class PpDemo
             var kiralik = new[] { "kiralik", "devren_kiralik" }.Contains(p.Veri.Metin("islem_turu"));
             // The special terms combine a sole-agency clause and a wet-signature note. They are
             // trimmed, and an empty result is saved as null.
-            var sarspartlar = ((yt.Tip == "tek_yetkili"
+            var ozelSartlar = ((yt.Tip == "tek_yetkili"
                     ? "Mal sahibi süre boyunca başka işletmeye yetki vermeyecektir. Fotoğraf ve video çekimi işletme tarafından yapılır."
                     : string.Empty)
                 + (yt.Asil ? " Islak imzalı asıl nüsha ofis dosyasındadır." : string.Empty)).Trim();
@@ -262,7 +262,7 @@ public static class PpDemo
                 ["eids_yetkisi_verildi"] = yt.Eids ? 1 : 0, ["eids_yetki_tarihi"] = yt.Eids ? Gun(yt.Bas + 1) : null,
                 ["eids_yetki_bitis"] = yt.Eids && yt.EidsBit is int eb ? Gun(eb) : null,
                 ["danisman_id"] = D[pIndis[yt.Anahtar].Sorumlu],
-                ["ozel_sartlar"] = sarspartlar.Length > 0 ? sarspartlar : null
+                ["ozel_sartlar"] = ozelSartlar.Length > 0 ? ozelSartlar : null
             });
         }
 
@@ -323,16 +323,16 @@ public static class PpDemo
         app.Kaydet("teklif", new Kayit { ["portfoy_id"] = P["mudanya_villa"], ["alici_id"] = M[19], ["teklif_tarihi"] = Gun(-12), ["teklif_tutari"] = 16500000, ["odeme_sekli"] = "pesin", ["gecerlilik"] = Gun(-9), ["durum"] = "red", ["danisman_id"] = D["broker"] });
         app.Kaydet("teklif", new Kayit { ["portfoy_id"] = P["cekirge_31"], ["alici_id"] = M[29], ["teklif_tarihi"] = Gun(-8), ["teklif_tutari"] = 3900000, ["gecerlilik"] = Gun(-5), ["durum"] = "verildi", ["danisman_id"] = D["okan"] });
         // The accepted offer's id is kept so the sale deal can point to it through teklif_id.
-        var kabulTeklif = Convert.ToInt64(app.Kaydet("teklif", new Kayit
+        var kabulTeklif = app.Kaydet("teklif", new Kayit
         {
             ["portfoy_id"] = P["satilan_ataevler"], ["alici_id"] = M[27], ["teklif_tarihi"] = Gun(-50), ["teklif_tutari"] = 5400000,
             ["odeme_sekli"] = "karma", ["kapora_onerisi"] = 200000, ["gecerlilik"] = Gun(-47), ["durum"] = "kabul", ["danisman_id"] = D["burak"]
-        }));
-        var ozlucekabul = Convert.ToInt64(app.Kaydet("teklif", new Kayit
+        });
+        var ozluceKabul = app.Kaydet("teklif", new Kayit
         {
             ["portfoy_id"] = P["ozluce_41"], ["alici_id"] = M[25], ["teklif_tarihi"] = Gun(-3), ["teklif_tutari"] = 8400000,
             ["odeme_sekli"] = "pesin", ["kapora_onerisi"] = 250000, ["gecerlilik"] = Gun(4), ["durum"] = "kabul", ["danisman_id"] = D["burak"]
-        }));
+        });
 
         // ---- İşlemler ----
         var islemIdler = new Dictionary<string, long>();
@@ -368,7 +368,7 @@ public static class PpDemo
         islemIdler["ozan"] = IslemEkle(new Kayit
         {
             ["islem_turu"] = "satis", ["portfoy_id"] = P["ozluce_41"], ["alici_id"] = M[25],
-            ["teklif_id"] = ozlucekabul, ["islem_bedeli"] = 8400000, ["kapora_tutari"] = 250000,
+            ["teklif_id"] = ozluceKabul, ["islem_bedeli"] = 8400000, ["kapora_tutari"] = 250000,
             ["kapora_tarihi"] = Gun(-1), ["tapu_randevu"] = GunSaat(2, "14:00"), ["islem_tarihi"] = Gun(-1),
             ["alici_hizmet_orani"] = 2, ["satici_hizmet_orani"] = 2, ["durum"] = "tapu_bekliyor",
             ["masak_kimlik_tespiti"] = 0

@@ -332,10 +332,10 @@ public static class PpKancalar
         if (talep is not null && portfoy is not null)
         {
             // aynı talep ve portföy için ikinci eşleşme kaydı engellenir
-            var var = Pp.EslesmeBul(app, talep.Id, portfoy.Id);
+            var mevcut = Pp.EslesmeBul(app, talep.Id, portfoy.Id);
             // The match found may be this very record when editing. It is only a duplicate if its
             // id differs from the stored one.
-            if (var is not null && (eski is null || var.Id != eski.Id))
+            if (mevcut is not null && (eski is null || mevcut.Id != eski.Id))
                 throw new Hata("Bu talep ve portföy için zaten bir eşleşme kaydı var.");
 
             var sonuc = Pp.EslesmeHesapla(app, portfoy, talep);
@@ -594,21 +594,21 @@ public static class PpKancalar
 
         if (Pp.Dolu(t["kira_tahakkuk_id"]))
         {
-            var t0 = app.Db.Satir("SELECT * FROM `kira_tahakkuk` WHERE `id` = ?", t.Tam("kira_tahakkuk_id"));
-            if (t0 is not null)
+            var tahakkuk = app.Db.Satir("SELECT * FROM `kira_tahakkuk` WHERE `id` = ?", t.Tam("kira_tahakkuk_id"));
+            if (tahakkuk is not null)
             {
-                if (Cevir.Bos(t["musteri_id"])) t["musteri_id"] = t0.Tam("kiraci_id");
+                if (Cevir.Bos(t["musteri_id"])) t["musteri_id"] = tahakkuk.Tam("kiraci_id");
                 if (tur is "kira" or "aidat")
                 {
                     // The old amount is credited back only when the stored payment was also a kira
                     // or aidat payment on the same accrual, because only then is it already inside
                     // odenen.
-                    var ayniTur = eski is not null && eski.Tam("kira_tahakkuk_id") == t0.Id
+                    var ayniTur = eski is not null && eski.Tam("kira_tahakkuk_id") == tahakkuk.Id
                         && eski.Metin("tur") is "kira" or "aidat";
                     var eskiTutar = ayniTur ? eski!.Ondalik("tutar") : 0m;
                     // Example: toplam 10000 and odenen 6000, which includes this payment's old
                     // 2000, give kalan = 10000 - 6000 + 2000 = 6000 while editing.
-                    var kalan = Pp.Yuvarla(t0.Ondalik("toplam") - t0.Ondalik("odenen") + eskiTutar, 2);
+                    var kalan = Pp.Yuvarla(tahakkuk.Ondalik("toplam") - tahakkuk.Ondalik("odenen") + eskiTutar, 2);
                     // A margin of 0.009 allows a payment that exceeds the balance by less than one
                     // kuruş.
                     if (t.Ondalik("tutar") > kalan + 0.009m)

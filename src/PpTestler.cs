@@ -90,7 +90,7 @@ namespace PortfoyPusula
             d.Test("Aynı telefonla ikinci kişi kartı açılamaz; ayrılan danışmanın kayıtları devredilir", (Uygulama app) =>
             {
                 var ilk = Kisi(app, "Test Telefon Sahibi", "05319990011");
-                // This uses the same ten digits as line 82 but with a +90 prefix and spaces. It
+                // This uses the same ten digits as the first card but with a +90 prefix and spaces. It
                 // must still be rejected, so the duplicate check compares normalised digits, not
                 // raw text.
                 var hata = Engel(() => Kisi(app, "Test Mükerrer Kişi", "+90 531 999 00 11"));
@@ -154,15 +154,15 @@ namespace PortfoyPusula
                 // Beşevler, o31, 125 m² ≥ 110) match the talep, so the match is created when the
                 // portfoy is saved.
                 var p1 = Portfoy(app, malSahibi, new Kayit { ["fiyat"] = 3900000 });
-                var en = app.Db.Satir("SELECT * FROM `eslesme` WHERE `talep_id` = ? AND `portfoy_id` = ?", talep, p1);
-                app.Dogrula(en != null, "Uygun portföy girilince eşleşme bildirimi oluşmalıydı.");
-                app.Dogrula(en.Metin("neden") == "yeni_portfoy" && en.Metin("durum") == "yeni",
+                var eslesme = app.Db.Satir("SELECT * FROM `eslesme` WHERE `talep_id` = ? AND `portfoy_id` = ?", talep, p1);
+                app.Dogrula(eslesme != null, "Uygun portföy girilince eşleşme bildirimi oluşmalıydı.");
+                app.Dogrula(eslesme.Metin("neden") == "yeni_portfoy" && eslesme.Metin("durum") == "yeni",
                     "Eşleşme \"yeni portföy\" kaynaklı ve bekleyen olmalı.");
                 // This needs both the configured threshold from Pp.Esik and a fixed floor of 90,
                 // because every criterion matches.
-                app.Dogrula(en.Tam("skor") >= Pp.Esik(app) && en.Tam("skor") >= 90,
-                    "Tüm kriterleri tutan portföyün puanı yüksek olmalı, bulunan: " + en.Tam("skor"));
-                app.Dogrula(en.Tam("musteri_id") == alici, "Eşleşmeye talebin kişisi yazılmalı.");
+                app.Dogrula(eslesme.Tam("skor") >= Pp.Esik(app) && eslesme.Tam("skor") >= 90,
+                    "Tüm kriterleri tutan portföyün puanı yüksek olmalı, bulunan: " + eslesme.Tam("skor"));
+                app.Dogrula(eslesme.Tam("musteri_id") == alici, "Eşleşmeye talebin kişisi yazılmalı.");
 
                 // Kriter dışı portföyler eşleşme üretmez: kiralık, bütçe aşımı.
                 var p2 = Portfoy(app, malSahibi, new Kayit { ["islem_turu"] = "kiralik", ["fiyat"] = 25000 });
@@ -175,14 +175,14 @@ namespace PortfoyPusula
                 app.Dogrula(Pp.EslesmeBul(app, talep, p3) == null, "Bütçenin %10 üstündeki portföy eşleşmemeli.");
 
                 // Gönderilmiş eşleşmede fiyat düşüşü yeniden bildirir.
-                app.Kaydet("eslesme", new Kayit { ["durum"] = "gonderildi", ["gonderim_kanali"] = "whatsapp" }, en.Id, null, KaydetSecenek.SessizSecenek);
-                app.Dogrula(!string.IsNullOrEmpty(app.Db.DegerMetin("SELECT `gonderim_tarihi` FROM `eslesme` WHERE `id` = ?", en.Id)),
+                app.Kaydet("eslesme", new Kayit { ["durum"] = "gonderildi", ["gonderim_kanali"] = "whatsapp" }, eslesme.Id, null, KaydetSecenek.SessizSecenek);
+                app.Dogrula(!string.IsNullOrEmpty(app.Db.DegerMetin("SELECT `gonderim_tarihi` FROM `eslesme` WHERE `id` = ?", eslesme.Id)),
                     "Gönderim tarihi otomatik yazılmalı.");
                 // 3,900,000 → 3,750,000 is a drop. It reopens the same eslesme row (same id) with
                 // neden fiyat_dususu and keeps 3,900,000 in onceki_fiyat.
                 app.Kaydet("portfoy", new Kayit { ["fiyat"] = 3750000 }, p1, null, KaydetSecenek.SessizSecenek);
-                var en2 = app.Db.Satir("SELECT * FROM `eslesme` WHERE `id` = ?", en.Id);
-                app.Dogrula(en2.Metin("durum") == "yeni" && en2.Metin("neden") == "fiyat_dususu",
+                var guncel = app.Db.Satir("SELECT * FROM `eslesme` WHERE `id` = ?", eslesme.Id);
+                app.Dogrula(guncel.Metin("durum") == "yeni" && guncel.Metin("neden") == "fiyat_dususu",
                     "Fiyat düşünce eşleşme \"fiyat düştü\" bildirimi olarak yeniden açılmalı.");
                 // Money fields are decimal, so they are compared within 0.01 rather than with ==.
                 app.Dogrula(Math.Abs(app.Db.DegerOndalik("SELECT `onceki_fiyat` FROM `portfoy` WHERE `id` = ?", p1) - 3900000m) < 0.01m,
@@ -196,14 +196,14 @@ namespace PortfoyPusula
                 var malSahibi = Kisi(app, "Test Yetki Mal Sahibi", "05319990066");
                 var p = Portfoy(app, malSahibi, new Kayit { ["mahalle"] = "Kültür", ["fiyat"] = 6200000 });
 
-                var por = app.Bul("portfoy", p);
-                app.Dogrula(por.Metin("yetki_durumu") == "yetkisiz" && por.Tam("eids_dogrulandi") == 0,
+                var portfoyKaydi = app.Bul("portfoy", p);
+                app.Dogrula(portfoyKaydi.Metin("yetki_durumu") == "yetkisiz" && portfoyKaydi.Tam("eids_dogrulandi") == 0,
                     "Yeni portföy yetkisiz başlamalı.");
 
                 // This local function builds a fresh record on each call, so the blocked attempt
                 // and the later successful one start from identical fields.
-                Kayit aiy() => new Kayit { ["portfoy_id"] = p, ["portal"] = "sahibinden", ["ilan_no"] = "T-" + p, ["durum"] = "yayinda" };
-                app.Dogrula(Engel(() => app.Kaydet("ilan_yayini", aiy())) != null,
+                Kayit IlanYayini() => new Kayit { ["portfoy_id"] = p, ["portal"] = "sahibinden", ["ilan_no"] = "T-" + p, ["durum"] = "yayinda" };
+                app.Dogrula(Engel(() => app.Kaydet("ilan_yayini", IlanYayini())) != null,
                     "Yetkisiz portföy sahibinden.com'da yayında işaretlenememeli.");
 
                 // Bitişi başlangıçtan önce olan sözleşme reddedilir; süresi bitmiş sözleşme yetki vermez.
@@ -246,17 +246,17 @@ namespace PortfoyPusula
                     ["eids_yetkisi_verildi"] = 1,
                     ["eids_yetki_bitis"] = TarihEkle(bugun, 90),
                 }, null, null, KaydetSecenek.SessizSecenek);
-                por = app.Bul("portfoy", p);
-                app.Dogrula(por.Metin("yetki_durumu") == "tek_yetki" && por.Tam("eids_dogrulandi") == 1,
+                portfoyKaydi = app.Bul("portfoy", p);
+                app.Dogrula(portfoyKaydi.Metin("yetki_durumu") == "tek_yetki" && portfoyKaydi.Tam("eids_dogrulandi") == 1,
                     "İmzalı sözleşme portföyü \"Tek yetkili\" ve EİDS doğrulanmış yapmalı.");
-                app.Dogrula(por.Metin("yetki_bitis") == TarihEkle(bugun, 90), "Portföyün yetki bitişi sözleşmeden gelmeli.");
+                app.Dogrula(portfoyKaydi.Metin("yetki_bitis") == TarihEkle(bugun, 90), "Portföyün yetki bitişi sözleşmeden gelmeli.");
                 app.Dogrula(app.Bul("yetki_sozlesmesi", sozlesme).Ondalik("istenen_fiyat") == 6200000,
                     "İstenen fiyat portföyden alınmalı.");
 
                 // Yayın artık geçer; fiyat portföyden gelir.
-                var yayin = app.Kaydet("ilan_yayini", aiy(), null, null, KaydetSecenek.SessizSecenek);
-                var yay = app.Bul("ilan_yayini", yayin);
-                app.Dogrula(yay.Metin("eids_dogrulama") == "dogrulandi" && yay.Ondalik("yayindaki_fiyat") == 6200000,
+                var yayin = app.Kaydet("ilan_yayini", IlanYayini(), null, null, KaydetSecenek.SessizSecenek);
+                var yayinKaydi = app.Bul("ilan_yayini", yayin);
+                app.Dogrula(yayinKaydi.Metin("eids_dogrulama") == "dogrulandi" && yayinKaydi.Ondalik("yayindaki_fiyat") == 6200000,
                     "Yayın EİDS doğrulanmış ve portföy fiyatıyla kaydedilmeli.");
 
                 // Sözleşme feshedilince portföy geri düşer; yayının EİDS durumu beklemeye döner.
