@@ -25,12 +25,12 @@ public static class DelilSayfasi
         var v = Pp.Metin(b.Al("v"));
         // An "islem" view takes the property and the buyer from the stored deal, overriding any
         // query parameters. If the deal is not found, the parameter values stay in use.
-        if (v == "islem" && b.Id is { } i1)
+        if (v == "islem" && b.Id is { } islemId)
         {
-            var islem = app.Bul("islem", i1);
+            var islem = app.Bul("islem", islemId);
             if (islem is not null) { portfoyId = islem.Tam("portfoy_id"); musteriId = islem.Tam("alici_id"); }
         }
-        else if (v == "portfoy" && b.Id is { } ip) { portfoyId = ip; }
+        else if (v == "portfoy" && b.Id is { } id) { portfoyId = id; }
 
         var portfoy = portfoyId != 0 ? app.Bul("portfoy", portfoyId) : null;
         var musteri = musteriId != 0 ? app.Bul("musteri", musteriId) : null;
@@ -91,15 +91,15 @@ public static class DelilSayfasi
         }).ToList();
         // Any verdict other than "guclu" or "orta", including an empty or unknown one, is shown as
         // weak.
-        var (karar, oz) = dokum.Karar switch { "guclu" => ("Güçlü", "basari"), "orta" => ("Orta", "uyari"), _ => ("Zayıf", "hata") };
-        var isSahibi = Pp.Dolu(portfoy["mal_sahibi_id"]) ? app.GorunumAdi("musteri", portfoy.Tam("mal_sahibi_id")) : string.Empty;
+        var (karar, uyariTuru) = dokum.Karar switch { "guclu" => ("Güçlü", "basari"), "orta" => ("Orta", "uyari"), _ => ("Zayıf", "hata") };
+        var malSahibi = Pp.Dolu(portfoy["mal_sahibi_id"]) ? app.GorunumAdi("musteri", portfoy.Tam("mal_sahibi_id")) : string.Empty;
         var telUI = PpArayuz.KisiTelefon(app, musteri);
         telUI.VerticalAlignment = System.Windows.VerticalAlignment.Center;
         var ust = Ui.Dikey(4, Ui.Yatay(6, PpArayuz.PortfoyBaglanti(portfoy),
-                Ui.Yazi("· " + Pp.KonumOzet(portfoy) + " · mal sahibi " + isSahibi, true)),
+                Ui.Yazi("· " + Pp.KonumOzet(portfoy) + " · mal sahibi " + malSahibi, true)),
                 Ui.Yatay(6, Ui.Yazi("Kişi:"), PpArayuz.KisiBaglanti(app, musteri.Id), telUI));
         return new SayfaIcerigi(Ui.Dikey(16, Ui.Kart(eylemler),
-            Ui.Uyari("Komisyon kalkanı: " + karar + " — " + dokum.Ozet, oz),
+            Ui.Uyari("Komisyon kalkanı: " + karar + " — " + dokum.Ozet, uyariTuru),
             Ui.Kart(Ui.Dikey(12, ust,
                 Ui.Tablo([new("Tarih", false, "Auto"), new("Kayıt", false, "Auto"), new("Açıklama", false, "3*")], satirlar,
                          bos: "Bu kişi ile portföy arasında kayıt yok.")),
@@ -125,7 +125,7 @@ public static class DelilSayfasi
         var dokum = Pp.DelilOlaylari(app, portfoy.Id, musteri.Id);
         var acikP = Pp.PortfoyAcik(app, portfoy);
         var acikM = Pp.MusteriAcik(app, musteri);
-        var isSahibi = Pp.Dolu(portfoy["mal_sahibi_id"]) ? app.GorunumAdi("musteri", portfoy.Tam("mal_sahibi_id")) : string.Empty;
+        var malSahibi = Pp.Dolu(portfoy["mal_sahibi_id"]) ? app.GorunumAdi("musteri", portfoy.Tam("mal_sahibi_id")) : string.Empty;
         var y = BelgeServisi.Yazici(app, "Komisyon delil dosyası", portfoy.Metin("portfoy_no") + " · " + musteri.Metin("ad_soyad"), null, Saat.Bugun);
         var p = new List<string> { "**" + BelgeBicim.Kacis(portfoy.Metin("portfoy_no") + " — " + portfoy.Metin("baslik")) + "**",
             BelgeBicim.Kacis(((Pp.Dolu(portfoy["il"]) ? portfoy.Metin("il") + " / " : string.Empty) + Pp.KonumOzet(portfoy)).Trim()) };
@@ -133,7 +133,7 @@ public static class DelilSayfasi
         // only the il and the KonumOzet summary appear.
         if (acikP && (Pp.Dolu(portfoy["ada"]) || Pp.Dolu(portfoy["parsel"]))) p.Add("Ada/parsel: " + BelgeBicim.Kacis(portfoy.Metin("ada") + " / " + portfoy.Metin("parsel")));
         if (acikP && Pp.Dolu(portfoy["adres"])) p.Add(BelgeBicim.Kacis(portfoy.Metin("adres")));
-        p.Add("Mal sahibi: " + BelgeBicim.Kacis(isSahibi));
+        p.Add("Mal sahibi: " + BelgeBicim.Kacis(malSahibi));
         var m = new List<string> { "**" + BelgeBicim.Kacis(musteri.Metin("ad_soyad")) + "**" };
         // The ID number is printed only when MusteriAcik allows it. When it is not allowed, the
         // phone number is masked with TelMaske instead of being formatted in full.

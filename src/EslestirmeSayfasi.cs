@@ -16,13 +16,13 @@ public static class EslestirmeSayfasi
     public static object Ciz(CY.Veri.Uygulama app, CY.Veri.SayfaBaglami b)
     {
         Pp.GunlukBakim(app);
-        var ake = Pp.Metin(b.Al("v"));
+        var gorunum = Pp.Metin(b.Al("v"));
         var talepId = Pp.SayiParametre(b.Al("talep"));
         var portfoyId = Pp.SayiParametre(b.Al("portfoy"));
         // An id in the page path wins over the "talep" or "portfoy" query value when "v" names
         // that view.
-        if (ake == "talep") talepId = b.Id ?? 0;
-        if (ake == "portfoy") portfoyId = b.Id ?? 0;
+        if (gorunum == "talep") talepId = b.Id ?? 0;
+        if (gorunum == "portfoy") portfoyId = b.Id ?? 0;
         var sekme = Pp.Metin(b.Al("sekme"));
         // An unknown or missing tab falls back to the one that fits the ids given: a request id
         // opens the request tab, then a listing id opens the listing tab, otherwise the pending
@@ -30,7 +30,7 @@ public static class EslestirmeSayfasi
         if (sekme is not ("bekleyen" or "talep" or "portfoy"))
             sekme = talepId != 0 ? "talep" : portfoyId != 0 ? "portfoy" : "bekleyen";
         var hepsi = Pp.Metin(b.Al("hepsi")) == "1";
-        var rbenim = Pp.BenimDanisman(app);
+        var benimDanisman = Pp.BenimDanisman(app);
         var kisitli = Pp.Rol(app) == "danisman";
         var esik = Pp.Esik(app);
 
@@ -43,16 +43,16 @@ public static class EslestirmeSayfasi
             if (tum) b.Parametreler["hepsi"] = "1";
             b.Yenile();
         }
-        static CY.Veri.Kosul durum(string talepDurum) => new CY.Veri.Kosul { ["durum"] = talepDurum };
+        static CY.Veri.Kosul DurumKosulu(string talepDurum) => new CY.Veri.Kosul { ["durum"] = talepDurum };
         static string TalepEtiket(CY.Veri.Uygulama a, CY.Veri.Kayit t) =>
             t.Metin("talep_no") + " · " + a.GorunumAdi("musteri", t.Tam("musteri_id")) + " · " + Pp.TalepOzet(a, t);
 
         // The list is narrowed to the user's own requests only when all three hold: the role is
         // "danisman", an own agent id exists, and "Tüm ofis" (hepsi=1) is off. Other roles always
         // see the whole office.
-        var rbenimK = kisitli && rbenim is not null && !hepsi;
-        var bekleyenK = durum("yeni");
-        if (rbenimK) bekleyenK["danisman_id"] = rbenim;
+        var yalnizBenim = kisitli && benimDanisman is not null && !hepsi;
+        var bekleyenK = DurumKosulu("yeni");
+        if (yalnizBenim) bekleyenK["danisman_id"] = benimDanisman;
         var bekleyenSayi = app.Say("eslesme", bekleyenK);
 
         var govde = CY.Arayuz.Ui.Dikey(16);
@@ -111,8 +111,8 @@ public static class EslestirmeSayfasi
         }
         else if (sekme == "talep")
         {
-            var taleplerK = durum("aktif");
-            if (kisitli && rbenim is not null && !hepsi) taleplerK["sorumlu_danisman_id"] = rbenim;
+            var taleplerK = DurumKosulu("aktif");
+            if (kisitli && benimDanisman is not null && !hepsi) taleplerK["sorumlu_danisman_id"] = benimDanisman;
             var talepSecenek = app.Listele("talep", taleplerK, "id DESC", 300)
                 .Select(t => new CY.Arayuz.SecimOgesi(t.Id.ToString(Inv), TalepEtiket(app, t)))
                 .ToList();
@@ -171,19 +171,19 @@ public static class EslestirmeSayfasi
                     var es = Pp.EslesmeBul(app, t.Id, portfoy.Id);
                     // These are copied into locals so each button's closure keeps this row's ids
                     // and not the loop variable.
-                    long ttid = t.Id;
-                    long pppid = portfoy.Id;
+                    long tid = t.Id;
+                    long pid = portfoy.Id;
                     UIElement kisiIslem;
                     if (erisim)
                         kisiIslem = CY.Arayuz.Ui.Yatay(6d,
                             CY.Arayuz.Ui.Buton("WhatsApp", "basari", "whatsapp",
-                                () => Gonder(app, ttid, [pppid], "whatsapp", () => Gezin(sekme, talepId, portfoyId, hepsi))),
+                                () => Gonder(app, tid, [pid], "whatsapp", () => Gezin(sekme, talepId, portfoyId, hepsi))),
                             CY.Arayuz.Ui.Buton("Telefonla", "ikincil", "telefon",
-                                () => Gonder(app, ttid, [pppid], "telefon", () => Gezin(sekme, talepId, portfoyId, hepsi))));
+                                () => Gonder(app, tid, [pid], "telefon", () => Gezin(sekme, talepId, portfoyId, hepsi))));
                     else kisiIslem = CY.Arayuz.Ui.Yazi("Sorumlu: " + Pp.DanismanAdi(app, t["sorumlu_danisman_id"]), true, 11.5);
                     var bilgi = CY.Arayuz.Ui.Dikey(3,
                         PpArayuz.KisiVeTelefon(app, musteri),
-                        CY.Arayuz.Ui.Yatay(4, CY.Arayuz.Ui.Baglanti(t.Metin("talep_no"), () => CY.Arayuz.Gezgin.Ac("talep", ttid)),
+                        CY.Arayuz.Ui.Yatay(4, CY.Arayuz.Ui.Baglanti(t.Metin("talep_no"), () => CY.Arayuz.Gezgin.Ac("talep", tid)),
                             CY.Arayuz.Ui.Yazi("· " + Pp.TalepOzet(app, t), true, 11.5)),
                         PpArayuz.Eksikler(s.Eksikler));
                     satirlar.Add([PpArayuz.SkorRozet(s.Skor), bilgi,
@@ -203,12 +203,12 @@ public static class EslestirmeSayfasi
             + "Ön koşullar: işlem türü, emlak tipi, il ve fiyatın azami bütçeyi en çok %10 aşması. WhatsApp mesajı adres ve mal sahibi bilgisi "
             + "içermez; gönderimler komisyon delil dosyasına girer."));
 
-        var gom = new CY.Arayuz.SayfaIcerigi(govde);
+        var icerik = new CY.Arayuz.SayfaIcerigi(govde);
         // The scope toggle goes in the toolbar only on the pending tab. The request tab shows it
         // beside its selector, and the listing tab never shows it.
-        if (sekme == "bekleyen" && kapsamDugmesi is not null) gom.Aksiyonlar.Add(kapsamDugmesi);
-        gom.Aksiyonlar.Add(CY.Arayuz.Ui.Buton("Tüm eşleşmeler", "hayalet", "liste", () => CY.Arayuz.Gezgin.Liste("eslesme")));
-        return gom;
+        if (sekme == "bekleyen" && kapsamDugmesi is not null) icerik.Aksiyonlar.Add(kapsamDugmesi);
+        icerik.Aksiyonlar.Add(CY.Arayuz.Ui.Buton("Tüm eşleşmeler", "hayalet", "liste", () => CY.Arayuz.Gezgin.Liste("eslesme")));
+        return icerik;
     }
 
     /// <summary>Bir talep için seçilebilir portföy listesi, kişiye özel iletme ve seçki belgesi üretme.</summary>
@@ -309,33 +309,33 @@ public static class EslestirmeSayfasi
             var musteri = app.Bul("musteri", talep.Tam("musteri_id"));
             // Ids of zero or less are dropped and duplicates removed. If nothing is left, no send
             // is recorded.
-            var pler = pids.Where(x => x > 0).Distinct().ToList();
-            if (pler.Count == 0) throw new CY.Veri.Hata("Göndermek için en az bir portföy seçin.");
+            var portfoyIdleri = pids.Where(x => x > 0).Distinct().ToList();
+            if (portfoyIdleri.Count == 0) throw new CY.Veri.Hata("Göndermek için en az bir portföy seçin.");
             // A customer record that is missing does not stop the send; only a record the user may
             // not act on does.
             if (musteri is not null && !Pp.MusteriAcik(app, musteri))
                 throw new CY.Veri.Hata("Bu kişi " + Pp.DanismanAdi(app, musteri["sorumlu_danisman_id"]) + " danışmanının sorumluluğunda; paylaşımı sorumlu danışman yapmalı.");
             // Listings that can no longer be found are left out of the message or document. The
-            // send record still receives every id in pler.
-            var portfoyler = pler.Select(id => app.Db.Satir("SELECT * FROM `portfoy` WHERE `id` = ?", id)).Where(p => p is not null).Select(p => p!).ToList();
+            // send record still receives every id in portfoyIdleri.
+            var portfoyler = portfoyIdleri.Select(id => app.Db.Satir("SELECT * FROM `portfoy` WHERE `id` = ?", id)).Where(p => p is not null).Select(p => p!).ToList();
             switch (islem)
             {
                 case "secki":
                     // The send is recorded before the document is built. If building the document
                     // throws, Dene reports the error and nothing is exported.
-                    Pp.GonderimKaydet(app, talepId, pler, "secki");
+                    Pp.GonderimKaydet(app, talepId, portfoyIdleri, "secki");
                     secki = Secki(app, talep, musteri, portfoyler);
                     break;
                 case "whatsapp":
                     // The phone number is checked before recording, so a WhatsApp send without a
                     // number is never recorded.
                     if (musteri is null || CY.Veri.Cevir.Bos(musteri["telefon"])) throw new CY.Veri.Hata("Kişinin telefon numarası yok.");
-                    Pp.GonderimKaydet(app, talepId, pler, "whatsapp");
+                    Pp.GonderimKaydet(app, talepId, portfoyIdleri, "whatsapp");
                     waAdres = Pp.WaUrl(musteri["telefon"], Pp.WaMesaj(app, talep, portfoyler));
                     break;
                 case "telefon":
                     // The returned count is shown to the user as the number recorded.
-                    var n = Pp.GonderimKaydet(app, talepId, pler, "telefon");
+                    var n = Pp.GonderimKaydet(app, talepId, portfoyIdleri, "telefon");
                     app.Bildir("basari", n + " portföy \"telefonla bildirildi\" olarak kaydedildi.");
                     break;
                 default: throw new CY.Veri.Hata("Bilinmeyen işlem.");
@@ -376,7 +376,7 @@ public static class EslestirmeSayfasi
             var ciftler = new List<(string, string)>
             {
                 ("Konum", ((Pp.Dolu(p["il"]) ? p.Metin("il") + " / " : "") + Pp.KonumOzet(p)).Trim()),
-                ("Nitelik", app.Goster("portfoy", "islem_turu", p["islem_turu"]) + " " + CY.Veri.Tr.TrKucuk(Pp.EmlakTipleri.TryGetValue(p.Metin("emlak_tipi"), out var etR) ? etR : "")),
+                ("Nitelik", app.Goster("portfoy", "islem_turu", p["islem_turu"]) + " " + CY.Veri.Tr.TrKucuk(Pp.EmlakTipleri.TryGetValue(p.Metin("emlak_tipi"), out var tipAdi) ? tipAdi : "")),
             };
             if (Pp.Dolu(p["oda_sayisi"])) ciftler.Add(("Oda", Pp.OdaEtiket(p["oda_sayisi"])));
             // The area row depends on Pp.M2 being positive. The Trim strips the separator when

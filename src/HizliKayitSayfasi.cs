@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using CY.Arayuz;
 using CY.Veri;
-using Kayit = CY.Veri.Kayit;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -39,24 +38,24 @@ public static class HizliKayitSayfasi
             b.Yenile();
         }
 
-        var c = Ui.Dikey(16);
+        var govde = Ui.Dikey(16);
 
         // --- Arama çubuğu ---
-        var tb = Ui.Metin("Arayan numara", tel, "05xx xxx xx xx");
-        tb.Width = 320;
-        tb.Kutu.KeyDown += (_, e) =>
+        var numara = Ui.Metin("Arayan numara", tel, "05xx xxx xx xx");
+        numara.Width = 320;
+        numara.Kutu.KeyDown += (_, e) =>
         {
             if (e.Key == Key.Enter)
             {
                 // Marking Enter as handled stops it from reaching other key handlers before the
                 // page reloads.
                 e.Handled = true;
-                Git(tb.Deger.Trim());
+                Git(numara.Deger.Trim());
             }
         };
-        var sorgula = Ui.Buton("Numarayı sorgula", "ana", "ara", () => Git(tb.Deger.Trim()));
+        var sorgula = Ui.Buton("Numarayı sorgula", "ana", "ara", () => Git(numara.Deger.Trim()));
         sorgula.VerticalAlignment = VerticalAlignment.Bottom;
-        c.Children.Add(Ui.Kart(Ui.Yatay(12, tb, sorgula)));
+        govde.Children.Add(Ui.Kart(Ui.Yatay(12, numara, sorgula)));
 
         // Only ASCII digits count. With fewer than 4 digits no lookup is made, so empty or very
         // short input shows today's calls instead.
@@ -67,13 +66,13 @@ public static class HizliKayitSayfasi
             var eslesenler = Pp.TelefonlaAra(app, tel, 10);
             foreach (var m in eslesenler)
             {
-                c.Children.Add(KisiKarti(app, m, tel, Git));
+                govde.Children.Add(KisiKarti(app, m, tel, Git));
             }
             if (eslesenler.Count == 0)
             {
-                c.Children.Add(Ui.Uyari(
+                govde.Children.Add(Ui.Uyari(
                     "Bu numarayla kayıtlı kişi yok. Aşağıdan tek adımda kişi ve talep / taslak portföy açabilirsiniz.", "bilgi"));
-                c.Children.Add(Ui.Kart(YeniKayitFormu(app, tel, Git), "Yeni kayıt"));
+                govde.Children.Add(Ui.Kart(YeniKayitFormu(app, tel, Git), "Yeni kayıt"));
             }
         }
         else
@@ -93,12 +92,12 @@ public static class HizliKayitSayfasi
                     Pp.DanismanAdi(app, a["danisman_id"])
                 });
             }
-            c.Children.Add(Ui.Kart(Ui.Tablo(
+            govde.Children.Add(Ui.Kart(Ui.Tablo(
                 new TabloSutunu[] { new TabloSutunu("Saat", false, "Auto"), new TabloSutunu("Tür", false, "Auto"),
                         new TabloSutunu("Konu", false, "2*"), "Danışman" },
                 satirlar, null, null, "Bugün kaydedilmiş arama yok.", true, null, false), "Bugünkü aramalar ve mesajlar"));
         }
-        return c;
+        return govde;
     }
 
     /// <summary>Numaradan bulunan kişinin kartı: taleplerini, portföylerini ve üzerindeki işlemleri.</summary>
@@ -106,15 +105,15 @@ public static class HizliKayitSayfasi
     {
         var acik = Pp.MusteriAcik(app, m);
         var mid = m.Id;
-        var c = Ui.Dikey(14);
+        var govde = Ui.Dikey(14);
         // For a contact the user may not act on, the warning explains that any note becomes a
         // callback task for the responsible advisor.
         if (!acik)
         {
-            c.Children.Add(Ui.Uyari("Bu kişi " + Pp.DanismanAdi(app, m["sorumlu_danisman_id"]) +
+            govde.Children.Add(Ui.Uyari("Bu kişi " + Pp.DanismanAdi(app, m["sorumlu_danisman_id"]) +
                 " danışmanının sorumluluğunda. Not bırakırsanız sorumlu danışmana \"geri ara\" görevi düşer.", "uyari"));
         }
-        c.Children.Add(Ui.TanimListesi(
+        govde.Children.Add(Ui.TanimListesi(
             ("Telefon", PpArayuz.KisiTelefon(app, m)),
             ("Kişi türü", app.Goster("musteri", "tur", m["tur"])),
             ("Sorumlu", Pp.DanismanAdi(app, m["sorumlu_danisman_id"])),
@@ -125,28 +124,28 @@ public static class HizliKayitSayfasi
                 m.Tam("iys_onay") != 0 ? ("İYS", "yesil") : ("İYS yok", "sari")))));
 
         // --- Taleplerin durumu + uygun portföyler + tek tık eşleştirme ---
-        var trow = new List<object[]>();
+        var talepSatirlari = new List<object[]>();
         foreach (var t in app.Listele("talep", new Kosul { ["musteri_id"] = mid }, "id DESC", 6))
         {
             // Matching listings are computed only for active requests. Closed ones get an empty
             // list, so they show no suggestions and no match button.
             var uygun = t.Metin("durum") == "aktif" ? Pp.TalepIcinPortfoyler(app, t) : new();
-            var oz = Ui.Dikey(4, Ui.Yazi(Pp.TalepOzet(app, t), false, 12.5));
+            var ozet = Ui.Dikey(4, Ui.Yazi(Pp.TalepOzet(app, t), false, 12.5));
             // Only the three best-scoring listings are shown inline. The button still reports the
             // full count.
-            foreach (var (p, sk) in uygun.Take(3))
+            foreach (var (p, sonuc) in uygun.Take(3))
             {
                 var baglanti = PpArayuz.PortfoyBaglanti(p);
                 baglanti.VerticalAlignment = VerticalAlignment.Center;
-                oz.Children.Add(Ui.Yatay(6,
-                    PpArayuz.SkorRozet(sk.Skor),
+                ozet.Children.Add(Ui.Yatay(6,
+                    PpArayuz.SkorRozet(sonuc.Skor),
                     baglanti));
             }
             var tid = t.Id;
-            trow.Add(new object[]
+            talepSatirlari.Add(new object[]
             {
                 Ui.Baglanti(t.Metin("talep_no"), () => Gezgin.Ac("talep", tid)),
-                oz,
+                ozet,
                 Ui.SecimRozeti(app, "talep", "durum", t["durum"]),
                 t.Metin("durum") == "aktif"
                     ? Ui.Buton(uygun.Count + " uygun portföy", "hayalet", "hedef",
@@ -154,43 +153,43 @@ public static class HizliKayitSayfasi
                     : null
             });
         }
-        if (trow.Count > 0)
+        if (talepSatirlari.Count > 0)
         {
-            c.Children.Add(Ui.Bolum("Talepleri", Ui.Tablo(
+            govde.Children.Add(Ui.Bolum("Talepleri", Ui.Tablo(
                 new[] { new TabloSutunu("Talep"), new TabloSutunu("Kriterler / en uygun", false, "3*"),
                         new TabloSutunu("Durum"), new TabloSutunu("") },
-                trow, null, null, "Kayıt bulunamadı.", true, null, true)));
+                talepSatirlari, null, null, "Kayıt bulunamadı.", true, null, true)));
         }
 
-        var pw = new List<object[]>();
+        var portfoySatirlari = new List<object[]>();
         foreach (var p in app.Listele("portfoy", new Kosul { ["mal_sahibi_id"] = mid }, "kayit_tarihi DESC", 6))
         {
-            pw.Add(new object[] { PpArayuz.PortfoyBaglanti(p), Pp.KonumOzet(p), Tr.ParaBicim(p["fiyat"]),
+            portfoySatirlari.Add(new object[] { PpArayuz.PortfoyBaglanti(p), Pp.KonumOzet(p), Tr.ParaBicim(p["fiyat"]),
                 Ui.SecimRozeti(app, "portfoy", "durum", p["durum"]), Ui.SecimRozeti(app, "portfoy", "yetki_durumu", p["yetki_durumu"]) });
         }
-        if (pw.Count > 0)
+        if (portfoySatirlari.Count > 0)
         {
-            c.Children.Add(Ui.Bolum("Portföyleri (mal sahibi)", Ui.Tablo(
+            govde.Children.Add(Ui.Bolum("Portföyleri (mal sahibi)", Ui.Tablo(
                 new TabloSutunu[] { new TabloSutunu("Portföy", false, "2*"), "Konum",
                         new TabloSutunu("Fiyat", true), new TabloSutunu("Durum"), new TabloSutunu("Yetki") },
-                pw, null, null, "Kayıt bulunamadı.", true, null, true)));
+                portfoySatirlari, null, null, "Kayıt bulunamadı.", true, null, true)));
         }
 
         // --- Son aktiviteler ---
-        var ark = new List<object[]>();
+        var temasSatirlari = new List<object[]>();
         foreach (var a in app.Listele("aktivite", new Kosul { ["musteri_id"] = mid }, "baslangic DESC", 5))
         {
-            ark.Add(new object[] { Tr.TarihSaatBicim(a["baslangic"]), Ui.SecimRozeti(app, "aktivite", "tur", a["tur"]),
+            temasSatirlari.Add(new object[] { Tr.TarihSaatBicim(a["baslangic"]), Ui.SecimRozeti(app, "aktivite", "tur", a["tur"]),
                 PpArayuz.IkiSatir(Tr.Kisalt(a.Metin("baslik"), 70), Pp.Dolu(a["sonuc_notu"]) ? Tr.Kisalt(a.Metin("sonuc_notu"), 120) : null, false),
                 Ui.SecimRozeti(app, "aktivite", "durum", a["durum"]) });
         }
-        c.Children.Add(Ui.Bolum("Son temaslar", Ui.Tablo(
+        govde.Children.Add(Ui.Bolum("Son temaslar", Ui.Tablo(
             new[] { new TabloSutunu("Zaman"), new TabloSutunu("Tür"), new TabloSutunu("Konu", false, "3*"), new TabloSutunu("Durum") },
-            ark, null, null, "Kayıtlı temas yok.", true, null, true)));
+            temasSatirlari, null, null, "Kayıtlı temas yok.", true, null, true)));
 
         // --- Bu aramanın görüşmesi: tek tıkla ajandaya kaydı ---
         var not = Ui.UzunMetin(null, null, acik ? "Görüşme notu (ne istedi, ne konuşuldu)…" : "Sorumlu danışmana not…");
-        var ka = Ui.Buton(acik ? "Görüşmeyi kaydet" : "Geri arama görevi bırak", "ana", "kaydet", () =>
+        var kaydet = Ui.Buton(acik ? "Görüşmeyi kaydet" : "Geri arama görevi bırak", "ana", "kaydet", () =>
         {
             // The permission is checked when the button is clicked, before any input is read.
             // Without write rights on aktivite nothing is saved and the form is left as it is.
@@ -225,7 +224,7 @@ public static class HizliKayitSayfasi
                 git(m.Metin("telefon"));
             }
         });
-        c.Children.Add(Ui.Bolum("Bu arama", Ui.Dikey(8, not, PpArayuz.Dugmeler(ka))));
+        govde.Children.Add(Ui.Bolum("Bu arama", Ui.Dikey(8, not, PpArayuz.Dugmeler(kaydet))));
 
         // --- Tek tıkla aksiyonlar ---
         var islemler = Ui.Yatay(6);
@@ -237,7 +236,7 @@ public static class HizliKayitSayfasi
             islemler.Children.Add(Ui.Buton("Yeni portföy", "ikincil", "bina", () => Gezgin.YeniKayit("portfoy", new { mal_sahibi_id = mid, durum = "taslak" })));
         }
         islemler.Children.Add(Ui.Buton("Kişi kartı", "hayalet", "kullanici", () => Gezgin.Ac("musteri", mid)));
-        return Ui.Kart(c, m.Metin("musteri_no") + " · " + m.Metin("ad_soyad"), islemler);
+        return Ui.Kart(govde, m.Metin("musteri_no") + " · " + m.Metin("ad_soyad"), islemler);
     }
 
     /// <summary>Hiç kayıtlı değilse: kişi + talep / taslak portföyü tek adımda oluşturur.</summary>
@@ -293,16 +292,16 @@ public static class HizliKayitSayfasi
                     sonTel = tlf;
                     return;
                 }
-                var ilceDeger = Je(Cevir.MetinVeyaNull(ilce.DegerNesnesi));
+                var ilceDeger = BosIseNull(Cevir.MetinVeyaNull(ilce.DegerNesnesi));
                 // A draft listing needs a district, so owner topics are rejected without one.
                 // Buyer and tenant requests may leave it empty.
                 if (konu.StartsWith("mal_sahibi", StringComparison.Ordinal) && ilceDeger == null)
                 {
                     throw new Hata("Mal sahibi kaydında portföyün ilçesini yazın.");
                 }
-                var tutarDeger = Tr.SayiCoz(Je(tutar.Deger));
-                var m2Deger = Tr.SayiCoz(Je(m2.Deger));
-                var notDeger = Je(not.Deger);
+                var tutarDeger = Tr.SayiCoz(BosIseNull(tutar.Deger));
+                var m2Deger = Tr.SayiCoz(BosIseNull(m2.Deger));
+                var notDeger = BosIseNull(not.Deger);
                 long? talepId = null, portfoyId = null;
                 // The contact, the optional request or draft listing and the activity are written
                 // inside one Db.Islem call, so all of them are written together. The request or
@@ -326,7 +325,7 @@ public static class HizliKayitSayfasi
                         talepId = app.Kaydet("talep", new Kayit
                         {
                             ["musteri_id"] = mid, ["aranan_islem"] = konu == "kiraci" ? "kiralik" : "satilik",
-                            ["emlak_tipleri"] = tip.SeciliDeger, ["ilceler"] = ilceDeger, ["mahalleler"] = Je(mahalle.Deger),
+                            ["emlak_tipleri"] = tip.SeciliDeger, ["ilceler"] = ilceDeger, ["mahalleler"] = BosIseNull(mahalle.Deger),
                             ["oda_sayilari"] = oda.SeciliDeger, ["max_butce"] = tutarDeger, ["min_m2"] = m2Deger,
                             ["son_temas"] = simdi, ["notlar"] = notDeger
                         });
@@ -336,7 +335,7 @@ public static class HizliKayitSayfasi
                         portfoyId = app.Kaydet("portfoy", new Kayit
                         {
                             ["mal_sahibi_id"] = mid, ["islem_turu"] = konu == "mal_sahibi_kiralik" ? "kiralik" : "satilik",
-                            ["emlak_tipi"] = tip.SeciliDeger ?? "daire", ["ilce"] = ilceDeger, ["mahalle"] = Je(mahalle.Deger),
+                            ["emlak_tipi"] = tip.SeciliDeger ?? "daire", ["ilce"] = ilceDeger, ["mahalle"] = BosIseNull(mahalle.Deger),
                             ["oda_sayisi"] = oda.SeciliDeger, ["fiyat"] = tutarDeger ?? 0, ["brut_m2"] = m2Deger, ["durum"] = "taslak", ["aciklama"] = notDeger
                         });
                     }
@@ -367,5 +366,5 @@ public static class HizliKayitSayfasi
     /// Blank or whitespace-only input becomes null rather than an empty string, so optional fields
     /// are stored as empty and the "ilçe required" check below can test for null.
     /// </summary>
-    internal static string? Je(string? x) => string.IsNullOrWhiteSpace(x) ? null : x.Trim();
+    internal static string? BosIseNull(string? x) => string.IsNullOrWhiteSpace(x) ? null : x.Trim();
 }

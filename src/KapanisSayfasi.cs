@@ -28,7 +28,7 @@ public static class KapanisSayfasi
         long id = b.Id ?? 0;
         if (v == "islem" && id != 0) return IslemdenGelen(app, b, id);
 
-        var t = app.Varlik("islem");
+        var varlik = app.Varlik("islem");
         // The VAT rate defaults to the sector setting, falling back to 20, and the status starts
         // as "kaporali" for a fresh closing.
         var veri = new Kayit { ["islem_tarihi"] = Tr.Bugun(), ["durum"] = "kaporali", ["kdv_orani"] = app.SektorAyar("kdv_orani", 20) };
@@ -71,8 +71,8 @@ public static class KapanisSayfasi
                 veri.Tam("alici_id"));
             if (alicinin > 0 && kaynakTeklif == null) pay["satan"] = alicinin.ToString(Inv);
         }
-        var (oran, oranS) = Pp.VarsayilanOranlar(app, veri.MetinVeyaNull("islem_turu") ?? "satis");
-        veri["alici_hizmet_orani"] = oran; veri["satici_hizmet_orani"] = oranS;
+        var (aliciOrani, saticiOrani) = Pp.VarsayilanOranlar(app, veri.MetinVeyaNull("islem_turu") ?? "satis");
+        veri["alici_hizmet_orani"] = aliciOrani; veri["satici_hizmet_orani"] = saticiOrani;
         bool gonderildi = b.Al("gonderildi") == "1";
         if (gonderildi)
         {
@@ -83,7 +83,7 @@ public static class KapanisSayfasi
             veri = new Kayit();
             foreach (var alan in Alanlar)
                 if (b.Parametreler.TryGetValue("f_" + alan, out var d)) veri[alan] = d;
-                else if (t.Alanlar[alan].Tip == "evethayir") veri[alan] = 0;
+                else if (varlik.Alanlar[alan].Tip == "evethayir") veri[alan] = 0;
             foreach (var alan in PayAlanlari)
                 pay[alan] = b.Parametreler.TryGetValue("p_" + alan, out var d) ? d?.Trim() : null;
         }
@@ -91,14 +91,14 @@ public static class KapanisSayfasi
         // Only posted or prefilled fields are converted. Everything else stays null so that the
         // formula engine computes it. A null rate falls back to the default rates for the deal
         // type, and the deal type itself falls back to "satis".
-        foreach (var a in Alanlar) hesap[a] = veri.ContainsKey(a) ? Alan.GirdidenAl(t.Alanlar[a], veri[a]) : null;
+        foreach (var a in Alanlar) hesap[a] = veri.ContainsKey(a) ? Alan.GirdidenAl(varlik.Alanlar[a], veri[a]) : null;
         if (Cevir.NullVeyaBos(hesap["islem_turu"])) hesap["islem_turu"] = "satis";
         if (hesap["alici_hizmet_orani"] == null) hesap["alici_hizmet_orani"] = Pp.VarsayilanOranlar(app, hesap.Metin("islem_turu")).Item1;
         if (hesap["satici_hizmet_orani"] == null) hesap["satici_hizmet_orani"] = Pp.VarsayilanOranlar(app, hesap.Metin("islem_turu")).Item2;
         // FormulHesapla fills the derived fee, VAT, partner office and net amounts in place. The
         // share amounts and the cap checks below read those values, so they must run after this
         // call.
-        app.Motor.FormulHesapla(t, hesap);
+        app.Motor.FormulHesapla(varlik, hesap);
 
         // ----- paylaşım dökümü ve doğrulama -----
         var paylar = new List<Kayit>();
@@ -132,7 +132,7 @@ public static class KapanisSayfasi
         var kontroller = new Dictionary<string, AlanKontrolu>(StringComparer.Ordinal);
         AlanKontrolu Kontrol(string alan)
         {
-            var tanim = t.Alanlar[alan];
+            var tanim = varlik.Alanlar[alan];
             var k = Ui.AlanGirdisi(app, tanim, hesap[alan] ?? (veri.ContainsKey(alan) ? veri[alan] : null));
             kontroller[alan] = k; return k;
         }
@@ -141,7 +141,7 @@ public static class KapanisSayfasi
             var alanlar = new List<(System.Windows.UIElement, AlanGenisligi)>();
             foreach (var alan in liste)
             {
-                var tanim = t.Alanlar[alan];
+                var tanim = varlik.Alanlar[alan];
                 var k = Kontrol(alan);
                 alanlar.Add((k.Girdi, AlanGirdisi.Genislik(tanim)));
             }
@@ -164,9 +164,9 @@ public static class KapanisSayfasi
         sol.Children.Add(Bolum("Ortak (paslaşan) ofis", "ortak_ofis_adi", "ortak_ofis_yetki_no", "ortak_ofis_payi_yuzde", "ortak_ofis_tutari", "ofis_net_hizmet"));
         sol.Children.Add(Ui.Bolum("Danışman paylaşımı (ofis net hizmet bedelinden)", Ui.Dikey(6,
             Ui.Form(
-                (getiren, (AlanGenisligi)8), (getirenOran, (AlanGenisligi)4),
-                (satan, (AlanGenisligi)8), (satanOran, (AlanGenisligi)4),
-                (lider, (AlanGenisligi)8), (liderOran, (AlanGenisligi)4)),
+                (getiren, (AlanGenisligi)8), (getirenOran, AlanGenisligi.UcteBir),
+                (satan, (AlanGenisligi)8), (satanOran, AlanGenisligi.UcteBir),
+                (lider, (AlanGenisligi)8), (liderOran, AlanGenisligi.UcteBir)),
             Ui.Ipucu("Kalan oran otomatik ofis payı olur. Danışman kartındaki varsayılan oranlar şablonun önüne geçer."))));
         sol.Children.Add(Bolum("MASAK ve not", "masak_kimlik_tespiti", "kimlik_fiziki_dosyada", "notlar"));
         sol.Children.Add(PpArayuz.Dugmeler(
@@ -189,24 +189,24 @@ public static class KapanisSayfasi
         if (Pp.Dolu(hesap["portfoy_id"]) && Pp.Dolu(hesap["alici_id"]))
         {
             long pId = hesap.Tam("portfoy_id"), aId = hesap.Tam("alici_id");
-            var geze = Pp.IlkGosterme(app, aId, pId);
+            var gosterme = Pp.IlkGosterme(app, aId, pId);
             // The mandate is checked as of the deal date when one is given. The listed statuses
             // count as having been valid, so an ended or expired mandate still covers a deal dated
             // inside its term.
             var yetki = Pp.GecerliYetki(app, pId, Pp.Dolu(hesap["islem_tarihi"]) ? Cevir.Metin(hesap["islem_tarihi"]) : null, "imzali", "sonuclandi", "suresi_doldu");
-            degerler.Add(("Gösterme belgesi", geze != null ? Ui.Rozet(geze.Metin("belge_no") + " · " + Tr.TarihBicim(geze["tarih"]), "yesil") : Ui.Rozet("Alıcıya ait gösterme belgesi yok", "kirmizi")));
+            degerler.Add(("Gösterme belgesi", gosterme != null ? Ui.Rozet(gosterme.Metin("belge_no") + " · " + Tr.TarihBicim(gosterme["tarih"]), "yesil") : Ui.Rozet("Alıcıya ait gösterme belgesi yok", "kirmizi")));
             degerler.Add(("Yetki sözleşmesi", yetki != null ? Ui.Rozet(yetki.Metin("sozlesme_no") + " · " + Tr.TarihBicim(yetki["bitis"]) + "'e kadar", "yesil") : Ui.Rozet("İşlem tarihinde geçerli yetki yok", "kirmizi")));
             var delil = Pp.DelilOlaylari(app, pId, aId);
-            var (renkAdi, rozetRenk) = delil.Karar switch { "guclu" => ("Güçlü", "yesil"), "orta" => ("Orta", "sari"), _ => ("Zayıf", "kirmizi") };
-            degerler.Add(("Komisyon kalkanı", Ui.Dikey(3, Ui.Rozet(renkAdi, rozetRenk), Ui.Yazi(delil.Ozet, true, 11.5, false, true))));
+            var (kararAdi, rozetRenk) = delil.Karar switch { "guclu" => ("Güçlü", "yesil"), "orta" => ("Orta", "sari"), _ => ("Zayıf", "kirmizi") };
+            degerler.Add(("Komisyon kalkanı", Ui.Dikey(3, Ui.Rozet(kararAdi, rozetRenk), Ui.Yazi(delil.Ozet, true, 11.5, false, true))));
             kanitDugmesi = Ui.Buton("Delil dosyasını aç", "hayalet", "kalkan", () => Gezgin.Sayfa("delil", new { portfoy = pId, musteri = aId }));
         }
         degerler.Add(("MASAK", Pp.Dolu(hesap["masak_kimlik_tespiti"]) ? Ui.Rozet("Kimlik tespiti yapıldı", "yesil") : Ui.Rozet("Tamamlanmadan önce kimlik tespiti zorunlu", "sari")));
 
         // Maps agent id to name for the share table. Agents not in the list, such as those with
-        // status "ayrildi", are looked up one by one in SatirDola.
+        // status "ayrildi", are looked up one by one in PaySatiri.
         var adlar = ekipSecim.ToDictionary(x => Cevir.Tam(x.Deger), x => x.Etiket);
-        var satirlar = paylar.Select(SatirDola).ToList();
+        var satirlar = paylar.Select(PaySatiri).ToList();
         var sag = Ui.Dikey(12);
         if (tavanHatasi != null) sag.Children.Add(Ui.Uyari(tavanHatasi, "hata"));
         if (paylasimHatasi != null) sag.Children.Add(Ui.Uyari(paylasimHatasi, "hata"));
@@ -219,17 +219,17 @@ public static class KapanisSayfasi
             dis.Children.Add(Ui.Uyari("Teklif " + kaynakTeklif.Metin("teklif_no") + " (" + Tr.ParaBicim(kaynakTeklif["teklif_tutari"], "₺") + ", " + app.Goster("teklif", "durum", kaynakTeklif["durum"]) + ") üzerinden hazırlanıyor.", "bilgi"));
         else if (kaynakPortfoy == null && !gonderildi)
             dis.Children.Add(Ui.Uyari("Portföy ve alıcıyı seçip \"Hesapla ve kontrol et\" ile hizmet bedelini ve delil durumunu görün. Kabul edilen tekliften açmak için teklif detayındaki \"Kapanışa dönüştür\" düğmesini kullanın.", "bilgi"));
-        var sol2 = Ui.Kart(sol, "Kapanış bilgileri");
-        var sag2 = Ui.Kart(sag, "Hesap ve kontrol");
-        sol2.VerticalAlignment = System.Windows.VerticalAlignment.Top;
-        sag2.VerticalAlignment = System.Windows.VerticalAlignment.Top;
+        var solKart = Ui.Kart(sol, "Kapanış bilgileri");
+        var sagKart = Ui.Kart(sag, "Hesap ve kontrol");
+        solKart.VerticalAlignment = System.Windows.VerticalAlignment.Top;
+        sagKart.VerticalAlignment = System.Windows.VerticalAlignment.Top;
         var satir = new System.Windows.Controls.Grid();
         // The left card stretches but never shrinks below 420 px. The right card stays at a fixed
         // 390 px, with a 16 px gutter between them.
         satir.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star), MinWidth = 420 });
         satir.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(16) });
         satir.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(390) });
-        satir.Children.Add(sol2); System.Windows.Controls.Grid.SetColumn(sag2, 2); satir.Children.Add(sag2);
+        satir.Children.Add(solKart); System.Windows.Controls.Grid.SetColumn(sagKart, 2); satir.Children.Add(sagKart);
         dis.Children.Add(satir);
         return dis;
 
@@ -241,7 +241,7 @@ public static class KapanisSayfasi
             if (v.Length > 0) b.Parametreler["v"] = v;
             if (id != 0) b.Parametreler["id"] = id.ToString(Inv);
             b.Parametreler["gonderildi"] = "1";
-            var dola = new Kayit();
+            var gonderilen = new Kayit();
             foreach (var (alan, kontrol) in kontroller)
             {
                 // Formula fields are never posted. They are always recomputed from their inputs on
@@ -251,12 +251,12 @@ public static class KapanisSayfasi
                 // Date-only fields are written as yyyy-MM-dd and other DateTime values with time,
                 // using invariant culture. This way GirdidenAl reads them back the same way
                 // whatever the UI culture is.
-                if (d != null) { dola[alan] = d; b.Parametreler["f_" + alan] = d is DateTime x ? x.ToString(kontrol.Alan.Tip == "tarih" ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss", Inv) : Cevir.Metin(d); }
+                if (d != null) { gonderilen[alan] = d; b.Parametreler["f_" + alan] = d is DateTime x ? x.ToString(kontrol.Alan.Tip == "tarih" ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss", Inv) : Cevir.Metin(d); }
             }
             // teklif_id has no control on the form, so it is carried over from the prefilled data.
             // Without it, a closing opened from an offer would lose its link to that offer on
             // submit.
-            if (veri.ContainsKey("teklif_id") && !dola.ContainsKey("teklif_id") && Pp.Dolu(veri["teklif_id"])) b.Parametreler["f_teklif_id"] = veri.Metin("teklif_id");
+            if (veri.ContainsKey("teklif_id") && !gonderilen.ContainsKey("teklif_id") && Pp.Dolu(veri["teklif_id"])) b.Parametreler["f_teklif_id"] = veri.Metin("teklif_id");
             foreach (var (anahtar, deger) in new Dictionary<string, string?> { ["getiren"] = getiren.SeciliDeger, ["getiren_oran"] = getirenOran.Deger, ["satan"] = satan.SeciliDeger, ["satan_oran"] = satanOran.Deger, ["lider"] = lider.SeciliDeger, ["lider_oran"] = liderOran.Deger })
                 if (!string.IsNullOrWhiteSpace(deger)) b.Parametreler["p_" + anahtar] = deger!.Trim();
             if (kaydet)
@@ -265,30 +265,30 @@ public static class KapanisSayfasi
                 // built when permission exists, because the permission can change while the page
                 // is open.
                 if (!app.Kimlik.Izin("islem", "yaz")) { app.Bildir("hata", "Bu işlem için yetkiniz yok. Yöneticinizle görüşün."); return; }
-                var simdi = new Kayit();
+                var kaydedilecek = new Kayit();
                 foreach (var alan in Alanlar)
-                    if (b.Parametreler.TryGetValue("f_" + alan, out var d)) simdi[alan] = d;
-                    else if (t.Alanlar[alan].Tip == "evethayir") simdi[alan] = 0;
-                var payim = PayAlanlari.ToDictionary(a => a, a => b.Parametreler.TryGetValue("p_" + a, out var d) ? d : null, StringComparer.Ordinal);
+                    if (b.Parametreler.TryGetValue("f_" + alan, out var d)) kaydedilecek[alan] = d;
+                    else if (varlik.Alanlar[alan].Tip == "evethayir") kaydedilecek[alan] = 0;
+                var gelenPay = PayAlanlari.ToDictionary(a => a, a => b.Parametreler.TryGetValue("p_" + a, out var d) ? d : null, StringComparer.Ordinal);
                 long yeni = 0; string? hataMetni = null;
                 try
                 {
-                    var pl = new List<Kayit>();
+                    var kayitPaylari = new List<Kayit>();
                     // This repeats the preview's share building from the submitted "p_"
                     // parameters, not from the controls, so the saved split matches what the next
                     // redraw would show. Changing the rules in one place without the other would
                     // make the preview and the saved record disagree.
-                    foreach (var p in Pp.PaylasimSablonu(app, IdAl(payim["getiren"]), IdAl(payim["satan"]), IdAl(payim["lider"]), OranAl(payim["lider_oran"]) ?? 0m))
+                    foreach (var p in Pp.PaylasimSablonu(app, IdAl(gelenPay["getiren"]), IdAl(gelenPay["satan"]), IdAl(gelenPay["lider"]), OranAl(gelenPay["lider_oran"]) ?? 0m))
                     {
-                        if (p.Metin("rol") == "portfoy_getiren" && OranAl(payim["getiren_oran"]) is { } go) p["oran_yuzde"] = go;
-                        if (p.Metin("rol") == "satisi_yapan" && OranAl(payim["satan_oran"]) is { } so) p["oran_yuzde"] = so;
-                        if (p.Metin("rol") != "ofis") pl.Add(p);
+                        if (p.Metin("rol") == "portfoy_getiren" && OranAl(gelenPay["getiren_oran"]) is { } go) p["oran_yuzde"] = go;
+                        if (p.Metin("rol") == "satisi_yapan" && OranAl(gelenPay["satan_oran"]) is { } so) p["oran_yuzde"] = so;
+                        if (p.Metin("rol") != "ofis") kayitPaylari.Add(p);
                     }
-                    var payToplam = pl.Sum(k => k.Ondalik("oran_yuzde"));
+                    var payToplam = kayitPaylari.Sum(k => k.Ondalik("oran_yuzde"));
                     if (payToplam > 100.001m) throw new Hata("Danışman payları toplamı %100'ü aşıyor.");
-                    pl.Add(new Kayit { ["danisman_id"] = null, ["rol"] = "ofis", ["oran_yuzde"] = Pp.Yuvarla(100m - payToplam, 2), ["aciklama"] = "Ofis payı" });
-                    foreach (var p in pl) p["odeme_durumu"] = "bekliyor";
-                    yeni = app.Kaydet("islem", simdi, null, pl);
+                    kayitPaylari.Add(new Kayit { ["danisman_id"] = null, ["rol"] = "ofis", ["oran_yuzde"] = Pp.Yuvarla(100m - payToplam, 2), ["aciklama"] = "Ofis payı" });
+                    foreach (var p in kayitPaylari) p["odeme_durumu"] = "bekliyor";
+                    yeni = app.Kaydet("islem", kaydedilecek, null, kayitPaylari);
                 }
                 catch (DogrulamaHatasi e) { hataMetni = "Kayıt yapılamadı: " + string.Join(" ", e.Hatalar.Values.Take(4)); }
                 catch (Hata e) { hataMetni = e.Message; }
@@ -306,7 +306,7 @@ public static class KapanisSayfasi
             }
             b.Yenile();
         }
-        object?[] SatirDola(Kayit k) => new object?[]
+        object?[] PaySatiri(Kayit k) => new object?[]
         {
             Pp.Dolu(k["danisman_id"]) ? (adlar.TryGetValue(k.Tam("danisman_id"), out var ad) ? ad : Pp.DanismanAdi(app, k["danisman_id"])) : "Ofis",
             app.Goster("komisyon_paylasim", "rol", k["rol"]), "%" + Tr.SayiKisa(k["oran_yuzde"], 2),

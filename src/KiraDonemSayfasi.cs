@@ -54,7 +54,7 @@ public static class KiraDonemSayfasi
         }
         var donemGirdi = Metin(null, donem, "YYYY-AA", false, null, null, 7);
         donemGirdi.Width = 120;
-        var gez = Buton("‹", "hayalet", null, () => DonemGit(b, Pp.AyEkle(donem + "-01", -1)[..7]), "Önceki ay");
+        var onceki = Buton("‹", "hayalet", null, () => DonemGit(b, Pp.AyEkle(donem + "-01", -1)[..7]), "Önceki ay");
         var sonraki = Buton("›", "hayalet", null, () => DonemGit(b, Pp.AyEkle(donem + "-01", 1)[..7]), "Sonraki ay");
         var goster = Buton("Göster", "ikincil", "takvim", () =>
         {
@@ -64,7 +64,7 @@ public static class KiraDonemSayfasi
         });
         var etiket = Yazi("Dönem", false, 13, true);
         etiket.VerticalAlignment = VerticalAlignment.Center;
-        var cubuk = Dugmeler(etiket, gez, donemGirdi, sonraki, goster);
+        var cubuk = Dugmeler(etiket, onceki, donemGirdi, sonraki, goster);
         var ek = eksik > 0 && app.Kimlik.Izin("kira_tahakkuk", "yaz")
             ? Buton("Eksik tahakkukları oluştur (" + eksik + ")", "ana", "ekle", () =>
             {
@@ -79,12 +79,12 @@ public static class KiraDonemSayfasi
                 // nothing is missing.
                 KayitIslemleri.Duyur("kira_tahakkuk"); DonemGit(b, donem);
             }) : null;
-        var ad = Dikey(16, Kart(cubuk));
-        ad.Children.Add(DengeliIzgara([Istatistik("Aktif sözleşme", tabloSatir.Count.ToString(Inv), "anahtar", "mavi"),
+        var govde = Dikey(16, Kart(cubuk));
+        govde.Children.Add(DengeliIzgara([Istatistik("Aktif sözleşme", tabloSatir.Count.ToString(Inv), "anahtar", "mavi"),
             Istatistik(Pp.DonemAdi(donem) + " tahakkuku", Tr.ParaBicim(toplam), "fis", "mor", eksik > 0 ? eksik + " sözleşme eksik" : "Tamamı oluşturuldu"),
             Istatistik("Dönem tahsilatı", Tr.ParaBicim(odenenT), "cuzdan", "yesil"),
             Istatistik("Vadesi geçen toplam", Tr.ParaBicim(app.Topla("kira_tahakkuk", "kalan", new Kosul { ["vade_tarihi <"] = bugun, ["kalan >"] = 0.009m })), "uyari", "kirmizi")]));
-        ad.Children.Add(Kart(Tablo(
+        govde.Children.Add(Kart(Tablo(
             [new TabloSutunu("Sözleşme"), new TabloSutunu("Mülk", false, "1.6*"), "Kiracı", new TabloSutunu("Kira"), new TabloSutunu("Dönem tahakkuku"), new TabloSutunu("Vade")],
             tabloSatir, null, null, "Bu dönemde aktif kira sözleşmesi yok.", true,
             i => i == vurgu ? "mavi" : null, true),
@@ -99,16 +99,16 @@ public static class KiraDonemSayfasi
         {
             var kisi = app.Db.Satir("SELECT * FROM `musteri` WHERE `id` = ?", tk.Tam("kiraci_id"));
             // The id is copied for the button closures created in this iteration.
-            var gecikme = (int)tk.Tam("gecikme_gun"); var tid2 = tk.Id;
+            var gecikme = (int)tk.Tam("gecikme_gun"); var tahakkukId = tk.Id;
             var islem = Yatay(6);
             // The reminder button appears only when the tenant has a phone number. Hatirlat checks
             // this again when it runs.
-            if (kisi is not null && Pp.Dolu(kisi["telefon"])) islem.Children.Add(Buton("WhatsApp hatırlat", "basari", "whatsapp", () => Hatirlat(app, tid2, () => DonemGit(b, donem))));
+            if (kisi is not null && Pp.Dolu(kisi["telefon"])) islem.Children.Add(Buton("WhatsApp hatırlat", "basari", "whatsapp", () => Hatirlat(app, tahakkukId, () => DonemGit(b, donem))));
             if (app.Kimlik.Izin("tahsilat", "yaz"))
             {
                 var kiraci = tk["kiraci_id"]; var kalanTutar = tk.Ondalik("kalan");
                 islem.Children.Add(Buton("Tahsilat gir", "ikincil", "cuzdan", () =>
-                    { if (Gezgin.YeniKayit("tahsilat", new { tur = "kira", kira_tahakkuk_id = tid2, musteri_id = kiraci, tutar = kalanTutar }) is not null) DonemGit(b, donem); }));
+                    { if (Gezgin.YeniKayit("tahsilat", new { tur = "kira", kira_tahakkuk_id = tahakkukId, musteri_id = kiraci, tutar = kalanTutar }) is not null) DonemGit(b, donem); }));
             }
             var tutar = IkiSatir(Tr.ParaBicim(tk["kalan"]), tk.Ondalik("odenen") > 0 ? "ödenen " + Tr.ParaBicim(tk["odenen"]) : null, true);
             tutar.HorizontalAlignment = HorizontalAlignment.Right;
@@ -119,12 +119,12 @@ public static class KiraDonemSayfasi
                 tutar,
                 tk.Tam("hatirlatma_sayisi").ToString(Inv), islem });
         }
-        ad.Children.Add(Kart(GenisTablo(Tablo(
+        govde.Children.Add(Kart(GenisTablo(Tablo(
             [new TabloSutunu("Dönem"), new TabloSutunu("Kiracı", false, "1.6*"), "Vade", new TabloSutunu("Kalan", true), new TabloSutunu("Hatırlatma", true), new TabloSutunu("")],
             uyari, null, null, "Geciken ya da 3 gün içinde vadesi gelen kira/aidat yok.", true, null, false), 900), "Geciken ve vadesi yaklaşan ödemeler (" + uyari.Count + ")"));
 
         // Yıllık artış
-        var ay = app.SektorAyarOndalik("tufe_12_ay_ort"); var yil = new List<object?[]>();
+        var tufe = app.SektorAyarOndalik("tufe_12_ay_ort"); var yil = new List<object?[]>();
         // Includes anniversaries already passed as well as those within 30 days, so a missed
         // increase stays listed with a negative day count.
         foreach (var k in app.Listele("kira_sozlesmesi", new Kosul { ["durum"] = "aktif", ["sonraki_artis <="] = Tr.TarihEkle(bugun, 30, "day") }, "sonraki_artis ASC"))
@@ -162,8 +162,8 @@ public static class KiraDonemSayfasi
         }
         // The note shows the configured CPI average with its period, or a prompt to enter it when
         // the rate is zero or negative.
-        var tufeD = app.SektorAyarMetin("tufe_donem"); var ekOrt = ay > 0 ? "TÜFE 12 aylık ortalama: %" + Tr.SayiKisa(ay) + (tufeD.Length > 0 ? " (" + tufeD + ")" : "") : "TÜFE oranı girilmemiş — Ayarlar › Program ayarları sayfasından girin.";
-        ad.Children.Add(Kart(Dikey(10, GenisTablo(Tablo(
+        var tufeDonem = app.SektorAyarMetin("tufe_donem"); var ekOrt = tufe > 0 ? "TÜFE 12 aylık ortalama: %" + Tr.SayiKisa(tufe) + (tufeDonem.Length > 0 ? " (" + tufeDonem + ")" : "") : "TÜFE oranı girilmemiş — Ayarlar › Program ayarları sayfasından girin.";
+        govde.Children.Add(Kart(Dikey(10, GenisTablo(Tablo(
             [new TabloSutunu("Sözleşme", false, "1.2*"), new TabloSutunu("Kullanım"), "Yıl dönümü", new TabloSutunu("Mevcut kira", true), new TabloSutunu("Yöntem / oran", false, "1.6*"), new TabloSutunu("Yeni kira", true), new TabloSutunu("")],
             yil, null, null, "30 gün içinde yıl dönümü gelen sözleşme yok.", true, null, false), 1000),
             Ipucu(ekOrt + " · " + "TBK 344: konut ve çatılı işyeri kiralarında yıllık artış, önceki kira yılının TÜFE 12 aylık ortalama değişimini aşamaz.")),
@@ -181,10 +181,10 @@ public static class KiraDonemSayfasi
                 Yatay(6, Yazi(Tr.TarihBicim(k["bitis"])), Rozet(kalan + " gün", kalan <= 30 ? "turuncu" : "sari")),
                 SecimRozeti(app, "kira_sozlesmesi", "durum", k["durum"]) });
         }
-        ad.Children.Add(Kart(Tablo([new TabloSutunu("Sözleşme"), "Kiracı", new TabloSutunu("Mülk", false, "1.6*"), new TabloSutunu("Bitiş"), new TabloSutunu("Durum")], biten,
+        govde.Children.Add(Kart(Tablo([new TabloSutunu("Sözleşme"), "Kiracı", new TabloSutunu("Mülk", false, "1.6*"), new TabloSutunu("Bitiş"), new TabloSutunu("Durum")], biten,
             null, null, "90 gün içinde bitecek sözleşme yok.", true, null, true), "90 gün içinde bitecek sözleşmeler (" + biten.Count + ")"));
 
-        return new SayfaIcerigi(ad, null)
+        return new SayfaIcerigi(govde, null)
         {
             AltBaslik = Pp.DonemAdi(donem) + " · kira ve aidat yönetimi",
             Aksiyonlar = { Buton("Tüm tahakkuklar", "hayalet", "liste", () => Gezgin.Liste("kira_tahakkuk")),
