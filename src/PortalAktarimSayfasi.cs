@@ -46,13 +46,13 @@ public static class PortalAktarimSayfasi
         // EİDS flag of 1.
         bool Hazir(Kayit p) => p.Metin("yetki_durumu") != "yetkisiz" && (!eidsGerekli || p.Tam("eids_dogrulandi") == 1);
 
-        void Git(string k, string? ks)
+        void Git(string yeniKanal, string? yeniKapsam)
         {
             // Clearing parameters first drops the scope when only the channel changes, so the new
             // channel picks its own default scope.
             b.Parametreler.Clear();
-            b.Parametreler["kanal"] = k;
-            if (ks != null) b.Parametreler["kapsam"] = ks;
+            b.Parametreler["kanal"] = yeniKanal;
+            if (yeniKapsam != null) b.Parametreler["kapsam"] = yeniKapsam;
             b.Yenile();
         }
 
@@ -186,9 +186,8 @@ public static class PortalAktarimSayfasi
         foreach (var p in liste)
         {
             s.Append("  <ilan>\n");
-            foreach (var (ad, val) in Alanlar(app, p))
+            foreach (var (ad, deger) in Alanlar(app, p))
             {
-                var deger = val;
                 // Only the price element gets a currency attribute; all values are escaped, so "&"
                 // in a title becomes "&amp;".
                 s.Append("    <" + ad + (ad == "fiyat" ? " para_birimi=\"TRY\"" : string.Empty) + ">" + XmlKacis(deger) + "</" + ad + ">\n");

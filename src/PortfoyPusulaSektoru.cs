@@ -87,13 +87,13 @@ public sealed class PortfoyPusulaSektoru : ArayuzSektoru
         d.Sanal("portfoy", "konum_ozet", (k, app) => Pp.KonumOzet(k));
         // Day count runs only for aktif, opsiyonlu and taslak listings with a kayit_tarihi;
         // Math.Max clamps a future registration date to 0, and other states show null.
-        d.Sanal("portfoy", "portfoyde_gun", (k, app) => { var d1 = k.Metin("durum"); return (d1 == "aktif" || d1 == "opsiyonlu" || d1 == "taslak") && Pp.Dolu(k["kayit_tarihi"]) ? Math.Max(0, Tr.GunFarki(k["kayit_tarihi"], Tr.Bugun())) : null; });
+        d.Sanal("portfoy", "portfoyde_gun", (k, app) => { var durum = k.Metin("durum"); return (durum == "aktif" || durum == "opsiyonlu" || durum == "taslak") && Pp.Dolu(k["kayit_tarihi"]) ? Math.Max(0, Tr.GunFarki(k["kayit_tarihi"], Tr.Bugun())) : null; });
         d.Sanal("portfoy", "uygun_talep", (k, app) =>
         {
-            var d2 = k.Metin("durum");
+            var durum = k.Metin("durum");
             // The matching-request count is computed only for aktif or opsiyonlu listings; any
             // other state yields null, so closed listings never run the match query.
-            return d2 == "aktif" || d2 == "opsiyonlu" ? Pp.PortfoyIcinTalepler(app, k).Count : null;
+            return durum == "aktif" || durum == "opsiyonlu" ? Pp.PortfoyIcinTalepler(app, k).Count : null;
         });
         d.Sanal("portfoy", "pp_erisim", (k, app) => Pp.PortfoyAcik(app, k) ? "" : "maskeli");
         d.KaydetOnce("portfoy", (k, eski, app, kalemler) => PpKancalar.PortfoyOnce(k, eski, app));
@@ -108,8 +108,8 @@ public sealed class PortfoyPusulaSektoru : ArayuzSektoru
         d.IslemKosulu("portfoy", 1, (k, app) => k.Metin("durum") is "aktif" or "opsiyonlu");
         d.SatirRengi("portfoy", (k, app) =>
         {
-            var d1 = k.Metin("durum");
-            if (d1 == "satildi" || d1 == "kiralandi" || d1 == "pasif")
+            var durum = k.Metin("durum");
+            if (durum == "satildi" || durum == "kiralandi" || durum == "pasif")
             {
                 return "gri";
             }
@@ -129,7 +129,7 @@ public sealed class PortfoyPusulaSektoru : ArayuzSektoru
         {
             // Uses the stored kalan_gun when the row carries it and recomputes otherwise, so the
             // colour agrees with the virtual column on lists and on bare records alike.
-            var kalan = k.Var("kalan_gun") ? new long?(k.Tam("kalan_gun")) : KalanGun(k);
+            var kalan = k.Var("kalan_gun") ? k.Tam("kalan_gun") : KalanGun(k);
             // The "is <= 30" pattern is false for null, so unsigned contracts or ones with no end
             // date never turn yellow; already expired (negative) signed ones do.
             if (k.Metin("durum") == "imzali" && kalan is <= 30)
@@ -280,7 +280,7 @@ public sealed class PortfoyPusulaSektoru : ArayuzSektoru
     }
 
     /// <summary>Yetki sözleşmesinin kalan günü — bitiş ile bugün arasındaki fark.</summary>
-    private static long? KalanGun(Kayit k) => k.Metin("durum") != "imzali" || !Pp.Dolu(k["bitis"]) ? null : (long)Tr.GunFarki(Tr.Bugun(), k["bitis"]);
+    private static long? KalanGun(Kayit k) => k.Metin("durum") != "imzali" || !Pp.Dolu(k["bitis"]) ? null : Tr.GunFarki(Tr.Bugun(), k["bitis"]);
 
     // --- Ekran senaryoları ---------------------------------------------
 
@@ -313,13 +313,13 @@ public sealed class PortfoyPusulaSektoru : ArayuzSektoru
         }
 
         // Aktivitesi olan aktif talebin müşterisi; yoksa telefonu olan ilk müşteri.
-        var karmaId = app.Db.DegerTam("SELECT `musteri_id` FROM `talep` WHERE `durum` = 'aktif' AND `musteri_id` IN (SELECT `musteri_id` FROM `aktivite`) ORDER BY `id` LIMIT 1");
+        var kisiId = app.Db.DegerTam("SELECT `musteri_id` FROM `talep` WHERE `durum` = 'aktif' AND `musteri_id` IN (SELECT `musteri_id` FROM `aktivite`) ORDER BY `id` LIMIT 1");
         // Falls back to the lowest-id customer with a non-null phone when no active request's
         // customer has an activity.
-        var karma = karmaId != 0 ? app.Bul("musteri", karmaId) : app.Listele("musteri", new Kosul { ["telefon !="] = null }, "id ASC", 1).FirstOrDefault();
-        if (karma is not null)
+        var kisi = kisiId != 0 ? app.Bul("musteri", kisiId) : app.Listele("musteri", new Kosul { ["telefon !="] = null }, "id ASC", 1).FirstOrDefault();
+        if (kisi is not null)
         {
-            yield return new EkranSenaryosu("sayfa-hizli-kayit-kisi", "s:hizli-kayit", new { tel = karma.Metin("telefon") });
+            yield return new EkranSenaryosu("sayfa-hizli-kayit-kisi", "s:hizli-kayit", new { tel = kisi.Metin("telefon") });
         }
 
         // A fixed number, so the quick-entry page opens in new-person mode rather than on an

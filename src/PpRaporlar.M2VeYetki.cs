@@ -56,10 +56,10 @@ public static partial class PpRaporlar
             var ilce = p[0]; var mahalle = p[1]; var emlakTipi = p[2];
             var ilanOrt = Ort(g.Ilan); var gercekOrt = Ort(g.Gercek); var pazarlikOrt = Ort(g.Pazarlik);
             string tipAdi = Pp.EmlakTipleri.TryGetValue(emlakTipi, out var ad) ? ad : emlakTipi;
-            satirlar.Add(new object[] { ilce, mahalle, tipAdi, g.Ilan.Count.ToString(Inv), ilanOrt is { } v1 ? Tr.ParaBicim(v1) : "—",
-                g.Gercek.Count.ToString(Inv), gercekOrt is { } v2 ? (object)PpArayuz.Kalin(Tr.ParaBicim(v2)) : "—", pazarlikOrt is { } v3 ? "%" + Tr.SayiKisa(v3) : "—" });
-            duz.Add(new object[] { ilce, mahalle, tipAdi, g.Ilan.Count, ilanOrt is { } a ? (object)Pp.Yuvarla(a, 2) : null, g.Gercek.Count, gercekOrt is { } b3 ? (object)Pp.Yuvarla(b3, 2) : null,
-                pazarlikOrt is { } c ? (object)Pp.Yuvarla(c, 1) : null });
+            satirlar.Add(new object[] { ilce, mahalle, tipAdi, g.Ilan.Count.ToString(Inv), ilanOrt is { } ilanM2 ? Tr.ParaBicim(ilanM2) : "—",
+                g.Gercek.Count.ToString(Inv), gercekOrt is { } gercekM2 ? PpArayuz.Kalin(Tr.ParaBicim(gercekM2)) : "—", pazarlikOrt is { } pazarlik ? "%" + Tr.SayiKisa(pazarlik) : "—" });
+            duz.Add(new object[] { ilce, mahalle, tipAdi, g.Ilan.Count, ilanOrt is { } ilanYuvarlak ? Pp.Yuvarla(ilanYuvarlak, 2) : null, g.Gercek.Count, gercekOrt is { } gercekYuvarlak ? Pp.Yuvarla(gercekYuvarlak, 2) : null,
+                pazarlikOrt is { } pazarlikYuvarlak ? Pp.Yuvarla(pazarlikYuvarlak, 1) : null });
             if (ilanOrt is { } orta)
             {
                 var etiket = Tr.Kisalt(!"—".Equals(mahalle) ? mahalle : ilce!, 14);
@@ -125,7 +125,7 @@ public static partial class PpRaporlar
                 return new object[]
                 {
                     Ui.Baglanti(y.Metin("sozlesme_no"), () => Gezgin.Ac("yetki_sozlesmesi", sid)),
-                    portfoy is not null ? PpArayuz.PortfoyBaglanti(portfoy) : (object)string.Empty,
+                    portfoy is not null ? PpArayuz.PortfoyBaglanti(portfoy) : string.Empty,
                     musteri,
                     Ui.SecimRozeti(app, "yetki_sozlesmesi", "yetki_tipi", y["yetki_tipi"]),
                     Ui.Dikey(2, Ui.Yazi(Tr.TarihBicim(y["bitis"])), Ui.Rozet(kalanYazi, kalan < 0 ? "kirmizi" : kalan <= 30 ? "turuncu" : "sari")),

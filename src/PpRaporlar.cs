@@ -45,33 +45,33 @@ public static partial class PpRaporlar
     {
         var db = app.Db;
         var liste = new List<DanismanIstatistigi>();
-        var t1 = bas + " 00:00:00"; var t2 = bit + " 23:59:59";
+        var basZamani = bas + " 00:00:00"; var bitZamani = bit + " 23:59:59";
         foreach (var d in app.Listele("danisman", new Kosul(), "ad_soyad ASC"))
         {
             var id = d.Id;
             var portfoy = (int)db.DegerTam("SELECT COUNT(*) FROM `portfoy` WHERE `portfoyu_getiren_id` = ? AND `kayit_tarihi` BETWEEN ? AND ?", id, bas, bit);
-            var talep = (int)db.DegerTam("SELECT COUNT(*) FROM `talep` WHERE `sorumlu_danisman_id` = ? AND `olusturma` BETWEEN ? AND ?", id, t1, t2);
-            var gonderim = (int)db.DegerTam("SELECT COUNT(*) FROM `eslesme` WHERE `danisman_id` = ? AND `gonderim_tarihi` BETWEEN ? AND ?", id, t1, t2);
-            var gosterim = (int)db.DegerTam("SELECT COUNT(*) FROM `yer_gosterme_kalem` k JOIN `yer_gosterme` y ON y.`id` = k.`yer_gosterme_id` WHERE y.`danisman_id` = ? AND y.`tarih` BETWEEN ? AND ?", id, t1, t2);
+            var talep = (int)db.DegerTam("SELECT COUNT(*) FROM `talep` WHERE `sorumlu_danisman_id` = ? AND `olusturma` BETWEEN ? AND ?", id, basZamani, bitZamani);
+            var gonderim = (int)db.DegerTam("SELECT COUNT(*) FROM `eslesme` WHERE `danisman_id` = ? AND `gonderim_tarihi` BETWEEN ? AND ?", id, basZamani, bitZamani);
+            var gosterim = (int)db.DegerTam("SELECT COUNT(*) FROM `yer_gosterme_kalem` k JOIN `yer_gosterme` y ON y.`id` = k.`yer_gosterme_id` WHERE y.`danisman_id` = ? AND y.`tarih` BETWEEN ? AND ?", id, basZamani, bitZamani);
             var teklif = (int)db.DegerTam("SELECT COUNT(*) FROM `teklif` WHERE `danisman_id` = ? AND `teklif_tarihi` BETWEEN ? AND ?", id, bas, bit);
             var kapanis = (int)db.DegerTam(
                 "SELECT COUNT(DISTINCT i.`id`) FROM `islem` i JOIN `komisyon_paylasim` k ON k.`islem_id` = i.`id` " +
                 "WHERE k.`danisman_id` = ? AND i.`durum` = 'tamamlandi' AND i.`islem_tarihi` BETWEEN ? AND ?", id, bas, bit);
-            var ciro = db.DegerOndalik(
+            var prim = db.DegerOndalik(
                 "SELECT COALESCE(SUM(k.`tutar`),0) FROM `komisyon_paylasim` k JOIN `islem` i ON i.`id` = k.`islem_id` " +
                 "WHERE k.`danisman_id` = ? AND i.`durum` <> 'iptal' AND i.`islem_tarihi` BETWEEN ? AND ?", id, bas, bit);
-            var prim = db.DegerOndalik(
+            var odenmemis = db.DegerOndalik(
                 "SELECT COALESCE(SUM(k.`tutar`),0) FROM `komisyon_paylasim` k JOIN `islem` i ON i.`id` = k.`islem_id` " +
                 "WHERE k.`danisman_id` = ? AND i.`durum` = 'tamamlandi' AND k.`odeme_durumu` = 'bekliyor'", id);
             var gunSayisi = Tr.GunFarki(bas, bit);
-            var ortalamaCiro = db.DegerOndalik(
+            var ciro = db.DegerOndalik(
                 "SELECT COALESCE(SUM(i.`toplam_hizmet_bedeli`),0) FROM `islem` i " +
                 "WHERE i.`durum` <> 'iptal' AND i.`islem_tarihi` BETWEEN ? AND ? " +
                 "AND i.`id` IN (SELECT k.`islem_id` FROM `komisyon_paylasim` k WHERE k.`danisman_id` = ?)", bas, bit, id);
             var aylar = Math.Max(1, (int)Pp.Yuvarla(gunSayisi / 30.4));
             var hedef = d.Ondalik("aylik_ciro_hedefi") * aylar;
             liste.Add(new DanismanIstatistigi(id, d.Metin("ad_soyad"), d.Metin("durum"), portfoy, talep, gonderim, gosterim, teklif, kapanis,
-                ortalamaCiro, ciro, prim, hedef, hedef > 0 ? Pp.Yuvarla(ortalamaCiro / hedef * 100, 1) : null));
+                ciro, prim, odenmemis, hedef, hedef > 0 ? Pp.Yuvarla(ciro / hedef * 100, 1) : null));
         }
         return liste;
     }
@@ -145,9 +145,9 @@ public static partial class PpRaporlar
             ["satilik"] = new[] { (0m, "2 milyon ₺ altı"), (2000000m, "2 – 4 milyon ₺"), (4000000m, "4 – 7 milyon ₺"), (7000000m, "7 – 12 milyon ₺"), (12000000m, "12 milyon ₺ üstü") },
             ["kiralik"] = new[] { (0m, "15.000 ₺ altı"), (15000m, "15.000 – 25.000 ₺"), (25000m, "25.000 – 40.000 ₺"), (40000m, "40.000 ₺ üstü") },
         };
-        var butceDaggr = new Dictionary<string, int>(StringComparer.Ordinal);
-        var ilceDaggr = new OrderedDictionary<string, int>(StringComparer.Ordinal);
-        var odaDaggr = new OrderedDictionary<string, int>(StringComparer.Ordinal);
+        var butceDagilimi = new Dictionary<string, int>(StringComparer.Ordinal);
+        var ilceDagilimi = new OrderedDictionary<string, int>(StringComparer.Ordinal);
+        var odaDagilimi = new OrderedDictionary<string, int>(StringComparer.Ordinal);
         var acikTalepler = new List<Kayit>();
         foreach (var t in talepler)
         {
@@ -156,21 +156,21 @@ public static partial class PpRaporlar
             var araligi = "Bütçe belirtilmemiş";
             if (butce > 0)
                 foreach (var (alt, etiket) in butceAraliklari[tur]) if (butce >= alt) araligi = etiket;
-            Arttir(butceDaggr, (tur == "kiralik" ? "Kiralık · " : "Satılık · ") + araligi);
-            foreach (var ilce in Pp.ListeAyir(t["ilceler"]).Count > 0 ? Pp.ListeAyir(t["ilceler"]) : new List<string> { "(ilçe fark etmez)" }) Arttir(ilceDaggr, Pp.IlkBuyuk(ilce));
+            Arttir(butceDagilimi, (tur == "kiralik" ? "Kiralık · " : "Satılık · ") + araligi);
+            foreach (var ilce in Pp.ListeAyir(t["ilceler"]).Count > 0 ? Pp.ListeAyir(t["ilceler"]) : new List<string> { "(ilçe fark etmez)" }) Arttir(ilceDagilimi, Pp.IlkBuyuk(ilce));
             // Birden fazla oda seçeneği (2+1, 3+1…) aynı talebin içinde virgülle duruyor.
-            foreach (var oda in t.Metin("oda_sayilari").Split(',').Where(x => x.Length > 0 && x != "0").ToList() is { Count: > 0 } listem ? listem : new List<string> { "_" })
-                Arttir(odaDaggr, oda == "_" ? "(belirtilmemiş)" : Pp.OdaEtiket(oda));
+            foreach (var oda in t.Metin("oda_sayilari").Split(',').Where(x => x.Length > 0 && x != "0").ToList() is { Count: > 0 } odalar ? odalar : new List<string> { "_" })
+                Arttir(odaDagilimi, oda == "_" ? "(belirtilmemiş)" : Pp.OdaEtiket(oda));
             if (Pp.TalepIcinPortfoyler(app, t).Count == 0) acikTalepler.Add(t);
         }
         // Bölgeye göre portföy açığı — karşılanmayan talep en yoğun hangi ilçelerde toplanmış.
-        var bolgeDaggr = new OrderedDictionary<string, int>(StringComparer.Ordinal);
+        var bolgeDagilimi = new OrderedDictionary<string, int>(StringComparer.Ordinal);
         var satirlar = new List<object[]>();
         var acikDuz = new List<IReadOnlyList<object>>();
         foreach (var t in acikTalepler)
         {
             foreach (var ilce in Pp.ListeAyir(t["ilceler"]).Count > 0 ? Pp.ListeAyir(t["ilceler"]) : new List<string> { "(ilçe fark etmez)" })
-                Arttir(bolgeDaggr, Pp.IlkBuyuk(ilce));
+                Arttir(bolgeDagilimi, Pp.IlkBuyuk(ilce));
             var tid = t.Id;
             var musteri = app.GorunumAdi("musteri", t.Tam("musteri_id"));
             var ozet = Pp.TalepOzet(app, t);
@@ -180,10 +180,10 @@ public static partial class PpRaporlar
         }
         var dokum = Ui.Izgara(new UIElement[]
         {
-            DokumTablosu(butceDaggr.OrderBy(kv => kv.Key, StringComparer.Ordinal), "Bütçe aralığı"),
-            DokumTablosu(ilceDaggr.OrderByDescending(kv => kv.Value), "İlçe"),
-            DokumTablosu(odaDaggr, "Oda"),
-            DokumTablosu(bolgeDaggr.OrderByDescending(kv => kv.Value), "Portföy açığı olan bölge"),
+            DokumTablosu(butceDagilimi.OrderBy(kv => kv.Key, StringComparer.Ordinal), "Bütçe aralığı"),
+            DokumTablosu(ilceDagilimi.OrderByDescending(kv => kv.Value), "İlçe"),
+            DokumTablosu(odaDagilimi, "Oda"),
+            DokumTablosu(bolgeDagilimi.OrderByDescending(kv => kv.Value), "Portföy açığı olan bölge"),
         }, 2, 16, 360);
         var excel = Ui.Buton("Excel'e aktar", "hayalet", "excel", () => DisaAktar.Tablo(app, "karsilanmayan-talepler-" + Tr.Bugun(), "Karşılanmayan talepler", new[] { "Talep", "Kişi", "Kriterler", "Danışman" }, acikDuz));
         return Ui.Dikey(16,
@@ -198,8 +198,8 @@ public static partial class PpRaporlar
                 satirlar, emptyText: "Tüm aktif taleplerin en az bir uygun portföyü var."), "Uygun portföyü olmayan talepler (" + satirlar.Count + ")", excel));
         UIElement DokumTablosu(IEnumerable<KeyValuePair<string, int>> veri, string baslik)
         {
-            var satirlarI = veri.Select(kv => new object[] { kv.Key, kv.Value.ToString(Inv), "%" + Tr.SayiKisa(talepler.Count > 0 ? (decimal)kv.Value / talepler.Count * 100 : 0) }).ToList();
-            return Ui.Kart(Ui.Tablo(new[] { new TabloSutunu(baslik), new TabloSutunu("Talep", true), new TabloSutunu("Pay", true) }, satirlarI, emptyText: "Aktif talep yok."), baslik);
+            var dokumSatirlari = veri.Select(kv => new object[] { kv.Key, kv.Value.ToString(Inv), "%" + Tr.SayiKisa(talepler.Count > 0 ? (decimal)kv.Value / talepler.Count * 100 : 0) }).ToList();
+            return Ui.Kart(Ui.Tablo(new[] { new TabloSutunu(baslik), new TabloSutunu("Talep", true), new TabloSutunu("Pay", true) }, dokumSatirlari, emptyText: "Aktif talep yok."), baslik);
         }
         static void Arttir(IDictionary<string, int> dict, string k) => dict[k] = (dict.TryGetValue(k, out var n) ? n : 0) + 1;
     }
@@ -209,7 +209,7 @@ public static partial class PpRaporlar
     {
         var (bas, bit) = TarihAraligi(b, (Saat.Bugun.Year - 1).ToString(Inv) + "-01-01");
         var db = app.Db;
-        var t1 = bas + " 00:00:00"; var t2 = bit + " 23:59:59";
+        var basZamani = bas + " 00:00:00"; var bitZamani = bit + " 23:59:59";
         var basliklar = new[] { "Kaynak", "Kişi", "Talep", "Gösterim", "Kapanış", "Hizmet bedeli", "Dönüşüm" };
         var satirlar = new List<object[]>();
         var duz = new List<IReadOnlyList<object>>();
@@ -219,15 +219,15 @@ public static partial class PpRaporlar
             var kosul = kod.Length == 0 ? "`kaynak` IS NULL" : "`kaynak` = ?";
             var p = kod.Length == 0 ? new List<object>() : new List<object> { kod };
             List<object> Ek(params object[] baska) { var l = new List<object>(p); l.AddRange(baska); return l; }
-            var musteri = (int)db.DegerTam("SELECT COUNT(*) FROM `musteri` WHERE " + kosul + " AND `olusturma` BETWEEN ? AND ?", Ek(t1, t2));
+            var musteri = (int)db.DegerTam("SELECT COUNT(*) FROM `musteri` WHERE " + kosul + " AND `olusturma` BETWEEN ? AND ?", Ek(basZamani, bitZamani));
             var altsorgu = "SELECT `id` FROM `musteri` WHERE " + kosul;
-            var talep = (int)db.DegerTam("SELECT COUNT(*) FROM `talep` WHERE `musteri_id` IN (" + altsorgu + ") AND `olusturma` BETWEEN ? AND ?", Ek(t1, t2));
-            var gosterim = (int)db.DegerTam("SELECT COUNT(*) FROM `yer_gosterme` WHERE `musteri_id` IN (" + altsorgu + ") AND `tarih` BETWEEN ? AND ?", Ek(t1, t2));
+            var talep = (int)db.DegerTam("SELECT COUNT(*) FROM `talep` WHERE `musteri_id` IN (" + altsorgu + ") AND `olusturma` BETWEEN ? AND ?", Ek(basZamani, bitZamani));
+            var gosterim = (int)db.DegerTam("SELECT COUNT(*) FROM `yer_gosterme` WHERE `musteri_id` IN (" + altsorgu + ") AND `tarih` BETWEEN ? AND ?", Ek(basZamani, bitZamani));
             // Kapanış: alıcı ya da satıcı tarafı bu kaynaktan gelen tamamlanmış işlem.
             var kosulIslem = "FROM `islem` WHERE `durum` = 'tamamlandi' AND `islem_tarihi` BETWEEN ? AND ? AND (`alici_id` IN (" + altsorgu + ") OR `satici_id` IN (" + altsorgu + "))";
-            var hpIslem = new List<object> { bas, bit }; hpIslem.AddRange(p); hpIslem.AddRange(p);
-            var kapanis = (int)db.DegerTam("SELECT COUNT(*) " + kosulIslem, hpIslem);
-            var hizmet = db.DegerOndalik("SELECT COALESCE(SUM(`toplam_hizmet_bedeli`),0) " + kosulIslem, hpIslem);
+            var islemParametreleri = new List<object> { bas, bit }; islemParametreleri.AddRange(p); islemParametreleri.AddRange(p);
+            var kapanis = (int)db.DegerTam("SELECT COUNT(*) " + kosulIslem, islemParametreleri);
+            var hizmet = db.DegerOndalik("SELECT COALESCE(SUM(`toplam_hizmet_bedeli`),0) " + kosulIslem, islemParametreleri);
             if (musteri + talep + gosterim + kapanis == 0) continue;
             var donusum = musteri > 0 ? "%" + Tr.SayiKisa((decimal)kapanis / musteri * 100) : "—";
             satirlar.Add(new object[] { etiket, musteri.ToString(Inv), talep.ToString(Inv), gosterim.ToString(Inv), PpArayuz.Kalin(kapanis.ToString(Inv)), Tr.ParaBicim(hizmet), donusum });
