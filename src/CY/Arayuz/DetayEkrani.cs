@@ -84,12 +84,12 @@ public static class DetayEkrani
         // --- kalemler ---
         if (v.KalemVarlik is { } kalemVarlik)
         {
-            var cv = app.Varlik(kalemVarlik);
+            var kalemTanimi = app.Varlik(kalemVarlik);
             var satirlar = app.Kalemler(varlik, id)
-                .Select(kalem => cv.ListeSutunlari.Select(s => (object?)Deger(app, cv, s, kalem[s], onbellek)).ToArray())
+                .Select(kalem => kalemTanimi.ListeSutunlari.Select(s => (object?)Deger(app, kalemTanimi, s, kalem[s], onbellek)).ToArray())
                 .ToList();
-            yigin.Children.Add(Ui.Kart(Ui.Tablo(EkranOrtak.Sutunlar(cv), satirlar, "Kalem yok."),
-                cv.CogulEtiket + " (" + satirlar.Count + ")"));
+            yigin.Children.Add(Ui.Kart(Ui.Tablo(EkranOrtak.Sutunlar(kalemTanimi), satirlar, "Kalem yok."),
+                kalemTanimi.CogulEtiket + " (" + satirlar.Count + ")"));
         }
         return yigin;
     }

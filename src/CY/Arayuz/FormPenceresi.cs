@@ -30,14 +30,14 @@ public static class FormPenceresi
         var icerik = Ui.Dikey(16, Ui.Form(Yerlesim(kontroller)));
 
         // --- kalem satırları ---
-        VarlikTanimi? cv = v.KalemVarlik is null ? null : app.Varlik(v.KalemVarlik);
+        VarlikTanimi? kalemTanimi = v.KalemVarlik is null ? null : app.Varlik(v.KalemVarlik);
         var kalemSatirlari = new List<KalemSatiri>();
-        if (cv != null)
+        if (kalemTanimi != null)
         {
             var kalemPanel = Ui.Dikey(10);
             void KalemEkle(Kayit kalem)
             {
-                var satir = new KalemSatiri(kalem, Girdiler(app, cv, kalem, v.KalemBag));
+                var satir = new KalemSatiri(kalem, Girdiler(app, kalemTanimi, kalem, v.KalemBag));
                 var kutu = new DockPanel();
                 var kaldir = Ui.Buton("Kaldır", "hayalet", "sil", () =>
                 {
@@ -52,9 +52,9 @@ public static class FormPenceresi
                 kalemPanel.Children.Add(kutu);
             }
 
-            if (id is long kid)
-                foreach (var kalem in app.Kalemler(varlik, kid)) KalemEkle(kalem);
-            icerik.Children.Add(Ui.Kart(kalemPanel, cv.CogulEtiket, Ui.Buton("Satır ekle", "ikincil", "ekle", () => KalemEkle(YeniKayit(app, cv)))));
+            if (id is long kayitId)
+                foreach (var kalem in app.Kalemler(varlik, kayitId)) KalemEkle(kalem);
+            icerik.Children.Add(Ui.Kart(kalemPanel, kalemTanimi.CogulEtiket, Ui.Buton("Satır ekle", "ikincil", "ekle", () => KalemEkle(YeniKayit(app, kalemTanimi)))));
         }
 
         // --- kaydet: Hata iletisini Kabuk.Diyalog gösterir, pencere açık kalır ---
@@ -65,7 +65,7 @@ public static class FormPenceresi
             // Yeni kayıtta varsayılanlar, ön değerler (alan olmayan anahtarlar da) ve FormOnce'ın eklediği değerler de gider.
             var gonder = id is null ? kayit.Kopya() : new Kayit();
             DegerleriYaz(gonder, kontroller);
-            var kalemler = cv is null ? null : kalemSatirlari.Select(s => DegerleriYaz(s.Kayit, s.Kontroller)).ToList();
+            var kalemler = kalemTanimi is null ? null : kalemSatirlari.Select(s => DegerleriYaz(s.Kayit, s.Kontroller)).ToList();
             try
             {
                 sonuc = app.Kaydet(varlik, gonder, id, kalemler);
@@ -86,14 +86,14 @@ public static class FormPenceresi
             return true;
         }
 
-        string baslik = id is long bid ? v.Etiket + " düzenle — " + app.GorunumAdi(varlik, bid) : "Yeni " + Tr.TrKucuk(v.Etiket);
+        string baslik = id is long duzenlenenId ? v.Etiket + " düzenle — " + app.GorunumAdi(varlik, duzenlenenId) : "Yeni " + Tr.TrKucuk(v.Etiket);
         var kaydirici = new ScrollViewer
         {
             Content = icerik,
             MaxHeight = SystemParameters.WorkArea.Height * 0.75,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
         };
-        return Kabuk.Diyalog(baslik, kaydirici, "Kaydet", Kaydet, "Vazgeç", cv is null ? 780 : 900) ? sonuc : null;
+        return Kabuk.Diyalog(baslik, kaydirici, "Kaydet", Kaydet, "Vazgeç", kalemTanimi is null ? 780 : 900) ? sonuc : null;
     }
 
     /// <summary>Formda girdi olarak gösterilen alanların girdileri (formül, gizli, salt okunur/sanal alanlar ve kalem bağı hariç).</summary>
@@ -104,7 +104,7 @@ public static class FormPenceresi
             .ToList();
 
     private static (UIElement, AlanGenisligi)[] Yerlesim(List<AlanKontrolu> kontroller) =>
-        kontroller.Select(c => ((UIElement)c.Girdi, AlanGirdisi.Genislik(c.Alan))).ToArray();
+        kontroller.Select(c => (c.Girdi, AlanGirdisi.Genislik(c.Alan))).ToArray();
 
     /// <summary>Girdilerin değerlerini alan tipine çevirip kayda yazar.</summary>
     private static Kayit DegerleriYaz(Kayit k, List<AlanKontrolu> kontroller)

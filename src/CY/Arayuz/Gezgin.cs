@@ -156,13 +156,13 @@ public static class Gezgin
     /// </summary>
     private static FrameworkElement Cerceve(object sonuc, string? baslik)
     {
-        var si = sonuc as SayfaIcerigi ?? new SayfaIcerigi((UIElement)sonuc);
-        if (!string.IsNullOrWhiteSpace(si.Baslik)) baslik = si.Baslik;
+        var sayfa = sonuc as SayfaIcerigi ?? new SayfaIcerigi((UIElement)sonuc);
+        if (!string.IsNullOrWhiteSpace(sayfa.Baslik)) baslik = sayfa.Baslik;
 
         var kok = new DockPanel { Margin = new Thickness(28, 22, 28, 28) };
         var ust = new DockPanel { Margin = new Thickness(0, 0, 0, 18) };
         var sag = new WrapPanel { VerticalAlignment = VerticalAlignment.Center };
-        foreach (var a in si.Aksiyonlar)
+        foreach (var a in sayfa.Aksiyonlar)
         {
             if (a is FrameworkElement fe) fe.Margin = new Thickness(8, 0, 0, 0);
             sag.Children.Add(a);
@@ -171,12 +171,12 @@ public static class Gezgin
         ust.Children.Add(sag);
         var sol = Ui.Dikey(3,
             string.IsNullOrWhiteSpace(baslik) ? null : Kabuk.Yazi(baslik, 22, true),
-            string.IsNullOrWhiteSpace(si.AltBaslik) ? null : Kabuk.Yazi(si.AltBaslik, 13, false, Tema.Soluk));
+            string.IsNullOrWhiteSpace(sayfa.AltBaslik) ? null : Kabuk.Yazi(sayfa.AltBaslik, 13, false, Tema.Soluk));
         sol.VerticalAlignment = VerticalAlignment.Center;
         ust.Children.Add(sol);
         DockPanel.SetDock(ust, Dock.Top);
         if (sol.Children.Count + sag.Children.Count > 0) kok.Children.Add(ust);
-        kok.Children.Add(si.Icerik);
+        kok.Children.Add(sayfa.Icerik);
         return kok;
     }
 }

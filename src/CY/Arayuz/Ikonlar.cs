@@ -8,7 +8,7 @@ namespace CY.Arayuz;
 public static class Ikonlar
 {
     /// <summary>Glifleri çizen yazı tipi; Windows 11'de Fluent, 10'da MDL2 (kod noktaları aynı).</summary>
-    private static readonly FontFamily Yazi = new("Segoe Fluent Icons, Segoe MDL2 Assets, Segoe UI Symbol");
+    private static readonly FontFamily YaziTipi = new("Segoe Fluent Icons, Segoe MDL2 Assets, Segoe UI Symbol");
 
     // Yalnız çağıranların (sayfalar, kabuk, şema, marka) verdiği adlar.
     private static readonly Dictionary<string, char> Glifler = new()
@@ -46,7 +46,7 @@ public static class Ikonlar
         var t = new TextBlock
         {
             Text = Glif(ad),
-            FontFamily = Yazi,
+            FontFamily = YaziTipi,
             FontSize = boyut,
             VerticalAlignment = VerticalAlignment.Center,
             TextAlignment = TextAlignment.Center,

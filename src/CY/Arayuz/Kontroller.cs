@@ -90,8 +90,8 @@ public sealed class IzgaraPaneli : Panel
     {
         int k = KolonSayisi(sinir.Width);
         bool sonsuz = double.IsInfinity(sinir.Width);
-        double kw = sonsuz ? sinir.Width : Math.Max(0, (sinir.Width - Aralik * (k - 1)) / k);
-        foreach (UIElement c in InternalChildren) c.Measure(new Size(kw, double.PositiveInfinity));
+        double sutunGenisligi = sonsuz ? sinir.Width : Math.Max(0, (sinir.Width - Aralik * (k - 1)) / k);
+        foreach (UIElement c in InternalChildren) c.Measure(new Size(sutunGenisligi, double.PositiveInfinity));
         var satirlar = Satirlar(k);
         double yukseklik = satirlar.Sum(s => s.Max(c => c.DesiredSize.Height)) + Aralik * Math.Max(0, satirlar.Count - 1);
         if (!sonsuz || satirlar.Count == 0) return new Size(sonsuz ? 0 : sinir.Width, yukseklik);
@@ -102,11 +102,11 @@ public sealed class IzgaraPaneli : Panel
     protected override Size ArrangeOverride(Size boyut)
     {
         int k = KolonSayisi(boyut.Width);
-        double kw = Math.Max(0, (boyut.Width - Aralik * (k - 1)) / k), y = 0;
+        double sutunGenisligi = Math.Max(0, (boyut.Width - Aralik * (k - 1)) / k), y = 0;
         foreach (var satir in Satirlar(k))
         {
             double h = satir.Max(c => c.DesiredSize.Height);
-            for (int j = 0; j < satir.Length; j++) satir[j].Arrange(new Rect(j * (kw + Aralik), y, kw, h));
+            for (int j = 0; j < satir.Length; j++) satir[j].Arrange(new Rect(j * (sutunGenisligi + Aralik), y, sutunGenisligi, h));
             y += h + Aralik;
         }
         return boyut;

@@ -9,7 +9,7 @@ namespace CY.Arayuz;
 public static class Tema
 {
     // ad → (yazı/çizgi rengi, yumuşak zemin)
-    private static readonly Dictionary<string, (Brush On, Brush Zemin)> Paleti = new()
+    private static readonly Dictionary<string, (Brush On, Brush Zemin)> Palet = new()
     {
         ["yesil"] = (Firca("#1E7D45"), Firca("#E3F4EA")),
         ["mavi"] = (Firca("#1D5FA8"), Firca("#E4EEFA")),
@@ -42,7 +42,7 @@ public static class Tema
     /// <summary>Renk adının yumuşak zemin rengi (rozet, satır, uyarı zemini).</summary>
     public static Brush Zemin(string? ad) => Bul(ad).Zemin;
 
-    private static (Brush On, Brush Zemin) Bul(string? ad) => Paleti.TryGetValue(ad ?? "", out var p) ? p : Paleti["gri"];
+    private static (Brush On, Brush Zemin) Bul(string? ad) => Palet.TryGetValue(ad ?? "", out var p) ? p : Palet["gri"];
 
     /// <summary>Vurgu rengini ("#rrggbb"), fırçaları ve varsayılan stilleri kaynaklara yükler.</summary>
     public static void Uygula(ResourceDictionary kaynaklar, string vurguRenk)

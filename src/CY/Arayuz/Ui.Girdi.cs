@@ -41,12 +41,12 @@ public static partial class Ui
     public static UIElement Form(params (UIElement Girdi, AlanGenisligi Genislik)[] alanlar)
     {
         var g = new Grid { Margin = new Thickness(-6, 0, -6, -10) };
-        for (int i = 0; i < 12; i++) g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        int sutun = 12, satir = -1;
+        for (int i = 0; i < (int)AlanGenisligi.Tam; i++) g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        int sutun = (int)AlanGenisligi.Tam, satir = -1;
         foreach (var (girdi, genislik) in alanlar)
         {
             int w = (int)genislik;
-            if (sutun + w > 12)
+            if (sutun + w > (int)AlanGenisligi.Tam)
             {
                 g.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
                 satir++;
