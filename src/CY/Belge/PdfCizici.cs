@@ -323,9 +323,8 @@ internal static class PdfCizici
         {
             var m = Sar(metin, boyut, kalin, g);
             bool ilk = true;
-            foreach (var s in m.Satirlar)
+            foreach (var satir in m.Satirlar)
             {
-                var satir = s;
                 Ekle(m.SatirH, ilk ? once : 0, (gr, y) => SatirCiz(gr, satir, boyut, x, y, g, hiza, renk));
                 ilk = false;
             }
@@ -337,13 +336,12 @@ internal static class PdfCizici
             Ekle(bas.H + 1, 11, (gr, y) => MetinCiz(gr, bas, x, y, g, Hiza.Sol, Vurgu));
             var m = Sar(u.Metin, Taban, false, g);
             bool ilk = true, yeniParagraf = false;
-            foreach (var s in m.Satirlar)
+            foreach (var satir in m.Satirlar)
             {
-                var satir = s;
                 Ekle(m.SatirH, ilk ? 3 : yeniParagraf ? 2.5 : 0,
                     (gr, y) => SatirCiz(gr, satir, Taban, x, y, g, Hiza.IkiYana, Koyu));
                 ilk = false;
-                yeniParagraf = s.Son;
+                yeniParagraf = satir.Son;
             }
         }
 
@@ -508,7 +506,7 @@ internal static class PdfCizici
             }
             var xs = new double[n];
             for (int i = 1; i < n; i++) xs[i] = xs[i - 1] + gen[i - 1];
-            Hiza HizaOf(int i) => t.SagaYasli.Contains(i) ? Hiza.Sag : Hiza.Sol;
+            Hiza SutunHizasi(int i) => t.SagaYasli.Contains(i) ? Hiza.Sag : Hiza.Sol;
 
             var basM = basliklar.Select((b, i) => Sar(b, basBoyut, true, gen[i] - 2 * padX)).ToList();
             double basH = basM.Max(m => m.H) + 2 * padY + 1;
@@ -518,7 +516,7 @@ internal static class PdfCizici
                 gr.DrawLine(new XPen(Cizgi, 0.8), x, y + basH, x + g, y + basH);
                 for (int i = 0; i < n; i++)
                 {
-                    MetinCiz(gr, basM[i], x + xs[i] + padX, y + padY + 0.5, gen[i] - 2 * padX, HizaOf(i), Vurgu);
+                    MetinCiz(gr, basM[i], x + xs[i] + padX, y + padY + 0.5, gen[i] - 2 * padX, SutunHizasi(i), Vurgu);
                 }
             });
 
@@ -541,7 +539,7 @@ internal static class PdfCizici
                 {
                     for (int i = 0; i < n; i++)
                     {
-                        MetinCiz(gr, hucreler[i], x + xs[i] + padX, y + padY, gen[i] - 2 * padX, HizaOf(i), Koyu);
+                        MetinCiz(gr, hucreler[i], x + xs[i] + padX, y + padY, gen[i] - 2 * padX, SutunHizasi(i), Koyu);
                     }
                     gr.DrawLine(new XPen(Cizgi, 0.5), x, y + h, x + g, y + h);
                 });

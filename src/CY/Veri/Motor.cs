@@ -44,7 +44,7 @@ public sealed class Motor
         public override IEnumerable<string> Adlar() => Array.Empty<string>();
     }
 
-    private sealed class AlanD(string ad) : Dugum
+    private sealed class AlanDugumu(string ad) : Dugum
     {
         public override decimal Hesapla(Func<string, decimal> deger) => deger(ad);
         public override IEnumerable<string> Adlar() => new[] { ad };
@@ -67,18 +67,18 @@ public sealed class Motor
         public override IEnumerable<string> Adlar() => sol.Adlar().Concat(sag.Adlar());
     }
 
-    private sealed class Cozucu(string m)
+    private sealed class Cozucu(string formul)
     {
         private int _i;
 
-        public bool Bitti { get { BosluklariAtla(); return _i >= m.Length; } }
+        public bool Bitti { get { BosluklariAtla(); return _i >= formul.Length; } }
 
-        private void BosluklariAtla() { while (_i < m.Length && char.IsWhiteSpace(m[_i])) _i++; }
+        private void BosluklariAtla() { while (_i < formul.Length && char.IsWhiteSpace(formul[_i])) _i++; }
 
         private bool Al(char c)
         {
             BosluklariAtla();
-            if (_i < m.Length && m[_i] == c) { _i++; return true; }
+            if (_i < formul.Length && formul[_i] == c) { _i++; return true; }
             return false;
         }
 
@@ -108,14 +108,14 @@ public sealed class Motor
         {
             BosluklariAtla();
             int bas = _i;
-            if (_i < m.Length && char.IsDigit(m[_i]))
+            if (_i < formul.Length && char.IsDigit(formul[_i]))
             {
-                while (_i < m.Length && (char.IsDigit(m[_i]) || m[_i] == '.')) _i++;
-                return new Sayi(decimal.Parse(m[bas.._i], CultureInfo.InvariantCulture));
+                while (_i < formul.Length && (char.IsDigit(formul[_i]) || formul[_i] == '.')) _i++;
+                return new Sayi(decimal.Parse(formul[bas.._i], CultureInfo.InvariantCulture));
             }
-            while (_i < m.Length && (char.IsLetterOrDigit(m[_i]) || m[_i] == '_')) _i++;
-            if (_i == bas) throw new Hata($"Formül çözülemedi: {m}");
-            return new AlanD(m[bas.._i]);
+            while (_i < formul.Length && (char.IsLetterOrDigit(formul[_i]) || formul[_i] == '_')) _i++;
+            if (_i == bas) throw new Hata($"Formül çözülemedi: {formul}");
+            return new AlanDugumu(formul[bas.._i]);
         }
     }
 }

@@ -88,9 +88,9 @@ public sealed class Alan
         {
             case "tam":
             case "ref":
-                return Cevir.OndalikVeyaNull(girdi) is decimal t ? (long)Math.Round(t, MidpointRounding.AwayFromZero) : (object)metin;
+                return Cevir.OndalikVeyaNull(girdi) is decimal t ? (long)Math.Round(t, MidpointRounding.AwayFromZero) : metin;
             case "para":
-                return Cevir.OndalikVeyaNull(girdi) is decimal p ? Math.Round(p, 2, MidpointRounding.AwayFromZero) : (object)metin;
+                return Cevir.OndalikVeyaNull(girdi) is decimal p ? Math.Round(p, 2, MidpointRounding.AwayFromZero) : metin;
             case "ondalik":
                 return Cevir.OndalikVeyaNull(girdi) ?? (object)metin;
             case "evethayir":

@@ -103,7 +103,7 @@ namespace CY.Veri
             return "TR" + kontrol.ToString("00", CultureInfo.InvariantCulture) + bban;
         }
 
-        static readonly string[] Alanlar = { "ornek.com.tr", "demo.local", "posta.ornek.tr" };
+        static readonly string[] AlanAdlari = { "ornek.com.tr", "demo.local", "posta.ornek.tr" };
 
         /// <summary>Adın ASCII küçük harfli biçiminden örnek e-posta ("Ayşe Yılmaz" → ayse.yilmaz@ornek.com.tr).</summary>
         public static string Eposta(string? ad)
@@ -115,7 +115,7 @@ namespace CY.Veri
                 if (char.IsAsciiLetterOrDigit(a)) sb.Append(a);
                 else if ((char.IsWhiteSpace(a) || a is '.' or '-' or '_') && sb.Length > 0 && sb[^1] != '.') sb.Append('.');
             }
-            return sb.ToString().Trim('.') + "@" + Alanlar[Sayi(0, Alanlar.Length)];
+            return sb.ToString().Trim('.') + "@" + AlanAdlari[Sayi(0, AlanAdlari.Length)];
         }
 
         static readonly string[] Ilceler = { "Nilüfer", "Osmangazi", "Yıldırım", "Mudanya", "Gemlik", "İnegöl" };

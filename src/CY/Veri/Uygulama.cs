@@ -10,7 +10,7 @@ namespace CY.Veri;
 public sealed class Uygulama : IDisposable
 {
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-    private const int SifreTur = 100_000;
+    private const int SifreTurSayisi = 100_000;
 
     private int _sessiz;
 
@@ -77,8 +77,8 @@ public sealed class Uygulama : IDisposable
         foreach (var (ad, tip) in liste) sb.Append($", `{ad}` {tip}");
         Db.Sorgu(sb.Append(')').ToString());
         // columns added to the schema since the file was made
-        var var_ = Db.Kolonlar(tablo);
-        foreach (var (ad, tip) in liste.Where(k => !var_.Contains(k.Ad)))
+        var mevcutKolonlar = Db.Kolonlar(tablo);
+        foreach (var (ad, tip) in liste.Where(k => !mevcutKolonlar.Contains(k.Ad)))
             Db.Sorgu($"ALTER TABLE `{tablo}` ADD COLUMN `{ad}` {tip}");
     }
 
@@ -170,27 +170,27 @@ public sealed class Uygulama : IDisposable
         string simdi = Tr.Simdi();
         long kayitId = Db.Islem(() =>
         {
-            long yid;
+            long yazilanId;
             var kolonlar = v.Kolonlar.Where(a => k.ContainsKey(a.Ad)).ToList();
             if (yeni)
             {
                 k["olusturma"] = simdi;
                 k["olusturan_id"] = Kimlik.KullaniciId;
-                yid = SatirEkle(v.Ad, kolonlar.Select(a => a.Ad).Prepend("olusturan_id").Prepend("olusturma").ToList(), k);
+                yazilanId = SatirEkle(v.Ad, kolonlar.Select(a => a.Ad).Prepend("olusturan_id").Prepend("olusturma").ToList(), k);
             }
             else
             {
-                yid = id!.Value;
+                yazilanId = id!.Value;
                 if (kolonlar.Count > 0)
                 {
                     var degerler = kolonlar.Select(a => k[a.Ad]).ToList();
-                    degerler.Add(yid);
+                    degerler.Add(yazilanId);
                     Db.Sorgu($"UPDATE `{v.Ad}` SET {string.Join(", ", kolonlar.Select(a => "`" + a.Ad + "` = ?"))} WHERE `id` = ?", degerler.ToArray());
                 }
             }
             if (kalemler is not null && kv is not null)
-                KalemleriYaz(kv, v.KalemBag!, yid, kalemler, simdi);
-            return yid;
+                KalemleriYaz(kv, v.KalemBag!, yazilanId, kalemler, simdi);
+            return yazilanId;
         });
         k["id"] = kayitId;
 
@@ -271,14 +271,14 @@ public sealed class Uygulama : IDisposable
     /// <summary>Per-field validation messages (required, numbers, dates, choice codes).</summary>
     private Dictionary<string, string> Dogrulama(VarlikTanimi v, Kayit k, string? haricAlan = null)
     {
-        var h = new Dictionary<string, string>();
+        var hatalar = new Dictionary<string, string>();
         foreach (var a in v.Kolonlar)
         {
             if (a.Ad == haricAlan) continue;
             var d = k[a.Ad];
             if (Cevir.NullVeyaBos(d))
             {
-                if (a.Zorunlu) h[a.Ad] = $"{a.Etiket} zorunludur.";
+                if (a.Zorunlu) hatalar[a.Ad] = $"{a.Etiket} zorunludur.";
                 continue;
             }
             switch (a.Tip)
@@ -286,32 +286,32 @@ public sealed class Uygulama : IDisposable
                 case "tam":
                 case "ref":
                 case "evethayir":
-                    if (d is not long) h[a.Ad] = $"{a.Etiket} bir tam sayı olmalıdır.";
+                    if (d is not long) hatalar[a.Ad] = $"{a.Etiket} bir tam sayı olmalıdır.";
                     break;
                 case "para":
                 case "ondalik":
-                    if (d is not decimal) h[a.Ad] = $"{a.Etiket} bir sayı olmalıdır.";
+                    if (d is not decimal) hatalar[a.Ad] = $"{a.Etiket} bir sayı olmalıdır.";
                     break;
                 case "tarih":
                 case "tarihsaat":
                     // a date the input step could not read is still the typed text
-                    if (Tr.TarihAl(d) is null) h[a.Ad] = $"{a.Etiket} geçerli bir tarih{(a.Tip == "tarihsaat" ? " ve saat" : "")} olmalıdır.";
+                    if (Tr.TarihAl(d) is null) hatalar[a.Ad] = $"{a.Etiket} geçerli bir tarih{(a.Tip == "tarihsaat" ? " ve saat" : "")} olmalıdır.";
                     break;
                 case "secim":
                     if (!a.SaltOkunur && a.SecenekBul(Cevir.Metin(d)) is null)
-                        h[a.Ad] = $"{a.Etiket}: geçersiz seçim \"{Cevir.Metin(d)}\".";
+                        hatalar[a.Ad] = $"{a.Etiket}: geçersiz seçim \"{Cevir.Metin(d)}\".";
                     break;
                 case "coklusecim":
                     if (!a.SaltOkunur)
                     {
                         var yanlis = Cevir.Metin(d).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                             .Where(x => a.SecenekBul(x) is null).ToList();
-                        if (yanlis.Count > 0) h[a.Ad] = $"{a.Etiket}: geçersiz seçim \"{string.Join(", ", yanlis)}\".";
+                        if (yanlis.Count > 0) hatalar[a.Ad] = $"{a.Etiket}: geçersiz seçim \"{string.Join(", ", yanlis)}\".";
                     }
                     break;
             }
         }
-        return h;
+        return hatalar;
     }
 
     /// <summary>"Etiket: eski → yeni; …" over the changed visible fields.</summary>
@@ -513,7 +513,7 @@ public sealed class Uygulama : IDisposable
     private static (string Ozet, string Tuz) SifreOzeti(string sifre, byte[]? tuz = null)
     {
         tuz ??= RandomNumberGenerator.GetBytes(16);
-        var ozet = Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(sifre), tuz, SifreTur, HashAlgorithmName.SHA256, 32);
+        var ozet = Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(sifre), tuz, SifreTurSayisi, HashAlgorithmName.SHA256, 32);
         return (Convert.ToBase64String(ozet), Convert.ToBase64String(tuz));
     }
 
