@@ -92,31 +92,31 @@ public static partial class Pp
     /// <summary>Talep kriterlerinin tek satırlık özeti.</summary>
     public static string TalepOzet(Uygulama app, Kayit talep)
     {
-        var p = new List<string>();
-        if (IslemTuruAdlari.TryGetValue(talep.Metin("aranan_islem"), out var it)) p.Add(it);
+        var parcalar = new List<string>();
+        if (IslemTuruAdlari.TryGetValue(talep.Metin("aranan_islem"), out var islemAdi)) parcalar.Add(islemAdi);
         var tipler = ListeAyir(talep["emlak_tipleri"]).Select(x => Tr.TrKucuk(Etiket(EmlakTipleri, x))).ToList();
-        if (tipler.Count > 0) p.Add(string.Join(", ", tipler));
+        if (tipler.Count > 0) parcalar.Add(string.Join(", ", tipler));
         var ilceler = string.Join(", ", ListeAyir(talep["ilceler"]));
         var mahalleler = string.Join(", ", ListeAyir(talep["mahalleler"]));
         var bolge = ilceler.Length > 0 && mahalleler.Length > 0 ? ilceler + " (" + mahalleler + ")" : ilceler + mahalleler;
-        if (bolge.Length > 0) p.Add(bolge);
+        if (bolge.Length > 0) parcalar.Add(bolge);
         var odalar = ListeAyir(talep["oda_sayilari"]).Select(OdaEtiket).ToList();
-        if (odalar.Count > 0) p.Add(string.Join(", ", odalar));
+        if (odalar.Count > 0) parcalar.Add(string.Join(", ", odalar));
         string? Aralik(string alan, Func<decimal, string> yaz)
         {
             decimal min = talep.Ondalik("min_" + alan), max = talep.Ondalik("max_" + alan);
             return min > 0 && max > 0 ? yaz(min) + " – " + yaz(max) : max > 0 ? "en çok " + yaz(max) : min > 0 ? "en az " + yaz(min) : null;
         }
-        if (Aralik("butce", x => Tr.ParaBicim(x)) is { } butce) p.Add(butce);
-        if (Aralik("m2", x => Tr.SayiKisa(x) + " m²") is { } m2) p.Add(m2);
-        if (Dolu(talep["max_bina_yasi"])) p.Add("bina en çok " + talep.Tam("max_bina_yasi") + " yaşında");
-        switch (Tercih(talep["site_icinde"])) { case true: p.Add("site içinde"); break; case false: p.Add("site dışı"); break; }
-        switch (Tercih(talep["esyali"])) { case true: p.Add("eşyalı"); break; case false: p.Add("eşyasız"); break; }
-        if (Dolu(talep["zemin_kat_olmasin"])) p.Add("zemin kat olmasın");
-        if (Dolu(talep["kredi_kullanacak"])) p.Add("kredi kullanacak");
+        if (Aralik("butce", x => Tr.ParaBicim(x)) is { } butce) parcalar.Add(butce);
+        if (Aralik("m2", x => Tr.SayiKisa(x) + " m²") is { } m2) parcalar.Add(m2);
+        if (Dolu(talep["max_bina_yasi"])) parcalar.Add("bina en çok " + talep.Tam("max_bina_yasi") + " yaşında");
+        switch (Tercih(talep["site_icinde"])) { case true: parcalar.Add("site içinde"); break; case false: parcalar.Add("site dışı"); break; }
+        switch (Tercih(talep["esyali"])) { case true: parcalar.Add("eşyalı"); break; case false: parcalar.Add("eşyasız"); break; }
+        if (Dolu(talep["zemin_kat_olmasin"])) parcalar.Add("zemin kat olmasın");
+        if (Dolu(talep["kredi_kullanacak"])) parcalar.Add("kredi kullanacak");
         var il = Metin(talep["il"]);
-        if (il.Length > 0 && Normal(il) != Normal(app.SektorAyar("varsayilan_il", "Bursa"))) p.Insert(Math.Min(p.Count, 1), il);
-        return p.Count > 0 ? string.Join(" · ", p) : "Kriter girilmemiş";
+        if (il.Length > 0 && Normal(il) != Normal(app.SektorAyar("varsayilan_il", "Bursa"))) parcalar.Insert(Math.Min(parcalar.Count, 1), il);
+        return parcalar.Count > 0 ? string.Join(" · ", parcalar) : "Kriter girilmemiş";
     }
 
     /// <summary>Ofisin taşınmaz ticareti yetki belge numarası (yetki_belge_no ayarı); girilmemişse "".</summary>
@@ -393,15 +393,13 @@ public static partial class Pp
         if (numaralar.Count == 0) return 0;
 
         var kanalAdi = app.Goster("eslesme", "gonderim_kanali", kanal);
-        var simdi = Tr.Simdi();
-        var musteriId = talep.TamVeyaNull("musteri_id");
         app.Kaydet("aktivite", new Kayit
         {
             ["baslik"] = Tr.Kisalt("Portföy gönderimi (" + kanalAdi + "): " + string.Join(", ", numaralar), 150),
             ["tur"] = kanal switch { "whatsapp" => "whatsapp", "telefon" => "arama", _ => "diger" },
-            ["baslangic"] = simdi,
+            ["baslangic"] = Tr.Simdi(),
             ["durum"] = "tamamlandi",
-            ["musteri_id"] = musteriId,
+            ["musteri_id"] = talep.TamVeyaNull("musteri_id"),
             ["talep_id"] = talepId,
             ["danisman_id"] = BenimDanisman(app) ?? talep.TamVeyaNull("sorumlu_danisman_id"),
             ["sonuc_notu"] = numaralar.Count + " portföy gönderildi (" + kanalAdi + ", talep " + talep.Metin("talep_no") + "): " + string.Join(", ", numaralar) + ".",

@@ -201,8 +201,8 @@ public static partial class Pp
             sb.Append('\n').Append(n + 1).Append(") ").Append(PortfoyKisaTanim(portfoyler[n]));
         sb.Append("\n\nDetaylı bilgi ve yer gösterme randevusu için bana bu numaradan ulaşabilirsiniz.");
         var imza = FirmaImzasi(app);
-        var dad = DanismanAdi(app, BenimDanisman(app) ?? talep.TamVeyaNull("sorumlu_danisman_id"));
-        if (dad != "—") imza.Insert(0, dad);
+        var danismanAdi = DanismanAdi(app, BenimDanisman(app) ?? talep.TamVeyaNull("sorumlu_danisman_id"));
+        if (danismanAdi != "—") imza.Insert(0, danismanAdi);
         if (imza.Count > 0) sb.Append('\n').Append(string.Join(" · ", imza));
         return sb.ToString();
     }

@@ -9,10 +9,10 @@ public class DavranisTestleri
         var cikti = new StringWriter();
         var onceki = Console.Out;
         Console.SetOut(cikti);
-        int kalan;
-        try { kalan = CY.Arayuz.Baslat.Calistir(new PortfoyPusulaSektoru(), ["--test"]); }
+        int basarisiz;
+        try { basarisiz = CY.Arayuz.Baslat.Calistir(new PortfoyPusulaSektoru(), ["--test"]); }
         finally { Console.SetOut(onceki); }
-        Assert.True(kalan == 0, cikti.ToString());
+        Assert.True(basarisiz == 0, cikti.ToString());
         Assert.Equal(5, cikti.ToString().Split('\n').Count(s => s.StartsWith('✓')));
     }
 }

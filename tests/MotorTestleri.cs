@@ -2,7 +2,7 @@ using CY.Veri;
 
 namespace PortfoyPusula.Tests;
 
-/// <summary>The engine rules the jobs rest on: validation, the change log the price history reads, numbers written and read back.</summary>
+/// <summary>The engine rules the program relies on: validation, the change log the price history reads, numbers written and read back.</summary>
 public class MotorTestleri
 {
     [Fact]
