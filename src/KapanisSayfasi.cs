@@ -318,31 +318,31 @@ public static class KapanisSayfasi
     /// tek tıkla kira sözleşmesi açar, diğerleri kayda gider.</summary>
     static object IslemdenGelen(Uygulama app, SayfaBaglami b, long id)
     {
-        var r = app.Bul("islem", id);
-        if (r == null) return Ui.Kart(Ui.Bos("Kapanış kaydı bulunamadı.", "hesap", Ui.Buton("Yeni kapanış hesabı", "ana", "hesap", () => Gezgin.Sayfa("kapanis"))));
+        var islem = app.Bul("islem", id);
+        if (islem == null) return Ui.Kart(Ui.Bos("Kapanış kaydı bulunamadı.", "hesap", Ui.Buton("Yeni kapanış hesabı", "ana", "hesap", () => Gezgin.Sayfa("kapanis"))));
         var git = Ui.Buton("Kapanış kaydını aç", "hayalet", "onay", () => Gezgin.Ac("islem", id));
         // The lease form is offered only when asked for with yap=kira on a rental closing. A sale
         // closing gets a warning instead of a lease.
-        if (Pp.Metin(b.Al("yap")) == "kira" && r.Metin("islem_turu") == "kiralama")
+        if (Pp.Metin(b.Al("yap")) == "kira" && islem.Metin("islem_turu") == "kiralama")
         {
             System.Windows.Controls.Button kiraFormu = Ui.Buton("Kira sözleşmesi formunu aç", "ana", "anahtar", () =>
             {
                 var onDegerler = new
                 {
-                    portfoy_id = r["portfoy_id"], kiraya_veren_id = r["satici_id"], kiraci_id = r["alici_id"],
-                    aylik_kira = r["islem_bedeli"], baslangic = r["islem_tarihi"]
+                    portfoy_id = islem["portfoy_id"], kiraya_veren_id = islem["satici_id"], kiraci_id = islem["alici_id"],
+                    aylik_kira = islem["islem_bedeli"], baslangic = islem["islem_tarihi"]
                 };
                 // YeniKayit returns a long only when a record was created. Anything else, such as
                 // a cancelled form, opens nothing.
                 var yeni = Gezgin.YeniKayit("kira_sozlesmesi", onDegerler);
                 if (yeni is long y) Gezgin.Ac("kira_sozlesmesi", y);
             });
-            return Ui.Kart(Ui.Dikey(12, Ui.Uyari(r.Metin("islem_no") + " kiralama kapanışından kira sözleşmesi açılacak: mülk, kiraya veren, kiracı, aylık kira (" + Tr.ParaBicim(r["islem_bedeli"], "₺") + ") ve başlangıç (" + Tr.TarihBicim(r["islem_tarihi"]) + ") kapanıştan doldurulur.", "bilgi"),
+            return Ui.Kart(Ui.Dikey(12, Ui.Uyari(islem.Metin("islem_no") + " kiralama kapanışından kira sözleşmesi açılacak: mülk, kiraya veren, kiracı, aylık kira (" + Tr.ParaBicim(islem["islem_bedeli"], "₺") + ") ve başlangıç (" + Tr.TarihBicim(islem["islem_tarihi"]) + ") kapanıştan doldurulur.", "bilgi"),
                 PpArayuz.Dugmeler(kiraFormu, git)), "Kira sözleşmesi aç");
         }
         return Ui.Kart(Ui.Dikey(12, Pp.Metin(b.Al("yap")) == "kira"
             ? Ui.Uyari("Kira sözleşmesi yalnız kiralama kapanışından açılabilir.", "uyari")
-            : Ui.Uyari(r.Metin("islem_no") + " kapanışı kayıtlı. Hesap ve paylaşım ayrıntıları kapanış kaydındadır.", "bilgi"),
+            : Ui.Uyari(islem.Metin("islem_no") + " kapanışı kayıtlı. Hesap ve paylaşım ayrıntıları kapanış kaydındadır.", "bilgi"),
             PpArayuz.Dugmeler(git, Ui.Buton("Yeni kapanış hesabı", "ikincil", "hesap", () => Gezgin.Sayfa("kapanis")))));
     }
 
